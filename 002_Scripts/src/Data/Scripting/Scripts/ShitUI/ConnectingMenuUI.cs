@@ -1,0 +1,5 @@
+using TMPro;
+using UnityEngine;
+
+public class ConnectingMenuUI : BaseShitUI {
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class MultiplayerMenuUI : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}

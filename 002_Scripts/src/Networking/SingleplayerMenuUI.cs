@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class SingleplayerMenuUI : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}

@@ -1,0 +1,101 @@
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+using VRTK;
+
+//this sends the input to the controller
+
+public class WeaponControllerInputKBM : WeaponControllerInput
+{
+    bool firing1 = false;
+    bool firing2 = false;
+    private GameObject thisPauseMenu;
+
+    // Update is called once per frame
+    void Update()
+    {
+        if (!thisPauseMenu)
+        {
+            thisPauseMenu = GameRules.Instance.AIKBM.GetComponent<ArenaInputKBM>().pauseMenu;
+        }
+
+        if (Hand == Handed.Left)
+        {
+            if (Input.GetMouseButtonDown(0))
+            {
+                if (thisPauseMenu.activeSelf)
+                {
+                    return;
+                }
+                firing1 = true;
+                Fire();
+            }
+            if (Input.GetMouseButtonUp(0))
+            {
+                if (thisPauseMenu.activeSelf && !firing1)
+                {
+                    return;
+                }
+                firing1 = false;
+                ReleaseFire();
+            }
+
+            if (thisPauseMenu.activeSelf)
+            {
+                return;
+            }
+            if (Input.GetKeyDown(KeyCode.Alpha1) || Input.GetKeyDown(KeyCode.Keypad1))
+            {
+                AttemptSelectWeapon(0);
+            }
+            if (Input.GetKeyDown(KeyCode.Alpha2) || Input.GetKeyDown(KeyCode.Keypad2))
+            {
+                AttemptSelectWeapon(1);
+            }
+            if (Input.GetKeyDown(KeyCode.Alpha3) || Input.GetKeyDown(KeyCode.Keypad3))
+            {
+                AttemptSelectWeapon(2);
+            }
+        }
+
+        if (Hand == Handed.Right)
+        {
+            if (Input.GetMouseButtonDown(1))
+            {
+                if (thisPauseMenu.activeSelf)
+                {
+                    return;
+                }
+                firing2 = true;
+                Fire();
+            }
+
+            if (Input.GetMouseButtonUp(1))
+            {
+                if (thisPauseMenu.activeSelf && !firing2)
+                {
+                    return;
+                }
+                firing2 = false;
+                ReleaseFire();
+            }
+
+            if (thisPauseMenu.activeSelf)
+            {
+                return;
+            }
+            if (Input.GetKeyDown(KeyCode.Alpha4) || Input.GetKeyDown(KeyCode.Keypad4))
+            {
+                AttemptSelectWeapon(0);
+            }
+            if (Input.GetKeyDown(KeyCode.Alpha5) || Input.GetKeyDown(KeyCode.Keypad5))
+            {
+                AttemptSelectWeapon(1);
+            }
+            if (Input.GetKeyDown(KeyCode.Alpha6) || Input.GetKeyDown(KeyCode.Keypad6))
+            {
+                AttemptSelectWeapon(2);
+            }
+        }
+    }
+}
