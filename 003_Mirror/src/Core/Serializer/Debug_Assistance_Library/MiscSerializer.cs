@@ -7,12 +7,12 @@ namespace SimpleSerializer
 {
 	public class Serializer
 	{
-		public const Serialization.SerializerFeatures DefaultFeatures = SimpleSerializer.Serialization.SerializerFeatures.UnityObjects;
+		public const Serialization.SerializerFeatures DefaultFeatures = Serialization.SerializerFeatures.UnityObjects;
 		private static Dictionary<int, Type> _types;
 		private static int m_SerVersionNumber = 0;
 		private static Type m_SerVersion;
 
-		private static Dictionary<Type, Serialization.SerializerFeatures> TypeFeatures = new Dictionary<Type, SimpleSerializer.Serialization.SerializerFeatures>();
+		private static Dictionary<Type, Serialization.SerializerFeatures> TypeFeatures = new Dictionary<Type, Serialization.SerializerFeatures>();
 
 		private static Dictionary<int, Type> Types
 		{
