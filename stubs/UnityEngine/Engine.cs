@@ -113,6 +113,7 @@ namespace UnityEngine
 
         internal static Component CreateComponent(GameObject go, Type type)
         {
+            if (type == typeof(RectTransform)) return RectTransform.Replace(go);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectValue = go;
             go.components.Add(c);
@@ -241,6 +242,7 @@ namespace UnityEngine
         {
             var go = new GameObject(src.name, false);
             map[src] = go;
+            if (src.transform is RectTransform) RectTransform.Replace(go);
             go.activeSelfValue = src.activeSelfValue;
             go.tag = src.tag;
             go.layer = src.layer;
