@@ -187,8 +187,10 @@ public class ClientDataHandler : MonoBehaviour {
                         }
                     }
                     else {
+                        bool childUsed = false;
                         foreach (var v in comm.ChildSpawns) {
-                            if (NetworkId.GetObjectByID(v.nestedid)) {
+                            if (!childUsed && NetworkId.GetObjectByID(v.nestedid)) {
+                                childUsed = true;
                                 int tries;
                                 comm.IDTries = (tries = comm.IDTries) + 1;
                                 if (tries < 120) {
@@ -201,6 +203,7 @@ public class ClientDataHandler : MonoBehaviour {
                                 }
                             }
                         }
+                        if (childUsed) continue;
                         Debug.Log("Running delayed spawn for " + comm.path);
                         ProcessSpawnCommand(comm);
                         DelayedSpawnCommands.RemoveAt(i);
@@ -209,8 +212,6 @@ public class ClientDataHandler : MonoBehaviour {
             }
         }
 
-        DelayedSpawnCommands.Clear();
-        
         RPCSystem.ProcessDelayedRPCs();
 
         if (NetworkManager.Instance.Peer != null) {

@@ -115,7 +115,7 @@ public class NetworkedTransform : NetworkedComponent {
         
         Snapshot last = _PositionBuffer[TickToQueue(_LastInsert)];
         for (int i = _LastInsert+1; i < tick; i++) {
-            int tempIdx = TickToQueue(tick);
+            int tempIdx = TickToQueue(i);
             var temp = _PositionBuffer[tempIdx];
             if(temp.index > _LastInsert) {
                 break;

@@ -847,9 +847,9 @@ namespace Networking
     void RecursiveGenerateNetIds(string rootName, Transform trans, List<TransformAndPath> list, bool skipGenerate = false)
     {
       var gid = trans.GetComponent<NetworkId>();
-      if (gid && !skipGenerate)
+      if (gid)
       {
-        gid.ServerInit();
+        if (!skipGenerate) gid.ServerInit();
         list.Add(new TransformAndPath()
         {
           id = gid,
@@ -863,11 +863,11 @@ namespace Networking
         var child = trans.GetChild(i);
         if (rootName == null)
         {
-          RecursiveGenerateNetIds(child.name, child, list);
+          RecursiveGenerateNetIds(child.name, child, list, skipGenerate);
         }
         else
         {
-          RecursiveGenerateNetIds(rootName + "/" + child.name, child, list);
+          RecursiveGenerateNetIds(rootName + "/" + child.name, child, list, skipGenerate);
         }
       }
     }
