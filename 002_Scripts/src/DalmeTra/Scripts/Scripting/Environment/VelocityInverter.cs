@@ -122,19 +122,19 @@ public class VelocityInverter : MonoBehaviour
 							{
 								var sound = SoundManager.PlaySpatialSound(_Rigidbody.position,
 																		  clip,
-																		  master: SoundManager.GetMixerGroup("Master/Physics"),
+																		  group: SoundManager.GetMixerGroup("Master/Physics"),
 																		  volume: 0.8f,
-																		  pitchBias: Random.Range(0.8f, 1.2f),
-																		  isNetworked: true);
+																		  pitch: Random.Range(0.8f, 1.2f),
+																		  networked: true);
 							}
 							else
 							{
 								var sound = SoundManager.PlaySpatialSound(_Rigidbody.position,
 																		  clip,
-																		  master: SoundManager.GetMixerGroup("Master/Physics"),
+																		  group: SoundManager.GetMixerGroup("Master/Physics"),
 																		  volume: 0.8f,
-																		  pitchBias: Random.Range(0.8f, 1.2f),
-																		  isNetworked: false);
+																		  pitch: Random.Range(0.8f, 1.2f),
+																		  networked: false);
 							}
 							EffectSpawner.SpawnParticleNetworked(
 							  "Effects/ParticleSystems/Collisions/PS_ArenaShieldCollision",

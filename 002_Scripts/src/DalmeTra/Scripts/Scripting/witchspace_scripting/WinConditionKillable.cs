@@ -90,7 +90,7 @@ public class WinConditionKillable : Killable
 										  "Sounds/Character/Death/Death_" + Random.Range(1, 11),
 										  rag.Ragdoll.Renderer.rootBone,
 										  mixer,
-										  master: 0.8f);
+										  volume: 0.8f);
 
 
 		}

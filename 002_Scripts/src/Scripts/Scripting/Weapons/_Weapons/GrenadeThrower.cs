@@ -168,7 +168,7 @@ namespace Weapons
                     grenadeObject.GetComponent<Rigidbody>().AddForce(throwVelocity, ForceMode.Impulse);
                 }
 
-                SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/GravityGrenade/gravgrenadethrow", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), serialize: true);
+                SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/GravityGrenade/gravgrenadethrow", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), networked: true);
 
                 NextShootTime = Networking.NetworkTime.timeSinceLevelLoad + ShotDelay;
             }

@@ -52,7 +52,7 @@ public class Shard : NetworkedComponent
             shardDetonateSound(transform.position);
         }
 
-        SoundManager.PlaySpatialSound(transform.position, "Sounds/Weapons/Sniper/shardexplode01", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), serialize: true);
+        SoundManager.PlaySpatialSound(transform.position, "Sounds/Weapons/Sniper/shardexplode01", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), networked: true);
 
         Debug.Log("Detonated");
 
