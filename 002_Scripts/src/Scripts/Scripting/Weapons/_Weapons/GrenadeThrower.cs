@@ -6,7 +6,7 @@ using VRTK;
 
 namespace Weapons
 {
-    [WeaponRegistration("WEAP_GRENADE", isActive: true, DisplayName = "Gravity Grenade")]
+    [WeaponRegistration("WEAP_GRENADE", selectable: true, DisplayName = "Gravity Grenade")]
     public class GrenadeThrower : BaseWeapon
     {
         public const string ModelPrefabName = "Prefabs/Weapons/GrenadeThrowerModel";

@@ -7,7 +7,7 @@ using VRTK;
 
 namespace Weapons
 {
-    [WeaponRegistration("WEAP_SHOTGUN", isActive: true, DisplayName = "Shotgun")]
+    [WeaponRegistration("WEAP_SHOTGUN", selectable: true, DisplayName = "Shotgun")]
     public class Shotgun : BaseWeapon
     {
         public const string ModelPrefabName = "Prefabs/Weapons/ShotgunModel";

@@ -5,7 +5,7 @@ using System.Collections;
 
 namespace Weapons
 {
-    [WeaponRegistration("WEAP_SNIPER", isActive: true, DisplayName = "Sniper")]
+    [WeaponRegistration("WEAP_SNIPER", selectable: true, DisplayName = "Sniper")]
     public class Sniper : BaseWeapon
     {
         public const string ModelPrefabName = "Prefabs/Weapons/SniperModel";
