@@ -40,7 +40,7 @@ public class WeaponControllerInputVR : WeaponControllerInput
         if (WeaponController == null || WeaponController.ActiveWeapon == null){
             return;
         }
-        for (ControlPromptManager.Tip tip = ControlPromptManager.Tip.Trigger; tip < ControlPromptManager.Tip.SIZE; tip += 1){
+        for (ControlPromptManager.Tip tip = ControlPromptManager.Tip.Trigger; tip < ControlPromptManager.Tip.NumTips; tip += 1){
             string text = WeaponController.ActiveWeapon.ControlPromptText(tip);
             if (text != null) {
                 ControlPromptManager.ChangeTipText(tip, text);
