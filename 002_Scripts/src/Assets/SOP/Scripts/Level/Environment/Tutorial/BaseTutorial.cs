@@ -296,7 +296,7 @@ public class BaseTutorial
 	{
 		List<BaseWeapon> retlist = new List<BaseWeapon>();
 
-		WeaponController[] controllers = WeaponController.LocalWeapons;
+		List<WeaponController> controllers = WeaponController.LocalWeapons;
 		foreach(WeaponController wc in controllers)
 		{
 			BaseWeapon wepn = wc.ActiveWeapon;
