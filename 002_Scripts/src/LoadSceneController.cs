@@ -29,7 +29,7 @@ public class LoadSceneTutorial : BaseTutorial
 
         KBSprites = Resources.LoadAll<Sprite>("Sprites/UISprites/KBM/keyboard");
 
-        var subtitleObj = Instantiate(Resources.Load<GameObject>("Prefabs/Tutorial/SubtitleText"), Camera.main.transform);
+        var subtitleObj = Object.Instantiate(Resources.Load<GameObject>("Prefabs/Tutorial/SubtitleText"), Camera.main.transform);
         SubtitleText = subtitleObj.GetComponent<TextMeshPro>();
         SubtitleText.text = string.Empty;
 

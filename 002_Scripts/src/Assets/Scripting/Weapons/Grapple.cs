@@ -161,7 +161,7 @@ namespace Weapons
 
         public override WeaponModel SpawnWeaponModel(Transform controllerTransform, SDK_BaseController.ControllerHand hand = SDK_BaseController.ControllerHand.None)
         {
-            GameObject weaponGO = Instantiate(Resources.Load<GameObject>(_ModelPrefabName));
+            GameObject weaponGO = Object.Instantiate(Resources.Load<GameObject>(_ModelPrefabName));
 
             Transform weaponTransform = weaponGO.transform;
             weaponTransform.parent = controllerTransform;
@@ -369,7 +369,7 @@ namespace Weapons
             }
             if (_Renderer)
             {
-                Destroy(_Renderer.gameObject);
+                Object.Destroy(_Renderer.gameObject);
             }
         }
 

@@ -27,7 +27,7 @@ public class IngamePodExitTutorial : BaseTutorial
                                 && FreezeUntilGrab.LocalPlayerFreeze);
 
         // Create and set up prompt
-        GameObject subtitleObj = Instantiate(
+        GameObject subtitleObj = Object.Instantiate(
             Resources.Load<GameObject>("Prefabs/Tutorial/SubtitleText"),
             parent: VRTK_DeviceFinder.HeadsetCamera()
         );
@@ -38,7 +38,7 @@ public class IngamePodExitTutorial : BaseTutorial
         yield return WaitForEscape();
         yield return WaitForGrapple();
         
-        Destroy(subtitleObj);
+        Object.Destroy(subtitleObj);
     }
 
     private IEnumerator WaitForEscape()

@@ -79,7 +79,7 @@ public class MainGameTutorial : BaseTutorial
         yield return WaitFor(() => VRTK_DeviceFinder.HeadsetCamera());
 
         // Create and set up prompt
-        GameObject subtitleObj = Instantiate(
+        GameObject subtitleObj = Object.Instantiate(
             Resources.Load<GameObject>("Prefabs/Tutorial/SubtitleText"),
             parent: VRTK_DeviceFinder.HeadsetCamera()
         );
@@ -143,7 +143,7 @@ public class MainGameTutorial : BaseTutorial
             bool skipping = false;
             while (ConnectedHandCount <= 1 && !skipping)
             {
-                foreach (VRTK_ControllerEvents controllerEvents in FindObjectsOfType<VRTK_ControllerEvents>())
+                foreach (VRTK_ControllerEvents controllerEvents in Object.FindObjectsOfType<VRTK_ControllerEvents>())
                 {
                     if (controllerEvents.IsButtonPressed(VRTK_ControllerEvents.ButtonAlias.ButtonTwoPress))
                     {
@@ -399,7 +399,7 @@ public class MainGameTutorial : BaseTutorial
             bool success = false;
             if (ArenaInputKBM.IsKBM)
             {
-                foreach (var handInput in FindObjectsOfType<WeaponControllerInputKBM>())
+                foreach (var handInput in Object.FindObjectsOfType<WeaponControllerInputKBM>())
                 {
                     if (handInput.WeaponController.ActiveWeapon.WeaponId != "WEAP_GRAPPLE")
                         if ((handInput.WeaponController.Hand == SDK_BaseController.ControllerHand.Left && Input.GetMouseButtonDown(0)) ||
@@ -409,7 +409,7 @@ public class MainGameTutorial : BaseTutorial
             }
             else
             {
-                foreach (WeaponControllerInputVR handInput in FindObjectsOfType<WeaponControllerInputVR>())
+                foreach (WeaponControllerInputVR handInput in Object.FindObjectsOfType<WeaponControllerInputVR>())
                 {
                     if (handInput.WeaponController.ActiveWeapon.WeaponId != "WEAP_GRAPPLE" && handInput.ControllerEvents.IsButtonPressed(VRTK_ControllerEvents.ButtonAlias.TriggerHairline))
                         success = true;
