@@ -9,7 +9,7 @@ public class WeaponRegistration : Attribute
     private static List<WeaponRegistration> _selectableWeapons;
 
     private static bool hasStartedInit = false;
-    private static bool hasFinishedInit = false;
+    private static volatile bool hasFinishedInit = false;
     private static Dictionary<string, WeaponRegistration> WeaponTypes = new Dictionary<string, WeaponRegistration>();
     private static Dictionary<Type, WeaponRegistration> TypeToRegistry = new Dictionary<Type, WeaponRegistration>();
 
