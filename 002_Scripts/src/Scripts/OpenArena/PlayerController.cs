@@ -1,0 +1,4 @@
+// WinUI and AlienIK import this namespace; nothing in it is used yet.
+namespace PlayerController
+{
+}
