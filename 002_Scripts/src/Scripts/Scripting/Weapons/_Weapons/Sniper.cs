@@ -5,7 +5,7 @@ using System.Collections;
 
 namespace Weapons
 {
-    [WeaponRegistration("WEAP_SNIPER", isActive: true, DisplayName = "Sniper")]
+    [WeaponRegistration("WEAP_SNIPER", selectable: true, DisplayName = "Sniper")]
     public class Sniper : BaseWeapon
     {
         public const string ModelPrefabName = "Prefabs/Weapons/SniperModel";
@@ -94,7 +94,7 @@ namespace Weapons
 
                 NextShootTime = Networking.NetworkTime.timeSinceLevelLoad + ShotDelay;
             }
-            SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/Sniper/shot01", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), serialize: true);
+            SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/Sniper/shot01", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), networked: true);
         }
 
         public void OnHit(RaycastHit hitInfo, WeaponShootArgs args)
