@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>This process as a Unity player: the game's start-up once, then frames on demand.</summary>
+static class Play
+{
+    static bool started;
+
+    public static void Start()
+    {
+        if (started) return;
+        started = true;
+        PlayerPrefs.FilePath = Path.GetTempFileName();
+        Engine.Initialize(typeof(NetworkController).Assembly);
+    }
+
+    /// <summary>Runs frames of about 1/60 s of real time until the condition holds; false when the time runs out.</summary>
+    public static bool Until(Func<bool> condition, double seconds = 10)
+    {
+        Start();
+        var clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            Engine.Frame(1 / 60f);
+            Thread.Sleep(15);
+        }
+        return true;
+    }
+
+    public static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++) Until(() => false, 1 / 60.0);
+    }
+}
+
+/// <summary>A program of the build (the start, the master server) run in a process of its own, fed and read as a person would.</summary>
+sealed class GameProcess : IDisposable
+{
+    readonly System.Diagnostics.Process process;
+    readonly List<string> lines = new List<string>();
+    readonly string prefs = Path.GetTempFileName();
+
+    public GameProcess(string program = "AlienArenaHost")
+    {
+        var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, program + ".dll"))
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+        };
+        info.Environment["UNITY_PLAYERPREFS"] = prefs;
+        process = System.Diagnostics.Process.Start(info);
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Output { get { lock (lines) return string.Join("\n", lines); } }
+
+    public void Send(params string[] commands)
+    {
+        foreach (string c in commands) process.StandardInput.WriteLine(c);
+        process.StandardInput.Flush();
+    }
+
+    /// <summary>Waits until a line of output contains the text (running this process's own frames meanwhile).</summary>
+    public bool WaitFor(string text, double seconds = 15, int after = 0)
+    {
+        return Play.Until(() => { lock (lines) return lines.Skip(after).Any(l => l.Contains(text)); }, seconds);
+    }
+
+    public int LineCount { get { lock (lines) return lines.Count; } }
+
+    public void Dispose()
+    {
+        try { Send("quit"); process.WaitForExit(3000); } catch (Exception) { }
+        if (!process.HasExited) process.Kill(true);
+        File.Delete(prefs);
+    }
+}
