@@ -39,6 +39,7 @@ namespace UnityEngine
         /// <summary>Runs one frame of the given length in seconds.</summary>
         public static void Frame(float deltaTime)
         {
+            DestroyDue(); // destroyed outside a frame (a test's own calls): gone before the frame, as at the end of one
             Time.BeginFrame(deltaTime);
             fixedAccumulator += deltaTime;
             while (fixedAccumulator >= Time.fixedDeltaTime)
@@ -82,9 +83,14 @@ namespace UnityEngine
 
         internal static void EndOfFrame()
         {
+            DestroyDue();
+            SceneManager.ApplyPendingLoad();
+        }
+
+        static void DestroyDue()
+        {
             var due = pendingDestroy.Where(p => p.Value <= Time.time).ToList();
             foreach (var p in due) { pendingDestroy.Remove(p); if (p.Key) DestroyNow(p.Key); }
-            SceneManager.ApplyPendingLoad();
         }
 
         internal static MethodInfo Find(Type type, string name)

@@ -272,6 +272,7 @@ namespace UnityEngine
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         object waitingOn;
+        int yieldedFrame = -1;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
         internal bool Holds(IEnumerator e) { return stack.Contains(e); }
         internal override bool keepWaiting { get { return !done; } }
@@ -280,6 +281,8 @@ namespace UnityEngine
         internal void Step()
         {
             if (done) return;
+            // yield return null resumes in the next frame, wherever the routine started
+            if (waitingOn == null && yieldedFrame == Time.frameCount) return;
             if (waitingOn != null)
             {
                 if (waitingOn is YieldInstruction y && y.keepWaiting) return;
@@ -297,6 +300,7 @@ namespace UnityEngine
                 if (cur is IEnumerator nested && !(cur is CustomYieldInstruction)) { stack.Push(nested); continue; }
                 if (cur is YieldInstruction yi) { yi.Begin(); if (!yi.keepWaiting) continue; }
                 waitingOn = cur;
+                yieldedFrame = Time.frameCount;
                 return;
             }
             done = true;
