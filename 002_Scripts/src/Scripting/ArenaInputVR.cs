@@ -22,6 +22,13 @@ public class ArenaInputVR : SingletonBehaviour<ArenaInputVR>
 		ForfeitButton.onClick.AddListener(() => { Forfeit(); });
 	}
 
+	private void OnDisable()
+	{
+		ResumeButton.onClick.RemoveAllListeners();
+		LockRotation.onValueChanged.RemoveAllListeners();
+		ForfeitButton.onClick.RemoveAllListeners();
+	}
+
 	// Sets actual default settings
 	private void SetDefaultSettings()
 	{
