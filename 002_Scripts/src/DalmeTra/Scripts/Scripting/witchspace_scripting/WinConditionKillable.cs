@@ -18,6 +18,7 @@ public class WinConditionKillable : Killable
 		SoundManager.PlayOnce("Sounds/VO/Announcer/Death_Victory" + Random.Range(1, 4));
 		PodVictoryText.ExitingGame = true;
 		PodVictoryText.DidWin = true;
+		PostGame.DidWin = true;
 		Transition(startTime, endTime);
 	}
 
@@ -27,6 +28,7 @@ public class WinConditionKillable : Killable
 		SoundManager.PlayOnce("Sounds/VO/Announcer/Death_Defeated" + Random.Range(1, 4));
 		PodVictoryText.ExitingGame = true;
 		PodVictoryText.DidWin = false;
+		PostGame.DidWin = false;
 		Transition(startTime, endTime);
 	}
 

@@ -173,6 +173,7 @@ public class ConnectedMenuUI : BaseShitUI {
         set {
             if (this._lready != value) {
                 this._lready = value;
+                if (LocalPlayerReadyStateChanged != null) LocalPlayerReadyStateChanged(value);
             }
         }
     }
