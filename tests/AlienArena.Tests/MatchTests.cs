@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Networking;
+using UnityEngine;
+using UnityEngine.UI;
+using VRTK;
+using Xunit;
+
+/// <summary>The few objects the arena scene holds for GameRules: the VR rig, the spawn points, the pause menus and the controllers' pointers.</summary>
+static class ArenaScene
+{
+    public static GameRules Build()
+    {
+        MenuScene.Prepare();
+        var playArea = new GameObject("PlayArea", typeof(VRTK_CollisionTracker));
+        var head = new GameObject("Camera (eye)");
+        head.transform.SetParent(playArea.transform);
+        head.transform.localPosition = new Vector3(0.5f, 1.7f, 0);
+        var setup = new GameObject("Setup").AddComponent<VRTK_SDKSetup>();
+        setup.actualBoundaries = playArea;
+        setup.actualHeadset = head;
+        new GameObject("[VRTK_SDKManager]").AddComponent<VRTK_SDKManager>().loadedSetup = setup;
+        VRTK_BodyPhysics.bodyRigidbody = playArea.AddComponent<Rigidbody>();
+
+        var root = new GameObject("GameRules");
+        root.SetActive(false);
+        var rules = root.AddComponent<GameRules>();
+        MenuScene.Fill(rules);
+        rules.HostSpawn.position = new Vector3(10, 0, 0);
+        rules.ClientSpawn.position = new Vector3(-10, 0, 0);
+        rules.AIKBM.SetActive(false);
+        var kbm = rules.AIKBM.AddComponent<ArenaInputKBM>();
+        kbm.pauseMenu = rules.AIKBM;
+        kbm.neck = rules.AIKBM.transform;
+        MenuScene.Fill(rules.AIVR.AddComponent<ArenaInputVR>());
+        foreach (GameObject hand in new[] { rules.LeftController, rules.RightController })
+        {
+            hand.AddComponent<VRTK_UIPointer>().enabled = false;
+            hand.AddComponent<VRTK_StraightPointerRenderer>().enabled = false;
+            hand.AddComponent<VRTK_Pointer>().enabled = false;
+        }
+        root.SetActive(true);
+        return rules;
+    }
+
+    public static Transform Head
+    {
+        get { return VRTK_DeviceFinder.HeadsetTransform(); }
+    }
+
+    public static void Clean()
+    {
+        MenuScene.Clean();
+        VRTK_BodyPhysics.bodyRigidbody = null;
+        SceneList.MainMenuScene = SceneList.PodScene;
+    }
+}
+
+public class MatchTests : IDisposable
+{
+    public void Dispose()
+    {
+        ArenaScene.Clean();
+    }
+
+    static bool PointersOn(GameRules rules)
+    {
+        return rules.LeftController.GetComponent<VRTK_UIPointer>().enabled && rules.RightController.GetComponent<VRTK_Pointer>().enabled;
+    }
+
+    [Fact]
+    public void Arena_SinglePlayer_SpawnsAtTheHostSpawn_PausesOnAShortPress_ForfeitLoses()
+    {
+        GameRules rules = ArenaScene.Build();
+        Assert.True(Play.Until(() => rules.LocalCharacterRenderer));
+        Assert.True(NetworkController.Instance);
+        Assert.True(Vector3.Distance(rules.HostSpawn.position, ArenaScene.Head.position) < 1e-4f);
+        Assert.Equal(VRTK_DeviceFinder.PlayAreaTransform().position, rules.LocalCharacterRenderer.transform.position);
+        Assert.False(rules.AIVR.activeSelf);
+        var vr = rules.AIVR.GetComponent<ArenaInputVR>();
+
+        // A long press is not a pause
+        rules.OnMenuButtonPressed();
+        Play.Frames(40);
+        rules.OnMenuButtonReleased();
+        Assert.False(rules.AIVR.activeSelf);
+
+        for (int open = 0; open < 2; open++)
+        {
+            rules.OnMenuButtonPressed();
+            rules.OnMenuButtonReleased();
+            Assert.True(rules.AIVR.activeSelf);
+            Assert.Same(ArenaScene.Head, rules.AIVR.transform.parent);
+            Assert.True(PointersOn(rules));
+            RigidbodyConstraints before = CharacterSettings.ArenaRigidbodyConstraints;
+            vr.LockRotation.isOn = !vr.LockRotation.isOn;
+            Assert.NotEqual(before, CharacterSettings.ArenaRigidbodyConstraints);
+            Assert.Equal(CharacterSettings.ArenaRigidbodyConstraints, VRTK_BodyPhysics.bodyRigidbody.constraints);
+            vr.ResumeButton.onClick.Invoke();
+            Assert.False(rules.AIVR.activeSelf);
+            Assert.False(PointersOn(rules));
+        }
+
+        rules.OnMenuButtonPressed();
+        rules.OnMenuButtonReleased();
+        vr.ForfeitButton.onClick.Invoke();
+        Assert.False(rules.AIVR.activeSelf);
+        Assert.True(PodVictoryText.ExitingGame);
+        Assert.False(PodVictoryText.DidWin);
+        Assert.True(UnityEngine.Object.FindObjectOfType<GameEndTransition>());
+        Assert.True(VRTK_BodyPhysics.bodyRigidbody.isKinematic);
+    }
+
+    [Fact]
+    public void Arena_KBMForfeit_KillsTheLocalPlayer()
+    {
+        GameRules rules = ArenaScene.Build();
+        Assert.True(Play.Until(() => rules.LocalCharacterRenderer));
+        Play.Frames(1);
+        rules.AIKBM.GetComponent<ArenaInputKBM>().Forfeit();
+        Assert.True(PodVictoryText.ExitingGame);
+        Assert.False(PodVictoryText.DidWin);
+        Assert.Equal(RigidbodyConstraints.FreezeAll, VRTK_BodyPhysics.bodyRigidbody.constraints);
+    }
+
+    [Fact]
+    public void Match_AWinFadesToTheMainMenu_WherePodVictoryTextAndPostGameShowIt()
+    {
+        MenuScene.Prepare();
+        NetworkController.Create();
+        var killable = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/CharacterRenderer")).GetComponent<WinConditionKillable>();
+        float now = NetworkTime.timeSinceLevelLoad;
+        // The other player's death, as its _Win RPC arrives
+        typeof(WinConditionKillable).GetMethod("Win", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(killable, new object[] { now, now + 0.3f });
+        Assert.True(Play.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().path == SceneList.MainMenuScene, 3));
+        Assert.False(killable);
+
+        var pod = new GameObject("Pod", typeof(TMPro.TextMeshPro), typeof(PodVictoryText));
+        var post = new GameObject("PostGame").AddComponent<PostGame>();
+        post.WinLoseText = post.gameObject.AddComponent<TMPro.TextMeshPro>();
+        Play.Frames(1);
+        Assert.Equal("YOU DEFEATED", pod.GetComponent<TMPro.TextMeshPro>().text);
+        Assert.Equal("Victory!", post.WinLoseText.text);
+        Assert.False(PodVictoryText.ExitingGame);
+    }
+}
