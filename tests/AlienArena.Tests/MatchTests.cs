@@ -53,7 +53,6 @@ static class ArenaScene
     {
         MenuScene.Clean();
         VRTK_BodyPhysics.bodyRigidbody = null;
-        SceneList.MainMenuScene = SceneList.PodScene;
     }
 }
 
@@ -113,18 +112,6 @@ public class MatchTests : IDisposable
     }
 
     [Fact]
-    public void Arena_KBMForfeit_KillsTheLocalPlayer()
-    {
-        GameRules rules = ArenaScene.Build();
-        Assert.True(Play.Until(() => rules.LocalCharacterRenderer));
-        Play.Frames(1);
-        rules.AIKBM.GetComponent<ArenaInputKBM>().Forfeit();
-        Assert.True(PodVictoryText.ExitingGame);
-        Assert.False(PodVictoryText.DidWin);
-        Assert.Equal(RigidbodyConstraints.FreezeAll, VRTK_BodyPhysics.bodyRigidbody.constraints);
-    }
-
-    [Fact]
     public void Match_AWinFadesToTheMainMenu_WherePodVictoryTextAndPostGameShowIt()
     {
         MenuScene.Prepare();
@@ -133,7 +120,7 @@ public class MatchTests : IDisposable
         float now = NetworkTime.timeSinceLevelLoad;
         // The other player's death, as its _Win RPC arrives
         typeof(WinConditionKillable).GetMethod("Win", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(killable, new object[] { now, now + 0.3f });
-        Assert.True(Play.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().path == SceneList.MainMenuScene, 3));
+        Assert.True(Play.Until(() => MenuScene.InScene(SceneList.MainMenuScene), 3));
         Assert.False(killable);
 
         var pod = new GameObject("Pod", typeof(TMPro.TextMeshPro), typeof(PodVictoryText));
@@ -143,5 +130,88 @@ public class MatchTests : IDisposable
         Assert.Equal("YOU DEFEATED", pod.GetComponent<TMPro.TextMeshPro>().text);
         Assert.Equal("Victory!", post.WinLoseText.text);
         Assert.False(PodVictoryText.ExitingGame);
+    }
+
+    [Fact]
+    public void Match_Challenger_JoinsByAddress_FollowsIntoTheArena_DiesAndLoses_HostLeaves()
+    {
+        using var other = new GameProcess();
+        other.Send("press LeftAlt+P", "type 0 Their Arena", "click Create Server");
+        Assert.True(other.WaitFor("Force Singleplayer"));
+        ShitUI ui = MenuScene.Started();
+        ui.PushMode(ui.DirectConnect);
+        ui.DirectConnect.ServerText.text = "127.0.0.1";
+        ui.DirectConnect.Connect();
+        Assert.True(Play.Until(() => ui.IsCurrentMode(ui.ConnectedMenu)));
+        Assert.False(ui.ConnectingOverlay.gameObject.activeSelf);
+        Assert.Equal("[Challenging] 127.0.0.1", ui.ConnectedMenu.TitleText.text);
+        Assert.Equal("127.0.0.1", PlayerPrefs.GetString("connect_name"));
+
+        // The host starts the level: the challenger follows, and spawns when the host's _spawnModel arrives
+        other.Send("click Force Singleplayer");
+        Assert.True(Play.Until(() => MenuScene.InScene(SceneList.ArenaScene)));
+        GameRules rules = ArenaScene.Build();
+        new GameObject("ToMenu", typeof(ReturnToMainMenuOnDisconnect));
+        Play.Frames(3);
+        Assert.False(rules.LocalCharacterRenderer);
+        MenuScene.Receive(typeof(GameRules), "_spawnModel");
+        Assert.True(Play.Until(() => rules.LocalCharacterRenderer));
+        Assert.True(Vector3.Distance(rules.ClientSpawn.position, ArenaScene.Head.position) < 1e-4f);
+        Assert.True(other.WaitFor("Setting up LeftHand"));
+
+        // Health at 0: the host hears of the death (_Kill), wins, and sends _Lose back
+        rules.LocalCharacterRenderer.GetComponent<Health>().TakeDamage(Health.MaxHP);
+        Assert.True(other.WaitFor("Running transition"));
+        Assert.True(Play.Until(() => PodVictoryText.ExitingGame));
+        Assert.False(PodVictoryText.DidWin);
+        Assert.False(PostGame.DidWin);
+        Assert.True(UnityEngine.Object.FindObjectOfType<GameEndTransition>());
+
+        // The host leaves: the arena goes back to the main menu
+        other.Send("quit");
+        Assert.True(Play.Until(() => MenuScene.InScene(SceneList.MainMenuScene), 15));
+        Assert.False(NetworkController.Instance);
+    }
+
+    [Fact]
+    public void Match_HostForfeits_TheChallengerWins_BackInTheMenuBothAskForARematch()
+    {
+        using var other = new GameProcess();
+        other.Send("press LeftAlt+P");
+        MenuScene.Prepare();
+        NetworkController.Create();
+        NetworkManager.Instance.ServerName = "Duel";
+        NetworkManager.Instance.StartServer();
+        Assert.True(other.WaitFor("Connect"));
+        other.Send("type 0 127.0.0.1", "click Connect");
+        Assert.True(Play.Until(() => NetworkManager.Instance.Peer.ConnectionsCount == 1));
+        NetworkManager.Instance.LoadLevel(SceneList.ArenaScene);
+        Assert.True(Play.Until(() => MenuScene.InScene(SceneList.ArenaScene)));
+        GameRules rules = ArenaScene.Build();
+        Assert.True(Play.Until(() => rules.LocalCharacterRenderer));
+        Assert.True(other.WaitFor("Setting up LeftHand"));
+
+        // Forfeit from the keyboard-and-mouse pause menu: the host loses, the challenger gets _Win
+        rules.AIKBM.GetComponent<ArenaInputKBM>().Forfeit();
+        Assert.True(PodVictoryText.ExitingGame);
+        Assert.False(PodVictoryText.DidWin);
+        Assert.Equal(RigidbodyConstraints.FreezeAll, VRTK_BodyPhysics.bodyRigidbody.constraints);
+        Assert.True(other.WaitFor("Running transition"));
+        Assert.True(Play.Until(() => MenuScene.InScene(SceneList.MainMenuScene), 12));
+
+        // The main menu comes up on the result
+        var post = new GameObject("PostGame").AddComponent<PostGame>();
+        post.WinLoseText = post.gameObject.AddComponent<TMPro.TextMeshPro>();
+        ShitUI menu = MenuScene.Build();
+        Play.Frames(1);
+        Assert.True(menu.IsCurrentMode(menu.WinMenu));
+        Assert.Equal(menu.WinMenu.LoseText, menu.WinMenu.Text.text);
+        Assert.Equal("Defeat :(", post.WinLoseText.text);
+
+        menu.WinMenu.Rematch();
+        Assert.Equal("1/2 Ready (Waiting on opponent)", menu.WinMenu.StatusText.text);
+        MenuScene.Receive(typeof(WinUI), "_receiveRemoteReady", true);
+        Assert.True(menu.IsCurrentMode(menu.ConnectedMenu));
+        Assert.Equal("[Hosting] Duel", menu.ConnectedMenu.TitleText.text);
     }
 }

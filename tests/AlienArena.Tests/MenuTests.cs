@@ -5,6 +5,7 @@ using System.Reflection;
 using Networking;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -14,6 +15,11 @@ static class MenuScene
     public static ShitUI Build()
     {
         Prepare();
+        if (SceneManager.GetActiveScene().path != SceneList.MainMenuScene)
+        {
+            SceneManager.LoadScene(SceneList.MainMenuScene);
+            Play.Frames(1);
+        }
         var root = new GameObject("ShitUI");
         root.SetActive(false);
         var ui = root.AddComponent<ShitUI>();
@@ -113,12 +119,25 @@ static class MenuScene
     }
 
     /// <summary>Ends a test: the network down, every object gone, the game's statics this area touches back.</summary>
+    public static bool InScene(string path)
+    {
+        return SceneManager.GetActiveScene().path == path;
+    }
+
+    /// <summary>A static RPC arriving from the other player (the other process's start has no menus or rules to send it).</summary>
+    public static void Receive(Type type, string method, params object[] args)
+    {
+        type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+    }
+
     public static void Clean()
     {
         if (NetworkManager.Instance) NetworkManager.Instance.Shutdown();
         Engine.Reset();
         PlayerPrefs.DeleteAll();
         PodVictoryText.ExitingGame = PodVictoryText.DidWin = PostGame.DidWin = false;
+        SceneList.MainMenuScene = SceneList.PodScene;
+        SceneManager.LoadScene(SceneList.LoadSceneID);
         Play.Frames(1);
     }
 }
