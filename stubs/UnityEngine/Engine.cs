@@ -29,7 +29,9 @@ namespace UnityEngine
             foreach (var x in found.Where(x => x.a.loadType == RuntimeInitializeLoadType.BeforeSceneLoad)) Invoke(x.m);
             SceneManager.LoadFirstScene();
             foreach (var x in found.Where(x => x.a.loadType != RuntimeInitializeLoadType.BeforeSceneLoad)) Invoke(x.m);
+            startupObjects.AddRange(Objects);
         }
+        static readonly List<GameObject> startupObjects = new List<GameObject>();
         static void Invoke(MethodInfo m)
         {
             try { m.Invoke(null, null); }
@@ -196,10 +198,10 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        /// <summary>Destroys every object (a fresh start for a test).</summary>
+        /// <summary>Destroys every object made since Initialize (a fresh start for a test).</summary>
         public static void Reset()
         {
-            foreach (GameObject go in Objects.ToArray()) if (go && go.transform.parent == null) DestroyNow(go);
+            foreach (GameObject go in Objects.ToArray()) if (go && go.transform.parent == null && !startupObjects.Contains(go)) DestroyNow(go);
             pendingDestroy.Clear();
         }
 
