@@ -199,8 +199,7 @@ public class NetworkJobTests : IDisposable
         Assert.InRange(NetworkTime.timeSinceLevelLoad - serverTime, -0.1f, 0.5f);
         // PhysicsController ticks along, within the second it allows itself ahead of the network time.
         int ticks = PhysicsController.ticksSinceLevelLoad;
-        Play.Frames(10);
-        Assert.True(PhysicsController.ticksSinceLevelLoad > ticks);
+        Assert.True(Play.Until(() => PhysicsController.ticksSinceLevelLoad > ticks + 10, 3));
         Assert.InRange(PhysicsController.timeSinceLevelLoad - NetworkTime.timeSinceLevelLoad, -1f, 1f);
         server.Send("click Force Singleplayer");
         Assert.True(Play.Until(() => SceneManager.GetActiveScene().buildIndex == SceneList.ArenaID), server.Output);

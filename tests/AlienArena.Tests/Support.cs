@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Networking;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -20,6 +23,37 @@ static class Play
         started = true;
         PlayerPrefs.FilePath = Path.GetTempFileName();
         Engine.Initialize(typeof(NetworkController).Assembly);
+        RegisterRpcs(typeof(NetworkController).Assembly, typeof(Play).Assembly);
+    }
+
+    // RPCSystem.Startup scans every loaded assembly and, in a test host, stops at the test platform's own
+    // (an attribute type there does not load) before it reaches the game's: register the game's RPCs and the tests'
+    // as Startup does for the assemblies it reaches.
+    static void RegisterRpcs(params Assembly[] assemblies)
+    {
+        const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic;
+        Type entryType = typeof(RPCSystem).GetNestedType("ObjectRPCEntry", BindingFlags.NonPublic);
+        var staticRpc = (IDictionary)typeof(RPCSystem).GetField("StaticRPC", statics).GetValue(null);
+        var objectRpc = (IDictionary)typeof(RPCSystem).GetField("ObjectRPC", statics).GetValue(null);
+        var typeRpc = (IDictionary)typeof(RPCSystem).GetField("TypeObjectRPC", statics).GetValue(null);
+        foreach (Type type in assemblies.SelectMany(a => a.GetExportedTypes()))
+        {
+            foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                foreach (StaticRPCAttribute a in m.GetCustomAttributes(typeof(StaticRPCAttribute), false))
+                    staticRpc[a.Name] = m;
+            foreach (MethodInfo m in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                foreach (ObjectRPCAttribute a in m.GetCustomAttributes(typeof(ObjectRPCAttribute), false))
+                {
+                    object entry = Activator.CreateInstance(entryType, true);
+                    entryType.GetField("Type").SetValue(entry, type);
+                    entryType.GetField("Name").SetValue(entry, a.Name);
+                    entryType.GetField("Method").SetValue(entry, m);
+                    if (!objectRpc.Contains(a.Name)) objectRpc[a.Name] = Activator.CreateInstance(typeof(List<>).MakeGenericType(entryType));
+                    if (!typeRpc.Contains(type)) typeRpc[type] = Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(typeof(string), entryType));
+                    ((IList)objectRpc[a.Name]).Add(entry);
+                    ((IDictionary)typeRpc[type])[a.Name] = entry;
+                }
+        }
     }
 
     /// <summary>Runs frames of about 1/60 s of real time until the condition holds; false when the time runs out.</summary>

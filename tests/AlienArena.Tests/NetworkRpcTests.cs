@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using Lidgren.Network;
+using Networking;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The RPC codec and the delayed object RPC, over a real connection to this process's server.</summary>
+public class NetworkRpcTests : IDisposable
+{
+    public struct Payload { public int Count; public string Label; public List<string> Names; }
+
+    static object[] received;
+
+    [StaticRPC("testAllKinds")]
+    static void AllKinds(Vector3 v, string s, Quaternion q, int i, float f, bool b, short sh, byte by, NetIdType id, NetworkId netId, Payload p, string none)
+    {
+        received = new object[] { v, s, q, i, f, b, sh, by, id, netId, p, none };
+    }
+
+    readonly NetClient client;
+
+    public NetworkRpcTests()
+    {
+        Play.Start();
+        NetworkController.Create();
+        NetworkManager.Instance.StartServer(NetworkManager.DefaultPort);
+        client = new NetClient(new NetPeerConfiguration(NetworkManager.AppName));
+        client.Start();
+        client.Connect("127.0.0.1", NetworkManager.DefaultPort);
+        Assert.True(Play.Until(() => { client.ReadMessage(); return NetworkManager.Instance.Peer.ConnectionsCount == 1 && client.ServerConnection != null; }));
+    }
+
+    public void Dispose()
+    {
+        client.Shutdown("bye");
+        NetworkManager.Instance.Shutdown();
+        Engine.Reset();
+        Play.Frames(2);
+    }
+
+    /// <summary>The next message of this packet type that the client receives, positioned after the type byte.</summary>
+    NetIncomingMessage Receive(NetworkPacketType type)
+    {
+        NetIncomingMessage found = null;
+        Assert.True(Play.Until(() =>
+        {
+            NetIncomingMessage m;
+            while (found == null && (m = client.ReadMessage()) != null)
+                if (m.MessageType == NetIncomingMessageType.Data && m.ReadByte() == (byte)type) found = m;
+            return found != null;
+        }));
+        return found;
+    }
+
+    [Fact]
+    public void StaticRpcCarriesEveryKindOfArgument()
+    {
+        GameObject go = NetworkManager.Instance.SpawnObject("Testing/SyncVarTest", Vector3.zero, Quaternion.identity);
+        NetworkId netId = go.GetComponent<NetworkId>();
+        var payload = new Payload { Count = 3, Label = "boxed", Names = new List<string> { "a", "b" } };
+        NetworkManager.Instance.BroadcastStaticRPC("testAllKinds", new Vector3(1, 2, 3), "text", Quaternion.Euler(0, 90, 0), 7, 2.5f, true,
+            (short)-4, (byte)200, (NetIdType)99, netId, payload, null);
+        RPCSystem.ExecuteStaticRPC(Receive(NetworkPacketType.StaticRPC));
+        Assert.Equal(new Vector3(1, 2, 3), received[0]);
+        Assert.Equal("text", received[1]);
+        Assert.True(Quaternion.Euler(0, 90, 0) == (Quaternion)received[2]);
+        Assert.Equal(new object[] { 7, 2.5f, true, (short)-4, (byte)200 }, received[3..8]);
+        Assert.Equal(99, ((NetIdType)received[8]).Value);
+        Assert.Same(netId, received[9]);
+        var p = (Payload)received[10];
+        Assert.Equal((3, "boxed"), (p.Count, p.Label));
+        Assert.Equal(new[] { "a", "b" }, p.Names);
+        Assert.Null(received[11]);
+    }
+
+    [Fact]
+    public void ObjectRpcForAnObjectNotYetThereRunsWhenItArrives()
+    {
+        var log = new List<string>();
+        Action<string, LogType> logged = (text, type) => log.Add(text);
+        Debug.LogWritten += logged;
+        try
+        {
+            GameObject go = NetworkManager.Instance.SpawnObject("Testing/SyncVarTest", Vector3.zero, Quaternion.identity);
+            go.GetComponent<SyncVarTest>().SendRPC("oRcvRPC", "late");
+            NetIncomingMessage msg = Receive(NetworkPacketType.ObjectRPC);
+            NetIdType id = msg.ReadNetworkIdValue();
+            Type type = msg.ReadType();
+            UnityEngine.Object.DestroyImmediate(go);
+            RPCSystem.ExecuteObjectRPC(id, type, msg);
+            Play.Frames(2);
+            Assert.DoesNotContain("Received RPC with data: late", log);
+            GameObject arrived = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Testing/SyncVarTest"));
+            NetworkId arrivedId = arrived.GetComponent<NetworkId>();
+            arrivedId.ID = id;
+            arrivedId.ClientInit();
+            Assert.True(Play.Until(() => log.Contains("Received RPC with data: late")));
+        }
+        finally
+        {
+            Debug.LogWritten -= logged;
+        }
+    }
+}
