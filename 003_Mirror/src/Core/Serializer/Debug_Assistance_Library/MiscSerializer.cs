@@ -33,7 +33,7 @@ namespace SimpleSerializer
 							while (find != null && field == null)
 							{
 								find = find.BaseType;
-								field = find.GetField("_version", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+								field = find.GetField("_version", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 							}
 
 							if (field == null)
@@ -102,7 +102,7 @@ namespace SimpleSerializer
 			return ser;
 		}
 
-		public static void Serialize(object obj, Stream str, int forceVersion, Serialization.SerializerFeatures features = Serialization.SerializerFeatures.UnityObjects, System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Default)
+		public static void Serialize(object obj, Stream str, int forceVersion, Serialization.SerializerFeatures features = Serialization.SerializerFeatures.UnityObjects, System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
 		{
 			var ser = GetSerializer(forceVersion, features);
 			BinaryWriter Writer = new BinaryWriter(str);
@@ -132,7 +132,7 @@ namespace SimpleSerializer
 		public static void Serialize(object obj, string path, Serialization.SerializerFeatures features = Serialization.SerializerFeatures.UnityObjects,
 		System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
 		{
-			using(var f = System.IO.File.Open(path, FileMode.OpenOrCreate))
+			using(var f = System.IO.File.Open(path, FileMode.Create))
 			{
 				Serialize(obj, f, features, flags);
 			}
@@ -141,7 +141,7 @@ namespace SimpleSerializer
 		public static void Serialize(object obj, string path, int forceVersion, Serialization.SerializerFeatures features = Serialization.SerializerFeatures.UnityObjects, 
 		System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
 		{
-			using(var f = System.IO.File.Open(path, FileMode.OpenOrCreate))
+			using(var f = System.IO.File.Open(path, FileMode.Create))
 			{
 				Serialize(obj, f, forceVersion, features, flags);
 			}

@@ -59,7 +59,7 @@ namespace Serialization.Versions
 		{
 			SetupDictionaries();
 
-			HasMetaData = false;
+			HasMetaData = ActiveFeatures.HasFlag(SerializerFeatures.MetaData);
 			HasUnityObjects = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.UnityObjects);
 			HasPublicFields = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.PublicFields);
 			HasPrivateFields = false;
@@ -81,12 +81,12 @@ namespace Serialization.Versions
 		public override object Deserialize(Type t, Stream str, BindingFlags flags)
 		{
 			SetupDictionaries();
-			HasMetaData = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.MetaData);
+			HasMetaData = ActiveFeatures.HasFlag(SerializerFeatures.MetaData);
 			HasUnityObjects = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.UnityObjects);
 			HasPublicFields = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.PublicFields);
-			HasPrivateFields = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.PrivateFields);
-			HasPublicProperties = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.PublicProperties);
-			HasPrivateProperties = Enum.IsDefined(typeof(SerializerFeatures), SerializerFeatures.PrivateProperties);
+			HasPrivateFields = false;
+			HasPublicProperties = false;
+			HasPrivateProperties = false;
 
 			fieldFlags = BindingFlags.Instance;
 			if (HasPublicFields) fieldFlags |= BindingFlags.Public;
@@ -269,7 +269,7 @@ namespace Serialization.Versions
 			{
 				foreach (FieldInfo field in t.GetFields(fieldFlags))
 				{
-					if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly || field.FieldType.IsAssignableFrom(typeof(UnityEngine.Object))) //skip unity objects
+					if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly || typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType)) //skip unity objects
 						continue;
 					if (field.IsInitOnly || field.IsLiteral) //skip if readonly or const (also constants)
 						continue;
@@ -332,7 +332,7 @@ namespace Serialization.Versions
 				{
 					foreach (FieldInfo field in t.GetFields(fieldFlags))
 					{
-						if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly || field.FieldType.IsAssignableFrom(typeof(UnityEngine.Object))) //skip unity objects
+						if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly || typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType)) //skip unity objects
 							continue;
 						if (field.IsInitOnly || field.IsLiteral) //skip if readonly or const (also constants)
 							continue;
@@ -493,6 +493,19 @@ namespace Serialization.Versions
 
 					if (reader.ReadString() != FieldSeperator)
 						continue;
+				}
+			}
+			else if (HasPublicFields || HasPrivateFields)
+			{
+				foreach (FieldInfo field in type.GetFields(fieldFlags))
+				{
+					if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly || typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType)) //skip unity objects
+						continue;
+					if (field.IsInitOnly || field.IsLiteral) //skip if readonly or const (also constants)
+						continue;
+
+					Type select = reader.ReadByte() == IsCorrectType ? field.FieldType : ReadType(reader);
+					field.SetValue(returnable, ReadObject(reader, select));
 				}
 			}
 

@@ -7,7 +7,7 @@ namespace Serialization.Versions
 	public class BaseSerializer
 	{
 		public SerializerFeatures ActiveFeatures;
-		private static int _version = -1;
+		private int _version = -1;
 		public int Version
 		{
 			get

@@ -198,7 +198,7 @@ namespace Serialization.Versions
             foreach (var field in type.GetFields(flags))
             {
                 if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly ||
-                    field.FieldType.IsAssignableFrom(typeof(UnityEngine.Object)))
+                    typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType))
                     continue;
                 if (field.IsInitOnly || field.IsLiteral)
                     continue;
@@ -267,7 +267,7 @@ namespace Serialization.Versions
             foreach (var field in type.GetFields(flags))
             {
                 if (IsReferenceType(field.FieldType) && field.FieldType.Assembly == typeof(UnityEngine.Object).Assembly ||
-                    field.FieldType.IsAssignableFrom(typeof(UnityEngine.Object)))
+                    typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType))
                     continue;
                 if (field.IsInitOnly || field.IsLiteral)
                     continue;
