@@ -131,7 +131,7 @@ namespace ESerializer
 			// Clear target references
 
 			// Iterate all fields to assign null to reference types
-			foreach( FieldInfo fi in target.GetType().GetFields(BindingFlags.Public))
+			foreach( FieldInfo fi in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
 			{
 				if(IsReferenceType(fi.FieldType))
 					fi.SetValue(target, null);
@@ -152,6 +152,10 @@ namespace ESerializer
 			// Read all objects
 			object root = null;
 			BinaryReader primaryStream = new BinaryReader((Stream)str);
+			if (ReadType(primaryStream) != target.GetType())
+				throw new InvalidCastException("Target type must match type of serialization root");
+			str.Position = 0;
+			DeserializeUpdateReferenceInfo(0, target);
 			while(((Stream)str).Position < ((Stream)str).Length)
 			{
 				object read = ReadObject(primaryStream);
@@ -609,7 +613,7 @@ namespace ESerializer
 			if(this.IncludeStatic)
 			{
 				// Iterate all static fields in member
-				foreach(FieldInfo field in type.GetFields(BindingFlags.Static))
+				foreach(FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
 				{
 					foreach(object attribu in field.GetCustomAttributes(false))
 					{
@@ -686,7 +690,7 @@ namespace ESerializer
 			{
 				UnityEngine.Debug.Log("Writing field [" + field.FieldType + "] " + field.Name + ": " + fieldVal);
 			}
-			if (IsReferenceType(field.FieldType))
+			if (IsReference(fieldVal))
 				WriteReference(write, fieldVal);
 			else
 				WriteValueType(write, fieldVal);
@@ -758,7 +762,7 @@ namespace ESerializer
 				writer.Write((bool)obj);
 			else if (obj.GetType().IsEnum)
 				WriteEnum (writer, obj);
-			else if (obj.GetType().IsPrimitive == false)
+			else if (obj.GetType().IsPrimitive == false && !(obj is decimal))
 				WriteStruct(writer, obj);
 			else if (obj is double)
 				writer.Write((double)obj);
@@ -1014,7 +1018,7 @@ namespace ESerializer
 		void ReadField(BinaryReader read, Type type, object obj)
 		{
 			string name = read.ReadString();
-			FieldInfo field = type.GetField(name);
+			FieldInfo field = type.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
 			if(field == null)
 			{
 				UnityEngine.Debug.Log(type + "."+ name);
@@ -1150,7 +1154,7 @@ namespace ESerializer
 				var val = GetOrCreateReference(t, ind);
 				return val;
 			}
-			return ReadReferenceType(read, confRef);
+			return IsReferenceType(confRef) ? ReadReferenceType(read, confRef) : ReadValueType(read, confRef);
 		}
 
 		Type ReadType(BinaryReader read)
@@ -1190,7 +1194,7 @@ namespace ESerializer
 				return reader.ReadBoolean();
 			if (t.IsEnum)
 				return ReadEnum(reader,t);
-			if (t.IsPrimitive == false)
+			if (t.IsPrimitive == false && t != typeof(decimal))
 				return ReadStruct(reader, t);
 			if (t == typeof(byte))
 				return reader.ReadByte();
