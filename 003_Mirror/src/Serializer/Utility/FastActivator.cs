@@ -9,7 +9,7 @@ public static class FastActivator
 {
     private static bool Initialized;
     private static bool _isCreatingCache;
-    private static Dictionary<System.Type, Func<object>> Cache;
+    private static System.Collections.Concurrent.ConcurrentDictionary<System.Type, Func<object>> Cache;
 
     [RuntimeInitializeOnLoadMethod]
     public static void CreateCache()
@@ -17,7 +17,7 @@ public static class FastActivator
         if(Initialized)
             return;
 
-        Cache = new Dictionary<System.Type, Func<object>>();
+        System.Threading.Interlocked.CompareExchange(ref Cache, new System.Collections.Concurrent.ConcurrentDictionary<System.Type, Func<object>>(), null);
         _isCreatingCache = true;
 
         var thread = new System.Threading.Thread(() =>
@@ -27,7 +27,10 @@ public static class FastActivator
                                                              if(assembly.FullName.Contains("UnityEngine"))
                                                                  continue;
 
-                                                             foreach(var type in assembly.GetTypes())
+                                                             Type[] types;
+                                                             try { types = assembly.GetTypes(); }
+                                                             catch(System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                                                             foreach(var type in types)
                                                              {
                                                                  if(type.GetConstructor(Type.EmptyTypes) != null && !type.IsAbstract && !type.IsGenericTypeDefinition)
                                                                  {
