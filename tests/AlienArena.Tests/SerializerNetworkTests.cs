@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
+using Lidgren.Network;
 using UnityEngine;
 using Xunit;
 
@@ -100,6 +103,56 @@ namespace AlienArena.Tests
 		public void CloneGivesBackEachRpcPayload(object payload)
 		{
 			Assert.Equal(payload, Serializer.NetworkSerializer.Clone(payload));
+		}
+
+		// Sends the message to itself through a loopback peer of the Lidgren replacement and gives back what arrives.
+		static NetIncomingMessage Loop(Action<NetOutgoingMessage> write)
+		{
+			var config = new NetPeerConfiguration("SerializerTests");
+			config.EnableMessageType(NetIncomingMessageType.UnconnectedData);
+			var peer = new NetPeer(config);
+			peer.Start();
+			try
+			{
+				var msg = peer.CreateMessage();
+				write(msg);
+				peer.SendUnconnectedMessage(msg, new IPEndPoint(IPAddress.Loopback, peer.Port));
+				NetIncomingMessage inc = null;
+				Assert.True(SpinWait.SpinUntil(() => (inc = peer.ReadMessage()) != null && inc.MessageType == NetIncomingMessageType.UnconnectedData, 10000));
+				return inc;
+			}
+			finally { peer.Shutdown("done"); }
+		}
+
+		[Fact]
+		public void GenericObjectAndTypeReadBackInPlaceAfterBools()
+		{
+			var sound = (SoundCommand)Payloads().First()[0];
+			var inc = Loop(msg =>
+			{
+				msg.Write(true); msg.Write(false); msg.Write(true);
+				msg.WriteGenericObject(sound);
+				msg.Write(true);
+				msg.WriteType(typeof(Dictionary<int, DataEntry>));
+				msg.WriteGenericObject(new List<string> { "Shotgun", null });
+				msg.Write("end");
+			});
+			Assert.Equal(new[] { true, false, true }, new[] { inc.ReadBoolean(), inc.ReadBoolean(), inc.ReadBoolean() });
+			Assert.Equal(sound, inc.ReadGenericObject());
+			Assert.True(inc.ReadBoolean());
+			Assert.Equal(typeof(Dictionary<int, DataEntry>), inc.ReadType());
+			Assert.Equal(new List<string> { "Shotgun", null }, inc.ReadGenericObject());
+			Assert.Equal("end", inc.ReadString());
+		}
+
+		[Fact]
+		public void ReadTypeFindsNamesNeverWrittenHereAndThrowsOnUnknownOnes()
+		{
+			var inc = Loop(msg => { msg.Write(typeof(Kind).FullName); msg.Write(typeof(Vector3).FullName); msg.Write("No.Such.Type"); });
+			Assert.Equal(typeof(Kind), inc.ReadType());
+			Assert.Equal(typeof(Vector3), inc.ReadType());
+			var e = Assert.Throws<InvalidOperationException>(() => inc.ReadType());
+			Assert.Equal("Failed to load type No.Such.Type", e.Message);
 		}
 
 		[Fact]
