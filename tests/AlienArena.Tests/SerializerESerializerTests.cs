@@ -20,9 +20,9 @@ namespace AlienArena.Tests
 		[SerializePrivateVariables]
 		public class Secret
 		{
-			private int hidden; private string word; public int Shown;
-			public void Set(int h, string w) { hidden = h; word = w; }
-			public (int, string) Get() { return (hidden, word); }
+			private int hidden; private string word; private List<int> bag; public int Shown;
+			public void Set(int h, string w, List<int> b) { hidden = h; word = w; bag = b; }
+			public (int, string, List<int>) Get() { return (hidden, word, bag); }
 		}
 		public class Statics { public static int I; public static string S; public static List<int> L; public int Inst; }
 
@@ -98,10 +98,11 @@ namespace AlienArena.Tests
 		public void PrivateFieldsOfAMarkedClassComeBack()
 		{
 			var s = new Secret { Shown = 1 };
-			s.Set(5, "psst");
-			var back = (Secret)new ES().Clone(s);
-			Assert.Equal((5, "psst"), back.Get());
-			Assert.Equal(1, back.Shown);
+			s.Set(5, "psst", new List<int> { 6, 7 });
+			var back = (Secret)((Node)new ES().Clone(new Node { Boxed = s })).Boxed;
+			var (h, w, bag) = back.Get();
+			Assert.Equal((5, "psst", 1), (h, w, back.Shown));
+			Assert.Equal(new[] { 6, 7 }, bag);
 		}
 
 		[Fact]

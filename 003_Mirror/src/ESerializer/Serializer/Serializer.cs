@@ -68,7 +68,7 @@ namespace ESerializer
 			// Write all values
 			Dictionary<object, Reference> written = new Dictionary<object, Reference>();
 			written.Add(obj, _refs[obj]);
-			foreach(var keyval in _refs)
+			foreach(var keyval in new Dictionary<object, Reference>(_refs))
 			{
 				object key = keyval.Key;
 				if (written.ContainsKey(key))
@@ -1154,7 +1154,7 @@ namespace ESerializer
 				var val = GetOrCreateReference(t, ind);
 				return val;
 			}
-			return IsReferenceType(confRef) ? ReadReferenceType(read, confRef) : ReadValueType(read, confRef);
+			return ReadObject(read, confRef);
 		}
 
 		Type ReadType(BinaryReader read)
