@@ -6,7 +6,7 @@ using VRTK;
 
 namespace Weapons
 {
-    [WeaponRegistration("WEAP_GRENADE", isActive: true, DisplayName = "Gravity Grenade")]
+    [WeaponRegistration("WEAP_GRENADE", selectable: true, DisplayName = "Gravity Grenade")]
     public class GrenadeThrower : BaseWeapon
     {
         public const string ModelPrefabName = "Prefabs/Weapons/GrenadeThrowerModel";
@@ -168,7 +168,7 @@ namespace Weapons
                     grenadeObject.GetComponent<Rigidbody>().AddForce(throwVelocity, ForceMode.Impulse);
                 }
 
-                SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/GravityGrenade/gravgrenadethrow", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), serialize: true);
+                SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/GravityGrenade/gravgrenadethrow", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), networked: true);
 
                 NextShootTime = Networking.NetworkTime.timeSinceLevelLoad + ShotDelay;
             }
