@@ -17,10 +17,8 @@ namespace AlienArena.Tests
 		// The shape of NetworkedComponent.NetComponentSerializerState.DataEntry (NetworkedComponent.cs:39-44), private and nested like it.
 		private struct DataEntry { public object Data; public bool Dirty; }
 
-		// Look-alikes of the game's RPC payloads (002 is not in the build yet).
-		public struct SoundCommand { public Vector3 worldspaceOrigin; public string path, mixerName; public float spatialBlend, volume, pitch; public int tick; }
-		public struct WeaponShootArgs { public float Time; public Vector3 ShootPos; public Vector3 ShootDir; }
-		private struct CreateProjectileArgs { public Vector3 position; public WeaponShootArgs weaponArgs; public Vector3 velocity; }
+		// Look-alikes of the RPC payloads that are private to GrenadeThrower and Sniper/Shotgun.
+		private struct CreateProjectileArgs { public Vector3 position; public Weapons.WeaponShootArgs weaponArgs; public Vector3 velocity; }
 		private struct DrawLineArgs { public Vector3 endPos; public int endID; public bool isLocalized; }
 
 		public enum Kind { A, B = 7 }
@@ -91,8 +89,8 @@ namespace AlienArena.Tests
 
 		public static IEnumerable<object[]> Payloads()
 		{
-			yield return new object[] { new SoundCommand { worldspaceOrigin = new Vector3(1, 2, 3), path = "Sounds/shot", mixerName = null, spatialBlend = 1, volume = 0.5f, pitch = 1.1f, tick = 77 } };
-			yield return new object[] { new CreateProjectileArgs { position = new Vector3(1, 1, 1), weaponArgs = new WeaponShootArgs { Time = 3.5f, ShootPos = new Vector3(0, 1, 0), ShootDir = new Vector3(0, 0, 1) }, velocity = new Vector3(4, 5, 6) } };
+			yield return new object[] { new SoundManager.SoundCommand { worldspaceOrigin = new Vector3(1, 2, 3), path = "Sounds/shot", mixerName = null, spatialBlend = 1, volume = 0.5f, pitch = 1.1f, tick = 77 } };
+			yield return new object[] { new CreateProjectileArgs { position = new Vector3(1, 1, 1), weaponArgs = new Weapons.WeaponShootArgs { Time = 3.5f, ShootPos = new Vector3(0, 1, 0), ShootDir = new Vector3(0, 0, 1) }, velocity = new Vector3(4, 5, 6) } };
 			yield return new object[] { new DrawLineArgs { endPos = new Vector3(9, 8, 7), endID = 12, isLocalized = true } };
 			yield return new object[] { new List<string> { "Shotgun", null, "Sniper" } };
 			yield return new object[] { null };
@@ -127,7 +125,7 @@ namespace AlienArena.Tests
 		[Fact]
 		public void GenericObjectAndTypeReadBackInPlaceAfterBools()
 		{
-			var sound = (SoundCommand)Payloads().First()[0];
+			var sound = (SoundManager.SoundCommand)Payloads().First()[0];
 			var inc = Loop(msg =>
 			{
 				msg.Write(true); msg.Write(false); msg.Write(true);
