@@ -12,6 +12,7 @@ namespace AlienArena.Tests
 	public class SerializerSimpleTests
 	{
 		public enum Color3 { Red, Green = 5 }
+		// NotWritten is a property: no version writes it or its private backing field, so v4 must not read one either.
 		public class Poco { public int X; public string S; public float F; public Color3 C; public Vector3 V; public int[] A; public decimal M; public int NotWritten { get; set; } }
 		public class Rich { public Poco P; public object O; public object OV; public List<Poco> L; public Dictionary<string, Vector3> D; public Rich Self; }
 		public class Abc { public int A; public string B; public int C; }
