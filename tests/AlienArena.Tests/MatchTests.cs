@@ -12,7 +12,7 @@ static class ArenaScene
 {
     public static GameRules Build()
     {
-        MenuScene.Prepare();
+        Play.Start();
         var playArea = new GameObject("PlayArea", typeof(VRTK_CollisionTracker));
         var head = new GameObject("Camera (eye)");
         head.transform.SetParent(playArea.transform);
@@ -114,7 +114,7 @@ public class MatchTests : IDisposable
     [Fact]
     public void Match_AWinFadesToTheMainMenu_WherePodVictoryTextAndPostGameShowIt()
     {
-        MenuScene.Prepare();
+        Play.Start();
         NetworkController.Create();
         var killable = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/CharacterRenderer")).GetComponent<WinConditionKillable>();
         float now = NetworkTime.timeSinceLevelLoad;
@@ -178,7 +178,7 @@ public class MatchTests : IDisposable
     {
         using var other = new GameProcess();
         other.Send("press LeftAlt+P");
-        MenuScene.Prepare();
+        Play.Start();
         NetworkController.Create();
         NetworkManager.Instance.ServerName = "Duel";
         NetworkManager.Instance.StartServer();

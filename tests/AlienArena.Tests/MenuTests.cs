@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using Networking;
@@ -14,7 +13,7 @@ static class MenuScene
 {
     public static ShitUI Build()
     {
-        Prepare();
+        Play.Start();
         if (SceneManager.GetActiveScene().path != SceneList.MainMenuScene)
         {
             SceneManager.LoadScene(SceneList.MainMenuScene);
@@ -41,39 +40,6 @@ static class MenuScene
         ui.ConnectingOverlay.gameObject.SetActive(false);
         root.SetActive(true);
         return ui;
-    }
-
-    /// <summary>The player as the game starts it: the time manager (Engine.Reset destroys it) and the RPCs.</summary>
-    public static void Prepare()
-    {
-        Play.Start();
-        const BindingFlags hidden = BindingFlags.Static | BindingFlags.NonPublic;
-        if (!UnityEngine.Object.FindObjectOfType<Networking._TimingInternal.NetworkTimeControllerComponent>())
-            typeof(NetworkTime).GetMethod("SetupTimeManager", hidden).Invoke(null, null);
-        // The test host's own assemblies (Microsoft.TestPlatform.*) stop RPCSystem.Startup's scan with a TypeLoadException
-        // before it reaches the game assembly, so no RPC registers in this process: register the game's as Startup does.
-        var staticRpc = (Dictionary<string, MethodInfo>)typeof(RPCSystem).GetField("StaticRPC", hidden).GetValue(null);
-        if (staticRpc.Count > 0) return;
-        var objectRpc = (IDictionary)typeof(RPCSystem).GetField("ObjectRPC", hidden).GetValue(null);
-        var typeRpc = (IDictionary)typeof(RPCSystem).GetField("TypeObjectRPC", hidden).GetValue(null);
-        Type entryType = typeof(RPCSystem).GetNestedType("ObjectRPCEntry", BindingFlags.NonPublic);
-        foreach (Type type in typeof(ShitUI).Assembly.GetExportedTypes())
-        {
-            foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                foreach (StaticRPCAttribute a in m.GetCustomAttributes(typeof(StaticRPCAttribute), false)) staticRpc[a.Name] = m;
-            foreach (MethodInfo m in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                foreach (ObjectRPCAttribute a in m.GetCustomAttributes(typeof(ObjectRPCAttribute), false))
-                {
-                    object entry = Activator.CreateInstance(entryType, true);
-                    entryType.GetField("Type").SetValue(entry, type);
-                    entryType.GetField("Name").SetValue(entry, a.Name);
-                    entryType.GetField("Method").SetValue(entry, m);
-                    if (!objectRpc.Contains(a.Name)) objectRpc[a.Name] = Activator.CreateInstance(typeof(List<>).MakeGenericType(entryType));
-                    ((IList)objectRpc[a.Name]).Add(entry);
-                    if (!typeRpc.Contains(type)) typeRpc[type] = Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(typeof(string), entryType));
-                    ((IDictionary)typeRpc[type]).Add(a.Name, entry);
-                }
-        }
     }
 
     public static Component Child(Transform parent, string name, Type type)
