@@ -1,6 +1,7 @@
 // Stand-in for Unity's audio module (AudioClip, AudioSource, AudioSettings, and UnityEngine.Audio's mixer):
 // plain objects holding what is set on them; nothing is heard. Play and Stop set isPlaying. A mixer is art,
 // so the blank placeholder mixer answers every group path it is asked for with a group named after the path.
+// PlayOneShot keeps the clips it was given, in order (oneShots).
 using System.Collections.Generic;
 using UnityEngine.Audio;
 
@@ -21,7 +22,8 @@ namespace UnityEngine
 
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip clip) { }
+        public readonly List<AudioClip> oneShots = new List<AudioClip>();
+        public void PlayOneShot(AudioClip clip) { oneShots.Add(clip); }
     }
 
     public struct AudioConfiguration { }

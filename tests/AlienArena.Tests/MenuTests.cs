@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Networking;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -257,5 +260,93 @@ public class MenuTests : IDisposable
         Play.Frames(1);
         Assert.Equal(180f, flip.transform.localEulerAngles.y, 3);
         UnityEngine.Object.Destroy(kbm);
+    }
+
+    /// <summary>The master server and another player's server, listed there.</summary>
+    static GameProcess[] MasterListingAServer()
+    {
+        var master = new GameProcess("MasterServer");
+        Assert.True(master.WaitFor("Master server: UDP"));
+        var other = new GameProcess();
+        other.Send("press LeftAlt+P", "type 0 Their Arena", "click Create Server");
+        Assert.True(Play.Until(() => MasterServer.GetServerListBlocking().Count == 1, 8));
+        return new[] { master, other };
+    }
+
+    static ServerListItem Row(ShitUI ui)
+    {
+        Assert.True(Play.Until(() => ui.JoinServer.ServerListRoot.childCount > 0));
+        Assert.Equal(1, ui.JoinServer.ServerListRoot.childCount);
+        Assert.False(ui.JoinServer.LoadingUI.activeSelf);
+        return ui.JoinServer.ServerListRoot.GetChild(0).GetComponent<ServerListItem>();
+    }
+
+    [Fact]
+    public void Join_ListsTheMasterServersServers_ARowConnectsThroughTheMaster()
+    {
+        GameProcess[] processes = MasterListingAServer();
+        using var master = processes[0];
+        using var other = processes[1];
+        ShitUI ui = MenuScene.Started();
+        ui.BaseMenu.JoinClick();
+        ServerListItem row = Row(ui);
+        Assert.Equal("Their Arena", row.Text.text);
+
+        row.Connect();
+        Assert.True(ui.ConnectingOverlay.gameObject.activeSelf);
+        Assert.True(Play.Until(() => ui.IsCurrentMode(ui.ConnectedMenu)));
+        Assert.False(ui.ConnectingOverlay.gameObject.activeSelf);
+        Assert.Equal("[Challenging] Their Arena", ui.ConnectedMenu.TitleText.text);
+        Assert.Contains("Introducing", master.Output);
+    }
+
+    [Fact]
+    public void Join_NoWordFromTheMasterWithinItsTimeout_ShowsAnErrorAndRefreshes()
+    {
+        GameProcess[] processes = MasterListingAServer();
+        using var other = processes[1];
+        ShitUI ui = MenuScene.Started();
+        ui.BaseMenu.JoinClick();
+        ServerListItem row = Row(ui);
+        processes[0].Dispose();
+
+        row.Connect();
+        Assert.True(Play.Until(() => ui.ErrorPanel.gameObject.activeSelf, 12));
+        Assert.StartsWith("Did not receive timely response from master server", ui.ErrorPanel.ErrorText.text);
+        Assert.False(ui.ConnectingOverlay.gameObject.activeSelf);
+        Assert.True(ui.IsCurrentMode(ui.JoinServer));
+    }
+
+    [Fact]
+    public void ButtonSounds_HoverOnceAHoverAtMostEveryTenthOfASecond_ClickWhenInteractable()
+    {
+        Play.Start();
+        var go = new GameObject("Button", typeof(Button), typeof(ButtonSounds));
+        EventTrigger trigger = go.GetComponent<EventTrigger>();
+        Action<EventTriggerType> pointer = type =>
+        {
+            foreach (EventTrigger.Entry e in trigger.triggers.Where(e => e.eventID == type).ToList()) e.callback.Invoke(null);
+        };
+        Func<string> played = () => string.Join(",", SoundManager.Instance.Source.oneShots.Select(c => c.name));
+
+        pointer(EventTriggerType.PointerEnter);
+        pointer(EventTriggerType.PointerEnter);
+        pointer(EventTriggerType.PointerExit);
+        pointer(EventTriggerType.PointerEnter);
+        Assert.Equal("ButtonHover", played());
+        Thread.Sleep(150);
+        pointer(EventTriggerType.PointerExit);
+        pointer(EventTriggerType.PointerEnter);
+        pointer(EventTriggerType.PointerDown);
+        Assert.Equal("ButtonHover,ButtonHover,ButtonClick", played());
+
+        go.GetComponent<Button>().interactable = false;
+        Thread.Sleep(150);
+        pointer(EventTriggerType.PointerExit);
+        pointer(EventTriggerType.PointerEnter);
+        pointer(EventTriggerType.PointerDown);
+        Assert.Equal("ButtonHover,ButtonHover,ButtonClick", played());
+        go.SetActive(false);
+        Assert.Empty(trigger.triggers);
     }
 }
