@@ -87,7 +87,6 @@ static class MenuScene
         return ui;
     }
 
-    /// <summary>Ends a test: the network down, every object gone, the game's statics this area touches back.</summary>
     public static bool InScene(string path)
     {
         return SceneManager.GetActiveScene().path == path;
@@ -99,12 +98,14 @@ static class MenuScene
         type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
     }
 
+    /// <summary>Ends a test: the network down, every object gone, the game's statics this area touches back.</summary>
     public static void Clean()
     {
         if (NetworkManager.Instance) NetworkManager.Instance.Shutdown();
         Engine.Reset();
         PlayerPrefs.DeleteAll();
         PodVictoryText.ExitingGame = PodVictoryText.DidWin = PostGame.DidWin = false;
+        Loadout.ClearWeapons();
         SceneList.MainMenuScene = SceneList.PodScene;
         SceneManager.LoadScene(SceneList.LoadSceneID);
         Play.Frames(1);
