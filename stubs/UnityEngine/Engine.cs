@@ -1,6 +1,7 @@
 // Stand-in for the Unity player loop: the live objects, the messages Unity sends to MonoBehaviours
 // (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnLevelWasLoaded),
-// coroutines and Invoke, Instantiate's cloning, deferred Destroy, and [RuntimeInitializeOnLoadMethod].
+// coroutines and Invoke, Instantiate's cloning, deferred Destroy, and [RuntimeInitializeOnLoadMethod]; a project
+// behaviour's serialized arrays and lists start empty, as Unity's serializer leaves them.
 // A host program (or a test) calls Engine.Initialize once, then Engine.Frame for each frame.
 using System;
 using System.Collections;
@@ -116,8 +117,23 @@ namespace UnityEngine
             if (type == typeof(RectTransform)) return RectTransform.Replace(go);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObjectValue = go;
+            if (c is MonoBehaviour && type.Assembly != typeof(Object).Assembly) FillSerializedCollections(c);
             go.components.Add(c);
             return c;
+        }
+
+        // As Unity's serializer does, a project behaviour's serialized arrays and lists start empty, not null.
+        static void FillSerializedCollections(Component c)
+        {
+            for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) || f.GetValue(c) != null) continue;
+                    Type ft = f.FieldType;
+                    Type element = ft.IsArray ? ft.GetElementType() : ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) ? ft.GetGenericArguments()[0] : null;
+                    if (element == null || !(element.IsSerializable || typeof(Object).IsAssignableFrom(element) || element.Assembly == typeof(Object).Assembly)) continue;
+                    f.SetValue(c, ft.IsArray ? Array.CreateInstance(element, 0) : Activator.CreateInstance(ft));
+                }
         }
 
         internal static void Awaken(Component c)

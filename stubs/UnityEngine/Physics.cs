@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's physics: Rigidbody (velocity, forces by ForceMode and mass, gravity),
-// sphere, box and capsule colliders, Raycast and OverlapSphere answered geometrically against enabled
-// colliders; Physics.Simulate moves non-kinematic rigidbodies by their velocity, with no collision response.
+// sphere, box and capsule colliders, Raycast, OverlapSphere, CapsuleCast and a sphere's ComputePenetration answered
+// geometrically against enabled colliders; Physics.Simulate moves non-kinematic rigidbodies by their velocity, with no collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,6 +83,8 @@ namespace UnityEngine
         // Distance along the ray to the surface, or -1 when missed; normal out.
         internal virtual float Intersect(Vector3 origin, Vector3 dir, out Vector3 normal) { normal = Vector3.zero; return -1f; }
         internal virtual Vector3 Closest(Vector3 p) { return transform.position; }
+        // For a point inside: the nearest point of the surface.
+        internal virtual Vector3 NearestSurface(Vector3 p) { return transform.position; }
         public Vector3 ClosestPoint(Vector3 p) { return Closest(p); }
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
@@ -99,7 +101,7 @@ namespace UnityEngine
         public Vector3 center;
         public float radius = 0.5f;
         internal override Vector3 LocalCenter() { return center; }
-        float WorldRadius() { Vector3 s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); }
+        internal float WorldRadius() { Vector3 s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); }
         internal override Vector3 Extents() { float r = WorldRadius(); return new Vector3(r, r, r); }
         internal override float Intersect(Vector3 o, Vector3 d, out Vector3 normal)
         {
@@ -110,6 +112,11 @@ namespace UnityEngine
             Vector3 c = transform.TransformPoint(center), v = p - c;
             float r = WorldRadius();
             return v.magnitude <= r ? p : c + v.normalized * r;
+        }
+        internal override Vector3 NearestSurface(Vector3 p)
+        {
+            Vector3 c = transform.TransformPoint(center), v = p - c;
+            return c + (v.sqrMagnitude > 1E-12f ? v.normalized : Vector3.up) * WorldRadius();
         }
     }
 
@@ -132,6 +139,14 @@ namespace UnityEngine
         {
             Vector3 l = transform.InverseTransformPoint(p) - center, h = size * 0.5f;
             l = new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z));
+            return transform.TransformPoint(l + center);
+        }
+        internal override Vector3 NearestSurface(Vector3 p)
+        {
+            Vector3 l = transform.InverseTransformPoint(p) - center, h = size * 0.5f;
+            int axis = 0;
+            for (int i = 1; i < 3; i++) if (h[i] - Mathf.Abs(l[i]) < h[axis] - Mathf.Abs(l[axis])) axis = i;
+            l[axis] = l[axis] < 0f ? -h[axis] : h[axis];
             return transform.TransformPoint(l + center);
         }
     }
@@ -163,6 +178,12 @@ namespace UnityEngine
             Segment(out Vector3 a, out Vector3 b, out float r);
             Vector3 q = Geometry.ClosestOnSegment(p, a, b), v = p - q;
             return v.magnitude <= r ? p : q + v.normalized * r;
+        }
+        internal override Vector3 NearestSurface(Vector3 p)
+        {
+            Segment(out Vector3 a, out Vector3 b, out float r);
+            Vector3 q = Geometry.ClosestOnSegment(p, a, b), v = p - q;
+            return q + (v.sqrMagnitude > 1E-12f ? v.normalized : transform.right) * r;
         }
     }
 
@@ -282,11 +303,54 @@ namespace UnityEngine
             Array.Copy(all, results, n);
             return n;
         }
-        // The sweeps and penetration queries report no hit.
+        // A capsule swept along the direction reports the first collider it meets; one it overlaps at the start is
+        // not reported, as in Unity.
+        public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            hit = new RaycastHit();
+            bool found = false;
+            Vector3 d = direction.normalized;
+            foreach (Collider c in Colliders(layerMask, q))
+            {
+                if (Geometry.SegmentDistance(c, p1, p2, out _, out _) <= radius) continue;
+                for (float t = 0f; t <= maxDistance && (!found || t < hit.distance);)
+                {
+                    float gap = Geometry.SegmentDistance(c, p1 + d * t, p2 + d * t, out Vector3 onAxis, out Vector3 onCollider) - radius;
+                    if (gap < 1E-4f)
+                    {
+                        hit = new RaycastHit { point = onCollider, normal = (onAxis - onCollider).normalized, distance = t, collider = c };
+                        found = true;
+                        break;
+                    }
+                    t += gap;
+                }
+            }
+            return found;
+        }
+
+        // Answered for a sphere against any collider, at the colliders' positions moved to the given ones (rotations
+        // as they are): the direction and distance that move the sphere out.
+        public static bool ComputePenetration(Collider a, Vector3 pa, Quaternion ra, Collider b, Vector3 pb, Quaternion rb, out Vector3 direction, out float distance)
+        {
+            direction = Vector3.zero; distance = 0f;
+            if (!(a is SphereCollider s) || a == b) return false;
+            Vector3 c = s.transform.TransformPoint(s.center) + (pa - a.transform.position) - (pb - b.transform.position);
+            float r = s.WorldRadius();
+            Vector3 v = c - b.Closest(c);
+            if (v.sqrMagnitude > 1E-12f)
+            {
+                if (v.magnitude >= r) return false;
+                direction = v.normalized; distance = r - v.magnitude;
+                return true;
+            }
+            Vector3 exit = b.NearestSurface(c) - c;
+            direction = exit.normalized; distance = exit.magnitude + r;
+            return true;
+        }
+
+        // The other sweeps report no hit.
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = new RaycastHit(); return false; }
-        public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = new RaycastHit(); return false; }
-        public static bool ComputePenetration(Collider a, Vector3 pa, Quaternion ra, Collider b, Vector3 pb, Quaternion rb, out Vector3 direction, out float distance) { direction = Vector3.zero; distance = 0f; return false; }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) ignored.Add((a, b)); else ignored.Remove((a, b)); }
         public static bool GetIgnoreCollision(Collider a, Collider b) { return ignored.Contains((a, b)) || ignored.Contains((b, a)); }
     }
@@ -330,6 +394,22 @@ namespace UnityEngine
             Vector3 ab = b - a;
             float l = ab.sqrMagnitude;
             return l < 1E-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l);
+        }
+
+        // The least distance between a segment and a (convex) collider, with the closest points of each: the distance
+        // to a convex shape is convex along the segment, so a ternary search finds it.
+        internal static float SegmentDistance(Collider c, Vector3 a, Vector3 b, out Vector3 onSegment, out Vector3 onCollider)
+        {
+            float lo = 0f, hi = 1f;
+            for (int i = 0; i < 40; i++)
+            {
+                float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
+                Vector3 p1 = Vector3.Lerp(a, b, m1), p2 = Vector3.Lerp(a, b, m2);
+                if ((c.Closest(p1) - p1).magnitude <= (c.Closest(p2) - p2).magnitude) hi = m2; else lo = m1;
+            }
+            onSegment = Vector3.Lerp(a, b, (lo + hi) * 0.5f);
+            onCollider = c.Closest(onSegment);
+            return (onCollider - onSegment).magnitude;
         }
 
         internal static float RayCapsule(Vector3 o, Vector3 d, Vector3 a, Vector3 b, float r, out Vector3 normal)

@@ -1,7 +1,8 @@
 // Stand-in for the SteamVR plugin that VRTK sits on (namespaces Valve.VR, Valve.VR.InteractionSystem and
-// Valve_VR_Samples): the overlay keyboard holds the text it is shown with; keyboard events come from the
-// headset, so no one raises them here.
+// Valve_VR_Samples): the overlay keyboard holds the text it is shown with; system events (the keyboard's) reach
+// the actions enabled for them when the headset's event loop Sends them (SteamVR_Events.System(type).Send).
 using System;
+using System.Collections.Generic;
 using System.Text;
 using UnityEngine.Events;
 
@@ -53,13 +54,36 @@ namespace Valve.VR
 
     public static class SteamVR_Events
     {
-        public class Action
+        // One event per system event type; the headset's event loop Sends on it.
+        public class Event<T> : UnityEvent<T>
         {
-            public bool enabled;
-            public void Enable(bool enabled) { this.enabled = enabled; }
+            public void Listen(UnityAction<T> action) { AddListener(action); }
+            public void Remove(UnityAction<T> action) { RemoveListener(action); }
+            public void Send(T arg0) { Invoke(arg0); }
         }
 
-        public static Action SystemAction(EVREventType eventType, UnityAction<VREvent_t> action) { return new Action(); }
+        static readonly Dictionary<EVREventType, Event<VREvent_t>> systemEvents = new Dictionary<EVREventType, Event<VREvent_t>>();
+
+        public static Event<VREvent_t> System(EVREventType eventType)
+        {
+            if (!systemEvents.TryGetValue(eventType, out Event<VREvent_t> e)) systemEvents[eventType] = e = new Event<VREvent_t>();
+            return e;
+        }
+
+        public class Action
+        {
+            readonly Event<VREvent_t> evt;
+            readonly UnityAction<VREvent_t> action;
+            public bool enabled;
+            internal Action(Event<VREvent_t> evt, UnityAction<VREvent_t> action) { this.evt = evt; this.action = action; }
+            public void Enable(bool enabled)
+            {
+                this.enabled = enabled;
+                if (enabled) evt.Listen(action); else evt.Remove(action);
+            }
+        }
+
+        public static Action SystemAction(EVREventType eventType, UnityAction<VREvent_t> action) { return new Action(System(eventType), action); }
     }
 }
 

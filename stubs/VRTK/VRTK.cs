@@ -84,7 +84,7 @@ namespace VRTK
 
     public class VRTK_ControllerReference
     {
-        GameObject scriptAlias;
+        internal GameObject scriptAlias;
         public GameObject model { get { return VRTK_DeviceFinder.GetModelAliasController(scriptAlias); } }
 
         public static VRTK_ControllerReference GetControllerReference(GameObject controller)
@@ -95,8 +95,12 @@ namespace VRTK
 
     public static class VRTK_ControllerHaptics
     {
-        // The pulse is felt on the device.
-        public static void TriggerHapticPulse(VRTK_ControllerReference controllerReference, float strength) { }
+        // The pulse is felt on the device; here each pulse is kept with the controller it was sent to.
+        public static readonly List<KeyValuePair<GameObject, float>> pulses = new List<KeyValuePair<GameObject, float>>();
+        public static void TriggerHapticPulse(VRTK_ControllerReference controllerReference, float strength)
+        {
+            pulses.Add(new KeyValuePair<GameObject, float>(controllerReference.scriptAlias, strength));
+        }
     }
 
     public static class VRTK_ObjectAppearance
