@@ -62,7 +62,7 @@ public class PodEditIPButton : MonoBehaviour {
                                         keyboard.cNewInput6,
                                         keyboard.cNewInput7};
         int len;
-        for (len = 0; inputBytes[len] != 0 && len < 7; len++) {
+        for (len = 0; len < 8 && inputBytes[len] != 0; len++) {
             // Do nothing...
         }
         string input = System.Text.Encoding.UTF8.GetString(inputBytes, 0, len);
