@@ -104,7 +104,7 @@ public class VelocityInverter : MonoBehaviour
 					if (_Enabled)
 					{
 
-						Grapple.DisableForces = true;
+						if (!Grapple.DisableForces) Grapple.DisableForces = true;
 						
 						Vector3 normal = delta.normalized;
 						var dot = Vector3.Dot(_Rigidbody.velocity, normal);
