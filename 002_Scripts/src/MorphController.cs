@@ -137,6 +137,7 @@ namespace Weapons
 					}
 				}
 
+				_StartTime = Time.time - duration;
 				CopyStandardPropertiesFromMaterial(prevMats[0], MorphMaterial);
 
 				yield return new WaitForSeconds(duration);
