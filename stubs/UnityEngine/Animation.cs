@@ -25,6 +25,10 @@ namespace UnityEngine
         public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { ikRotations[goal] = goalRotation; }
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) { ikPositionWeights[goal] = value; }
         public void SetIKRotationWeight(AvatarIKGoal goal, float value) { ikRotationWeights[goal] = value; }
+        public Vector3 GetIKPosition(AvatarIKGoal goal) { return ikPositions.TryGetValue(goal, out Vector3 v) ? v : Vector3.zero; }
+        public Quaternion GetIKRotation(AvatarIKGoal goal) { return ikRotations.TryGetValue(goal, out Quaternion q) ? q : Quaternion.identity; }
+        public float GetIKPositionWeight(AvatarIKGoal goal) { return ikPositionWeights.TryGetValue(goal, out float w) ? w : 0f; }
+        public float GetIKRotationWeight(AvatarIKGoal goal) { return ikRotationWeights.TryGetValue(goal, out float w) ? w : 0f; }
         public void SetLookAtWeight(float weight) { lookAtWeight = weight; }
         public void SetLookAtPosition(Vector3 lookAtPosition) { this.lookAtPosition = lookAtPosition; }
     }
