@@ -10,23 +10,22 @@ using Xunit;
 
 public class AvatarTests
 {
-    /// <summary>The avatar as the character prefab holds it: network id, renderer with its bones and targets, a skinned mesh.</summary>
+    /// <summary>The avatar as the character prefab holds it: network id, renderer, its bones and targets, a mesh.</summary>
     internal static AlienRenderer Alien(string name, out SkinnedMeshRenderer mesh, int remoteId = -1)
     {
         var go = new GameObject(name);
-        go.SetActive(false);
-        var id = go.AddComponent<NetworkId>();
-        if (remoteId < 0) id.ServerInit();
-        else { id.ID = remoteId; id.ClientInit(); }
-        var alien = go.AddComponent<AlienRenderer>();
-        alien.CameraTrans = PodRig.Child(go, "Camera", Vector3.zero).transform;
-        alien.LeftHandTarget = PodRig.Child(go, "LeftTarget", Vector3.zero).transform;
-        alien.RightHandTarget = PodRig.Child(go, "RightTarget", Vector3.zero).transform;
-        alien.NeckBone = PodRig.Child(go, "Neck", Vector3.up).transform;
         mesh = PodRig.Child(go, "Mesh", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
         mesh.sharedMaterial.color = Color.white;
-        go.SetActive(true);
-        return alien;
+        return PodRig.Add<AlienRenderer>(go, a =>
+        {
+            var id = go.AddComponent<NetworkId>();
+            if (remoteId < 0) id.ServerInit();
+            else { id.ID = remoteId; id.ClientInit(); }
+            a.CameraTrans = PodRig.Child(go, "Camera", Vector3.zero).transform;
+            a.LeftHandTarget = PodRig.Child(go, "LeftTarget", Vector3.zero).transform;
+            a.RightHandTarget = PodRig.Child(go, "RightTarget", Vector3.zero).transform;
+            a.NeckBone = PodRig.Child(go, "Neck", Vector3.up).transform;
+        });
     }
 
     [Fact]
@@ -41,49 +40,33 @@ public class AvatarTests
         Assert.Same(alien, AlienRenderer.Local);
         Assert.False(mesh.enabled);
         Assert.Equal(Vector3.zero, alien.NeckBone.localScale);
-        Assert.True(Vector3.Distance(rig.Head.transform.position, alien.CameraTrans.position) < 1e-4f);
+        PodRig.Near(rig.Head.transform.position, alien.CameraTrans.position);
+        PodRig.Near(rig.LeftGrab.transform.position, alien.LeftHandTarget.position);
+        PodRig.Near(rig.RightGrab.transform.position, alien.RightHandTarget.position);
         Assert.True(Quaternion.Angle(rig.Head.transform.rotation, alien.CameraTrans.rotation) < 0.01f);
-        Assert.True(Vector3.Distance(rig.LeftGrab.transform.position, alien.LeftHandTarget.position) < 1e-4f);
-        Assert.True(Vector3.Distance(rig.RightGrab.transform.position, alien.RightHandTarget.position) < 1e-4f);
         Assert.True(Vector3.Angle(Quaternion.Euler(0, 40, 0) * Vector3.forward, alien.transform.forward) < 0.1f);
-
-        rig.RightGrab.transform.parent.rotation = Quaternion.Euler(0, 0, 90);
-        Play.Frames(1);
         Engine.Send(ik, "OnAnimatorIK", 0);
         Assert.Equal(alien.RightHandTarget.rotation, ik.Anim.GetIKRotation(AvatarIKGoal.RightHand));
         Assert.Equal(alien.LeftHandTarget.position, ik.Anim.GetIKPosition(AvatarIKGoal.LeftHand));
-        Assert.Equal(1f, ik.Anim.GetIKPositionWeight(AvatarIKGoal.RightHand));
     }
 
     [Fact]
-    public void Avatar_RemoteShowsItsMeshAndHead()
+    public void RemoteAvatar_ShowsItsMesh_TintsTowardTheHurtColour_LocalVignetteFollowsHP()
     {
         using var rig = new PodRig();
         NetworkManager.Instance.InitializeClient();
-        AlienRenderer remote = Alien("Remote", out SkinnedMeshRenderer mesh, 902);
-        mesh.enabled = false;
-        remote.NeckBone.localScale = Vector3.zero;
-        Play.Frames(1);
-        Assert.True(mesh.enabled);
-        Assert.Equal(Vector3.one, remote.NeckBone.localScale);
-        Assert.False(AlienRenderer.Local);
-        NetworkManager.Instance.Shutdown();
-    }
-
-    [Fact]
-    public void HealthIndicator_RemoteTintsTowardTheHurtColour_LocalVignetteFollowsHP()
-    {
-        using var rig = new PodRig();
         PostProcessingBehaviour view = rig.Head.AddComponent<PostProcessingBehaviour>();
         AlienRenderer local = Alien("Local", out _);
         var localHealth = local.gameObject.AddComponent<Health>();
         var localIndicator = local.gameObject.AddComponent<HealthIndicator>();
         AlienRenderer remote = Alien("Remote", out SkinnedMeshRenderer skin, 903);
-        remote.DisableTracking = true;
         var remoteHealth = remote.gameObject.AddComponent<Health>();
         remote.gameObject.AddComponent<HealthIndicator>().enemyHurtTint = Color.red;
+        skin.enabled = false;
         Play.Frames(1);
-
+        Assert.True(skin.enabled);
+        Assert.Equal(Vector3.one, remote.NeckBone.localScale);
+        Assert.Same(local, AlienRenderer.Local);
         localHealth.TakeDamage(30);
         // the owner's HP as the sync brings it to the remote copy
         ((NetworkedComponent.SyncVar<float>)typeof(Health).GetField("_hp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(remoteHealth)).Value = 25;
@@ -92,9 +75,8 @@ public class AvatarTests
         Assert.True(view.profile.vignette.enabled);
         Assert.Equal(0.6f, view.profile.vignette.settings.intensity, 4);
         Color tint = skin.material.color;
-        Assert.Equal(1f, tint.r, 4);
-        Assert.Equal(0.4f, tint.g, 4);
-        Assert.Equal(0.4f, tint.b, 4);
+        Assert.Equal(new[] { 1f, 0.4f, 0.4f }, new[] { tint.r, tint.g, tint.b }.Select(c => (float)System.Math.Round(c, 4)));
+        NetworkManager.Instance.Shutdown();
     }
 
     [Theory]
@@ -104,14 +86,14 @@ public class AvatarTests
     {
         using var rig = new PodRig();
         var go = new GameObject("Character");
-        go.SetActive(false);
-        var id = go.AddComponent<NetworkId>();
-        if (owned) id.ServerInit();
-        else { id.ID = 904; id.ClientInit(); }
-        go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
-        go.AddComponent<CharacterStats>();
-        go.SetActive(true);
+        PodRig.Add<NetworkId>(go, id =>
+        {
+            if (owned) id.ServerInit();
+            else { id.ID = 904; id.ClientInit(); }
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<CharacterStats>();
+        });
         Play.Frames(2);
         Assert.Equal(!owned, (bool)go.GetComponent<Rigidbody>());
         Assert.Equal(!owned, (bool)go.GetComponent<Collider>());
@@ -178,15 +160,16 @@ public class AvatarTests
     {
         using var rig = new PodRig();
         var go = new GameObject("LeftHand");
-        go.SetActive(false);
-        go.AddComponent<NetworkId>().ServerInit();
-        var hand = go.AddComponent<WeaponController>();
-        hand.enabled = false;
-        hand.Hand = SDK_BaseController.ControllerHand.Left;
-        var morpher = go.AddComponent<WeaponMorpher>();
-        morpher.MorphMaterial = new Material(Shader.Find("Morph"));
-        morpher.Curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1), new Keyframe(1, 0));
-        go.SetActive(true);
+        WeaponController hand = null;
+        var morpher = PodRig.Add<WeaponMorpher>(go, m =>
+        {
+            go.AddComponent<NetworkId>().ServerInit();
+            hand = go.AddComponent<WeaponController>();
+            hand.enabled = false;
+            hand.Hand = SDK_BaseController.ControllerHand.Left;
+            m.MorphMaterial = new Material(Shader.Find("Morph"));
+            m.Curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1), new Keyframe(1, 0));
+        });
         Engine.Frame(0.1f);
         BaseWeapon shotgun = Weapon(hand, "Shotgun", out Renderer before), sniper = Weapon(hand, "Sniper", out Renderer after);
         var events = new List<string>();

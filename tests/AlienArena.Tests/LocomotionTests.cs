@@ -8,21 +8,12 @@ using Xunit;
 
 public class LocomotionTests
 {
-    static T OnPlayArea<T>(PodRig rig, System.Action<T> set) where T : MonoBehaviour
-    {
-        rig.ScriptPlayArea.SetActive(false);
-        T c = rig.ScriptPlayArea.AddComponent<T>();
-        set(c);
-        rig.ScriptPlayArea.SetActive(true);
-        return c;
-    }
-
     [Fact]
     public void RockCollision_BodyStopsOnTheRock_BouncesSoftly_LosesItsSlide_PushesTheRock_Sounds()
     {
         using var rig = new PodRig();
         GameObject hit = null;
-        OnPlayArea<RockCollisionHandler>(rig, h => h.OnRockCollision += g => hit = g);
+        PodRig.Add<RockCollisionHandler>(rig.ScriptPlayArea, h => h.OnRockCollision += g => hit = g);
         GameObject rock = PodRig.Rock(new Vector3(0, 0.8f, 3), 1f);
         rig.Body.velocity = new Vector3(0.5f, 0, 5);
         Assert.True(Play.Until(() => hit));
@@ -40,38 +31,31 @@ public class LocomotionTests
         using var rig = new PodRig();
         rig.Rules(Vector3.forward, spawned: true);
         int entered = 0;
-        VelocityInverter shield = OnPlayArea<VelocityInverter>(rig, s =>
+        VelocityInverter shield = PodRig.Add<VelocityInverter>(rig.ScriptPlayArea, s =>
         {
             s.Mode = VelocityInverter.InversionMode.Sphere;
             s.Width = 20;
             s.WaitToEnable = true;
             s.DoOnEnabled += () => entered++;
         });
-        rig.PlayArea.transform.position = new Vector3(0, -1.6f, -15);
+        void HeadAt(float z) { rig.PlayArea.transform.position = new Vector3(0, -1.6f, z); rig.Body.velocity = Vector3.zero; }
+        HeadAt(-15);
         Assert.True(rig.Ticked(2));
         Assert.False(shield.IsEnabled);
         Assert.Equal(Vector3.zero, rig.Body.velocity);
-        rig.PlayArea.transform.position = new Vector3(0, -1.6f, -5);
+        HeadAt(-5);
         Assert.True(rig.Ticked(2));
         Assert.True(shield.IsEnabled);
         Assert.Equal(1, entered);
-
-        rig.PlayArea.transform.position = new Vector3(0, -1.6f, -9.99f);
+        HeadAt(-9.99f);
         rig.Body.velocity = new Vector3(0, 0, -3);
         Assert.True(rig.Ticked(1));
         Assert.InRange(rig.Body.velocity.z, 2.9f, 3.2f);
         Assert.Equal("Physics", PodRig.Sound("ShieldBounce").outputAudioMixerGroup.name);
         Assert.NotNull(GameObject.Find("PS_ArenaShieldCollision(Clone)"));
-
-        for (int i = 0; i < 20; i++)
-        {
-            rig.PlayArea.transform.position = new Vector3(0, -1.6f, -12);
-            rig.Body.velocity = Vector3.zero;
-            Play.Frames(1);
-        }
+        for (int i = 0; i < 20; i++, Play.Frames(1)) HeadAt(-12);
         Assert.True(Grapple.DisableForces);
-        rig.PlayArea.transform.position = new Vector3(0, -1.6f, 0);
-        rig.Body.velocity = Vector3.zero;
+        HeadAt(0);
         Assert.True(rig.Ticked(1));
         Assert.False(Grapple.DisableForces);
     }
@@ -80,7 +64,7 @@ public class LocomotionTests
     public void Depenetrator_HeadInsideAGrabbedRock_PushesTheBodyOut_AndLetsGo()
     {
         using var rig = new PodRig();
-        OnPlayArea<Depenetrator>(rig, d => { d.LeftGrab = rig.LeftGrab; d.RightGrab = rig.RightGrab; });
+        PodRig.Add<Depenetrator>(rig.ScriptPlayArea, d => { d.LeftGrab = rig.LeftGrab; d.RightGrab = rig.RightGrab; });
         Assert.True(rig.Ticked(1));
         GameObject rock = PodRig.Rock(new Vector3(0, 1.6f, 1.1f), 1f);
         PodRig.Grab(rig.LeftGrab, rock);
@@ -103,14 +87,12 @@ public class LocomotionTests
         rightPoint.position = right.position;
         action.Initialise(rock.GetComponent<VRTK_InteractableObject>(), rig.LeftGrab, rig.RightGrab, leftPoint, rightPoint);
         Assert.True(TwoHandClimbGrabAction.TwoHandGrabbing);
-
         right.parent.position = left.position + Quaternion.Euler(0, 20, 0) * (right.position - left.position);
         action.ProcessUpdate();
         Quaternion turned = rig.PlayArea.transform.rotation;
         Assert.True(Quaternion.Angle(Quaternion.identity, turned) > 1f);
         Assert.True(Vector3.Angle(Vector3.up, rig.PlayArea.transform.up) < 0.01f);
         Assert.Equal(right.position, rightPoint.position);
-
         rig.RightGrab.controllerEvents.gripPressed = true;
         rig.LeftGrab.ForceRelease();
         action.OnDropAction();
@@ -123,7 +105,7 @@ public class LocomotionTests
     public void ClimbAutorotate_HoldingARock_TurnsTheBodyUpTowardItsSurface()
     {
         using var rig = new PodRig();
-        OnPlayArea<ClimbingAutorotate>(rig, c => { c.LeftGrab = rig.LeftGrab; c.RightGrab = rig.RightGrab; });
+        PodRig.Add<ClimbingAutorotate>(rig.ScriptPlayArea, c => { c.LeftGrab = rig.LeftGrab; c.RightGrab = rig.RightGrab; });
         PodRig.Grab(rig.LeftGrab, PodRig.Rock(new Vector3(-0.3f, 0.7f, 0.8f), 0.5f));
         Assert.True(rig.Ticked(30));
         Vector3 up = rig.PlayArea.transform.up;
@@ -142,7 +124,6 @@ public class LocomotionTests
         var grab = rock.AddComponent<NetworkedRockGrab>();
         Play.Frames(1);
         Collider rockCollider = rock.GetComponent<Collider>();
-
         PodRig.Grab(rig.LeftGrab, rock);
         AudioSource sound = PodRig.Sound("GrabRock");
         Assert.Equal("LocalPlayerSounds", sound.outputAudioMixerGroup.name);
@@ -151,15 +132,11 @@ public class LocomotionTests
         Assert.True(rig.Said("Sending RPC [NetRockGrabRemote]"));
         rig.LeftGrab.ForceRelease();
         Assert.False(Physics.GetIgnoreCollision(rockCollider, rig.BodyCollider));
-
-        var remote = new GameObject("RemoteAlien");
-        var id = remote.AddComponent<NetworkId>();
-        id.ID = 777;
-        id.ClientInit();
-        remote.AddComponent<AlienRenderer>().DisableTracking = true;
-        Collider remoteBody = remote.AddComponent<CapsuleCollider>();
+        AlienRenderer remote = AvatarTests.Alien("Remote", out _, 777);
+        remote.DisableTracking = true;
+        Collider remoteBody = remote.gameObject.AddComponent<CapsuleCollider>();
         typeof(NetworkedRockGrab).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-            .Single(m => m.GetCustomAttribute<ObjectRPCAttribute>()?.Name == "NetRockGrabRemote").Invoke(grab, new object[] { id, true });
+            .Single(m => m.GetCustomAttribute<ObjectRPCAttribute>()?.Name == "NetRockGrabRemote").Invoke(grab, new object[] { remote.NetID, true });
         Assert.True(Physics.GetIgnoreCollision(rockCollider, remoteBody));
         NetworkManager.Instance.Shutdown();
     }
@@ -176,7 +153,7 @@ public class LocomotionTests
         Assert.Equal(0.7854f, body.maxAngularVelocity);
         body.velocity = new Vector3(3, 0, 4);
         Engine.Frame(0.1f);
-        Assert.True(Vector3.Distance(new Vector3(0.3f, 0, 0.4f), body.velocity) < 1e-5f);
+        PodRig.Near(new Vector3(0.3f, 0, 0.4f), body.velocity);
         Engine.Frame(1f);
         Assert.Equal(7f, body.maxAngularVelocity);
         Assert.False(player.GetComponent<TimedVelocityLimiter>().enabled);
@@ -190,9 +167,8 @@ public class LocomotionTests
         circle.radius = 2;
         circle.slowMultiplier = 1;
         Engine.Frame(0.5f);
-        Assert.True(Vector3.Distance(new Vector3(2 * Mathf.Sin(0.5f), 0, 2 * Mathf.Cos(0.5f)), circle.transform.position) < 1e-4f);
+        PodRig.Near(new Vector3(2 * Mathf.Sin(0.5f), 0, 2 * Mathf.Cos(0.5f)), circle.transform.position);
         Assert.Equal(0.5f * Mathf.Rad2Deg, circle.transform.localEulerAngles.y, 2);
-
         var pan = new GameObject("Pan").AddComponent<SlowlyPanRight>();
         Engine.Frame(0.5f);
         Input.Press(KeyCode.Plus);
@@ -204,7 +180,6 @@ public class LocomotionTests
         Engine.Frame(0.5f);
         Input.Release(KeyCode.R);
         Assert.Equal(Vector3.zero, pan.transform.position);
-
         var mesh = new Mesh { vertices = new Vector3[3], normals = new[] { Vector3.forward, Vector3.forward, Vector3.up }, triangles = new[] { 0, 1, 2 } };
         var reversed = new GameObject("Inside").AddComponent<ReverseNormals>();
         reversed.GetComponent<MeshFilter>().sharedMesh = mesh;

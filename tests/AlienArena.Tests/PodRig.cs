@@ -8,9 +8,9 @@ using VRTK;
 using Weapons;
 using Xunit;
 
-/// <summary>What a VR scene holds for these tests: the network root and its clock, the camera rig (play area carrying
-/// the body's rigidbody and body collider, headset, two controllers each with its VRTK script alias), VRTK's script
-/// objects, and the log. Disposing clears the scene and the statics the tests touch.</summary>
+/// <summary>A VR scene for these tests: the network root and its clock, the camera rig (play area with the body's
+/// rigidbody and collider, headset, controllers with their VRTK script aliases), VRTK's script objects, and the log.
+/// Dispose clears the scene and the statics the tests touch, and fails on a logged exception.</summary>
 sealed class PodRig : IDisposable
 {
     public readonly GameObject PlayArea, Head, ScriptPlayArea;
@@ -28,35 +28,30 @@ sealed class PodRig : IDisposable
         new GameObject("Clock").AddComponent<NetworkTimeControllerComponent>();
         NetworkTimeControllerComponent.SetupLocal(0);
         PlayArea = new GameObject("[CameraRig]");
-        Body = PlayArea.AddComponent<Rigidbody>();
+        VRTK_BodyPhysics.bodyRigidbody = Body = PlayArea.AddComponent<Rigidbody>();
         Body.useGravity = false;
-        VRTK_BodyPhysics.bodyRigidbody = Body;
         Head = Child(PlayArea, "Camera (eye)", new Vector3(0, 1.6f, 0));
         Head.AddComponent<Camera>().tag = "MainCamera";
         Head.AddComponent<VRTK_TrackedHeadset>();
-        GameObject container = Child(PlayArea, "BodyColliderContainer", new Vector3(0, 0.8f, 0));
-        BodyCollider = container.AddComponent<CapsuleCollider>();
+        GameObject colliders = Child(PlayArea, "BodyColliders", new Vector3(0, 0.8f, 0));
+        BodyCollider = colliders.AddComponent<CapsuleCollider>();
         BodyCollider.radius = 0.2f;
         BodyCollider.height = 1.6f;
-        var scripts = new GameObject("[VRTK_Scripts]");
-        ScriptPlayArea = Child(scripts, "PlayArea", Vector3.zero);
-        ScriptPlayArea.AddComponent<VRTK_BodyPhysics>().bodyColliderContainer = container;
+        ScriptPlayArea = Child(new GameObject("[VRTK_Scripts]"), "PlayArea", Vector3.zero);
+        ScriptPlayArea.AddComponent<VRTK_BodyPhysics>().bodyColliderContainer = colliders;
         ScriptPlayArea.AddComponent<VRTK_PlayerClimb>();
         var setup = new GameObject("SDKSetup").AddComponent<VRTK_SDKSetup>();
         var sdk = setup.gameObject.AddComponent<VRTK_SDKManager>();
         setup.actualBoundaries = PlayArea;
         setup.actualHeadset = Head;
-        LeftGrab = Hand(setup, sdk, true);
-        RightGrab = Hand(setup, sdk, false);
+        LeftGrab = Hand(setup.actualLeftController = Child(PlayArea, "Controller (left)", new Vector3(-0.3f, 1.2f, 0.3f)), out sdk.scriptAliasLeftController);
+        RightGrab = Hand(setup.actualRightController = Child(PlayArea, "Controller (right)", new Vector3(0.3f, 1.2f, 0.3f)), out sdk.scriptAliasRightController);
         sdk.loadedSetup = setup;
     }
 
-    VRTK_InteractGrab Hand(VRTK_SDKSetup setup, VRTK_SDKManager sdk, bool left)
+    static VRTK_InteractGrab Hand(GameObject actual, out GameObject alias)
     {
-        GameObject actual = Child(PlayArea, left ? "Controller (left)" : "Controller (right)", new Vector3(left ? -0.3f : 0.3f, 1.2f, 0.3f));
-        GameObject alias = Child(actual, left ? "LeftController" : "RightController", Vector3.zero);
-        if (left) { setup.actualLeftController = actual; sdk.scriptAliasLeftController = alias; }
-        else { setup.actualRightController = actual; sdk.scriptAliasRightController = alias; }
+        alias = Child(actual, "Controller", Vector3.zero);
         alias.AddComponent<VRTK_InteractTouch>();
         var grab = alias.AddComponent<VRTK_InteractGrab>();
         grab.controllerEvents = alias.AddComponent<VRTK_ControllerEvents>();
@@ -71,20 +66,29 @@ sealed class PodRig : IDisposable
         return go;
     }
 
-    /// <summary>The arena's rules object (spawns, the KBM and VR input objects, inactive); with a character the local
-    /// player counts as spawned.</summary>
+    /// <summary>Adds a behaviour to an inactive object, lets the test set it up, then activates the object.</summary>
+    public static T Add<T>(GameObject go, Action<T> set) where T : Component
+    {
+        go.SetActive(false);
+        T c = go.AddComponent<T>();
+        set(c);
+        go.SetActive(true);
+        return c;
+    }
+
+    /// <summary>The arena's rules object with its spawns and input objects; spawned: the local player is in.</summary>
     public GameRules Rules(Vector3 hostSpawn, bool spawned = false)
     {
         var go = new GameObject("GameRules");
-        go.SetActive(false);
-        var rules = go.AddComponent<GameRules>();
-        rules.HostSpawn = Child(go, "HostSpawn", hostSpawn).transform;
-        rules.ClientSpawn = Child(go, "ClientSpawn", -hostSpawn).transform;
-        rules.AIKBM = KeyboardInput(go);
-        rules.AIVR = Child(go, "AIVR", Vector3.zero);
-        rules.AIVR.SetActive(false);
-        rules.AIVR.AddComponent<ArenaInputVR>();
-        go.SetActive(true);
+        GameRules rules = Add<GameRules>(go, r =>
+        {
+            r.HostSpawn = Child(go, "HostSpawn", hostSpawn).transform;
+            r.ClientSpawn = Child(go, "ClientSpawn", -hostSpawn).transform;
+            r.AIKBM = KeyboardInput(go);
+            r.AIVR = Child(go, "AIVR", Vector3.zero);
+            r.AIVR.SetActive(false);
+            r.AIVR.AddComponent<ArenaInputVR>();
+        });
         if (spawned) typeof(GameRules).GetField("_LocalCharacterRenderer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(rules, new GameObject("CharacterRenderer"));
         return rules;
     }
@@ -92,13 +96,13 @@ sealed class PodRig : IDisposable
     /// <summary>The keyboard-and-mouse input object, inactive: activating it turns keyboard-and-mouse play on.</summary>
     public GameObject KeyboardInput(GameObject parent)
     {
-        GameObject aikbm = Child(parent, "AIKBM", Vector3.zero);
-        aikbm.SetActive(false);
-        var kbm = aikbm.AddComponent<ArenaInputKBM>();
+        GameObject go = Child(parent, "AIKBM", Vector3.zero);
+        go.SetActive(false);
+        var kbm = go.AddComponent<ArenaInputKBM>();
         kbm.neck = Head.transform;
-        kbm.pauseMenu = Child(aikbm, "Pause", Vector3.zero);
+        kbm.pauseMenu = Child(go, "Pause", Vector3.zero);
         kbm.pauseMenu.SetActive(false);
-        return aikbm;
+        return go;
     }
 
     public static GameObject Rock(Vector3 position, float radius)
@@ -121,9 +125,8 @@ sealed class PodRig : IDisposable
     /// <summary>Raises an event the way its source (a device, VRTK, the engine) would.</summary>
     public static void Raise(object source, string name, params object[] args)
     {
-        Type t = source as Type ?? source.GetType();
         FieldInfo f = null;
-        for (; f == null && t != null; t = t.BaseType)
+        for (Type t = source as Type ?? source.GetType(); f == null; t = t.BaseType)
             f = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
         ((Delegate)f.GetValue(source is Type ? null : source))?.DynamicInvoke(args);
     }
@@ -131,13 +134,12 @@ sealed class PodRig : IDisposable
     /// <summary>The last pooled sound source that played the clip.</summary>
     public static AudioSource Sound(string clip)
     {
-        GameObject pool = GameObject.Find("[SoundPool] Root");
-        return pool ? pool.GetComponentsInChildren<AudioSource>(true).LastOrDefault(s => s.clip && s.clip.name == clip) : null;
+        return GameObject.Find("[SoundPool] Root").GetComponentsInChildren<AudioSource>(true).Last(s => s.clip && s.clip.name == clip);
     }
 
+    public static void Near(Vector3 expected, Vector3 actual, float within = 1e-4f) { Assert.True(Vector3.Distance(expected, actual) <= within, expected + " != " + actual); }
     public bool Said(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
     public bool Ticked(int ticks) { int end = PhysicsController.Instance.Tick + ticks; return Play.Until(() => PhysicsController.Instance.Tick >= end); }
-
     void Write(string text, LogType type) { lock (Log) Log.Add(type == LogType.Log ? text : type + ": " + text); }
 
     public void Dispose()

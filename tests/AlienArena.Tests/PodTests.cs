@@ -5,19 +5,13 @@ using UnityEngine;
 using Valve.VR;
 using VRTK;
 using Xunit;
+using State = FreezeUntilGrab.FreezeState;
 
 public class PodTests
 {
     internal static FreezeUntilGrab Pod(PodRig rig, GameObject bar)
     {
-        var go = new GameObject("Pod");
-        go.SetActive(false);
-        var pod = go.AddComponent<FreezeUntilGrab>();
-        pod.TargetGrabbedObjects = new[] { bar };
-        pod.Left = rig.LeftGrab;
-        pod.Right = rig.RightGrab;
-        go.SetActive(true);
-        return pod;
+        return PodRig.Add<FreezeUntilGrab>(new GameObject("Pod"), p => { p.TargetGrabbedObjects = new[] { bar }; p.Left = rig.LeftGrab; p.Right = rig.RightGrab; });
     }
 
     [Fact]
@@ -31,30 +25,28 @@ public class PodTests
         int resets = 0, escapes = 0;
         pod.OnReset += () => resets++;
         pod.OnEscape += () => escapes++;
-        Assert.True(Play.Until(() => pod.State == FreezeUntilGrab.FreezeState.Frozen));
         Play.Frames(1);
+        Assert.Equal(State.Frozen, pod.State);
         Assert.Equal(RigidbodyConstraints.FreezeAll, rig.Body.constraints);
         Assert.True(Vector3.Distance(rig.Head.transform.position, spawn.position) < 0.3f);
-
         PodRig.Grab(rig.LeftGrab, bar);
         Play.Frames(1);
-        Assert.Equal(FreezeUntilGrab.FreezeState.Grabbing, pod.State);
+        Assert.Equal(State.Grabbing, pod.State);
         Assert.Equal(RigidbodyConstraints.None, rig.Body.constraints);
         rig.PlayArea.transform.position += Vector3.forward;
         rig.Body.velocity = new Vector3(0, 0, 0.5f);
         rig.LeftGrab.ForceRelease();
         Play.Frames(1);
-        Assert.Equal(FreezeUntilGrab.FreezeState.Frozen, pod.State);
+        Assert.Equal(State.Frozen, pod.State);
         Assert.Equal(1, resets);
         Assert.Equal(RigidbodyConstraints.FreezeAll, rig.Body.constraints);
         Assert.True(Vector3.Distance(rig.Head.transform.position, spawn.position) < 0.1f);
-
         PodRig.Grab(rig.LeftGrab, bar);
         Play.Frames(1);
         rig.Body.velocity = new Vector3(0.2f, 0, 1.2f);
         rig.LeftGrab.ForceRelease();
         Play.Frames(1);
-        Assert.Equal(FreezeUntilGrab.FreezeState.Escaped, pod.State);
+        Assert.Equal(State.Escaped, pod.State);
         Assert.Equal(1, escapes);
         Assert.False(pod.enabled);
         Assert.Equal(new Vector3(0, 0, 2.3f), rig.Body.velocity);
@@ -67,22 +59,19 @@ public class PodTests
     {
         using var rig = new PodRig();
         var state = new GameObject("Pod").AddComponent<PodClientState>();
-        GameObject bin = PodRig.Child(state.gameObject, "Bin", Vector3.zero);
-        var zone = bin.AddComponent<VRTK_SnapDropZone>();
-        bin.AddComponent<PodLoadoutBin>();
+        var zone = PodRig.Child(state.gameObject, "Bin", Vector3.zero).AddComponent<VRTK_SnapDropZone>();
+        zone.gameObject.AddComponent<PodLoadoutBin>();
         var select = new GameObject("Shotgun").AddComponent<PodLoadoutSelect>();
         select.Type = type;
         select.DisplayName = "Shotgun";
         select.ResourcePath = "Prefabs/Equipment/Shotgun";
         var args = new SnapDropZoneEventArgs { snappedObject = select.gameObject };
         bool weapon = type == PodLoadoutSelect.LoadoutType.Weapon;
-
         PodRig.Raise(zone, "ObjectSnappedToDropZone", zone, args);
         Assert.Equal(weapon ? "Shotgun" : "None", state.WeaponName.Value);
         Assert.Equal(weapon ? "None" : "Shotgun", state.EquipmentName.Value);
         Assert.Equal("Prefabs/Equipment/Shotgun", weapon ? state.WeaponPath : state.EquipmentPath);
         Assert.Equal(weapon, state.IsReady.Value);
-
         PodRig.Raise(zone, "ObjectUnsnappedFromDropZone", zone, args);
         Assert.Equal("None", weapon ? state.WeaponName.Value : state.EquipmentName.Value);
         Assert.Null(weapon ? state.WeaponPath : state.EquipmentPath);
@@ -105,9 +94,7 @@ public class PodTests
         Assert.True(Play.Until(() => NetworkManager.Instance.Peer.ConnectionsCount == 1));
         var pod = new GameObject("PodState");
         pod.AddComponent<NetworkId>().ServerInit();
-        var state = pod.AddComponent<PodClientState>();
-
-        state.SetWeapon("Shotgun", "Prefabs/Equipment/Shotgun", "Prefabs/Equipment/ShotgunRenderer");
+        pod.AddComponent<PodClientState>().SetWeapon("Shotgun", "Prefabs/Equipment/Shotgun", "Prefabs/Equipment/ShotgunRenderer");
         Assert.True(Play.Until(() => Quaternion.Angle(door.transform.localRotation, door.ReadyRotation) < 0.1f));
         other.Send("click Shutdown");
         Assert.True(Play.Until(() => Quaternion.Angle(door.transform.localRotation, door.NotReadyRotation) < 0.1f));
@@ -117,35 +104,29 @@ public class PodTests
     static void Key(string typed)
     {
         byte[] b = Encoding.UTF8.GetBytes(typed.PadRight(8, '\0'));
-        var keyboard = new VREvent_Keyboard_t { cNewInput0 = b[0], cNewInput1 = b[1], cNewInput2 = b[2], cNewInput3 = b[3], cNewInput4 = b[4], cNewInput5 = b[5], cNewInput6 = b[6], cNewInput7 = b[7] };
-        SteamVR_Events.System(EVREventType.VREvent_KeyboardCharInput).Send(new VREvent_t { data = new VREvent_Data_t { keyboard = keyboard } });
+        var keys = new VREvent_Keyboard_t { cNewInput0 = b[0], cNewInput1 = b[1], cNewInput2 = b[2], cNewInput3 = b[3], cNewInput4 = b[4], cNewInput5 = b[5], cNewInput6 = b[6], cNewInput7 = b[7] };
+        SteamVR_Events.System(EVREventType.VREvent_KeyboardCharInput).Send(new VREvent_t { data = new VREvent_Data_t { keyboard = keys } });
     }
 
-    static PodEditIPButton EditButton(bool minimal)
+    static void UseEditButton(bool minimal)
     {
         DebugConnectToIP.ConnectString = "10.0.0";
-        var go = new GameObject("EditIP");
-        go.SetActive(false);
-        var io = go.AddComponent<VRTK_InteractableObject>();
-        go.AddComponent<PodEditIPButton>().minimalMode = minimal;
-        go.SetActive(true);
+        var io = PodRig.Add<VRTK_InteractableObject>(new GameObject("EditIP"), i => i.gameObject.AddComponent<PodEditIPButton>().minimalMode = minimal);
         PodRig.Raise(io, "InteractableObjectUsed", io, new InteractableObjectEventArgs());
-        return go.GetComponent<PodEditIPButton>();
     }
 
     [Fact]
-    public void EditIP_UsingTheButtonOpensTheKeyboard_TypingSetsAndShowsTheConnectString()
+    public void EditIP_TheButtonOpensTheKeyboard_TypingSetsAndShowsTheConnectString()
     {
         using var rig = new PodRig();
         var label = new GameObject("IP").AddComponent<TextMeshPro>();
         label.gameObject.AddComponent<PodSetIPToPlayerPrefs>();
-        EditButton(false);
+        UseEditButton(false);
         Play.Frames(1);
         CVROverlay overlay = SteamVR.instance.overlay;
         Assert.True(overlay.keyboardShowing);
         Assert.Equal("10.0.0", overlay.keyboardText);
         Assert.Equal("10.0.0", label.text);
-
         overlay.keyboardText = "10.0.0.7";
         Key("7");
         Assert.Equal("10.0.0.7", DebugConnectToIP.ConnectString);
@@ -157,15 +138,14 @@ public class PodTests
     public void EditIP_MinimalKeyboard_AppendsWholeEvents_BackspaceDeletes_EscapeCloses()
     {
         using var rig = new PodRig();
-        EditButton(true);
+        UseEditButton(true);
         Key(".12:3237");
         Assert.Equal("10.0.0.12:3237", DebugConnectToIP.ConnectString);
         Key("\b");
         Key("\b");
-        Assert.Equal("10.0.0.12:32", DebugConnectToIP.ConnectString);
         Key("\x1b");
-        Assert.False(SteamVR.instance.overlay.keyboardShowing);
         Assert.Equal("10.0.0.12:32", DebugConnectToIP.ConnectString);
+        Assert.False(SteamVR.instance.overlay.keyboardShowing);
         SteamVR_Events.System(EVREventType.VREvent_KeyboardClosed).Send(default(VREvent_t));
     }
 
@@ -194,11 +174,7 @@ public class PodTests
         rig.Head.transform.localRotation = Quaternion.Euler(0, 30, 0);
         Transform spawn = new GameObject("Spawn").transform;
         spawn.SetPositionAndRotation(new Vector3(3, 0, -4), Quaternion.Euler(0, 90, 0));
-        var go = new GameObject("Spawner");
-        go.SetActive(false);
-        var spawner = go.AddComponent<PodSpawnPlayer>();
-        spawner.SpawnPosition = spawn;
-        go.SetActive(true);
+        var spawner = PodRig.Add<PodSpawnPlayer>(new GameObject("Spawner"), s => s.SpawnPosition = spawn);
         Play.Frames(1);
         Transform head = rig.Head.transform;
         Assert.Equal(3f, head.position.x, 3);

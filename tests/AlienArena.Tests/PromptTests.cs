@@ -4,6 +4,7 @@ using VRTK;
 using Xunit;
 using Buttons = VRTK.VRTK_ControllerTooltips.TooltipButtons;
 using Element = VRTK.SDK_BaseController.ControllerElements;
+using Tip = ControlPromptManager.Tip;
 
 public class PromptTests
 {
@@ -11,15 +12,14 @@ public class PromptTests
     {
         GameObject hand = rig.LeftGrab.gameObject;
         lights = hand.AddComponent<VRTK_ControllerHighlighter>();
-        tips = PodRig.Child(hand, "Tooltips", Vector3.zero).AddComponent<VRTK_ControllerTooltips>();
         var prompts = hand.AddComponent<ControlPromptManager>();
-        prompts.ControllerTooltips = tips;
-        if (pod) hand.AddComponent<PodControlPromptManager>().IsV3 = false;
+        prompts.ControllerTooltips = tips = PodRig.Child(hand, "Tooltips", Vector3.zero).AddComponent<VRTK_ControllerTooltips>();
+        if (pod) hand.AddComponent<PodControlPromptManager>();
         Play.Frames(1);
         return prompts;
     }
 
-    static void Press(VRTK_ControllerEvents events, string evt) { PodRig.Raise(events, evt, events, new ControllerInteractionEventArgs()); }
+    static void Button(PodRig rig, string evt) { PodRig.Raise(rig.LeftGrab.controllerEvents, evt, null, new ControllerInteractionEventArgs()); }
 
     [Fact]
     public void MenuButton_HeldShowsThePodTips_ReleasedHidesThem()
@@ -28,15 +28,14 @@ public class PromptTests
         ControlPromptManager prompts = Prompts(rig, true, out var tips, out var lights);
         int hidden = 0;
         prompts.OnTipsInvisible += () => hidden++;
-        Press(rig.LeftGrab.controllerEvents, "ButtonTwoPressed");
+        Button(rig, "ButtonTwoPressed");
         Assert.True(prompts.TipsOn);
         Assert.Equal(new[] { Buttons.GripTooltip, Buttons.TouchpadTooltip, Buttons.ButtonTwoTooltip }, tips.shown.OrderBy(b => b));
         Assert.Equal(new[] { "Toggle Tooltips", "Grab", "Teleport", "" },
             new[] { Buttons.ButtonTwoTooltip, Buttons.GripTooltip, Buttons.TouchpadTooltip, Buttons.TriggerTooltip }.Select(b => tips.texts[b]));
         Assert.Equal(new[] { Element.GripLeft, Element.GripRight, Element.Touchpad, Element.ButtonTwo }, lights.highlighted.Keys.OrderBy(e => e));
         Assert.All(lights.highlighted.Values, c => Assert.Equal(Color.yellow, c));
-
-        Press(rig.LeftGrab.controllerEvents, "ButtonTwoReleased");
+        Button(rig, "ButtonTwoReleased");
         Assert.False(prompts.TipsOn);
         Assert.Empty(tips.shown);
         Assert.Empty(lights.highlighted);
@@ -52,7 +51,7 @@ public class PromptTests
         Prompts(rig, true, out var tips, out var lights);
         rig.LeftGrab.GetComponent<PodControlPromptManager>().IsV3 = v3;
         if (holding) PodRig.Grab(rig.LeftGrab, PodRig.Rock(Vector3.zero, 0.1f));
-        Press(rig.LeftGrab.controllerEvents, "ButtonTwoPressed");
+        Button(rig, "ButtonTwoPressed");
         Assert.Equal(trigger, tips.texts[Buttons.TriggerTooltip]);
         Assert.Equal(grip, tips.texts[Buttons.GripTooltip]);
         Assert.Equal(!v3, tips.shown.Contains(Buttons.GripTooltip));
@@ -61,29 +60,27 @@ public class PromptTests
     }
 
     [Fact]
-    public void Prompts_TimedTouchpadTip_TextsHighlights_HiddenController()
+    public void Prompts_TimedTouchpadTip_TipTextsAndHighlights_HiddenControllerHidesAll()
     {
         using var rig = new PodRig();
         ControlPromptManager prompts = Prompts(rig, false, out var tips, out var lights);
         prompts.DisplayTouchpadTip("Retract", 1f);
         Assert.Equal("Retract", tips.texts[Buttons.TouchpadTooltip]);
-        Assert.Contains(Buttons.TouchpadTooltip, tips.shown);
-        Assert.True(lights.highlighted.ContainsKey(Element.Touchpad));
+        Assert.Equal(new[] { Buttons.TouchpadTooltip }, tips.shown);
+        Assert.Equal(new[] { Element.Touchpad }, lights.highlighted.Keys);
         Engine.Frame(1.1f);
-        Assert.DoesNotContain(Buttons.TouchpadTooltip, tips.shown);
-        Assert.False(lights.highlighted.ContainsKey(Element.Touchpad));
-
-        prompts.Highlight(ControlPromptManager.Tip.Grip, Color.red);
-        Assert.Equal(Color.red, lights.highlighted[Element.GripRight]);
-        prompts.Unhighlight(ControlPromptManager.Tip.Grip);
+        Assert.Empty(tips.shown);
         Assert.Empty(lights.highlighted);
-
-        Press(rig.LeftGrab.controllerEvents, "ButtonTwoPressed");
-        prompts.ChangeTipText(ControlPromptManager.Tip.Menu, "");
+        prompts.Highlight(Tip.Grip, Color.red);
+        Assert.Equal(Color.red, lights.highlighted[Element.GripRight]);
+        prompts.Unhighlight(Tip.Grip);
+        Assert.Empty(lights.highlighted);
+        Button(rig, "ButtonTwoPressed");
+        prompts.ChangeTipText(Tip.Menu, "");
+        prompts.ChangeTipText(Tip.Trigger, "Fire");
         Assert.DoesNotContain(Buttons.ButtonTwoTooltip, tips.shown);
-        prompts.ChangeTipText(ControlPromptManager.Tip.Trigger, "Fire");
         Assert.Equal("Fire", tips.texts[Buttons.TriggerTooltip]);
-        Press(rig.LeftGrab.controllerEvents, "ControllerHidden");
+        Button(rig, "ControllerHidden");
         Assert.Empty(tips.shown);
         Assert.Empty(lights.highlighted);
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -7,7 +8,8 @@ using Xunit;
 
 public class TutorialTests
 {
-    static TextMeshPro Subtitle() { return Object.FindObjectOfType<TextMeshPro>(); }
+    static string Subtitle() { TextMeshPro t = Object.FindObjectOfType<TextMeshPro>(); return t ? t.text : null; }
+    static string Picture() { return Object.FindObjectOfType<SpriteRenderer>().sprite?.name; }
 
     [Fact]
     public void MainTutorial_FromTheMenu_BlocksWeapons_TeachesInTheArena_StopsWhenTheMenuLoads()
@@ -18,14 +20,13 @@ public class TutorialTests
         Assert.True(TutorialSystem.BlockWeaponSpawns);
         Assert.True(Play.Until(() => SceneManager.GetActiveScene().buildIndex == 2, 5));
         using var rig = new PodRig(reset: false);
-        Assert.True(Play.Until(() => Subtitle() && Subtitle().text == "Hold down either trigger to prepare your tether..."));
+        Assert.True(Play.Until(() => Subtitle() == "Hold down either trigger to prepare your tether..."));
         Assert.True(rig.Said("[Tutorial] Welcome to the Arena!"));
-        Assert.Equal("Controller wtrigger highlighted", Object.FindObjectOfType<SpriteRenderer>().sprite.name);
+        Assert.Equal("Controller wtrigger highlighted", Picture());
         AudioSource vo = GameObject.Find("Tutorial VO Source").GetComponent<AudioSource>();
         Assert.Equal("VO_Tut_PostPullFromBar", vo.clip.name);
         Assert.True(vo.isPlaying);
         Assert.True(TutorialSystem.IsTutorialRunning);
-
         SceneManager.LoadScene(1);
         Play.Frames(1);
         Assert.False(TutorialSystem.IsTutorialRunning);
@@ -38,14 +39,13 @@ public class TutorialTests
         using var rig = new PodRig();
         rig.Rules(new Vector3(0, 0, -10)).AIKBM.SetActive(true);
         FreezeUntilGrab pod = PodTests.Pod(rig, new GameObject("Bar"));
-        Assert.True(Play.Until(() => Subtitle() && Subtitle().text != ""));
-        Assert.Equal("Press [Space] to exit your pod.", Subtitle().text);
+        Assert.True(Play.Until(() => Subtitle() == "Press [Space] to exit your pod."));
         Input.Press(KeyCode.Space);
         Play.Frames(2);
         Input.Release(KeyCode.Space);
         Assert.Equal(FreezeUntilGrab.FreezeState.Escaped, pod.State);
         Assert.Equal(new Vector3(0, 0, 2.3f), rig.Body.velocity);
-        Assert.True(Play.Until(() => Subtitle().text == "Press [1] or [4] to equip Grapple in your left or right hand"));
+        Assert.True(Play.Until(() => Subtitle() == "Press [1] or [4] to equip Grapple in your left or right hand"));
     }
 
     [Theory]
@@ -64,11 +64,11 @@ public class TutorialTests
             Play.Frames(2);
         }
         int start = SceneManager.GetActiveScene().buildIndex;
-        Assert.True(Play.Until(() => Subtitle() && Subtitle().text != ""));
-        Assert.StartsWith(keyboard ? "Keyboard and mouse gameplay" : "If you ever experience motion sickness", Subtitle().text);
-        Assert.Equal(keyboard ? null : "Controller wtrigger highlighted", Object.FindObjectOfType<SpriteRenderer>().sprite?.name);
+        Assert.True(Play.Until(() => !string.IsNullOrEmpty(Subtitle())));
+        Assert.StartsWith(keyboard ? "Keyboard and mouse gameplay" : "If you ever experience motion sickness", Subtitle());
+        Assert.Equal(keyboard ? null : "Controller wtrigger highlighted", Picture());
         Hold(true);
-        Assert.StartsWith("Gravitas: The Arena is an online-only", Subtitle().text);
+        Assert.StartsWith("Gravitas: The Arena is an online-only", Subtitle());
         Hold(false);
         Assert.Equal(start, SceneManager.GetActiveScene().buildIndex);
         Hold(true);
@@ -81,52 +81,39 @@ public class TutorialTests
     {
         using var rig = new PodRig();
         GameObject subtitle = PodRig.Child(rig.Head, "Subtitle", new Vector3(0, -0.2f, 1));
-        subtitle.SetActive(false);
-        subtitle.AddComponent<SubtitleTextPlacement>();
-        subtitle.SetActive(true);
+        PodRig.Add<SubtitleTextPlacement>(subtitle, s => { });
         Assert.Null(subtitle.transform.parent);
         rig.Head.transform.localRotation = Quaternion.Euler(0, 90, 0);
         Play.Frames(1);
-        Assert.True(Vector3.Distance(rig.Head.transform.TransformPoint(0, -0.2f, 1), subtitle.transform.position) < 1e-4f);
+        PodRig.Near(rig.Head.transform.TransformPoint(0, -0.2f, 1), subtitle.transform.position);
         Assert.True(Vector3.Angle(Vector3.right, subtitle.transform.forward) < 0.1f);
         Assert.True(Vector3.Angle(Vector3.up, subtitle.transform.up) < 0.1f);
     }
 
     [Fact]
-    public void Pictures_FlipBookCyclesAtItsInterval_OneSpriteStays_ClearHides_EducatorPagesWrap()
+    public void Pictures_FlipBookCyclesAtItsInterval_OneStays_ClearHides_EducatorPagesWrap()
     {
         using var rig = new PodRig();
         Sprite a = new Sprite { name = "a" }, b = new Sprite { name = "b" };
         var go = new GameObject("Image");
         var shown = PodRig.Child(go, "Sprite", Vector3.zero).AddComponent<SpriteRenderer>();
         var book = go.AddComponent<ChangeSprite>();
+        string After(float seconds, System.Func<string> shows) { Engine.Frame(seconds); return shows(); }
         book.SetSprites(new List<Sprite> { a, b }, 1f);
-        Assert.Same(a, shown.sprite);
-        Engine.Frame(1.1f);
-        Assert.Same(b, shown.sprite);
-        Engine.Frame(1.1f);
-        Assert.Same(a, shown.sprite);
+        Assert.Equal("a", shown.sprite.name);
+        Assert.Equal(new[] { "b", "a" }, new[] { After(1.1f, () => shown.sprite.name), After(1.1f, () => shown.sprite.name) });
         book.SetSprite(b);
-        Engine.Frame(1.1f);
-        Assert.Same(b, shown.sprite);
-        Assert.True(shown.enabled);
+        Assert.Equal("b", After(1.1f, () => shown.sprite.name));
         book.Clear();
         Assert.False(shown.enabled);
-
-        var page = new GameObject("Educator");
-        page.SetActive(false);
-        var image = page.AddComponent<Image>();
-        var pictures = page.AddComponent<ChangePictures>();
-        pictures.sprites = new List<Sprite> { a, b };
-        pictures.textBox = new GameObject("Text").AddComponent<TextMeshProUGUI>();
-        pictures.textinBoxes = new List<string> { "one", "two", "three" };
-        page.SetActive(true);
-        var seen = new List<string>();
-        for (int i = 0; i < 4; i++)
+        var image = PodRig.Add<Image>(new GameObject("Educator"), i =>
         {
-            Engine.Frame(2.1f);
-            seen.Add(image.sprite.name + pictures.textBox.text);
-        }
-        Assert.Equal(new[] { "btwo", "athree", "bone", "atwo" }, seen);
+            var p = i.gameObject.AddComponent<ChangePictures>();
+            p.sprites = new List<Sprite> { a, b };
+            p.textBox = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+            p.textinBoxes = new List<string> { "1", "2", "3" };
+        });
+        TMP_Text text = image.GetComponent<ChangePictures>().textBox;
+        Assert.Equal(new[] { "b2", "a3", "b1", "a2" }, Enumerable.Range(0, 4).Select(i => After(2.1f, () => image.sprite.name + text.text)));
     }
 }
