@@ -48,6 +48,28 @@ public class TutorialTests
         Assert.True(Play.Until(() => Subtitle() == "Press [1] or [4] to equip Grapple in your left or right hand"));
     }
 
+    [Fact]
+    public void TutorialChecks_RockGrabs_Buttons_Speed_PlayerInArena()
+    {
+        using var rig = new PodRig();
+        var steps = new BaseTutorial();
+        PodRig.Grab(rig.LeftGrab, PodRig.Rock(Vector3.zero, 0.2f));
+        Assert.True(steps.IsAnyHandGrabbing);
+        Assert.False(steps.AreBothHandsGrabbing);
+        PodRig.Grab(rig.RightGrab, PodRig.Rock(Vector3.one, 0.2f));
+        Assert.True(steps.AreBothHandsGrabbing);
+        Assert.False(steps.IsEitherTouchpadPressed || steps.IsAnyHairTriggerHeld);
+        rig.RightGrab.controllerEvents.touchpadPressed = rig.RightGrab.controllerEvents.triggerHairlinePressed = true;
+        Assert.True(steps.IsEitherTouchpadPressed && steps.IsAnyHairTriggerHeld);
+        rig.Body.velocity = new Vector3(0, 2, 0);
+        Assert.True(steps.PlayerMovingFasterThan(1.9f));
+        Assert.False(steps.PlayerMovingFasterThan(2.1f));
+        Assert.False(steps.IsAGrappleEquipped);
+        Assert.False(steps.PlayerInArena);
+        PodRig.Add<VelocityInverter>(rig.ScriptPlayArea, s => { });
+        Assert.True(steps.PlayerInArena);
+    }
+
     [Theory]
     [InlineData(true, 3)]
     [InlineData(false, 1)]
