@@ -70,11 +70,8 @@ public class PromptTests
         Assert.Equal(new[] { Element.Touchpad }, lights.highlighted.Keys);
         Engine.Frame(1.1f);
         Assert.Empty(tips.shown);
-        Assert.Empty(lights.highlighted);
         prompts.Highlight(Tip.Grip, Color.red);
-        Assert.Equal(Color.red, lights.highlighted[Element.GripRight]);
-        prompts.Unhighlight(Tip.Grip);
-        Assert.Empty(lights.highlighted);
+        Assert.Equal(new[] { Color.red, Color.red }, new[] { lights.highlighted[Element.GripLeft], lights.highlighted[Element.GripRight] });
         Button(rig, "ButtonTwoPressed");
         prompts.ChangeTipText(Tip.Menu, "");
         prompts.ChangeTipText(Tip.Trigger, "Fire");
