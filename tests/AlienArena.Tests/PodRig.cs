@@ -25,8 +25,6 @@ sealed class PodRig : IDisposable
         if (reset) Engine.Reset();
         Debug.LogWritten += Write;
         NetworkController.Create();
-        new GameObject("Clock").AddComponent<NetworkTimeControllerComponent>();
-        NetworkTimeControllerComponent.SetupLocal(0);
         PlayArea = new GameObject("[CameraRig]");
         VRTK_BodyPhysics.bodyRigidbody = Body = PlayArea.AddComponent<Rigidbody>();
         Body.useGravity = false;
