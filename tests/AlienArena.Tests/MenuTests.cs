@@ -57,13 +57,13 @@ static class MenuScene
     {
         foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
         {
-            if (f.GetValue(c) != null) continue;
             if (f.FieldType == typeof(List<GameObject>))
             {
                 var list = new List<GameObject>();
                 for (int i = 0; i < 4; i++) list.Add(Child(c.transform, f.Name + i, typeof(GameObject)).gameObject);
                 f.SetValue(c, list);
             }
+            else if (f.GetValue(c) != null) continue;
             else if (f.FieldType == typeof(GameObject) || f.FieldType == typeof(Transform))
             {
                 Component t = Child(c.transform, f.Name, typeof(GameObject));
@@ -277,9 +277,11 @@ public class MenuTests : IDisposable
     static ServerListItem Row(ShitUI ui)
     {
         Assert.True(Play.Until(() => ui.JoinServer.ServerListRoot.childCount > 0));
-        Assert.Equal(1, ui.JoinServer.ServerListRoot.childCount);
         Assert.False(ui.JoinServer.LoadingUI.activeSelf);
-        return ui.JoinServer.ServerListRoot.GetChild(0).GetComponent<ServerListItem>();
+        // One row a listed server (other tests on this machine may list theirs too)
+        ServerListItem[] rows = ui.JoinServer.ServerListRoot.GetComponentsInChildren<ServerListItem>();
+        Assert.Equal(MasterServer.GetServerListBlocking().Select(s => s.Name).OrderBy(n => n), rows.Select(r => r.Text.text).OrderBy(n => n));
+        return rows.Single(r => r.Text.text == "Their Arena");
     }
 
     [Fact]
@@ -291,7 +293,6 @@ public class MenuTests : IDisposable
         ShitUI ui = MenuScene.Started();
         ui.BaseMenu.JoinClick();
         ServerListItem row = Row(ui);
-        Assert.Equal("Their Arena", row.Text.text);
 
         row.Connect();
         Assert.True(ui.ConnectingOverlay.gameObject.activeSelf);
@@ -349,5 +350,43 @@ public class MenuTests : IDisposable
         Assert.Equal("ButtonHover,ButtonHover,ButtonClick", played());
         go.SetActive(false);
         Assert.Empty(trigger.triggers);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Boot_TwoPagesOfAdvice_ThenTheMenuScene(bool keyboard)
+    {
+        Play.Start();
+        new GameObject("[VRTK_SDKManager]", typeof(VRTK.VRTK_SDKManager));
+        new GameObject("Camera", typeof(Camera)) { tag = "MainCamera" };
+        var hand = new GameObject("Controller").AddComponent<VRTK.VRTK_ControllerEvents>();
+        if (keyboard)
+        {
+            var kbm = new GameObject("AIKBM");
+            kbm.SetActive(false);
+            kbm.AddComponent<VRTK.ArenaInputKBM>().pauseMenu = new GameObject("Pause");
+            kbm.GetComponent<VRTK.ArenaInputKBM>().neck = kbm.transform;
+            kbm.SetActive(true);
+        }
+        Action<bool> press = down =>
+        {
+            if (!keyboard) hand.triggerHairlinePressed = down;
+            else if (down) Input.Press(KeyCode.Space);
+            else Input.Release(KeyCode.Space);
+        };
+        new GameObject("Boot", typeof(LoadSceneController));
+        Play.Frames(2);
+        TMP_Text subtitle = UnityEngine.Object.FindObjectOfType<TextMeshPro>();
+        Assert.Contains(keyboard ? "Press Spacebar to continue" : "squeeze the trigger to continue", subtitle.text);
+
+        press(true);
+        Play.Frames(2);
+        Assert.StartsWith("Gravitas: The Arena", subtitle.text);
+        press(false);
+        Play.Frames(2);
+        press(true);
+        Assert.True(Play.Until(() => MenuScene.InScene(keyboard ? SceneList.ShitUI : SceneList.PodScene), 2));
+        press(false);
     }
 }
