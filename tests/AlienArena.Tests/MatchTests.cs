@@ -115,6 +115,8 @@ public class MatchTests : IDisposable
     public void Match_AWinFadesToTheMainMenu_WherePodVictoryTextAndPostGameShowIt()
     {
         Play.Start();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(SceneList.ArenaScene);
+        Play.Frames(1);
         NetworkController.Create();
         var killable = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/CharacterRenderer")).GetComponent<WinConditionKillable>();
         float now = NetworkTime.timeSinceLevelLoad;
