@@ -15,6 +15,7 @@ public class LocomotionTests
         GameObject hit = null;
         PodRig.Add<RockCollisionHandler>(rig.ScriptPlayArea, h => h.OnRockCollision += g => hit = g);
         GameObject rock = PodRig.Rock(new Vector3(0, 0.8f, 3), 1f);
+        Assert.True(rig.Ticked(2));
         rig.Body.velocity = new Vector3(0.5f, 0, 5);
         Assert.True(Play.Until(() => hit));
         Assert.Same(rock, hit);

@@ -66,7 +66,7 @@ public class MasterServerTests : IDisposable
         Assert.True(other.WaitFor("[Button] Remote Arena"), other.Output);
         other.Send("click Remote Arena");
         Assert.True(other.WaitFor("status changed: Connected"), other.Output + master.Output);
-        Assert.Contains("Introducing", master.Output);
+        Assert.True(master.WaitFor("Introducing"), master.Output);
         Assert.True(Play.Until(() => Net.Peer.ConnectionsCount == 1));
     }
 

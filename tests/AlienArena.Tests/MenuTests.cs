@@ -299,7 +299,7 @@ public class MenuTests : IDisposable
         Assert.True(Play.Until(() => ui.IsCurrentMode(ui.ConnectedMenu)));
         Assert.False(ui.ConnectingOverlay.gameObject.activeSelf);
         Assert.Equal("[Challenging] Their Arena", ui.ConnectedMenu.TitleText.text);
-        Assert.Contains("Introducing", master.Output);
+        Assert.True(master.WaitFor("Introducing"), master.Output);
     }
 
     [Fact]
