@@ -116,7 +116,7 @@ sealed class GameProcess : IDisposable
     public void Dispose()
     {
         try { Send("quit"); process.WaitForExit(3000); } catch (Exception) { }
-        if (!process.HasExited) process.Kill(true);
+        if (!process.HasExited) { process.Kill(true); process.WaitForExit(3000); }
         File.Delete(prefs);
     }
 }
