@@ -47,17 +47,18 @@ namespace UnityEngine
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
-                foreach (MonoBehaviour mb in Live()) Send(mb, "FixedUpdate");
+                foreach (MonoBehaviour mb in Live()) if (mb.started) Send(mb, "FixedUpdate");
                 if (Physics.autoSimulation) AutoSimulate?.Invoke(Time.fixedDeltaTime);
             }
             foreach (MonoBehaviour mb in Live()) if (!mb.started) { mb.started = true; Send(mb, "Start"); }
-            foreach (MonoBehaviour mb in Live()) Send(mb, "Update");
+            // A behaviour made during this frame's Starts or Updates gets its Start (and first Update) next frame, as in Unity
+            foreach (MonoBehaviour mb in Live()) if (mb.started) Send(mb, "Update");
             foreach (MonoBehaviour mb in AllBehaviours().Where(b => b && b.gameObject.activeInHierarchy))
             {
                 RunInvokes(mb);
                 foreach (Coroutine c in mb.coroutines.ToArray()) c.Step();
             }
-            foreach (MonoBehaviour mb in Live()) Send(mb, "LateUpdate");
+            foreach (MonoBehaviour mb in Live()) if (mb.started) Send(mb, "LateUpdate");
             GUIPass?.Invoke(Live().ToList());
             EndOfFrame();
             FrameEnded?.Invoke();
