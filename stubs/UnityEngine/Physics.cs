@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's physics: Rigidbody (velocity, forces by ForceMode and mass, gravity),
-// sphere, box and capsule colliders, Raycast and OverlapSphere answered geometrically against enabled
+// sphere, box and capsule colliders, Raycast, OverlapSphere and SphereCastNonAlloc answered geometrically against enabled
 // colliders; Physics.Simulate moves non-kinematic rigidbodies by their velocity, with no collision response.
 using System;
 using System.Collections.Generic;
@@ -282,8 +282,30 @@ namespace UnityEngine
             Array.Copy(all, results, n);
             return n;
         }
-        // The sweeps and penetration queries report no hit.
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
+        // A sphere swept along the ray, marched against each collider's closest point (the colliders are convex). As in
+        // Unity, a collider the sphere overlaps at the start is reported at distance 0, with a zero point and the normal against the sweep.
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = direction.normalized;
+            int n = 0;
+            foreach (Collider c in Colliders(layerMask, q))
+            {
+                float t = 0f;
+                for (int i = 0; i < 256 && t <= maxDistance && n < results.Length; i++)
+                {
+                    Vector3 p = origin + d * t, s = c.Closest(p);
+                    float gap = (p - s).magnitude - radius;
+                    if (gap < 1E-4f)
+                    {
+                        results[n++] = t == 0f ? new RaycastHit { normal = -d, collider = c } : new RaycastHit { point = s, normal = (p - s).normalized, distance = t, collider = c };
+                        break;
+                    }
+                    t += gap;
+                }
+            }
+            return n;
+        }
+        // The other sweeps and the penetration query report no hit.
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = new RaycastHit(); return false; }
         public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = new RaycastHit(); return false; }
         public static bool ComputePenetration(Collider a, Vector3 pa, Quaternion ra, Collider b, Vector3 pb, Quaternion rb, out Vector3 direction, out float distance) { direction = Vector3.zero; distance = 0f; return false; }
