@@ -39,7 +39,7 @@ namespace Weapons
 
 		public void MorphWeaponFromTo(BaseWeapon weapon1, BaseWeapon weapon2, float duration)
 		{
-			if(_MorphRoutine != null) {
+			if(_Morphing) {
 				StartCoroutine(WaitToFinishMorphThenMorph(weapon1, weapon2, duration));
 			}
 			else {
@@ -49,7 +49,7 @@ namespace Weapons
 
 		private IEnumerator WaitToFinishMorphThenMorph(BaseWeapon weapon1, BaseWeapon weapon2, float duration)
 		{
-			while(_MorphRoutine != null) {
+			while(_Morphing) {
 				yield return null;
 			}
 			_MorphRoutine = StartCoroutine(Morph(weapon1, weapon2, duration));
