@@ -314,9 +314,11 @@ namespace UnityEngine
     {
         readonly float seconds;
         float until;
+        int frame;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-        internal override void Begin() { until = Time.time + seconds; }
-        internal override bool keepWaiting { get { return Time.time < until; } }
+        internal override void Begin() { until = Time.time + seconds; frame = Time.frameCount; }
+        // As in Unity the routine resumes in a later frame, however short the wait
+        internal override bool keepWaiting { get { return Time.frameCount == frame || Time.time < until; } }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
