@@ -214,6 +214,7 @@ namespace UnityEngine
 
         internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
+            if (original is Material material) return new Material(material) { name = material.name + "(Clone)" };
             if (original is ScriptableObject so)
             {
                 var copy = (ScriptableObject)Activator.CreateInstance(so.GetType(), true);
