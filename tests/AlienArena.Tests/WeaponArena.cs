@@ -118,9 +118,9 @@ sealed class WeaponArena : IDisposable
         c.AddComponent<VRTK_InteractGrab>().controllerEvents = c.GetComponent<VRTK_ControllerEvents>();
         c.AddComponent<VRTK_ControllerHighlighter>();
         c.AddComponent<ControlPromptManager>().ControllerTooltips = c.AddComponent<VRTK_ControllerTooltips>();
-        c.AddComponent<VRTK_UIPointer>();
-        c.AddComponent<VRTK_StraightPointerRenderer>();
-        c.AddComponent<VRTK_Pointer>();
+        c.AddComponent<VRTK_UIPointer>().enabled = false;
+        c.AddComponent<VRTK_StraightPointerRenderer>().enabled = false;
+        c.AddComponent<VRTK_Pointer>().enabled = false;
         var vr = c.AddComponent<WeaponControllerInputVR>();
         vr.Hand = hand;
         vr.MorphingMenu = Inactive("MorphingMenu");
@@ -224,6 +224,12 @@ sealed class WeaponArena : IDisposable
     public static Transform Named(string name)
     {
         return UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+    }
+
+    /// <summary>Whether a pooled SoundManager source plays the clip now (a sound lives until the frame after it starts: the clips are blank).</summary>
+    public static bool Sounding(string clip)
+    {
+        return UnityEngine.Object.FindObjectsOfType<SoundManagerSpawnedAudioSource>().Any(s => s.Source.clip && s.Source.clip.name == clip);
     }
 
     public static bool Shown(Weapons.BaseWeapon weapon)
