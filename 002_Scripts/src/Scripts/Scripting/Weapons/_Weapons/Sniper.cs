@@ -94,7 +94,7 @@ namespace Weapons
 
                 NextShootTime = Networking.NetworkTime.timeSinceLevelLoad + ShotDelay;
             }
-            SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/Sniper/shot01", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), networked: true);
+            SoundManager.PlaySpatialSound(Model.Muzzle.transform.position, "Sounds/Weapons/Sniper/shot01", group: SoundManager.GetMixerGroup("Master/WeaponSounds"), networked: HasFireAuthority);
         }
 
         public void OnHit(RaycastHit hitInfo, WeaponShootArgs args)
