@@ -186,26 +186,62 @@ sealed class WeaponArena : IDisposable
         return health;
     }
 
-    /// <summary>Runs frames until at least count object RPCs that from sent have reached the client, and runs each on to
-    /// (the remote copy answering to the sender's id) as the other peer's ClientDataHandler would; gives their count.</summary>
+    /// <summary>What has reached the client: static RPC names and "spawn " + the spawned prefab's path.</summary>
+    public readonly List<string> Crossed = new List<string>();
+    NetworkedComponent from, to;
+    int delivered;
+
+    // Reads what reached the client; the object RPCs that from sent run on to (the remote copy answering to from's id), as the other peer's ClientDataHandler would run them
+    void Pump()
+    {
+        NetIncomingMessage m;
+        while ((m = tap.ReadMessage()) != null)
+        {
+            if (m.MessageType != NetIncomingMessageType.Data) continue;
+            switch ((NetworkPacketType)m.ReadByte())
+            {
+                case NetworkPacketType.StaticRPC:
+                    Crossed.Add(m.ReadCachedString());
+                    break;
+                case NetworkPacketType.SpawnObject:
+                    m.ReadSceneIndex();
+                    Crossed.Add("spawn " + m.ReadCachedString());
+                    break;
+                case NetworkPacketType.ObjectRPC:
+                    int id = m.ReadNetworkIdValue();
+                    Type type = m.ReadType();
+                    if (from == null || id != from.NetID.ID || type != from.GetType()) break;
+                    RPCSystem.ExecuteObjectRPC(to.NetID.ID, type, m);
+                    delivered++;
+                    break;
+            }
+        }
+    }
+
+    /// <summary>Runs frames until count object RPCs that from sent have run on to since the last call; gives how many ran.</summary>
     public int Deliver(NetworkedComponent from, NetworkedComponent to, int count = 1)
     {
-        int n = 0;
-        Play.Until(() =>
-        {
-            NetIncomingMessage m;
-            while ((m = tap.ReadMessage()) != null)
-            {
-                if (m.MessageType != NetIncomingMessageType.Data || m.ReadByte() != (byte)NetworkPacketType.ObjectRPC) continue;
-                int id = m.ReadNetworkIdValue();
-                Type type = m.ReadType();
-                if (id != from.NetID.ID || type != from.GetType()) continue;
-                RPCSystem.ExecuteObjectRPC(to.NetID.ID, type, m);
-                n++;
-            }
-            return n >= count;
-        }, 5);
+        if (this.from != from || this.to != to) delivered = 0;
+        this.from = from;
+        this.to = to;
+        Play.Until(() => { Pump(); return delivered >= count; }, 5);
+        int n = delivered;
+        delivered = 0;
         return n;
+    }
+
+    /// <summary>Runs frames until what has crossed to the client holds name times times.</summary>
+    public bool Crosses(string name, int times = 1, double seconds = 5)
+    {
+        return Play.Until(() => { Pump(); return Crossed.Count(c => c == name) >= times; }, seconds);
+    }
+
+    /// <summary>Waits for the hand's weapons and its first selection (slot 0, the grapple), then selects the slot and waits out the morph.</summary>
+    public static void Arm(WeaponController hand, int slot)
+    {
+        Assert.True(Play.Until(() => hand.Weapons != null && !hand.IsMorphing && Shown(hand.Weapons[0]), 3));
+        hand.SelectedIndex = slot;
+        Assert.True(Play.Until(() => !hand.IsMorphing, 3));
     }
 
     /// <summary>Raises an event of a stand-in component as its device would.</summary>
