@@ -23,9 +23,9 @@ sealed class WeaponArena : IDisposable
     public readonly Rigidbody Body;
     public readonly WeaponController Left, Right;
     public readonly List<string> Log = new List<string>();
-    readonly NetClient tap;
+    readonly NetPeer tap;
 
-    public WeaponArena(bool kbm = false, bool wire = false, string[] left = null, string[] right = null)
+    public WeaponArena(bool kbm = false, bool wire = false, string[] left = null, string[] right = null, bool client = false)
     {
         Play.Start();
         Engine.Reset();
@@ -40,13 +40,23 @@ sealed class WeaponArena : IDisposable
         NetworkTimeControllerComponent.SetupLocal(0);
         Debug.LogWritten += Logged;
         Prefabs();
-        if (wire)
+        if (wire && !client)
         {
             NetworkManager.Instance.StartServer(0);
             tap = new NetClient(new NetPeerConfiguration(NetworkManager.AppName));
             tap.Start();
-            tap.Connect("127.0.0.1", NetworkManager.Instance.Peer.Port);
+            ((NetClient)tap).Connect("127.0.0.1", NetworkManager.Instance.Peer.Port);
             Assert.True(Play.Until(() => NetworkManager.Instance.Peer.ConnectionsCount == 1));
+        }
+        if (wire && client)
+        {
+            var config = new NetPeerConfiguration(NetworkManager.AppName);
+            config.EnableMessageType(NetIncomingMessageType.ConnectionApproval);
+            tap = new NetServer(config);
+            tap.Start();
+            NetworkManager.Instance.InitializeClient();
+            NetworkManager.Instance.ConnectToServer("127.0.0.1", tap.Port);
+            Assert.True(Play.Until(() => { Pump(); return NetworkManager.Instance.PhysicsInit; }));
         }
 
         PlayArea = new GameObject("PlayArea");
@@ -197,6 +207,12 @@ sealed class WeaponArena : IDisposable
         NetIncomingMessage m;
         while ((m = tap.ReadMessage()) != null)
         {
+            if (m.MessageType == NetIncomingMessageType.ConnectionApproval)
+            {
+                NetOutgoingMessage hail = tap.CreateMessage();
+                hail.Write(NetworkTimeControllerComponent._levelLoadTime);
+                m.SenderConnection.Approve(hail);
+            }
             if (m.MessageType != NetIncomingMessageType.Data) continue;
             switch ((NetworkPacketType)m.ReadByte())
             {
@@ -297,9 +313,12 @@ sealed class WeaponArena : IDisposable
         }
         var grenade = Resources.Load<GameObject>("Prefabs/Weapons/Projectiles/GravityGrenade").GetComponent<GravityGrenade>();
         grenade.radius = 6;
-        grenade.pullStrength = 40;
+        grenade.pullStrength = 1000;
         grenade.radiusScaleMultiplier = 2;
+        grenade.GetComponent<Rigidbody>().useGravity = false;
         Resources.Load<GameObject>("Prefabs/Arena/GrappleRenderer").GetComponent<GrappleRenderer>().RadiusCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+        foreach (string model in new[] { "GrenadeThrowerModel", "SnitchThrowerModel" })
+            Resources.Load<GameObject>("Prefabs/Weapons/" + model).GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
         GameObject snitch = Resources.Load<GameObject>("Prefabs/Weapons/Projectiles/Snitch");
         snitch.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { -0.05f * Vector3.one, 0.05f * Vector3.one } };
         snitch.layer = 9;

@@ -1,0 +1,105 @@
+using System.Linq;
+using Networking;
+using UnityEngine;
+using Weapons;
+using Xunit;
+
+/// <summary>The weapons that throw: the gravity grenade (job 5) and the snitch (job 6).</summary>
+public class WeaponThrowTests
+{
+    static GameObject Ball(Vector3 at, int remoteId = 0)
+    {
+        var ball = new GameObject("Ball");
+        ball.SetActive(false);
+        ball.transform.position = at;
+        if (remoteId > 0)
+        {
+            NetworkId id = ball.AddComponent<NetworkId>();
+            id.ID = remoteId;
+            id.ClientInit();
+        }
+        ball.AddComponent<SphereCollider>().radius = 0.2f;
+        ball.AddComponent<Rigidbody>().useGravity = false;
+        ball.SetActive(true);
+        return ball;
+    }
+
+    [Fact]
+    public void GrenadePrimesInHandIsThrownCoolsDownAndImplodesPullingNearbyBodies()
+    {
+        using (var arena = new WeaponArena(kbm: true, left: new[] { "WEAP_GRENADE" }))
+        {
+            WeaponController hand = arena.Left;
+            WeaponArena.Arm(hand, 1);
+            var thrower = (GrenadeThrower)hand.ActiveWeapon;
+            WeaponModel model = thrower.Model;
+            GameObject inHand = model.Muzzle.GetChild(0).gameObject;
+            Renderer glow = model.GetComponent<Renderer>();
+
+            // Priming: the thrower opens, the grenade grows in the hand, the held sound plays
+            hand.FireActiveWeapon();
+            Assert.True(model.GetComponent<Animator>().GetBool("Open"));
+            Assert.True(inHand.activeSelf);
+            Assert.True(WeaponArena.Sounding("gravgrenadeheld"));
+            Assert.True(Play.Until(() => inHand.transform.localScale == Vector3.one, 2));
+
+            // The throw: along where the player looks (6 m/s on keyboard), from the muzzle; the thrower closes
+            hand.ReleaseFireActiveWeapon();
+            GravityGrenade grenade = Object.FindObjectOfType<GravityGrenade>();
+            Rigidbody rb = grenade.GetComponent<Rigidbody>();
+            Assert.Equal(new Vector3(0, 0, 6), rb.velocity);
+            Assert.Equal(model.Muzzle.position, grenade.transform.position);
+            Assert.False(inHand.activeSelf);
+            Assert.False(model.GetComponent<Animator>().GetBool("Open"));
+            Assert.True(WeaponArena.Sounding("gravgrenadethrow"));
+            rb.velocity = Vector3.zero;
+            Vector3 at = grenade.transform.position;
+            GameObject ball = Ball(at + new Vector3(3, 0, 0)), remote = Ball(at + new Vector3(-3, 0, 0), 9001), outside = Ball(at + new Vector3(0, 7, 0));
+
+            // The cooldown: no new grenade for 3 s, the glow dims to black
+            Play.Frames(2);
+            Assert.False(thrower.CanFire());
+            Assert.InRange(glow.material.GetColor("_EmissionColor").b, 0, 0.1f);
+
+            // Two seconds after the throw it implodes in place, hidden; at 3 s the thrower is ready again; for 4 s the implosion
+            // pulls the bodies within its radius that this peer owns or nobody does
+            Assert.True(Play.Until(() => !grenade.GetComponent<Collider>().enabled, 3));
+            Assert.True(rb.isKinematic);
+            Assert.False(grenade.GetComponent<Renderer>().enabled);
+            Assert.Equal(2 * Vector3.one, WeaponArena.Named("PS_GravityGrenade(Clone)").localScale);
+            Assert.True(Play.Until(() => WeaponArena.Sounding("WeaponReady"), 2));
+            Assert.True(thrower.CanFire());
+            Assert.Equal(Color.blue, glow.material.GetColor("_EmissionColor"));
+            Assert.True(Play.Until(() => ball.GetComponent<Rigidbody>().velocity.x < -0.1f, 3));
+            Assert.Equal(0, ball.GetComponent<Rigidbody>().velocity.y, 3);
+            Assert.Equal(Vector3.zero, remote.GetComponent<Rigidbody>().velocity);
+            Assert.Equal(Vector3.zero, outside.GetComponent<Rigidbody>().velocity);
+            Assert.True(Play.Until(() => !grenade, 4));
+        }
+    }
+
+    [Fact]
+    public void GrenadeFromAClientIsSpawnedByTheServersCopyOfTheHand()
+    {
+        using (var arena = new WeaponArena(wire: true, client: true, left: new[] { "WEAP_GRENADE" }))
+        {
+            WeaponController hand = arena.Left, serverCopy = WeaponArena.Copy(9000);
+            Assert.Equal(1, arena.Deliver(hand, serverCopy));
+            WeaponArena.Arm(hand, 1);
+            Assert.Equal(2, arena.Deliver(hand, serverCopy, 2));
+            Assert.True(Play.Until(() => !serverCopy.IsMorphing, 3));
+            arena.Body.velocity = new Vector3(1, 0, 0);
+            hand.FireActiveWeapon();
+            hand.ReleaseFireActiveWeapon();
+            Vector3 muzzle = hand.ActiveWeapon.Model.Muzzle.position;
+            // The client spawns nothing itself: it asks, and the server's copy spawns the grenade with the client's throw
+            Assert.False(Object.FindObjectOfType<GravityGrenade>());
+            Assert.Equal(3, arena.Deliver(hand, serverCopy, 3));
+            GravityGrenade grenade = Object.FindObjectOfType<GravityGrenade>();
+            Assert.Equal(new Vector3(1, 0, 0), grenade.GetComponent<Rigidbody>().velocity);
+            Assert.Equal(muzzle, grenade.transform.position);
+            Assert.True(arena.Crosses("spawn Prefabs/Weapons/Projectiles/GravityGrenade"));
+            Assert.Single(Object.FindObjectsOfType<GravityGrenade>());
+        }
+    }
+}
