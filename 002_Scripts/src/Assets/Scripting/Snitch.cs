@@ -15,6 +15,7 @@ public class Snitch : NetworkedComponent
     private bool goingForward;
     private bool activated;
     private bool isFirstTick;
+    private Coroutine shrinkRoutine;
     public float ExplosionRadius = 8;
     private List<GameObject> alreadyHitList;
 
@@ -110,9 +111,9 @@ public class Snitch : NetworkedComponent
             else
             {
                 var diff = thrower.Model.AimRoot.position - transform.position;
-                if (diff.sqrMagnitude < 64)
+                if (diff.sqrMagnitude < 64 && shrinkRoutine == null)
                 {
-                    StartCoroutine(ShrinkSpine());
+                    shrinkRoutine = StartCoroutine(ShrinkSpine());
                 }
                 move = Vector3.ClampMagnitude(velocity * Vector3.Distance(target, transform.position), turnSpeed) + diff.normalized * speed * returnSpeedMultiplier;
             }
