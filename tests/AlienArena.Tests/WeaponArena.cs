@@ -319,6 +319,7 @@ sealed class WeaponArena : IDisposable
         Resources.Load<GameObject>("Prefabs/Arena/GrappleRenderer").GetComponent<GrappleRenderer>().RadiusCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
         foreach (string model in new[] { "GrenadeThrowerModel", "SnitchThrowerModel" })
             Resources.Load<GameObject>("Prefabs/Weapons/" + model).GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
+        Resources.Load<GameObject>("Prefabs/Weapons/SnitchThrowerModel").transform.Find("Muzzle").localPosition = new Vector3(0, 0, 0.1f);
         GameObject snitch = Resources.Load<GameObject>("Prefabs/Weapons/Projectiles/Snitch");
         snitch.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { -0.05f * Vector3.one, 0.05f * Vector3.one } };
         snitch.layer = 9;

@@ -102,4 +102,58 @@ public class WeaponThrowTests
             Assert.Single(Object.FindObjectsOfType<GravityGrenade>());
         }
     }
+
+    [Fact]
+    public void SnitchFliesOutTurnsBackAfterTenMetresComesBackOnASecondFireAndHitsEveryHealthWithinEightMetres()
+    {
+        using (var arena = new WeaponArena(left: new[] { "WEAP_SNITCH" }))
+        {
+            WeaponController hand = arena.Left;
+            WeaponArena.Arm(hand, 1);
+            var thrower = (SnitchThrower)hand.ActiveWeapon;
+            Renderer glow = thrower.Model.GetComponent<Renderer>();
+            Vector3 muzzle = thrower.GetMuzzlePos();
+
+            // Launch: the snitch leaves the muzzle along the aim, the thrower's glow drains; no switching while it is out
+            hand.FireActiveWeapon();
+            Snitch snitch = thrower.snitch;
+            Assert.False(thrower.inHand);
+            Assert.False(thrower.AllowWeaponSwitch());
+            Assert.True(WeaponArena.Sounding("Launch"));
+            Assert.NotNull(WeaponArena.Named("PS_SnitchCannon_Shot(Clone)"));
+            Assert.True(Play.Until(() => glow.material.GetColor("_EmissionColor") == Color.black, 1));
+            // Out to 10 m, then back, its spine shrinking within the last 8 m, into the hand: 1.5 s to recharge the glow
+            float farthest = 0, smallest = 1;
+            Assert.True(Play.Until(() =>
+            {
+                if (!snitch) return true;
+                farthest = Mathf.Max(farthest, (snitch.transform.position - muzzle).z);
+                if (farthest > 9) smallest = Mathf.Min(smallest, snitch.Spine.localScale.x);
+                return false;
+            }, 6));
+            Assert.InRange(farthest, 10, 10.5f);
+            Assert.InRange(smallest, 0, 0.1f);
+            Assert.True(thrower.inHand);
+            Assert.False(thrower.CanFire());
+            Assert.True(Play.Until(() => glow.material.GetColor("_EmissionColor") == Color.blue && thrower.CanFire(), 2));
+
+            // A second fire calls it back at once
+            hand.FireActiveWeapon();
+            snitch = thrower.snitch;
+            Play.Frames(10);
+            hand.FireActiveWeapon();
+            Assert.True(Play.Until(() => !snitch, 1));
+            Assert.True(Play.Until(() => thrower.CanFire(), 2));
+
+            // A hit: 20 to each Health within 8 m of it, the explosion, and back to the hand
+            Health hit = WeaponArena.Target(new Vector3(-0.3f, 1.2f, 3)), near = WeaponArena.Target(new Vector3(-0.3f, 1.2f, 8)),
+                far = WeaponArena.Target(new Vector3(-0.3f, 1.2f, 12));
+            hand.FireActiveWeapon();
+            snitch = thrower.snitch;
+            Assert.True(Play.Until(() => !snitch, 2));
+            Assert.Equal(new[] { 80f, 80f, 100f }, new[] { hit.HP, near.HP, far.HP });
+            Assert.NotNull(WeaponArena.Named("PS_SnitchExplosion(Clone)"));
+            Assert.True(thrower.inHand);
+        }
+    }
 }
