@@ -139,7 +139,7 @@ public class GrappleRenderer : NetworkedComponent
             _RenderEndpoint = Vector3.Lerp(_RenderEndpoint, Endpoint.Value, Time.deltaTime * LerpSpeed);
 
             DeclipRenderer(transform.position, _RenderEndpoint);
-            AudioTrans.position = Renderer.GetPosition(0) + Renderer.GetPosition(Renderer.PositionCount - 1);
+            AudioTrans.position = (Renderer.GetPosition(0) + Renderer.GetPosition(Renderer.PositionCount - 1)) / 2;
         }
         // Host (client or server) should always be authoritative and use the immediate value
         else
