@@ -31,6 +31,8 @@ sealed class WeaponArena : IDisposable
         Engine.Reset();
         WeaponController.LocalWeapons.Clear();
         typeof(ArenaInputKBM).GetField("onKBMEnabled", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        typeof(Weapons.Grapple).GetField("_DisableCount", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
+        typeof(Weapons.Grapple).GetField("_DisableForces", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         foreach (string slot in new[] { "tlslots", "blslots", "trslots", "brslots" }) PlayerPrefs.DeleteKey(slot);
         Loadout.ClearWeapons();
         if (left != null) Loadout.SetLeftWeapons(left);
@@ -196,12 +198,18 @@ sealed class WeaponArena : IDisposable
         return health;
     }
 
-    /// <summary>What has reached the client: static RPC names and "spawn " + the spawned prefab's path.</summary>
+    /// <summary>What has reached the other end: static RPC names and "spawn " + the spawned prefab's path.</summary>
     public readonly List<string> Crossed = new List<string>();
-    NetworkedComponent from, to;
+    readonly Dictionary<(int, Type), NetworkedComponent> copies = new Dictionary<(int, Type), NetworkedComponent>();
     int delivered;
 
-    // Reads what reached the client; the object RPCs that from sent run on to (the remote copy answering to from's id), as the other peer's ClientDataHandler would run them
+    /// <summary>From now on the object RPCs and synced state that from sends reach to (its copy, answering to from's id), as the other peer's handlers would deliver them.</summary>
+    public void Mirror(NetworkedComponent from, NetworkedComponent to)
+    {
+        copies[(from.NetID.ID, from.GetType())] = to;
+    }
+
+    // Reads what reached the other end
     void Pump()
     {
         NetIncomingMessage m;
@@ -214,6 +222,7 @@ sealed class WeaponArena : IDisposable
                 m.SenderConnection.Approve(hail);
             }
             if (m.MessageType != NetIncomingMessageType.Data) continue;
+            NetworkedComponent copy;
             switch ((NetworkPacketType)m.ReadByte())
             {
                 case NetworkPacketType.StaticRPC:
@@ -225,31 +234,41 @@ sealed class WeaponArena : IDisposable
                     break;
                 case NetworkPacketType.ObjectRPC:
                     int id = m.ReadNetworkIdValue();
-                    Type type = m.ReadType();
-                    if (from == null || id != from.NetID.ID || type != from.GetType()) break;
-                    RPCSystem.ExecuteObjectRPC(to.NetID.ID, type, m);
+                    if (!copies.TryGetValue((id, m.ReadType()), out copy)) break;
+                    RPCSystem.ExecuteObjectRPC(copy.NetID.ID, copy.GetType(), m);
                     delivered++;
+                    break;
+                case NetworkPacketType.NetworkedComponentState:
+                    string state = m.ReadBoolean() ? "_reliableData" : "_unreliableData";
+                    id = m.ReadNetworkIdValue();
+                    if (!copies.TryGetValue((id, m.ReadType()), out copy)) break;
+                    var data = typeof(NetworkedComponent).GetField(state, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(copy);
+                    ((NetworkedComponent.NetComponentSerializerState)data).ReadMessage(m);
                     break;
             }
         }
     }
 
-    /// <summary>Runs frames until count object RPCs that from sent have run on to since the last call; gives how many ran.</summary>
+    /// <summary>Mirrors from to to and runs frames until count object RPCs have run on copies since the last call; gives how many ran.</summary>
     public int Deliver(NetworkedComponent from, NetworkedComponent to, int count = 1)
     {
-        if (this.from != from || this.to != to) delivered = 0;
-        this.from = from;
-        this.to = to;
+        Mirror(from, to);
         Play.Until(() => { Pump(); return delivered >= count; }, 5);
         int n = delivered;
         delivered = 0;
         return n;
     }
 
-    /// <summary>Runs frames until what has crossed to the client holds name times times.</summary>
+    /// <summary>Runs frames until what has crossed holds name times times.</summary>
     public bool Crosses(string name, int times = 1, double seconds = 5)
     {
-        return Play.Until(() => { Pump(); return Crossed.Count(c => c == name) >= times; }, seconds);
+        return Until(() => Crossed.Count(c => c == name) >= times, seconds);
+    }
+
+    /// <summary>Runs frames, with what crosses reaching the copies, until the condition holds.</summary>
+    public bool Until(Func<bool> condition, double seconds = 5)
+    {
+        return Play.Until(() => { Pump(); return condition(); }, seconds);
     }
 
     /// <summary>Waits for the hand's weapons and its first selection (slot 0, the grapple), then selects the slot and waits out the morph.</summary>
@@ -271,6 +290,11 @@ sealed class WeaponArena : IDisposable
     public static object Field(object o, string name)
     {
         return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+    }
+
+    public static void Near(Vector3 expected, Vector3 actual)
+    {
+        Assert.True((expected - actual).magnitude < 1e-3f, expected + " expected, not " + actual);
     }
 
     public static Transform Named(string name)
