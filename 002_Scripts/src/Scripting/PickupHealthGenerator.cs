@@ -68,7 +68,7 @@ public class HealthPickupGenerator : NetworkedComponent {
     //Resets the sync var timer to the respawn time from now, and get ready to respawn
     public void ResetTimer()
     {
-        Timer = CreateReliableSyncVar(NetworkTime.timeSinceLevelLoad + respawnTime);
+        Timer.Value = NetworkTime.timeSinceLevelLoad + respawnTime;
         spawned = false;
     }
 }
