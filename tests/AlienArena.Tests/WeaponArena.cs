@@ -200,13 +200,18 @@ sealed class WeaponArena : IDisposable
 
     /// <summary>What has reached the other end: static RPC names and "spawn " + the spawned prefab's path.</summary>
     public readonly List<string> Crossed = new List<string>();
-    readonly Dictionary<(int, Type), NetworkedComponent> copies = new Dictionary<(int, Type), NetworkedComponent>();
+    /// <summary>The static RPCs that also run here when they cross, as on the other peer.</summary>
+    public readonly HashSet<string> Run = new HashSet<string>();
+    readonly Dictionary<(int, Type), Component> copies = new Dictionary<(int, Type), Component>();
+    readonly Dictionary<int, int> ids = new Dictionary<int, int>();
     int delivered;
 
-    /// <summary>From now on the object RPCs and synced state that from sends reach to (its copy, answering to from's id), as the other peer's handlers would deliver them.</summary>
-    public void Mirror(NetworkedComponent from, NetworkedComponent to)
+    /// <summary>From now on what from sends (object RPCs, synced state, static RPCs naming its id) reaches to, its copy on the other peer.</summary>
+    public void Mirror(Component from, Component to)
     {
-        copies[(from.NetID.ID, from.GetType())] = to;
+        int id = from.GetComponent<NetworkId>().ID;
+        copies[(id, from.GetType())] = to;
+        ids[id] = to.GetComponent<NetworkId>().ID;
     }
 
     // Reads what reached the other end
@@ -222,11 +227,18 @@ sealed class WeaponArena : IDisposable
                 m.SenderConnection.Approve(hail);
             }
             if (m.MessageType != NetIncomingMessageType.Data) continue;
-            NetworkedComponent copy;
+            Component copy;
             switch ((NetworkPacketType)m.ReadByte())
             {
                 case NetworkPacketType.StaticRPC:
-                    Crossed.Add(m.ReadCachedString());
+                    string name = m.ReadCachedString();
+                    Crossed.Add(name);
+                    if (!Run.Contains(name)) break;
+                    var rpc = (MethodInfo)((System.Collections.IDictionary)typeof(RPCSystem).GetField("StaticRPC", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))[name];
+                    object[] args = m.ReadRPCArguments(rpc.GetParameters());
+                    for (int i = 0; i < args.Length; i++)
+                        if (args[i] is NetIdType netId && ids.ContainsKey(netId)) args[i] = (NetIdType)ids[netId];
+                    rpc.Invoke(null, args);
                     break;
                 case NetworkPacketType.SpawnObject:
                     m.ReadSceneIndex();
@@ -235,7 +247,7 @@ sealed class WeaponArena : IDisposable
                 case NetworkPacketType.ObjectRPC:
                     int id = m.ReadNetworkIdValue();
                     if (!copies.TryGetValue((id, m.ReadType()), out copy)) break;
-                    RPCSystem.ExecuteObjectRPC(copy.NetID.ID, copy.GetType(), m);
+                    RPCSystem.ExecuteObjectRPC(copy.GetComponent<NetworkId>().ID, copy.GetType(), m);
                     delivered++;
                     break;
                 case NetworkPacketType.NetworkedComponentState:
@@ -250,7 +262,7 @@ sealed class WeaponArena : IDisposable
     }
 
     /// <summary>Mirrors from to to and runs frames until count object RPCs have run on copies since the last call; gives how many ran.</summary>
-    public int Deliver(NetworkedComponent from, NetworkedComponent to, int count = 1)
+    public int Deliver(Component from, Component to, int count = 1)
     {
         Mirror(from, to);
         Play.Until(() => { Pump(); return delivered >= count; }, 5);
