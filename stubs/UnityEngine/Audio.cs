@@ -21,7 +21,7 @@ namespace UnityEngine
 
         public void Play() { isPlaying = true; }
         public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip clip) { }
+        public void PlayOneShot(AudioClip clip) { isPlaying = true; }
     }
 
     public struct AudioConfiguration { }
