@@ -309,6 +309,11 @@ sealed class WeaponArena : IDisposable
         Assert.True((expected - actual).magnitude < 1e-3f, expected + " expected, not " + actual);
     }
 
+    public static int Count(string name)
+    {
+        return UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
+    }
+
     public static Transform Named(string name)
     {
         return UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);

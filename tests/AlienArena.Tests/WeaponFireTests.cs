@@ -6,8 +6,6 @@ using Xunit;
 /// <summary>The weapons that shoot: shotgun (job 3) and sniper with its shard (job 4).</summary>
 public class WeaponFireTests
 {
-    static int Count(string name) { return Object.FindObjectsOfType<Transform>().Count(t => t.name == name); }
-
     [Fact]
     public void ShotgunFiresEightPelletsDamageFallsOffWithDistanceBodiesArePushedAndThePlayerKicksBack()
     {
@@ -20,7 +18,7 @@ public class WeaponFireTests
             Health target = WeaponArena.Target(new Vector3(-0.3f, 1.2f, 10), 5);
             hand.FireActiveWeapon();
             Assert.Equal(100 - 8 * (15 - 0.6 * 5), target.HP, 0.1);
-            Assert.Equal(8, Count("PS_OnHit(Clone)"));
+            Assert.Equal(8, WeaponArena.Count("PS_OnHit(Clone)"));
             Assert.Equal(8, WeaponArena.Named("PS_ShotgunShot(Clone)").GetComponent<ParticleSystem>().particleCount);
             Assert.True(WeaponArena.Sounding("bullet_impact_01"));
             Assert.Equal(new Vector3(0, 0, -18), arena.Body.velocity);
@@ -82,7 +80,7 @@ public class WeaponFireTests
             Assert.True(Play.Until(() => !shard, 3));
             Assert.Equal(new[] { 70f, 70f, 100f }, new[] { hit.HP, near.HP, far.HP });
             Assert.True(arena.Crosses("____shardDetonateSound"));
-            Assert.Equal(1, Count("PS_SniperExplosion(Clone)"));
+            Assert.Equal(1, WeaponArena.Count("PS_SniperExplosion(Clone)"));
             Assert.True(Play.Until(() => lasers.All(l => l.positionCount == 0), 2));
         }
     }
