@@ -72,10 +72,10 @@ public class AlienRenderer : NetworkedComponent
 
 				if (_leftSrc)
 				{
-					Weapon w;
-					if (w = _leftSrc.parent.GetComponentInChildren<Weapon>())
+					WeaponController w = WeaponController.LocalWeapons.Find(c => c.HandTransform == _leftSrc);
+					if (w && w.ActiveWeapon != null && w.ActiveWeapon.Model && w.ActiveWeapon.Model.Handle)
 					{
-						return w.Handle;
+						return w.ActiveWeapon.Model.Handle;
 					}
 				}
 
@@ -104,10 +104,10 @@ public class AlienRenderer : NetworkedComponent
 
 				if (_rightSrc)
 				{
-					Weapon w;
-					if (w = _rightSrc.parent.GetComponentInChildren<Weapon>())
+					WeaponController w = WeaponController.LocalWeapons.Find(c => c.HandTransform == _rightSrc);
+					if (w && w.ActiveWeapon != null && w.ActiveWeapon.Model && w.ActiveWeapon.Model.Handle)
 					{
-						return w.Handle;
+						return w.ActiveWeapon.Model.Handle;
 					}
 				}
 
