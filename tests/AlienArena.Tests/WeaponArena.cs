@@ -358,6 +358,7 @@ sealed class WeaponArena : IDisposable
         grenade.radiusScaleMultiplier = 2;
         grenade.GetComponent<Rigidbody>().useGravity = false;
         Resources.Load<GameObject>("Prefabs/Arena/GrappleRenderer").GetComponent<GrappleRenderer>().RadiusCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+        Resources.Load<GameObject>("Prefabs/Weapons/GrappleModel").transform.Find("Handle").localRotation = Quaternion.Euler(0, 0, 90);
         foreach (string model in new[] { "GrenadeThrowerModel", "SnitchThrowerModel" })
             Resources.Load<GameObject>("Prefabs/Weapons/" + model).GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
         Resources.Load<GameObject>("Prefabs/Weapons/SnitchThrowerModel").transform.Find("Muzzle").localPosition = new Vector3(0, 0, 0.1f);
