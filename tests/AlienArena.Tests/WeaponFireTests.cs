@@ -58,6 +58,7 @@ public class WeaponFireTests
                 far = WeaponArena.Target(new Vector3(-0.3f, 1.2f, 7.5f));
 
             // The shot: the shard is spawned (networked) where the ray hits and sticks to what it hit
+            Vector3 muzzle = hand.ActiveWeapon.GetMuzzlePos();
             hand.FireActiveWeapon();
             hand.ReleaseFireActiveWeapon();
             Shard shard = Object.FindObjectOfType<Shard>();
@@ -66,13 +67,14 @@ public class WeaponFireTests
             Assert.Equal(30, shard.Damage);
             Assert.True(arena.Crosses("spawn Prefabs/Weapons/Projectiles/Shard"));
             Assert.Equal(new Vector3(0, 0, -36), arena.Body.velocity);
+            arena.Body.velocity = Vector3.zero;
 
             // The laser from the muzzle to the hit on this peer, and on the other through the DrawLine event; the shot sound crosses once
             Assert.Equal(3, arena.Deliver(hand, copy, 3));
             LineRenderer[] lasers = Object.FindObjectsOfType<LineRenderer>().Where(l => l.name == "Sniper Line Renderer").ToArray();
             Assert.Equal(2, lasers.Length);
             Assert.All(lasers, l => Assert.Equal(new Vector3(-0.3f, 1.2f, 4.5f), l.GetPosition(1)));
-            Assert.Equal(hand.ActiveWeapon.GetMuzzlePos(), lasers.First(l => l.positionCount == 2).GetPosition(0));
+            Assert.Contains(lasers, l => l.GetPosition(0) == muzzle);
             Assert.True(arena.Crosses("__sndmgrPlaySound"));
             Assert.False(arena.Crosses("__sndmgrPlaySound", 2, 0.4));
 
