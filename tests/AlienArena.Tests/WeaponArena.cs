@@ -12,12 +12,14 @@ using Xunit;
 
 /// <summary>
 /// The arena as the weapon tests build it (scenes are not written): the network root, GameRules with its keyboard and VR
-/// input rigs, the VR rig (play area carrying the body rigidbody, headset, two controllers with their VRTK components,
-/// prompts and weapon input) and the local character's two hands. The shipped prefabs get the inspector values they
-/// carry in the game. With wire, this process serves on a port of its own and a client of it reads what it sends.
+/// input rigs, the VR rig (play area with the body rigidbody, headset, two controllers with their VRTK components, prompts
+/// and weapon input) and the local character's two hands; the shipped prefabs get the inspector values they hold in the
+/// game. With wire, a peer of its own (a client of this server, or with client the server this process joins) reads what
+/// this process sends and hands it to copies here as the other player's program would.
 /// </summary>
 sealed class WeaponArena : IDisposable
 {
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     public readonly GameRules Rules;
     public readonly GameObject PlayArea, Head, Neck, PauseMenu, LeftController, RightController, Character;
     public readonly Rigidbody Body;
@@ -30,9 +32,9 @@ sealed class WeaponArena : IDisposable
         Play.Start();
         Engine.Reset();
         WeaponController.LocalWeapons.Clear();
-        typeof(ArenaInputKBM).GetField("onKBMEnabled", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        typeof(Weapons.Grapple).GetField("_DisableCount", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0);
-        typeof(Weapons.Grapple).GetField("_DisableForces", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+        typeof(ArenaInputKBM).GetField("onKBMEnabled", All).SetValue(null, null);
+        typeof(Weapons.Grapple).GetField("_DisableCount", All).SetValue(null, 0);
+        typeof(Weapons.Grapple).GetField("_DisableForces", All).SetValue(null, false);
         foreach (string slot in new[] { "tlslots", "blslots", "trslots", "brslots" }) PlayerPrefs.DeleteKey(slot);
         Loadout.ClearWeapons();
         if (left != null) Loadout.SetLeftWeapons(left);
@@ -42,23 +44,15 @@ sealed class WeaponArena : IDisposable
         NetworkTimeControllerComponent.SetupLocal(0);
         Debug.LogWritten += Logged;
         Prefabs();
-        if (wire && !client)
-        {
-            NetworkManager.Instance.StartServer(0);
-            tap = new NetClient(new NetPeerConfiguration(NetworkManager.AppName));
-            tap.Start();
-            ((NetClient)tap).Connect("127.0.0.1", NetworkManager.Instance.Peer.Port);
-            Assert.True(Play.Until(() => NetworkManager.Instance.Peer.ConnectionsCount == 1));
-        }
-        if (wire && client)
+        if (wire)
         {
             var config = new NetPeerConfiguration(NetworkManager.AppName);
             config.EnableMessageType(NetIncomingMessageType.ConnectionApproval);
-            tap = new NetServer(config);
+            tap = client ? new NetServer(config) : new NetClient(config);
             tap.Start();
-            NetworkManager.Instance.InitializeClient();
-            NetworkManager.Instance.ConnectToServer("127.0.0.1", tap.Port);
-            Assert.True(Play.Until(() => { Pump(); return NetworkManager.Instance.PhysicsInit; }));
+            if (client) NetworkManager.Instance.InitializeClient(); else NetworkManager.Instance.StartServer(0);
+            if (client) NetworkManager.Instance.ConnectToServer("127.0.0.1", tap.Port); else tap.Connect("127.0.0.1", NetworkManager.Instance.Peer.Port);
+            Assert.True(Until(() => client ? NetworkManager.Instance.PhysicsInit : NetworkManager.Instance.Peer.ConnectionsCount == 1));
         }
 
         PlayArea = new GameObject("PlayArea");
@@ -66,6 +60,7 @@ sealed class WeaponArena : IDisposable
         Body.useGravity = false;
         VRTK_BodyPhysics.bodyRigidbody = Body;
         Head = Child(PlayArea, "Headset", new Vector3(0, 1.6f, 0));
+        Neck = Child(PlayArea, "Neck", new Vector3(0, 1.6f, 0));
         LeftController = Controller("LeftController", WeaponControllerInput.Handed.Left, -0.3f);
         RightController = Controller("RightController", WeaponControllerInput.Handed.Right, 0.3f);
         var setup = PlayArea.AddComponent<VRTK_SDKSetup>();
@@ -82,7 +77,6 @@ sealed class WeaponArena : IDisposable
         Rules = rules.AddComponent<GameRules>();
         Rules.AIKBM = Inactive("AIKBM");
         var aikbm = Rules.AIKBM.AddComponent<ArenaInputKBM>();
-        Neck = Child(PlayArea, "Neck", new Vector3(0, 1.6f, 0));
         aikbm.neck = Neck.transform;
         PauseMenu = aikbm.pauseMenu = Inactive("PauseMenu");
         Rules.AIVR = Inactive("AIVR");
@@ -93,7 +87,7 @@ sealed class WeaponArena : IDisposable
         Rules.LeftController = LeftController;
         Rules.RightController = RightController;
         Character = new GameObject("CharacterRenderer");
-        typeof(GameRules).GetField("_LocalCharacterRenderer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Rules, Character);
+        typeof(GameRules).GetField("_LocalCharacterRenderer", All).SetValue(Rules, Character);
         rules.SetActive(true);
         Left = Hand("LeftHand", SDK_BaseController.ControllerHand.Left);
         Right = Hand("RightHand", SDK_BaseController.ControllerHand.Right);
@@ -121,7 +115,7 @@ sealed class WeaponArena : IDisposable
         return go;
     }
 
-    // A VRTK controller as the rig holds it: events, touch and grab, tooltips and highlighter, prompts, weapon input (VR and keyboard), the radial menu, the UI pointer
+    // A controller: events, touch, grab, highlighter, prompts and tooltips, UI pointer (off), VR input with its radial menu, keyboard input (off), F to grab
     GameObject Controller(string name, WeaponControllerInput.Handed hand, float x)
     {
         GameObject c = Child(PlayArea, name, new Vector3(x, 1.2f, 0));
@@ -130,19 +124,18 @@ sealed class WeaponArena : IDisposable
         c.AddComponent<VRTK_InteractGrab>().controllerEvents = c.GetComponent<VRTK_ControllerEvents>();
         c.AddComponent<VRTK_ControllerHighlighter>();
         c.AddComponent<ControlPromptManager>().ControllerTooltips = c.AddComponent<VRTK_ControllerTooltips>();
-        c.AddComponent<VRTK_UIPointer>().enabled = false;
-        c.AddComponent<VRTK_StraightPointerRenderer>().enabled = false;
-        c.AddComponent<VRTK_Pointer>().enabled = false;
+        c.AddComponent<VRTK_UIPointer>().enabled = c.AddComponent<VRTK_StraightPointerRenderer>().enabled = c.AddComponent<VRTK_Pointer>().enabled = false;
         var vr = c.AddComponent<WeaponControllerInputVR>();
         vr.Hand = hand;
         vr.MorphingMenu = Inactive("MorphingMenu");
         vr.arrow = Child(vr.MorphingMenu, "Arrow", Vector3.zero);
         vr.selection = vr.arrow.AddComponent<Image>();
-        vr.selectionSprites = Enumerable.Range(0, 4).Select(i => new Sprite { name = "Radial" + i }).ToArray();
-        vr.UpSlot = Child(vr.MorphingMenu, "Up", Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
-        vr.DownSlot = Child(vr.MorphingMenu, "Down", Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
-        vr.LeftSlot = Child(vr.MorphingMenu, "Left", Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
-        vr.RightSlot = Child(vr.MorphingMenu, "Right", Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
+        vr.selectionSprites = Enumerable.Range(0, 4).Select(i => new Sprite()).ToArray();
+        var slots = Enumerable.Range(0, 4).Select(i => Child(vr.MorphingMenu, "Slot", Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>()).ToArray();
+        vr.UpSlot = slots[0];
+        vr.DownSlot = slots[1];
+        vr.LeftSlot = slots[2];
+        vr.RightSlot = slots[3];
         var kb = c.AddComponent<WeaponControllerInputKBM>();
         kb.Hand = hand;
         kb.enabled = false;
@@ -150,51 +143,49 @@ sealed class WeaponArena : IDisposable
         return c;
     }
 
-    // One hand of the local character: its own owned NetworkId, the WeaponController and the WeaponMorpher with its curve and material
+    // A hand of the local character: an owned NetworkId of its own, the WeaponController, the WeaponMorpher with its curve and material
     WeaponController Hand(string name, SDK_BaseController.ControllerHand hand)
     {
-        GameObject go = Inactive(name);
-        go.transform.SetParent(Character.transform, false);
-        go.AddComponent<NetworkId>().ServerInit();
-        var wc = go.AddComponent<WeaponController>();
+        WeaponController wc = Networked<WeaponController>(name, Vector3.zero);
+        wc.transform.SetParent(Character.transform, false);
         wc.Hand = hand;
-        Morpher(go);
-        go.SetActive(true);
         return wc;
     }
 
-    static void Morpher(GameObject go)
+    /// <summary>An object with a NetworkId, owned here or (with remoteId) the other player's copy answering to that id, and a T.</summary>
+    public static T Networked<T>(string name, Vector3 at, int remoteId = 0) where T : Component
     {
-        var m = go.AddComponent<Weapons.WeaponMorpher>();
-        m.Curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1));
-        m.MorphMaterial = new Material(Shader.Find("Morph"));
-    }
-
-    /// <summary>The other player's copy of a (left) hand on this peer: not owned, answering to its id.</summary>
-    public static WeaponController Copy(int id)
-    {
-        GameObject go = Inactive("RemoteHand");
-        var nid = go.AddComponent<NetworkId>();
-        nid.ID = id;
-        nid.ClientInit();
-        var wc = go.AddComponent<WeaponController>();
-        wc.Hand = SDK_BaseController.ControllerHand.Left;
-        Morpher(go);
+        GameObject go = Inactive(name);
+        go.transform.position = at;
+        var id = go.AddComponent<NetworkId>();
+        if (remoteId == 0) id.ServerInit();
+        else
+        {
+            id.ID = remoteId;
+            id.ClientInit();
+        }
+        T component = go.AddComponent<T>();
+        if (component is WeaponController)
+        {
+            var m = go.AddComponent<Weapons.WeaponMorpher>();
+            m.Curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1));
+            m.MorphMaterial = new Material(Shader.Find("Morph"));
+            ((WeaponController)(object)component).Hand = SDK_BaseController.ControllerHand.Left;
+        }
         go.SetActive(true);
-        return wc;
+        return component;
     }
 
-    /// <summary>A damageable dummy: an owned Health with a Killable, its collider added after its first frame (CharacterStats removes an owner's collider at Start).</summary>
+    /// <summary>The other player's copy of a left hand on this peer.</summary>
+    public static WeaponController Copy(int id) { return Networked<WeaponController>("RemoteHand", Vector3.zero, id); }
+
+    /// <summary>A damageable dummy: an owned Health and Killable, its collider added after its first frame (CharacterStats removes an owner's collider at Start).</summary>
     public static Health Target(Vector3 at, float radius = 0.5f, Type killable = null)
     {
-        GameObject go = Inactive("Target");
-        go.transform.position = at;
-        go.AddComponent<NetworkId>().ServerInit();
-        var health = go.AddComponent<Health>();
-        go.AddComponent(killable ?? typeof(Killable));
-        go.SetActive(true);
+        var health = Networked<Health>("Target", at);
+        health.gameObject.AddComponent(killable ?? typeof(Killable));
         Play.Frames(1);
-        go.AddComponent<SphereCollider>().radius = radius;
+        health.gameObject.AddComponent<SphereCollider>().radius = radius;
         return health;
     }
 
@@ -206,7 +197,7 @@ sealed class WeaponArena : IDisposable
     readonly Dictionary<int, int> ids = new Dictionary<int, int>();
     int delivered;
 
-    /// <summary>From now on what from sends (object RPCs, synced state, static RPCs naming its id) reaches to, its copy on the other peer.</summary>
+    /// <summary>From now on what from sends (object RPCs, synced state, static RPCs naming its id) reaches to, its copy.</summary>
     public void Mirror(Component from, Component to)
     {
         int id = from.GetComponent<NetworkId>().ID;
@@ -214,7 +205,6 @@ sealed class WeaponArena : IDisposable
         ids[id] = to.GetComponent<NetworkId>().ID;
     }
 
-    // Reads what reached the other end
     void Pump()
     {
         NetIncomingMessage m;
@@ -234,7 +224,7 @@ sealed class WeaponArena : IDisposable
                     string name = m.ReadCachedString();
                     Crossed.Add(name);
                     if (!Run.Contains(name)) break;
-                    var rpc = (MethodInfo)((System.Collections.IDictionary)typeof(RPCSystem).GetField("StaticRPC", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))[name];
+                    var rpc = (MethodInfo)((System.Collections.IDictionary)typeof(RPCSystem).GetField("StaticRPC", All).GetValue(null))[name];
                     object[] args = m.ReadRPCArguments(rpc.GetParameters());
                     for (int i = 0; i < args.Length; i++)
                         if (args[i] is NetIdType netId && ids.ContainsKey(netId)) args[i] = (NetIdType)ids[netId];
@@ -253,9 +243,8 @@ sealed class WeaponArena : IDisposable
                 case NetworkPacketType.NetworkedComponentState:
                     string state = m.ReadBoolean() ? "_reliableData" : "_unreliableData";
                     id = m.ReadNetworkIdValue();
-                    if (!copies.TryGetValue((id, m.ReadType()), out copy)) break;
-                    var data = typeof(NetworkedComponent).GetField(state, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(copy);
-                    ((NetworkedComponent.NetComponentSerializerState)data).ReadMessage(m);
+                    if (copies.TryGetValue((id, m.ReadType()), out copy))
+                        ((NetworkedComponent.NetComponentSerializerState)typeof(NetworkedComponent).GetField(state, All).GetValue(copy)).ReadMessage(m);
                     break;
             }
         }
@@ -265,23 +254,16 @@ sealed class WeaponArena : IDisposable
     public int Deliver(Component from, Component to, int count = 1)
     {
         Mirror(from, to);
-        Play.Until(() => { Pump(); return delivered >= count; }, 5);
+        Until(() => delivered >= count);
         int n = delivered;
         delivered = 0;
         return n;
     }
 
-    /// <summary>Runs frames until what has crossed holds name times times.</summary>
-    public bool Crosses(string name, int times = 1, double seconds = 5)
-    {
-        return Until(() => Crossed.Count(c => c == name) >= times, seconds);
-    }
+    public bool Crosses(string name, int times = 1, double seconds = 5) { return Until(() => Crossed.Count(c => c == name) >= times, seconds); }
 
-    /// <summary>Runs frames, with what crosses reaching the copies, until the condition holds.</summary>
-    public bool Until(Func<bool> condition, double seconds = 5)
-    {
-        return Play.Until(() => { Pump(); return condition(); }, seconds);
-    }
+    /// <summary>Runs frames, what crosses reaching the copies, until the condition holds.</summary>
+    public bool Until(Func<bool> condition, double seconds = 5) { return Play.Until(() => { Pump(); return condition(); }, seconds); }
 
     /// <summary>Waits for the hand's weapons and its first selection (slot 0, the grapple), then selects the slot and waits out the morph.</summary>
     public static void Arm(WeaponController hand, int slot)
@@ -292,48 +274,32 @@ sealed class WeaponArena : IDisposable
     }
 
     /// <summary>Raises an event of a stand-in component as its device would.</summary>
-    public static void Raise(object target, string name, object args = null)
+    public static void Raise(object target, string name)
     {
         FieldInfo f = null;
-        for (Type t = target.GetType(); f == null; t = t.BaseType) f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-        ((Delegate)f.GetValue(target))?.DynamicInvoke(target, args ?? Activator.CreateInstance(f.FieldType.GetMethod("Invoke").GetParameters()[1].ParameterType));
+        for (Type t = target.GetType(); f == null; t = t.BaseType) f = t.GetField(name, All);
+        ((Delegate)f.GetValue(target))?.DynamicInvoke(target, Activator.CreateInstance(f.FieldType.GetMethod("Invoke").GetParameters()[1].ParameterType));
     }
 
-    public static object Field(object o, string name)
-    {
-        return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-    }
+    public static object Field(object o, string name) { return o.GetType().GetField(name, All).GetValue(o); }
 
-    public static void Near(Vector3 expected, Vector3 actual)
-    {
-        Assert.True((expected - actual).magnitude < 1e-3f, expected + " expected, not " + actual);
-    }
+    public static void Near(Vector3 expected, Vector3 actual) { Assert.True((expected - actual).magnitude < 1e-3f, expected + " expected, not " + actual); }
 
-    public static int Count(string name)
-    {
-        return UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
-    }
+    public static int Count(string name) { return UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name); }
 
-    public static Transform Named(string name)
-    {
-        return UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
-    }
+    public static Transform Named(string name) { return UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name); }
 
-    /// <summary>Whether a pooled SoundManager source plays the clip now (a sound lives until the frame after it starts: the clips are blank).</summary>
-    public static bool Sounding(string clip)
-    {
-        return UnityEngine.Object.FindObjectsOfType<SoundManagerSpawnedAudioSource>().Any(s => s.Source.clip && s.Source.clip.name == clip);
-    }
+    /// <summary>Whether a pooled SoundManager source plays the clip (a sound lives until the next frame: the clips are blank).</summary>
+    public static bool Sounding(string clip) { return UnityEngine.Object.FindObjectsOfType<SoundManagerSpawnedAudioSource>().Any(s => s.Source.clip && s.Source.clip.name == clip); }
 
-    public static bool Shown(Weapons.BaseWeapon weapon)
-    {
-        return weapon.Model.GetComponentsInChildren<Renderer>().Any(r => r.enabled);
-    }
+    public static bool Shown(Weapons.BaseWeapon weapon) { return weapon.Model.GetComponentsInChildren<Renderer>().Any(r => r.enabled); }
+
+    static GameObject Prefab(string path) { return Resources.Load<GameObject>("Prefabs/" + path); }
 
     static bool prefabsWired;
 
-    // The inspector values the shipped prefabs hold in the game: each empty object reference goes to the child of its name
-    // (Muzzle, Gooball, Handle, HandModel, Renderer, Goo, Pointer, Spine), and the numbers and art they are given
+    // The inspector values of the shipped prefabs: each empty object reference goes to the child of its name (Muzzle, Gooball,
+    // Handle, HandModel, Renderer, Goo, Pointer, Spine); then the numbers and art they hold
     static void Prefabs()
     {
         if (prefabsWired) return;
@@ -341,28 +307,27 @@ sealed class WeaponArena : IDisposable
         foreach (string path in new[] { "Weapons/GrappleModel", "Weapons/ShotgunModel", "Weapons/SniperModel", "Weapons/GrenadeThrowerModel",
             "Weapons/SnitchThrowerModel", "Weapons/Projectiles/Snitch", "Arena/GrappleRenderer" })
         {
-            GameObject prefab = Resources.Load<GameObject>("Prefabs/" + path);
-            Transform[] all = prefab.GetComponentsInChildren<Transform>(true);
-            foreach (MonoBehaviour c in prefab.GetComponentsInChildren<MonoBehaviour>(true))
+            Transform[] all = Prefab(path).GetComponentsInChildren<Transform>(true);
+            foreach (MonoBehaviour c in all[0].GetComponentsInChildren<MonoBehaviour>(true))
                 for (Type t = c.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    foreach (FieldInfo f in t.GetFields(All & ~BindingFlags.Static | BindingFlags.DeclaredOnly))
                     {
                         Transform found = all.FirstOrDefault(x => x.name == f.Name.TrimStart('_'));
-                        if (found == null || !typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || f.GetValue(c) as UnityEngine.Object != null) continue;
-                        f.SetValue(c, f.FieldType == typeof(GameObject) ? found.gameObject : f.FieldType == typeof(Transform) ? found : (object)found.GetComponent(f.FieldType));
+                        if (found != null && typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) as UnityEngine.Object == null)
+                            f.SetValue(c, f.FieldType == typeof(GameObject) ? found.gameObject : f.FieldType == typeof(Transform) ? found : (object)found.GetComponent(f.FieldType));
                     }
         }
-        var grenade = Resources.Load<GameObject>("Prefabs/Weapons/Projectiles/GravityGrenade").GetComponent<GravityGrenade>();
+        var grenade = Prefab("Weapons/Projectiles/GravityGrenade").GetComponent<GravityGrenade>();
         grenade.radius = 6;
         grenade.pullStrength = 1000;
         grenade.radiusScaleMultiplier = 2;
         grenade.GetComponent<Rigidbody>().useGravity = false;
-        Resources.Load<GameObject>("Prefabs/Arena/GrappleRenderer").GetComponent<GrappleRenderer>().RadiusCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
-        Resources.Load<GameObject>("Prefabs/Weapons/GrappleModel").transform.Find("Handle").localRotation = Quaternion.Euler(0, 0, 90);
-        foreach (string model in new[] { "GrenadeThrowerModel", "SnitchThrowerModel" })
-            Resources.Load<GameObject>("Prefabs/Weapons/" + model).GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
-        Resources.Load<GameObject>("Prefabs/Weapons/SnitchThrowerModel").transform.Find("Muzzle").localPosition = new Vector3(0, 0, 0.1f);
-        GameObject snitch = Resources.Load<GameObject>("Prefabs/Weapons/Projectiles/Snitch");
+        Prefab("Arena/GrappleRenderer").GetComponent<GrappleRenderer>().RadiusCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+        Prefab("Weapons/GrappleModel").transform.Find("Handle").localRotation = Quaternion.Euler(0, 0, 90);
+        Prefab("Weapons/GrenadeThrowerModel").GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
+        Prefab("Weapons/SnitchThrowerModel").GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
+        Prefab("Weapons/SnitchThrowerModel").transform.Find("Muzzle").localPosition = new Vector3(0, 0, 0.1f);
+        GameObject snitch = Prefab("Weapons/Projectiles/Snitch");
         snitch.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { -0.05f * Vector3.one, 0.05f * Vector3.one } };
         snitch.layer = 9;
         snitch.GetComponent<Snitch>().layerIgnoreList = 1 << 9;

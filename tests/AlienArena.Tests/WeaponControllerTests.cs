@@ -11,59 +11,57 @@ public class WeaponControllerTests
     [Fact]
     public void LoadoutBuildsWeaponsThenSwitchingAndFiringRunOnTheOwnerAndOnItsRemoteCopy()
     {
-        using (var arena = new WeaponArena(wire: true))
-        {
-            WeaponController hand = arena.Left, copy = WeaponArena.Copy(9000);
-            // Start: the grapple first, then the lobby's bottom and top left slots (defaults sniper, shotgun); the other peer is told
-            Assert.True(Play.Until(() => hand.Weapons != null));
-            Assert.Equal(new[] { typeof(Grapple), typeof(Weapons.Sniper), typeof(Weapons.Shotgun) }, hand.Weapons.Select(w => w.GetType()));
-            Assert.Equal(new List<string> { "WEAP_GRAPPLE", "WEAP_SNIPER", "WEAP_SHOTGUN" }, Loadout.LeftWeaponIDs);
-            Assert.Contains(hand, WeaponController.LocalWeapons);
-            Assert.All(hand.Weapons, w => Assert.Same(arena.LeftController.transform, w.Model.transform.parent));
-            Assert.Equal(1, arena.Deliver(hand, copy));
-            Assert.Equal(new[] { "Grapple", "Sniper", "Shotgun" }, copy.Weapons.Select(w => w.DisplayName));
-            Assert.All(copy.Weapons, w => Assert.Same(copy.transform, w.Model.transform.parent));
+        using var arena = new WeaponArena(wire: true);
+        WeaponController hand = arena.Left, copy = WeaponArena.Copy(9000);
+        // Start: the grapple first, then the lobby's bottom and top left slots (defaults sniper, shotgun); the other peer is told
+        Assert.True(Play.Until(() => hand.Weapons != null));
+        Assert.Equal(new[] { typeof(Grapple), typeof(Weapons.Sniper), typeof(Weapons.Shotgun) }, hand.Weapons.Select(w => w.GetType()));
+        Assert.Equal(new List<string> { "WEAP_GRAPPLE", "WEAP_SNIPER", "WEAP_SHOTGUN" }, Loadout.LeftWeaponIDs);
+        Assert.Contains(hand, WeaponController.LocalWeapons);
+        Assert.All(hand.Weapons, w => Assert.Same(arena.LeftController.transform, w.Model.transform.parent));
+        Assert.Equal(1, arena.Deliver(hand, copy));
+        Assert.Equal(new[] { "Grapple", "Sniper", "Shotgun" }, copy.Weapons.Select(w => w.DisplayName));
+        Assert.All(copy.Weapons, w => Assert.Same(copy.transform, w.Model.transform.parent));
 
-            // Once the controller shows, slot 0 is selected: the grapple unholsters; the others stay hidden
-            Assert.True(Play.Until(() => WeaponArena.Shown(hand.Weapons[0]), 3));
-            Assert.False(WeaponArena.Shown(hand.Weapons[2]));
-            arena.Deliver(hand, copy);
+        // Once the controller shows, slot 0 is selected: the grapple unholsters; the others stay hidden
+        Assert.True(Play.Until(() => WeaponArena.Shown(hand.Weapons[0]), 3));
+        Assert.False(WeaponArena.Shown(hand.Weapons[2]));
+        arena.Deliver(hand, copy);
 
-            // Selecting a slot sends changeWeaponRPC, locks input and morphs: half way the grapple holsters, the shotgun unholsters
-            hand.SelectedIndex = 5;
-            Assert.Equal(2, hand.SelectedIndex);
-            Assert.False(hand.Input.enabled);
-            Assert.True(hand.IsMorphing);
-            Assert.True(Play.Until(() => !hand.IsMorphing, 3));
-            Assert.True(hand.Input.enabled);
-            Assert.True(WeaponArena.Shown(hand.Weapons[2]));
-            Assert.False(WeaponArena.Shown(hand.Weapons[0]));
-            Assert.Equal(1, arena.Deliver(hand, copy));
-            Assert.Equal(2, copy.SelectedIndex);
-            Assert.True(Play.Until(() => WeaponArena.Shown(copy.Weapons[2]), 3));
+        // Selecting a slot sends changeWeaponRPC, locks input and morphs: half way the grapple holsters, the shotgun unholsters
+        hand.SelectedIndex = 5;
+        Assert.Equal(2, hand.SelectedIndex);
+        Assert.False(hand.Input.enabled);
+        Assert.True(hand.IsMorphing);
+        Assert.True(Play.Until(() => !hand.IsMorphing, 3));
+        Assert.True(hand.Input.enabled);
+        Assert.True(WeaponArena.Shown(hand.Weapons[2]));
+        Assert.False(WeaponArena.Shown(hand.Weapons[0]));
+        Assert.Equal(1, arena.Deliver(hand, copy));
+        Assert.Equal(2, copy.SelectedIndex);
+        Assert.True(Play.Until(() => WeaponArena.Shown(copy.Weapons[2]), 3));
 
-            // Firing: the owner's shotgun shoots its eight pellets and draws them; the copy fires too and draws the same lines
-            hand.FireActiveWeapon();
-            hand.ReleaseFireActiveWeapon();
-            ParticleSystem shots = WeaponArena.Named("PS_ShotgunShot(Clone)").GetComponent<ParticleSystem>();
-            Assert.Equal(8, shots.particleCount);
-            Assert.Equal(1 + 8 + 1, arena.Deliver(hand, copy, 10));
-            Assert.Equal(2, Object.FindObjectsOfType<ParticleSystem>().Count(p => p.name == "PS_ShotgunShot(Clone)" && p.particleCount == 8));
-            Assert.True(((Weapons.Shotgun)copy.Weapons[2]).NextShootTime < 0);
-            Assert.False(hand.ActiveWeapon.CanFire());
+        // Firing: the owner's shotgun shoots its eight pellets and draws them; the copy fires too and draws the same lines
+        hand.FireActiveWeapon();
+        hand.ReleaseFireActiveWeapon();
+        ParticleSystem shots = WeaponArena.Named("PS_ShotgunShot(Clone)").GetComponent<ParticleSystem>();
+        Assert.Equal(8, shots.particleCount);
+        Assert.Equal(1 + 8 + 1, arena.Deliver(hand, copy, 10));
+        Assert.Equal(2, Object.FindObjectsOfType<ParticleSystem>().Count(p => p.name == "PS_ShotgunShot(Clone)" && p.particleCount == 8));
+        Assert.True(((Weapons.Shotgun)copy.Weapons[2]).NextShootTime < 0);
+        Assert.False(hand.ActiveWeapon.CanFire());
 
-            // AddWeapon appends a hidden weapon; DestroyController removes the controller on both peers and its models with it
-            hand.AddWeapon("WEAP_GRENADE");
-            Assert.IsType<GrenadeThrower>(hand.Weapons[3]);
-            Assert.False(WeaponArena.Shown(hand.Weapons[3]));
-            WeaponModel model = hand.Weapons[0].Model;
-            hand.DestroyController();
-            Assert.Equal(1, arena.Deliver(hand, copy));
-            Play.Frames(2);
-            Assert.False(hand);
-            Assert.False(copy);
-            Assert.False(model);
-            Assert.DoesNotContain(hand, WeaponController.LocalWeapons);
-        }
+        // AddWeapon appends a hidden weapon; DestroyController removes the controller on both peers and its models with it
+        hand.AddWeapon("WEAP_GRENADE");
+        Assert.IsType<GrenadeThrower>(hand.Weapons[3]);
+        Assert.False(WeaponArena.Shown(hand.Weapons[3]));
+        WeaponModel model = hand.Weapons[0].Model;
+        hand.DestroyController();
+        Assert.Equal(1, arena.Deliver(hand, copy));
+        Play.Frames(2);
+        Assert.False(hand);
+        Assert.False(copy);
+        Assert.False(model);
+        Assert.DoesNotContain(hand, WeaponController.LocalWeapons);
     }
 }

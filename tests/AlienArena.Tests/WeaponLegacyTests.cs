@@ -25,73 +25,69 @@ public class WeaponLegacyTests
     [Fact]
     public void LegacyGunsShootWhenUsedTheHookPullsItsHolderTheGrenadePullsAfterFourSeconds()
     {
-        using (var arena = new WeaponArena())
-        {
-            Health target = WeaponArena.Target(new Vector3(0, 0, 4), 1);
-            // The sniper: one shot of 50, then 5 s to wait
-            Sniper sniper = Gun<Sniper>(Vector3.zero);
-            Use(sniper);
-            Use(sniper);
-            Assert.Equal(50, target.HP);
-            // The shotgun: eight pellets of 5 within 5 degrees, each drawn for 0.1 s, kicking the player back 4 once
-            Shotgun shotgun = Gun<Shotgun>(Vector3.zero);
-            Use(shotgun);
-            Assert.Equal(10, target.HP);
-            LineRenderer[] lines = shotgun.GetComponentsInChildren<LineRenderer>();
-            Assert.Equal(9, lines.Length);
-            Assert.All(lines[1..], l => Assert.InRange(l.GetPosition(1).z, 3, 3.1f));
-            Assert.Equal(new Vector3(0, 0, -4), arena.Body.velocity);
-            Assert.True(Play.Until(() => lines[1].positionCount == 0, 1));
-            arena.Body.velocity = Vector3.zero;
+        using var arena = new WeaponArena();
+        Health target = WeaponArena.Target(new Vector3(0, 0, 4), 1);
+        // The sniper: one shot of 50, then 5 s to wait
+        Sniper sniper = Gun<Sniper>(Vector3.zero);
+        Use(sniper);
+        Use(sniper);
+        Assert.Equal(50, target.HP);
+        // The shotgun: eight pellets of 5 within 5 degrees, each drawn for 0.1 s, kicking the player back 4 once
+        Shotgun shotgun = Gun<Shotgun>(Vector3.zero);
+        Use(shotgun);
+        Assert.Equal(10, target.HP);
+        LineRenderer[] lines = shotgun.GetComponentsInChildren<LineRenderer>();
+        Assert.Equal(9, lines.Length);
+        Assert.All(lines[1..], l => Assert.InRange(l.GetPosition(1).z, 3, 3.1f));
+        Assert.Equal(new Vector3(0, 0, -4), arena.Body.velocity);
+        Assert.True(Play.Until(() => lines[1].positionCount == 0, 1));
+        arena.Body.velocity = Vector3.zero;
 
-            // The hook, held by the left controller: the line to what it hits, and a pull on the holder's body toward it
-            GrapplingHook hook = Gun<GrapplingHook>(new Vector3(0, 0, 1));
-            arena.LeftController.GetComponent<VRTK_InteractTouch>().ForceTouch(hook.gameObject);
-            arena.LeftController.GetComponent<VRTK_InteractGrab>().AttemptGrab();
-            Assert.Same(arena.LeftController, hook.GrabbingObject);
-            Use(hook);
-            Assert.Equal(2, hook.GetComponent<LineRenderer>().positionCount);
-            Assert.Equal(target.transform.position, hook.GetComponent<LineRenderer>().GetPosition(1));
-            Assert.True(arena.Body.velocity.z > 0);
+        // The hook, held by the left controller: the line to what it hits, and a pull on the holder's body toward it
+        GrapplingHook hook = Gun<GrapplingHook>(new Vector3(0, 0, 1));
+        arena.LeftController.GetComponent<VRTK_InteractTouch>().ForceTouch(hook.gameObject);
+        arena.LeftController.GetComponent<VRTK_InteractGrab>().AttemptGrab();
+        Assert.Same(arena.LeftController, hook.GrabbingObject);
+        Use(hook);
+        Assert.Equal(2, hook.GetComponent<LineRenderer>().positionCount);
+        Assert.Equal(target.transform.position, hook.GetComponent<LineRenderer>().GetPosition(1));
+        Assert.True(arena.Body.velocity.z > 0);
 
-            // The grenade thrower throws nothing; the old grenade sets what is within 4 m moving toward it at 4 m/s after 4 s, and goes
-            Gun<GGrenadeThrower>(Vector3.zero);
-            var grenade = new GameObject("OldGrenade").AddComponent<Legacy.GravityGrenade>();
-            var ball = WeaponArena.Child(grenade.gameObject, "Ball", Vector3.zero);
-            ball.transform.SetParent(null);
-            ball.transform.position = new Vector3(3, 0, 0);
-            ball.AddComponent<SphereCollider>();
-            ball.AddComponent<Rigidbody>().useGravity = false;
-            Play.Frames(1);
-            for (int i = 0; i < 9; i++) Engine.Frame(0.5f);
-            Assert.False(grenade);
-            Assert.Equal(new Vector3(-4, 0, 0), ball.GetComponent<Rigidbody>().velocity);
-        }
+        // The grenade thrower throws nothing; the old grenade sets what is within 4 m moving toward it at 4 m/s after 4 s, and goes
+        Gun<GGrenadeThrower>(Vector3.zero);
+        var grenade = new GameObject("OldGrenade").AddComponent<Legacy.GravityGrenade>();
+        var ball = WeaponArena.Child(grenade.gameObject, "Ball", Vector3.zero);
+        ball.transform.SetParent(null);
+        ball.transform.position = new Vector3(3, 0, 0);
+        ball.AddComponent<SphereCollider>();
+        ball.AddComponent<Rigidbody>().useGravity = false;
+        Play.Frames(1);
+        for (int i = 0; i < 9; i++) Engine.Frame(0.5f);
+        Assert.False(grenade);
+        Assert.Equal(new Vector3(-4, 0, 0), ball.GetComponent<Rigidbody>().velocity);
     }
 
     [Fact]
     public void TheLocalAvatarsHandsGoToTheCurrentWeaponModelsHandle()
     {
-        using (var arena = new WeaponArena())
-        {
-            arena.Character.AddComponent<NetworkId>().ServerInit();
-            var avatar = arena.Character.AddComponent<AlienRenderer>();
-            avatar.CameraTrans = WeaponArena.Child(arena.Character, "Camera", Vector3.zero).transform;
-            avatar.NeckBone = WeaponArena.Child(arena.Character, "Neck", Vector3.zero).transform;
-            avatar.LeftHandTarget = WeaponArena.Child(arena.Character, "LeftHandTarget", Vector3.zero).transform;
-            avatar.RightHandTarget = WeaponArena.Child(arena.Character, "RightHandTarget", Vector3.zero).transform;
-            arena.Head.AddComponent<VRTK_TrackedHeadset>();
-            WeaponArena.Arm(arena.Left, 0);
-            Transform handle = arena.Left.ActiveWeapon.Model.Handle;
-            Play.Frames(1);
-            Assert.Equal(handle.rotation, avatar.LeftHandTarget.rotation);
-            Assert.NotEqual(arena.LeftController.transform.rotation, avatar.LeftHandTarget.rotation);
-            // The shotgun has no handle: the hand goes to the controller
-            arena.Left.SelectedIndex = 2;
-            Assert.True(Play.Until(() => !arena.Left.IsMorphing, 3));
-            Play.Frames(1);
-            Assert.Equal(arena.LeftController.transform.rotation, avatar.LeftHandTarget.rotation);
-            Assert.Equal(arena.RightController.transform.position, avatar.RightHandTarget.position);
-        }
+        using var arena = new WeaponArena();
+        arena.Character.AddComponent<NetworkId>().ServerInit();
+        var avatar = arena.Character.AddComponent<AlienRenderer>();
+        avatar.CameraTrans = WeaponArena.Child(arena.Character, "Camera", Vector3.zero).transform;
+        avatar.NeckBone = WeaponArena.Child(arena.Character, "Neck", Vector3.zero).transform;
+        avatar.LeftHandTarget = WeaponArena.Child(arena.Character, "LeftHandTarget", Vector3.zero).transform;
+        avatar.RightHandTarget = WeaponArena.Child(arena.Character, "RightHandTarget", Vector3.zero).transform;
+        arena.Head.AddComponent<VRTK_TrackedHeadset>();
+        WeaponArena.Arm(arena.Left, 0);
+        Transform handle = arena.Left.ActiveWeapon.Model.Handle;
+        Play.Frames(1);
+        Assert.Equal(handle.rotation, avatar.LeftHandTarget.rotation);
+        Assert.NotEqual(arena.LeftController.transform.rotation, avatar.LeftHandTarget.rotation);
+        // The shotgun has no handle: the hand goes to the controller
+        arena.Left.SelectedIndex = 2;
+        Assert.True(Play.Until(() => !arena.Left.IsMorphing, 3));
+        Play.Frames(1);
+        Assert.Equal(arena.LeftController.transform.rotation, avatar.LeftHandTarget.rotation);
+        Assert.Equal(arena.RightController.transform.position, avatar.RightHandTarget.position);
     }
 }
