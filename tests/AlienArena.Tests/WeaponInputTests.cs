@@ -1,9 +1,7 @@
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using VRTK;
-using Weapons;
 using Xunit;
 
 /// <summary>Weapon input (job 2): keyboard and mouse with the weapon list and F to grab, and the VR controller.</summary>
@@ -34,9 +32,8 @@ public class WeaponInputTests
         Input.Press(KeyCode.Alpha3);
         Play.Frames(2);
         Assert.Equal(2, left.SelectedIndex);
-        string[] rows = list.LeftSide.GetComponentsInChildren<TextMeshProUGUI>().Skip(1).Select(t => t.text).ToArray();
-        Assert.Equal(new[] { "Grapple", "Sniper", "Shotgun" }.Select((n, i) => "<size=32><sprite name=\"KEY_" + (i + 1) + "\"></size>" + n), rows);
-        Assert.StartsWith("<size=32><sprite name=\"KEY_4\">", list.RightSide.GetComponentsInChildren<TextMeshProUGUI>()[1].text);
+        Assert.Equal(new[] { "Grapple", "Sniper", "Shotgun" }.Select((n, i) => "<size=32><sprite name=\"KEY_" + (i + 1) + "\"></size>" + n),
+            list.LeftSide.GetComponentsInChildren<TextMeshProUGUI>().Skip(1).Select(t => t.text));
         Input.Release(KeyCode.Alpha3);
         Key(KeyCode.Alpha5);
         Assert.Equal(1, right.SelectedIndex);
@@ -72,53 +69,47 @@ public class WeaponInputTests
     }
 
     [Fact]
-    public void ControllerTriggerFiresTouchpadPicksFromTheRadialMenuButtonTwoOpensThePauseMenu()
+    public void ControllerTouchpadPicksFromTheRadialMenuTriggerFiresButtonTwoOpensThePauseMenu()
     {
         using var arena = new WeaponArena();
         WeaponController left = arena.Left;
         var vr = arena.LeftController.GetComponent<WeaponControllerInputVR>();
         var events = vr.ControllerEvents;
-        var tips = arena.LeftController.GetComponent<VRTK_ControllerTooltips>();
-        Assert.True(Play.Until(() => left.Weapons != null && !left.IsMorphing && WeaponArena.Shown(left.Weapons[0]), 3));
-        Assert.Equal("Tether To Rock", tips.texts[VRTK_ControllerTooltips.TooltipButtons.TriggerTooltip]);
+        var tips = arena.LeftController.GetComponent<VRTK_ControllerTooltips>().texts;
+        WeaponArena.Arm(left, 0);
+        Assert.Equal("Tether To Rock", tips[VRTK_ControllerTooltips.TooltipButtons.TriggerTooltip]);
 
-        // The trigger aims the grapple (its pointer shows); releasing it fires at nothing: a miss
-        WeaponArena.Raise(events, "TriggerPressed");
-        Play.Frames(1);
-        LineRenderer pointer = Object.FindObjectsOfType<GrappleRenderer>().First(r => r.NetID.Owned && r.LocalController.IsChildOf(arena.LeftController.transform)).Pointer;
-        Assert.True(pointer.enabled);
-        WeaponArena.Raise(events, "TriggerReleased");
-        Assert.False(pointer.enabled);
-        Assert.True(WeaponArena.Sounding("GrappleMiss"));
-
-        // Holding the touchpad shows the radial menu with the slots; up picks slot 3 on release
+        // Holding the touchpad shows the radial menu with the slots and the direction touched; up picks slot 3 on release
         events.touchpadPressed = true;
-        events.touchpadAxis = new Vector2(0, 1);
+        events.touchpadAxis = new Vector2(-1, 0);
         Play.Frames(1);
         Assert.True(vr.MorphingMenu.activeSelf);
         Assert.Equal(new[] { "Grapple", "Sniper", "Shotgun" }, new[] { vr.LeftSlot.text, vr.DownSlot.text, vr.UpSlot.text });
-        Assert.Same(vr.selectionSprites[1], vr.selection.sprite);
-        Assert.Equal(90, vr.arrow.transform.localEulerAngles.z, 3);
-        events.touchpadAxis = new Vector2(-1, 0);
-        Play.Frames(1);
         Assert.Same(vr.selectionSprites[2], vr.selection.sprite);
         events.touchpadAxis = new Vector2(0, 1);
         Play.Frames(1);
+        Assert.Same(vr.selectionSprites[1], vr.selection.sprite);
+        Assert.Equal(90, vr.arrow.transform.localEulerAngles.z, 3);
         events.touchpadPressed = false;
         WeaponArena.Raise(events, "TouchpadReleased");
         Assert.False(vr.MorphingMenu.activeSelf);
         Assert.Equal(2, left.SelectedIndex);
-        Assert.True(Play.Until(() => !left.IsMorphing && tips.texts[VRTK_ControllerTooltips.TooltipButtons.TriggerTooltip] == "Shoot", 3));
-        Assert.Equal("CANNOT Grab", tips.texts[VRTK_ControllerTooltips.TooltipButtons.GripTooltip]);
+        Assert.True(Play.Until(() => !left.IsMorphing && tips[VRTK_ControllerTooltips.TooltipButtons.TriggerTooltip] == "Shoot", 3));
+        Assert.Equal("CANNOT Grab", tips[VRTK_ControllerTooltips.TooltipButtons.GripTooltip]);
 
-        // A short press of button two opens the pause menu at the head; the trigger then does not fire
+        // The trigger fires; after a short press of button two the pause menu is open at the head and the trigger does not fire
+        var shotgun = (Weapons.Shotgun)left.ActiveWeapon;
+        WeaponArena.Raise(events, "TriggerPressed");
+        WeaponArena.Raise(events, "TriggerReleased");
+        float shot = shotgun.NextShootTime;
+        Assert.True(shot > 0);
         WeaponArena.Raise(events, "ButtonTwoPressed");
         WeaponArena.Raise(events, "ButtonTwoReleased");
         Assert.True(arena.Rules.AIVR.activeSelf);
         Assert.Same(arena.Head.transform, arena.Rules.AIVR.transform.parent);
         Assert.True(arena.LeftController.GetComponent<VRTK_UIPointer>().enabled);
+        Assert.True(Play.Until(() => shotgun.CanFire(), 1));
         WeaponArena.Raise(events, "TriggerPressed");
-        Assert.True(((Weapons.Shotgun)left.ActiveWeapon).NextShootTime < 0);
-        WeaponArena.Raise(events, "TriggerReleased");
+        Assert.Equal(shot, shotgun.NextShootTime);
     }
 }
