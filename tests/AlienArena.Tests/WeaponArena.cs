@@ -26,6 +26,7 @@ sealed class WeaponArena : IDisposable
     public readonly WeaponController Left, Right;
     public readonly List<string> Log = new List<string>();
     readonly NetPeer tap;
+    readonly double levelLoaded = NetworkTimeControllerComponent._levelLoadTime;
 
     public WeaponArena(bool kbm = false, bool wire = false, string[] left = null, string[] right = null, bool client = false)
     {
@@ -341,5 +342,6 @@ sealed class WeaponArena : IDisposable
         Engine.Reset();
         Loadout.ClearWeapons();
         WeaponController.LocalWeapons.Clear();
+        NetworkTimeControllerComponent._levelLoadTime = levelLoaded;
     }
 }
