@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's physics: Rigidbody (velocity, forces by ForceMode and mass, gravity),
-// sphere, box and capsule colliders, Raycast, OverlapSphere, CapsuleCast and a sphere's ComputePenetration answered
-// geometrically against enabled colliders; Physics.Simulate moves non-kinematic rigidbodies by their velocity, with no collision response.
+// sphere, box and capsule colliders, Raycast, OverlapSphere, SphereCastNonAlloc, CapsuleCast and a sphere's ComputePenetration
+// answered geometrically against enabled colliders; Physics.Simulate moves non-kinematic rigidbodies by their velocity, with no collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -303,6 +303,30 @@ namespace UnityEngine
             Array.Copy(all, results, n);
             return n;
         }
+        // A sphere swept along the ray, marched against each collider's closest point (the colliders are convex). As in
+        // Unity, a collider the sphere overlaps at the start is reported at distance 0, with a zero point and the normal against the sweep.
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = direction.normalized;
+            int n = 0;
+            foreach (Collider c in Colliders(layerMask, q))
+            {
+                float t = 0f;
+                for (int i = 0; i < 256 && t <= maxDistance && n < results.Length; i++)
+                {
+                    Vector3 p = origin + d * t, s = c.Closest(p);
+                    float gap = (p - s).magnitude - radius;
+                    if (gap < 1E-4f)
+                    {
+                        results[n++] = t == 0f ? new RaycastHit { normal = -d, collider = c } : new RaycastHit { point = s, normal = (p - s).normalized, distance = t, collider = c };
+                        break;
+                    }
+                    t += gap;
+                }
+            }
+            return n;
+        }
+
         // A capsule swept along the direction reports the first collider it meets; one it overlaps at the start is
         // not reported, as in Unity.
         public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -348,8 +372,7 @@ namespace UnityEngine
             return true;
         }
 
-        // The other sweeps report no hit.
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
+        // The other sweep reports no hit.
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = new RaycastHit(); return false; }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) ignored.Add((a, b)); else ignored.Remove((a, b)); }
         public static bool GetIgnoreCollision(Collider a, Collider b) { return ignored.Contains((a, b)) || ignored.Contains((b, a)); }
