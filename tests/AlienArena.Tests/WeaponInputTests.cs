@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -103,6 +104,7 @@ public class WeaponInputTests
         WeaponArena.Raise(events, "TriggerReleased");
         float shot = shotgun.NextShootTime;
         Assert.True(shot > 0);
+        Assert.Contains(new KeyValuePair<GameObject, float>(arena.LeftController, 6f), VRTK_ControllerHaptics.pulses);
         WeaponArena.Raise(events, "ButtonTwoPressed");
         WeaponArena.Raise(events, "ButtonTwoReleased");
         Assert.True(arena.Rules.AIVR.activeSelf);
