@@ -221,11 +221,12 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        /// <summary>Destroys every object made since Initialize (a fresh start for a test).</summary>
+        /// <summary>Destroys every object made since Initialize and goes back to the first scene (a fresh start for a test).</summary>
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToArray()) if (go && go.transform.parent == null && !startupObjects.Contains(go)) DestroyNow(go);
             pendingDestroy.Clear();
+            if (SceneManager.GetActiveScene().buildIndex != 0) SceneManager.LoadFirstScene();
         }
 
         internal static void LevelLoaded(int buildIndex)

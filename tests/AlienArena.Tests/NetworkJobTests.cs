@@ -26,7 +26,6 @@ public class NetworkJobTests : IDisposable
         Debug.LogWritten -= Logged;
         if (NetworkManager.Instance) NetworkManager.Instance.Shutdown();
         Engine.Reset();
-        SceneManager.LoadScene(0);
         Play.Frames(2);
     }
 
