@@ -1,6 +1,6 @@
 // The start: does the Unity player's part for the game assembly and no more. It runs the
-// [RuntimeInitializeOnLoadMethod] methods, creates the object that the debug window (DebugConnectToIP) lives on,
-// and runs frames at about 60 a second until Application.Quit or the end of standard input.
+// [RuntimeInitializeOnLoadMethod] methods, creates the object that the debug window (DebugConnectToIP) lives on in
+// every scene that loads, and runs frames at about 60 a second until Application.Quit or the end of standard input.
 // Standard input stands for the keyboard and mouse, one command a line:
 //   click <label>        click the button or toggle with that label
 //   type <n> <text>      type text into the n-th text field (0 first)
@@ -29,8 +29,8 @@ static class Program
         }) { IsBackground = true }.Start();
 
         System.Reflection.Assembly game = typeof(NetworkController).Assembly;
+        Engine.SceneObjects = () => new GameObject("DebugConnectToIP").AddComponent(game.GetType("DebugConnectToIP"));
         Engine.Initialize(game);
-        new GameObject("DebugConnectToIP").AddComponent(game.GetType("DebugConnectToIP"));
 
         var pressed = new List<KeyCode>();
         string shown = "";

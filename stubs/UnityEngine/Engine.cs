@@ -167,7 +167,7 @@ namespace UnityEngine
 
         internal static void SendEnable(GameObject root)
         {
-            foreach (GameObject go in Hierarchy(root).Where(g => g.activeInHierarchy).ToList())
+            foreach (GameObject go in Hierarchy(root).ToList().Where(g => g.activeInHierarchy)) // inactive by its turn: not woken
                 foreach (MonoBehaviour mb in go.components.OfType<MonoBehaviour>().ToArray())
                     if (!mb.awoken) Awaken(mb); else if (mb.enabled) Send(mb, "OnEnable");
         }
@@ -229,9 +229,13 @@ namespace UnityEngine
             if (SceneManager.GetActiveScene().buildIndex != 0) SceneManager.LoadFirstScene();
         }
 
+        /// <summary>The host's part of every scene that loads: makes the scene's own objects, awake before the level-loaded message.</summary>
+        public static Action SceneObjects;
+
         internal static void LevelLoaded(int buildIndex)
         {
             foreach (GameObject go in Objects.Where(g => g.transform.parent == null && !g.dontDestroy).ToArray()) DestroyNow(go);
+            SceneObjects?.Invoke();
             foreach (MonoBehaviour mb in Live()) Send(mb, "OnLevelWasLoaded", buildIndex);
         }
 

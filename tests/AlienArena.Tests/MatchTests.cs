@@ -204,8 +204,13 @@ public class MatchTests : IDisposable
         // The main menu comes up on the result
         var post = new GameObject("PostGame").AddComponent<PostGame>();
         post.WinLoseText = post.gameObject.AddComponent<TMPro.TextMeshPro>();
+        var thrown = new System.Collections.Generic.List<string>();
+        Action<string, LogType> log = (text, type) => { if (type == LogType.Exception) thrown.Add(text); };
+        Debug.LogWritten += log;
         ShitUI menu = MenuScene.Build();
         Play.Frames(1);
+        Debug.LogWritten -= log;
+        Assert.Empty(thrown);
         Assert.True(menu.IsCurrentMode(menu.WinMenu));
         Assert.Equal(menu.WinMenu.LoseText, menu.WinMenu.Text.text);
         Assert.Equal("Defeat :(", post.WinLoseText.text);

@@ -215,9 +215,6 @@ public class MenuTests : IDisposable
     {
         Play.Start();
         NetworkController.Create();
-        var errors = new List<string>();
-        Action<string, LogType> log = (text, type) => { if (type == LogType.Error) errors.Add(text); };
-        Debug.LogWritten += log;
         var exit = new GameObject("Exit", typeof(Button), typeof(ExitButtonScript));
         var start = new GameObject("Start", typeof(Button), typeof(MainMenuStartButton));
         Play.Frames(1);
@@ -225,11 +222,10 @@ public class MenuTests : IDisposable
 
         start.GetComponent<Button>().onClick.Invoke();
         exit.GetComponent<Button>().onClick.Invoke();
-        Debug.LogWritten -= log;
         Assert.True(Application.isQuitting);
         typeof(Application).GetProperty("isQuitting").SetValue(null, false);
-        // PreLobbyScene is not one of the build's scenes (SceneList)
-        Assert.Contains(errors, e => e.Contains("'PreLobbyScene'"));
+        Play.Frames(1);
+        Assert.Equal("PreLobbyScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
     }
 
     [Fact]

@@ -202,5 +202,15 @@ public class NetworkJobTests : IDisposable
         Assert.InRange(PhysicsController.timeSinceLevelLoad - NetworkTime.timeSinceLevelLoad, -1f, 1f);
         server.Send("click Force Singleplayer");
         Assert.True(Play.Until(() => SceneManager.GetActiveScene().buildIndex == SceneList.ArenaID), server.Output);
+
+        // The start's window lives on through the level change and Force Reset, and hosts again
+        int mark = server.LineCount;
+        server.Send("click Shutdown");
+        Assert.True(Play.Until(() => Logs("status changed: Disconnected")), server.Output);
+        server.Send("click Force Reset");
+        Assert.True(server.WaitFor("Created NetworkController", after: mark), server.Output);
+        server.Send("click Create Server");
+        Assert.True(server.WaitFor("[Button] Force Singleplayer", after: mark), server.Output);
+        Assert.DoesNotContain("Exception", string.Join("\n", server.Output.Split('\n').Skip(mark)));
     }
 }
