@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -171,18 +172,25 @@ namespace UnityEngine
         }
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
-        // A prefab file holds one line an object: its path from the root, a colon, then its component types.
+        // A prefab file holds one line an object: its path from the root, a colon, then its component types. An indented
+        // line under an object sets one of its values, as the inspector holds them: Type.member = value, where Type is one
+        // of its components (or UnityEngine.GameObject) and the member may go on into what it holds (sharedMaterial.
+        // _EmissionColor sets the material's colour, main.startLifetime a particle system's). A value is a number, true or
+        // false, an enum name, (x, y, z) for a
+        // vector or colour, (time, value) keys for a curve, or for an object the path of one in this prefab or a
+        // Resources path. Values are set once the whole prefab is built.
         static GameObject LoadPrefab(string path, string file)
         {
-            GameObject root = null;
+            GameObject root = null, go = null;
+            var values = new List<KeyValuePair<GameObject, string>>();
             foreach (string raw in File.ReadAllLines(file))
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (char.IsWhiteSpace(raw[0])) { values.Add(new KeyValuePair<GameObject, string>(go, line)); continue; }
                 int colon = line.IndexOf(':');
                 string objPath = (colon < 0 ? line : line.Substring(0, colon)).Trim();
                 string[] parts = objPath.Split('/');
-                GameObject go;
                 if (root == null) go = root = new GameObject(parts[0], true);
                 else
                 {
@@ -199,8 +207,60 @@ namespace UnityEngine
                     if (go.GetComponent(t) == null || t == typeof(Transform)) go.AddComponent(t);
                 }
             }
+            foreach (var value in values) SetValue(root, value.Key, value.Value);
             if (root != null) root.name = Path.GetFileName(path);
             return root;
+        }
+
+        static void SetValue(GameObject root, GameObject go, string line)
+        {
+            int eq = line.IndexOf('=');
+            string[] names = line.Substring(0, eq).Trim().Split('.');
+            int n = names.Length;
+            Type type = null;
+            while (type == null && --n > 0) type = FindType(string.Join(".", names.Take(n)));
+            object target = type == typeof(GameObject) ? go : (object)go.GetComponent(type);
+            for (; n < names.Length - 1; n++) target = Member(target, names[n], out _, null);
+            if (target is Material material) material.SetColor(names[n], (Color)Parse(line.Substring(eq + 1).Trim(), typeof(Color), root));
+            else
+            {
+                Member(target, names[n], out Type memberType, null);
+                Member(target, names[n], out _, Parse(line.Substring(eq + 1).Trim(), memberType, root));
+            }
+        }
+
+        // Gets a field or property of the object (public or not), or sets it when value is given.
+        static object Member(object target, string name, out Type type, object value)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                FieldInfo f = t.GetField(name, flags);
+                PropertyInfo p = f == null ? t.GetProperty(name, flags) : null;
+                if (f == null && p == null) continue;
+                type = f != null ? f.FieldType : p.PropertyType;
+                if (value != null) { if (f != null) f.SetValue(target, value); else p.SetValue(target, value); }
+                return f != null ? f.GetValue(target) : p.GetValue(target);
+            }
+            throw new MissingMemberException(target.GetType().FullName, name);
+        }
+
+        static object Parse(string text, Type type, GameObject root)
+        {
+            if (typeof(Object).IsAssignableFrom(type))
+            {
+                if (text != root.name && !text.StartsWith(root.name + "/")) return Load(text, type);
+                Transform t = text == root.name ? root.transform : root.transform.Find(text.Substring(root.name.Length + 1));
+                return type == typeof(GameObject) ? t.gameObject : type == typeof(Transform) ? t : (object)t.GetComponent(type);
+            }
+            if (type.IsEnum) return Enum.Parse(type, text);
+            MethodInfo fromNumber = type.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == type && m.GetParameters()[0].ParameterType.IsPrimitive);
+            if (fromNumber != null) return fromNumber.Invoke(null, new[] { Convert.ChangeType(text, fromNumber.GetParameters()[0].ParameterType, CultureInfo.InvariantCulture) });
+            object[][] groups = System.Text.RegularExpressions.Regex.Matches(text, @"\(([^)]*)\)").Cast<System.Text.RegularExpressions.Match>()
+                .Select(m => m.Groups[1].Value.Split(',').Select(x => (object)float.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+            if (type == typeof(AnimationCurve)) return new AnimationCurve(groups.Select(g => new Keyframe((float)g[0], (float)g[1])).ToArray());
+            if (groups.Length == 1) return Activator.CreateInstance(type, groups[0]);
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         internal static Type FindType(string name)

@@ -10,31 +10,21 @@ using Xunit;
 
 public class AvatarTests
 {
-    /// <summary>The avatar as the character prefab holds it: network id, renderer, its bones and targets, a mesh.</summary>
-    internal static AlienRenderer Alien(string name, out SkinnedMeshRenderer mesh, int remoteId = -1)
+    /// <summary>The local player's avatar, on the character GameRules spawns.</summary>
+    internal static AlienRenderer Local(PodRig rig)
     {
-        var go = new GameObject(name);
-        mesh = PodRig.Child(go, "Mesh", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-        mesh.sharedMaterial.color = Color.white;
-        return PodRig.Add<AlienRenderer>(go, a =>
-        {
-            var id = go.AddComponent<NetworkId>();
-            if (remoteId < 0) id.ServerInit();
-            else { id.ID = remoteId; id.ClientInit(); }
-            a.CameraTrans = PodRig.Child(go, "Camera", Vector3.zero).transform;
-            a.LeftHandTarget = PodRig.Child(go, "LeftTarget", Vector3.zero).transform;
-            a.RightHandTarget = PodRig.Child(go, "RightTarget", Vector3.zero).transform;
-            a.NeckBone = PodRig.Child(go, "Neck", Vector3.up).transform;
-        });
+        return rig.Rules(Vector3.zero, spawned: true).LocalCharacterRenderer.GetComponent<AlienRenderer>();
     }
 
     [Fact]
     public void Avatar_LocalFollowsHeadAndHands_HidesItsMesh_IKReachesForTheTargets()
     {
         using var rig = new PodRig();
-        AlienRenderer alien = Alien("Alien", out SkinnedMeshRenderer mesh);
-        var ik = alien.gameObject.AddComponent<AlienIK>();
-        ik.Anim = alien.gameObject.AddComponent<Animator>();
+        AlienRenderer alien = Local(rig);
+        SkinnedMeshRenderer mesh = alien.GetComponentInChildren<SkinnedMeshRenderer>();
+        var ik = new GameObject("Model").AddComponent<AlienIK>();
+        ik.rend = alien;
+        ik.Anim = ik.gameObject.AddComponent<Animator>();
         rig.Head.transform.localRotation = Quaternion.Euler(10, 40, 0);
         Play.Frames(2);
         Assert.Same(alien, AlienRenderer.Local);
@@ -54,49 +44,38 @@ public class AvatarTests
     public void RemoteAvatar_ShowsItsMesh_TintsTowardTheHurtColour_LocalVignetteFollowsHP()
     {
         using var rig = new PodRig();
-        NetworkManager.Instance.InitializeClient();
         PostProcessingBehaviour view = rig.Head.AddComponent<PostProcessingBehaviour>();
-        AlienRenderer local = Alien("Local", out _);
-        var localHealth = local.gameObject.AddComponent<Health>();
-        var localIndicator = local.gameObject.AddComponent<HealthIndicator>();
-        AlienRenderer remote = Alien("Remote", out SkinnedMeshRenderer skin, 903);
-        var remoteHealth = remote.gameObject.AddComponent<Health>();
-        remote.gameObject.AddComponent<HealthIndicator>().enemyHurtTint = Color.red;
+        AlienRenderer local = Local(rig);
+        var localHealth = local.GetComponent<Health>();
+        NetworkManager.Instance.InitializeClient();
+        GameObject remote = WeaponArena.OtherCharacter(903);
+        var remoteHealth = remote.GetComponent<Health>();
+        SkinnedMeshRenderer skin = remote.GetComponentInChildren<SkinnedMeshRenderer>();
         skin.enabled = false;
         Play.Frames(1);
         Assert.True(skin.enabled);
-        Assert.Equal(Vector3.one, remote.NeckBone.localScale);
+        Assert.Equal(Vector3.one, remote.GetComponent<AlienRenderer>().NeckBone.localScale);
         Assert.Same(local, AlienRenderer.Local);
+        Color unhurt = skin.material.color;
         localHealth.TakeDamage(30);
         // the owner's HP as the sync brings it to the remote copy
         ((NetworkedComponent.SyncVar<float>)typeof(Health).GetField("_hp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(remoteHealth)).Value = 25;
         Play.Frames(1);
-        Assert.Same(localIndicator, HealthIndicator.Instance);
+        Assert.Same(local.GetComponent<HealthIndicator>(), HealthIndicator.Instance);
         Assert.True(view.profile.vignette.enabled);
         Assert.Equal(0.6f, view.profile.vignette.settings.intensity, 4);
-        Color tint = skin.material.color;
-        Assert.Equal(new[] { 1f, 0.4f, 0.4f }, new[] { tint.r, tint.g, tint.b }.Select(c => (float)System.Math.Round(c, 4)));
+        Assert.Equal(Color.Lerp(unhurt, remote.GetComponent<HealthIndicator>().enemyHurtTint, 0.6f), skin.material.color);
         NetworkManager.Instance.Shutdown();
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void CharacterStats_TheOwnersCopyDropsItsRigidbodyAndCollider(bool owned)
+    [Fact]
+    public void CharacterStats_TheOwnersCharacterDropsItsRigidbodyAndCollider_TheOtherPlayersCopyKeepsThem()
     {
         using var rig = new PodRig();
-        var go = new GameObject("Character");
-        PodRig.Add<NetworkId>(go, id =>
-        {
-            if (owned) id.ServerInit();
-            else { id.ID = 904; id.ClientInit(); }
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<CapsuleCollider>();
-            go.AddComponent<CharacterStats>();
-        });
+        GameObject mine = Local(rig).gameObject, theirs = WeaponArena.OtherCharacter(904);
         Play.Frames(2);
-        Assert.Equal(!owned, (bool)go.GetComponent<Rigidbody>());
-        Assert.Equal(!owned, (bool)go.GetComponent<Collider>());
+        Assert.False(mine.GetComponent<Rigidbody>() || mine.GetComponent<Collider>());
+        Assert.True(theirs.GetComponent<Rigidbody>() && theirs.GetComponent<Collider>());
     }
 
     [Fact]

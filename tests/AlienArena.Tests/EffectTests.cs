@@ -34,8 +34,6 @@ public class EffectTests
     {
         using var arena = new WeaponArena(wire: true);
         arena.Run.UnionWith(new[] { "____sRPCSpawnParticle", "___rigidbodyNetworkedAddForceAtPositionRPC" });
-        ParticleSystem.MainModule main = Resources.Load<GameObject>("Effects/ParticleSystems/Collisions/PS_OnHit").GetComponent<ParticleSystem>().main;
-        main.startLifetime = 0.5f;
 
         // A particle effect here, facing its direction, not looping; the same on the other peer; each gone after its lifetime
         EffectSpawner.SpawnParticleNetworked("Effects/ParticleSystems/Collisions/PS_OnHit", new Vector3(1, 2, 3), Vector3.right);

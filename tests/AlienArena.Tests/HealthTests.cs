@@ -46,8 +46,7 @@ public class HealthTests
     public void GeneratorSpawnsAPickupThatHealsWhileTouchedOrOnAGrabThenRespawnsItAfterItsTime()
     {
         using var arena = new WeaponArena(wire: true);
-        arena.Character.AddComponent<NetworkId>().ServerInit();
-        Health me = arena.Character.AddComponent<Health>();
+        Health me = arena.Character.GetComponent<Health>();
         me.TakeDamage(60);
         var generator = WeaponArena.Networked<HealthPickupGenerator>("Generator", new Vector3(0, 1, 1));
         generator.respawnTime = 1;

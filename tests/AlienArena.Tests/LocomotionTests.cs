@@ -118,8 +118,8 @@ public class LocomotionTests
     public void RockGrab_GrabSound_BodyPassesThroughTheHeldRock_OtherPeerToldAndFollows()
     {
         using var rig = new PodRig();
+        AvatarTests.Local(rig);
         NetworkManager.Instance.InitializeClient();
-        AvatarTests.Alien("Alien", out _);
         GameObject rock = PodRig.Rock(new Vector3(-0.3f, 1.2f, 0.5f), 0.2f);
         rock.AddComponent<NetworkId>().ServerInit();
         var grab = rock.AddComponent<NetworkedRockGrab>();
@@ -133,9 +133,8 @@ public class LocomotionTests
         Assert.True(rig.Said("Sending RPC [NetRockGrabRemote]"));
         rig.LeftGrab.ForceRelease();
         Assert.False(Physics.GetIgnoreCollision(rockCollider, rig.BodyCollider));
-        AlienRenderer remote = AvatarTests.Alien("Remote", out _, 777);
-        remote.DisableTracking = true;
-        Collider remoteBody = remote.gameObject.AddComponent<CapsuleCollider>();
+        AlienRenderer remote = WeaponArena.OtherCharacter(777).GetComponent<AlienRenderer>();
+        Collider remoteBody = remote.GetComponent<Collider>();
         typeof(NetworkedRockGrab).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
             .Single(m => m.GetCustomAttribute<ObjectRPCAttribute>()?.Name == "NetRockGrabRemote").Invoke(grab, new object[] { remote.NetID, true });
         Assert.True(Physics.GetIgnoreCollision(rockCollider, remoteBody));

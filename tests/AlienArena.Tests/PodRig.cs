@@ -73,7 +73,7 @@ sealed class PodRig : IDisposable
         return c;
     }
 
-    /// <summary>The arena's rules object with its spawns and input objects; spawned: the local player is in.</summary>
+    /// <summary>The arena's rules object with its spawns and input objects; spawned: it has spawned the local player's character, started.</summary>
     public GameRules Rules(Vector3 hostSpawn, bool spawned = false)
     {
         var go = new GameObject("GameRules");
@@ -86,7 +86,18 @@ sealed class PodRig : IDisposable
             r.AIVR.SetActive(false);
             r.AIVR.AddComponent<ArenaInputVR>();
         });
-        if (spawned) typeof(GameRules).GetField("_LocalCharacterRenderer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(rules, new GameObject("CharacterRenderer"));
+        if (spawned)
+        {
+            PlayArea.AddComponent<VRTK_CollisionTracker>(); // what GameRules waits for before it spawns the character
+            foreach (VRTK_InteractGrab hand in new[] { LeftGrab, RightGrab }) // the controllers' weapon input, for the character's hands
+            {
+                hand.gameObject.AddComponent<VRTK_ControllerHighlighter>();
+                hand.gameObject.AddComponent<ControlPromptManager>().ControllerTooltips = hand.gameObject.AddComponent<VRTK_ControllerTooltips>();
+                hand.gameObject.AddComponent<WeaponControllerInputVR>();
+            }
+            Assert.True(Play.Until(() => rules.LocalCharacterRenderer, 3));
+            Play.Frames(1);
+        }
         return rules;
     }
 

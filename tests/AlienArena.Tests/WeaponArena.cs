@@ -11,11 +11,11 @@ using VRTK;
 using Xunit;
 
 /// <summary>
-/// The arena as the weapon tests build it (scenes are not written): the network root, GameRules with its keyboard and VR
-/// input rigs, the VR rig (play area with the body rigidbody, headset, two controllers with their VRTK components, prompts
-/// and weapon input) and the local character's two hands; the shipped prefabs get the inspector values they hold in the
-/// game. With wire, a peer of its own (a client of this server, or with client the server this process joins) reads what
-/// this process sends and hands it to copies here as the other player's program would.
+/// The arena as the weapon tests build it (scenes are not written): the network root, GameRules with its spawn point and
+/// its keyboard and VR input rigs, the VR rig (play area with the body rigidbody and the collision tracker GameRules waits
+/// for, tracked headset, two controllers with their VRTK components, prompts and weapon input); GameRules spawns the local
+/// character from its prefab. With wire, a peer of its own (a client of this server, or with client the server this
+/// process joins) reads what this process sends and hands it to copies here as the other player's program would.
 /// </summary>
 sealed class WeaponArena : IDisposable
 {
@@ -28,7 +28,8 @@ sealed class WeaponArena : IDisposable
     readonly NetPeer tap;
     readonly double levelLoaded = NetworkTimeControllerComponent._levelLoadTime;
 
-    public WeaponArena(bool kbm = false, bool wire = false, string[] left = null, string[] right = null, bool client = false)
+    /// <summary>left and right: the weapon in each hand's bottom loadout slot (PlayerPrefs, as the lobby sets it).</summary>
+    public WeaponArena(bool kbm = false, bool wire = false, string left = null, string right = null, bool client = false)
     {
         Play.Start();
         Engine.Reset();
@@ -38,13 +39,12 @@ sealed class WeaponArena : IDisposable
         typeof(Weapons.Grapple).GetField("_DisableForces", All).SetValue(null, false);
         foreach (string slot in new[] { "tlslots", "blslots", "trslots", "brslots" }) PlayerPrefs.DeleteKey(slot);
         Loadout.ClearWeapons();
-        if (left != null) Loadout.SetLeftWeapons(left);
-        if (right != null) Loadout.SetRightWeapons(right);
+        if (left != null) ConnectedMenuUI.BottomLeftSlot = left;
+        if (right != null) ConnectedMenuUI.BottomRightSlot = right;
         NetworkController.Create();
         NetworkTimeControllerComponent._frameStartTime = NetTime.Now;
         NetworkTimeControllerComponent.SetupLocal(0);
         Debug.LogWritten += Logged;
-        Prefabs();
         if (wire)
         {
             var config = new NetPeerConfiguration(NetworkManager.AppName);
@@ -56,11 +56,12 @@ sealed class WeaponArena : IDisposable
             Assert.True(Until(() => client ? NetworkManager.Instance.PhysicsInit : NetworkManager.Instance.Peer.ConnectionsCount == 1));
         }
 
-        PlayArea = new GameObject("PlayArea");
+        PlayArea = new GameObject("PlayArea", typeof(VRTK_CollisionTracker));
         Body = PlayArea.AddComponent<Rigidbody>();
         Body.useGravity = false;
         VRTK_BodyPhysics.bodyRigidbody = Body;
         Head = Child(PlayArea, "Headset", new Vector3(0, 1.6f, 0));
+        Head.AddComponent<VRTK_TrackedHeadset>();
         Neck = Child(PlayArea, "Neck", new Vector3(0, 1.6f, 0));
         LeftController = Controller("LeftController", WeaponControllerInput.Handed.Left, -0.3f);
         RightController = Controller("RightController", WeaponControllerInput.Handed.Right, 0.3f);
@@ -87,11 +88,14 @@ sealed class WeaponArena : IDisposable
         aivr.LockRotation = Rules.AIVR.AddComponent<Toggle>();
         Rules.LeftController = LeftController;
         Rules.RightController = RightController;
-        Character = new GameObject("CharacterRenderer");
-        typeof(GameRules).GetField("_LocalCharacterRenderer", All).SetValue(Rules, Character);
+        Rules.HostSpawn = Rules.ClientSpawn = Child(rules, "Spawn", Head.transform.position).transform;
         rules.SetActive(true);
-        Left = Hand("LeftHand", SDK_BaseController.ControllerHand.Left);
-        Right = Hand("RightHand", SDK_BaseController.ControllerHand.Right);
+        // A client spawns when the server's _spawnModel arrives
+        if (client) typeof(GameRules).GetMethod("_spawnModel", All).Invoke(null, null);
+        Assert.True(Play.Until(() => Rules.LocalCharacterRenderer, 3));
+        Character = Rules.LocalCharacterRenderer;
+        Left = Character.transform.Find("LeftHand").GetComponent<WeaponController>();
+        Right = Character.transform.Find("RightHand").GetComponent<WeaponController>();
         if (kbm)
         {
             Play.Frames(1);
@@ -144,15 +148,6 @@ sealed class WeaponArena : IDisposable
         return c;
     }
 
-    // A hand of the local character: an owned NetworkId of its own, the WeaponController, the WeaponMorpher with its curve and material
-    WeaponController Hand(string name, SDK_BaseController.ControllerHand hand)
-    {
-        WeaponController wc = Networked<WeaponController>(name, Vector3.zero);
-        wc.transform.SetParent(Character.transform, false);
-        wc.Hand = hand;
-        return wc;
-    }
-
     /// <summary>An object with a NetworkId, owned here or (with remoteId) the other player's copy answering to that id, and a T.</summary>
     public static T Networked<T>(string name, Vector3 at, int remoteId = 0) where T : Component
     {
@@ -166,19 +161,25 @@ sealed class WeaponArena : IDisposable
             id.ClientInit();
         }
         T component = go.AddComponent<T>();
-        if (component is WeaponController)
-        {
-            var m = go.AddComponent<Weapons.WeaponMorpher>();
-            m.Curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.5f, 1));
-            m.MorphMaterial = new Material(Shader.Find("Morph"));
-            ((WeaponController)(object)component).Hand = SDK_BaseController.ControllerHand.Left;
-        }
         go.SetActive(true);
         return component;
     }
 
-    /// <summary>The other player's copy of a left hand on this peer.</summary>
-    public static WeaponController Copy(int id) { return Networked<WeaponController>("RemoteHand", Vector3.zero, id); }
+    /// <summary>The other player's character on this peer, from its prefab as the client data handler spawns it: its ids
+    /// (the root's, then each hand's) from id on.</summary>
+    public static GameObject OtherCharacter(int id)
+    {
+        GameObject copy = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/CharacterRenderer"));
+        foreach (NetworkId netId in copy.GetComponentsInChildren<NetworkId>())
+        {
+            netId.ID = id++;
+            netId.ClientInit();
+        }
+        return copy;
+    }
+
+    /// <summary>The other player's copy of a left hand on this peer (its character's, with the id id + 1).</summary>
+    public static WeaponController Copy(int id) { return OtherCharacter(id).transform.Find("LeftHand").GetComponent<WeaponController>(); }
 
     /// <summary>A damageable dummy: an owned Health and Killable, its collider added after its first frame (CharacterStats removes an owner's collider at Start).</summary>
     public static Health Target(Vector3 at, float radius = 0.5f, Type killable = null)
@@ -294,45 +295,6 @@ sealed class WeaponArena : IDisposable
     public static bool Sounding(string clip) { return UnityEngine.Object.FindObjectsOfType<SoundManagerSpawnedAudioSource>().Any(s => s.Source.clip && s.Source.clip.name == clip); }
 
     public static bool Shown(Weapons.BaseWeapon weapon) { return weapon.Model.GetComponentsInChildren<Renderer>().Any(r => r.enabled); }
-
-    static GameObject Prefab(string path) { return Resources.Load<GameObject>("Prefabs/" + path); }
-
-    static bool prefabsWired;
-
-    // The inspector values of the shipped prefabs: each empty object reference goes to the child of its name (Muzzle, Gooball,
-    // Handle, HandModel, Renderer, Goo, Pointer, Spine); then the numbers and art they hold
-    static void Prefabs()
-    {
-        if (prefabsWired) return;
-        prefabsWired = true;
-        foreach (string path in new[] { "Weapons/GrappleModel", "Weapons/ShotgunModel", "Weapons/SniperModel", "Weapons/GrenadeThrowerModel",
-            "Weapons/SnitchThrowerModel", "Weapons/Projectiles/Snitch", "Arena/GrappleRenderer" })
-        {
-            Transform[] all = Prefab(path).GetComponentsInChildren<Transform>(true);
-            foreach (MonoBehaviour c in all[0].GetComponentsInChildren<MonoBehaviour>(true))
-                for (Type t = c.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
-                    foreach (FieldInfo f in t.GetFields(All & ~BindingFlags.Static | BindingFlags.DeclaredOnly))
-                    {
-                        Transform found = all.FirstOrDefault(x => x.name == f.Name.TrimStart('_'));
-                        if (found != null && typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) as UnityEngine.Object == null)
-                            f.SetValue(c, f.FieldType == typeof(GameObject) ? found.gameObject : f.FieldType == typeof(Transform) ? found : (object)found.GetComponent(f.FieldType));
-                    }
-        }
-        var grenade = Prefab("Weapons/Projectiles/GravityGrenade").GetComponent<GravityGrenade>();
-        grenade.radius = 6;
-        grenade.pullStrength = 1000;
-        grenade.radiusScaleMultiplier = 2;
-        grenade.GetComponent<Rigidbody>().useGravity = false;
-        Prefab("Arena/GrappleRenderer").GetComponent<GrappleRenderer>().RadiusCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
-        Prefab("Weapons/GrappleModel").transform.Find("Handle").localRotation = Quaternion.Euler(0, 0, 90);
-        Prefab("Weapons/GrenadeThrowerModel").GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
-        Prefab("Weapons/SnitchThrowerModel").GetComponent<MeshRenderer>().sharedMaterial.SetColor("_EmissionColor", Color.blue);
-        Prefab("Weapons/SnitchThrowerModel").transform.Find("Muzzle").localPosition = new Vector3(0, 0, 0.1f);
-        GameObject snitch = Prefab("Weapons/Projectiles/Snitch");
-        snitch.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { -0.05f * Vector3.one, 0.05f * Vector3.one } };
-        snitch.layer = 9;
-        snitch.GetComponent<Snitch>().layerIgnoreList = 1 << 9;
-    }
 
     public void Dispose()
     {

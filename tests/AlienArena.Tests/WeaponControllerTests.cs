@@ -11,16 +11,16 @@ public class WeaponControllerTests
     [Fact]
     public void LoadoutBuildsWeaponsThenSwitchingAndFiringRunOnTheOwnerAndOnItsRemoteCopy()
     {
-        using var arena = new WeaponArena(wire: true);
+        using var arena = new WeaponArena(wire: true, left: "WEAP_GRENADE");
         WeaponController hand = arena.Left, copy = WeaponArena.Copy(9000);
-        // Start: the grapple first, then the lobby's bottom and top left slots (defaults sniper, shotgun); the other peer is told
+        // Start: the grapple first, then the lobby's bottom and top left slots (the grenade set, the shotgun by default); the other peer is told
         Assert.True(Play.Until(() => hand.Weapons != null));
-        Assert.Equal(new[] { typeof(Grapple), typeof(Weapons.Sniper), typeof(Weapons.Shotgun) }, hand.Weapons.Select(w => w.GetType()));
-        Assert.Equal(new List<string> { "WEAP_GRAPPLE", "WEAP_SNIPER", "WEAP_SHOTGUN" }, Loadout.LeftWeaponIDs);
+        Assert.Equal(new[] { typeof(Grapple), typeof(GrenadeThrower), typeof(Weapons.Shotgun) }, hand.Weapons.Select(w => w.GetType()));
+        Assert.Equal(new List<string> { "WEAP_GRAPPLE", "WEAP_GRENADE", "WEAP_SHOTGUN" }, Loadout.LeftWeaponIDs);
         Assert.Contains(hand, WeaponController.LocalWeapons);
         Assert.All(hand.Weapons, w => Assert.Same(arena.LeftController.transform, w.Model.transform.parent));
         Assert.Equal(1, arena.Deliver(hand, copy));
-        Assert.Equal(new[] { "Grapple", "Sniper", "Shotgun" }, copy.Weapons.Select(w => w.DisplayName));
+        Assert.Equal(new[] { "Grapple", "Gravity Grenade", "Shotgun" }, copy.Weapons.Select(w => w.DisplayName));
         Assert.All(copy.Weapons, w => Assert.Same(copy.transform, w.Model.transform.parent));
 
         // Once the controller shows, slot 0 is selected: the grapple unholsters; the others stay hidden

@@ -9,7 +9,7 @@ public class WeaponFireTests
     [Fact]
     public void ShotgunFiresEightPelletsDamageFallsOffWithDistanceBodiesArePushedAndThePlayerKicksBack()
     {
-        using var arena = new WeaponArena(left: new[] { "WEAP_SHOTGUN" });
+        using var arena = new WeaponArena(left: "WEAP_SHOTGUN");
         WeaponController hand = arena.Left;
         WeaponArena.Arm(hand, 1);
         var shotgun = (Weapons.Shotgun)hand.ActiveWeapon;
@@ -33,7 +33,8 @@ public class WeaponFireTests
         Assert.Equal(1, hand.ActiveWeapon.Model.Gooball.Fullness);
 
         // A body without health is pushed along the shot, 15 per pellet
-        var crate = WeaponArena.Child(arena.Character, "Crate", new Vector3(-0.3f, 1.2f, 10));
+        var crate = new GameObject("Crate");
+        crate.transform.position = new Vector3(-0.3f, 1.2f, 10);
         crate.AddComponent<SphereCollider>().radius = 5;
         Rigidbody body = crate.AddComponent<Rigidbody>();
         body.mass = 10;
@@ -45,7 +46,7 @@ public class WeaponFireTests
     [Fact]
     public void SniperShardSticksWhereItHitsDetonatesOnHealthWithinTwoMetresAndBothPeersDrawTheLaser()
     {
-        using var arena = new WeaponArena(wire: true, left: new[] { "WEAP_SNIPER" });
+        using var arena = new WeaponArena(wire: true, left: "WEAP_SNIPER");
         WeaponController hand = arena.Left, copy = WeaponArena.Copy(9000);
         Assert.Equal(1, arena.Deliver(hand, copy));
         WeaponArena.Arm(hand, 1);

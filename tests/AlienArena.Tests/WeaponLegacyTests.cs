@@ -71,13 +71,7 @@ public class WeaponLegacyTests
     public void TheLocalAvatarsHandsGoToTheCurrentWeaponModelsHandle()
     {
         using var arena = new WeaponArena();
-        arena.Character.AddComponent<NetworkId>().ServerInit();
-        var avatar = arena.Character.AddComponent<AlienRenderer>();
-        avatar.CameraTrans = WeaponArena.Child(arena.Character, "Camera", Vector3.zero).transform;
-        avatar.NeckBone = WeaponArena.Child(arena.Character, "Neck", Vector3.zero).transform;
-        avatar.LeftHandTarget = WeaponArena.Child(arena.Character, "LeftHandTarget", Vector3.zero).transform;
-        avatar.RightHandTarget = WeaponArena.Child(arena.Character, "RightHandTarget", Vector3.zero).transform;
-        arena.Head.AddComponent<VRTK_TrackedHeadset>();
+        var avatar = arena.Character.GetComponent<AlienRenderer>();
         WeaponArena.Arm(arena.Left, 0);
         Transform handle = arena.Left.ActiveWeapon.Model.Handle;
         Play.Frames(1);

@@ -8,7 +8,7 @@ public class WeaponNetworkTests
     [Fact]
     public void ShardsAndGrenadesAreMadeInTheOtherPlayersProgram()
     {
-        using var arena = new WeaponArena(left: new[] { "WEAP_SNIPER" }, right: new[] { "WEAP_GRENADE" });
+        using var arena = new WeaponArena(left: "WEAP_SNIPER", right: "WEAP_GRENADE");
         NetworkManager.Instance.StartServer(NetworkManager.DefaultPort);
         using (var other = new GameProcess())
         {

@@ -18,7 +18,7 @@ public class WeaponThrowTests
     [Fact]
     public void GrenadePrimesInHandIsThrownCoolsDownAndImplodesPullingNearbyBodies()
     {
-        using var arena = new WeaponArena(kbm: true, left: new[] { "WEAP_GRENADE" });
+        using var arena = new WeaponArena(kbm: true, left: "WEAP_GRENADE");
         WeaponController hand = arena.Left;
         WeaponArena.Arm(hand, 1);
         var thrower = (GrenadeThrower)hand.ActiveWeapon;
@@ -42,19 +42,18 @@ public class WeaponThrowTests
         Assert.False(inHand.activeSelf);
         Assert.False(model.GetComponent<Animator>().GetBool("Open"));
         Assert.True(WeaponArena.Sounding("gravgrenadethrow"));
-        rb.velocity = Vector3.zero;
-        Vector3 at = grenade.transform.position;
-        Rigidbody ball = Ball(at + new Vector3(3, 0, 0)), remote = Ball(at + new Vector3(-3, 0, 0), 9001), outside = Ball(at + new Vector3(0, 7, 0));
 
         // The cooldown: no new grenade for 3 s, the glow dims to black
         Play.Frames(2);
         Assert.False(thrower.CanFire());
         Assert.InRange(glow.material.GetColor("_EmissionColor").b, 0, 0.1f);
 
-        // Two seconds after the throw it implodes in place, hidden; at 3 s the thrower is ready again; for 4 s the implosion
+        // Two seconds after the throw it implodes where it has fallen to, hidden; at 3 s the thrower is ready again; for 4 s the implosion
         // pulls the bodies within its radius that this peer owns or nobody does
         Assert.True(Play.Until(() => !grenade.GetComponent<Collider>().enabled, 3));
         Assert.True(rb.isKinematic);
+        Vector3 at = grenade.transform.position;
+        Rigidbody ball = Ball(at + new Vector3(3, 0, 0)), remote = Ball(at + new Vector3(-3, 0, 0), 9001), outside = Ball(at + new Vector3(0, 7, 0));
         Assert.False(grenade.GetComponent<Renderer>().enabled);
         Assert.Equal(2 * Vector3.one, WeaponArena.Named("PS_GravityGrenade(Clone)").localScale);
         Assert.True(Play.Until(() => WeaponArena.Sounding("WeaponReady"), 2));
@@ -70,7 +69,7 @@ public class WeaponThrowTests
     [Fact]
     public void GrenadeFromAClientIsSpawnedByTheServersCopyOfTheHand()
     {
-        using var arena = new WeaponArena(wire: true, client: true, left: new[] { "WEAP_GRENADE" });
+        using var arena = new WeaponArena(wire: true, client: true, left: "WEAP_GRENADE");
         WeaponController hand = arena.Left, serverCopy = WeaponArena.Copy(9000);
         Assert.Equal(1, arena.Deliver(hand, serverCopy));
         WeaponArena.Arm(hand, 1);
@@ -93,7 +92,7 @@ public class WeaponThrowTests
     [Fact]
     public void SnitchFliesOutTurnsBackAfterTenMetresComesBackOnASecondFireAndHitsEveryHealthWithinEightMetres()
     {
-        using var arena = new WeaponArena(left: new[] { "WEAP_SNITCH" });
+        using var arena = new WeaponArena(left: "WEAP_SNITCH");
         WeaponController hand = arena.Left;
         WeaponArena.Arm(hand, 1);
         var thrower = (SnitchThrower)hand.ActiveWeapon;
