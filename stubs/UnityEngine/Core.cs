@@ -176,9 +176,8 @@ namespace UnityEngine
         // line under an object sets one of its values, as the inspector holds them: Type.member = value, where Type is one
         // of its components (or UnityEngine.GameObject) and the member may go on into what it holds (sharedMaterial.
         // _EmissionColor sets the material's colour, main.startLifetime a particle system's). A value is a number, true or
-        // false, an enum name, (x, y, z) for a
-        // vector or colour, (time, value) keys for a curve, or for an object the path of one in this prefab or a
-        // Resources path. Values are set once the whole prefab is built.
+        // false, an enum name, (x, y, z) for a vector or colour, (time, value) keys for a curve, or for an object the path
+        // of one in this prefab or a Resources path. Values are set once the whole prefab is built.
         static GameObject LoadPrefab(string path, string file)
         {
             GameObject root = null, go = null;
@@ -216,17 +215,15 @@ namespace UnityEngine
         {
             int eq = line.IndexOf('=');
             string[] names = line.Substring(0, eq).Trim().Split('.');
+            string text = line.Substring(eq + 1).Trim();
             int n = names.Length;
             Type type = null;
             while (type == null && --n > 0) type = FindType(string.Join(".", names.Take(n)));
             object target = type == typeof(GameObject) ? go : (object)go.GetComponent(type);
             for (; n < names.Length - 1; n++) target = Member(target, names[n], out _, null);
-            if (target is Material material) material.SetColor(names[n], (Color)Parse(line.Substring(eq + 1).Trim(), typeof(Color), root));
-            else
-            {
-                Member(target, names[n], out Type memberType, null);
-                Member(target, names[n], out _, Parse(line.Substring(eq + 1).Trim(), memberType, root));
-            }
+            if (target is Material material) { material.SetColor(names[n], (Color)Parse(text, typeof(Color), root)); return; }
+            Member(target, names[n], out Type memberType, null);
+            Member(target, names[n], out _, Parse(text, memberType, root));
         }
 
         // Gets a field or property of the object (public or not), or sets it when value is given.
