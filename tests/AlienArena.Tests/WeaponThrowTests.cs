@@ -139,5 +139,16 @@ public class WeaponThrowTests
         Assert.Equal(new[] { 80f, 80f, 100f }, new[] { hit.HP, near.HP, far.HP });
         Assert.NotNull(WeaponArena.Named("PS_SnitchExplosion(Clone)"));
         Assert.True(thrower.inHand);
+
+        // On the keyboard the throw aims along the view (here +x, the model faces +z): the aim root turns, the muzzle with it, the snitch flies out along +x
+        Assert.True(Play.Until(() => thrower.CanFire(), 2));
+        arena.Rules.AIKBM.SetActive(true);
+        arena.Neck.transform.rotation = Quaternion.Euler(0, 90, 0);
+        hand.FireActiveWeapon();
+        snitch = thrower.snitch;
+        muzzle = thrower.GetMuzzlePos();
+        Play.Frames(30);
+        Vector3 flown = snitch.transform.position - muzzle;
+        Assert.True(flown.x > 2 && new Vector2(flown.y, flown.z).magnitude < 0.05f, flown.ToString());
     }
 }
