@@ -166,7 +166,7 @@ sealed class WeaponArena : IDisposable
     }
 
     /// <summary>The other player's character on this peer, from its prefab as the client data handler spawns it: its ids
-    /// (the root's, then each hand's) from id on.</summary>
+    /// (the root's, the camera object's, then each hand's) from id on.</summary>
     public static GameObject OtherCharacter(int id)
     {
         GameObject copy = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/CharacterRenderer"));
@@ -178,7 +178,7 @@ sealed class WeaponArena : IDisposable
         return copy;
     }
 
-    /// <summary>The other player's copy of a left hand on this peer (its character's, with the id id + 1).</summary>
+    /// <summary>The other player's copy of a left hand on this peer (its character's, with the id id + 2).</summary>
     public static WeaponController Copy(int id) { return OtherCharacter(id).transform.Find("LeftHand").GetComponent<WeaponController>(); }
 
     /// <summary>A damageable dummy: an owned Health and Killable, its collider added after its first frame (CharacterStats removes an owner's collider at Start).</summary>
@@ -210,6 +210,8 @@ sealed class WeaponArena : IDisposable
     void Pump()
     {
         NetIncomingMessage m;
+        NetOutgoingMessage newest = null;
+        NetConnection sender = null;
         while ((m = tap.ReadMessage()) != null)
         {
             if (m.MessageType == NetIncomingMessageType.ConnectionApproval)
@@ -242,6 +244,33 @@ sealed class WeaponArena : IDisposable
                     RPCSystem.ExecuteObjectRPC(copy.GetComponent<NetworkId>().ID, copy.GetType(), m);
                     delivered++;
                     break;
+                case NetworkPacketType.TransformBatch:
+                    // Back as the other peer's program would send its own: the copies' ids, the same positions and rotations (packed as
+                    // TransformSyncManager packs them)
+                    NetOutgoingMessage batch = tap.CreateMessage();
+                    batch.Write((byte)NetworkPacketType.TransformBatch);
+                    batch.Write(m.ReadSingle());
+                    batch.Write(m.ReadSingle());
+                    batch.Write(m.ReadByte());
+                    batch.Write(m.ReadBoolean());
+                    batch.Write(m.ReadInt32());
+                    var moved = new List<(int, byte, Vector3, Quaternion)>();
+                    for (int i = m.ReadInt32(); i > 0; i--)
+                    {
+                        id = m.ReadNetworkIdValue();
+                        var entry = (id, m.ReadByte(), m.ReadCompressedVector(-200, 200, 22), m.ReadCompressedQuaternion());
+                        if (ids.TryGetValue(id, out entry.id)) moved.Add(entry);
+                    }
+                    batch.Write(moved.Count);
+                    foreach (var (copyId, flags, position, rotation) in moved)
+                    {
+                        batch.Write(copyId);
+                        batch.Write(flags);
+                        batch.WriteCompressedVector(position, -200, 200, 22);
+                        batch.WriteCompressedQuaternion(rotation);
+                    }
+                    if (moved.Count > 0) (newest, sender) = (batch, m.SenderConnection);
+                    break;
                 case NetworkPacketType.NetworkedComponentState:
                     string state = m.ReadBoolean() ? "_reliableData" : "_unreliableData";
                     id = m.ReadNetworkIdValue();
@@ -250,6 +279,8 @@ sealed class WeaponArena : IDisposable
                     break;
             }
         }
+        // Of the transform batches that waited (frames run without pumping), the newest goes back, as an unreliable channel that fell behind would keep
+        if (newest != null) tap.SendMessage(newest, sender, NetDeliveryMethod.Unreliable, (int)NetChannel.Transform);
     }
 
     /// <summary>Mirrors from to to and runs frames until count object RPCs have run on copies since the last call; gives how many ran.</summary>

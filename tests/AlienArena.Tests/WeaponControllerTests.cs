@@ -5,7 +5,8 @@ using UnityEngine;
 using Weapons;
 using Xunit;
 
-/// <summary>WeaponController (job 1): weapons from the loadout, switching with the morph, firing on the local weapon and on the remote copy.</summary>
+/// <summary>WeaponController (job 1): weapons from the loadout, switching with the morph, firing on the local weapon and on the remote copy;
+/// the remote copy of the character following its owner.</summary>
 public class WeaponControllerTests
 {
     [Fact]
@@ -50,6 +51,32 @@ public class WeaponControllerTests
         Assert.Equal(2, Object.FindObjectsOfType<ParticleSystem>().Count(p => p.name == "PS_ShotgunShot(Clone)" && p.particleCount == 8));
         Assert.True(((Weapons.Shotgun)copy.Weapons[2]).NextShootTime < 0);
         Assert.False(hand.ActiveWeapon.CanFire());
+
+        // The other peer's copy of the character follows its owner by the transform sync: root, camera object and hands, the copy's
+        // shotgun in its hand. The player walks 5 m ahead (the body, its centre of mass, under the headset); a shot from the hand left
+        // behind hits the copy where the player now stands, away from its spawn, and the damage reaches the owner
+        Transform mine = arena.Character.transform, theirs = copy.transform.parent;
+        var parts = mine.GetComponentsInChildren<NetworkedTransform>().Zip(theirs.GetComponentsInChildren<NetworkedTransform>()).ToArray();
+        Assert.Equal(4, parts.Length);
+        foreach (var (owned, copied) in parts) arena.Mirror(owned, copied);
+        Health health = mine.GetComponent<Health>();
+        arena.Mirror(theirs.GetComponent<Health>(), health);
+        arena.Body.velocity = Vector3.zero;
+        arena.PlayArea.transform.position = Vector3.zero;
+        arena.Body.centerOfMass = new Vector3(0, 1, 5);
+        arena.Head.transform.localPosition = new Vector3(0, 1.6f, 5);
+        arena.RightController.transform.localPosition = new Vector3(0.4f, 1.3f, 4.6f);
+        static bool Near(Vector3 a, Vector3 b) { return Vector3.Distance(a, b) < 0.03f; }
+        Assert.True(arena.Until(() => parts.All(p => Near(p.First.transform.position, p.Second.transform.position)), 3));
+        Assert.True(Near(new Vector3(0, 0.55f, 5), theirs.position));
+        Assert.True(Near(arena.LeftController.transform.position, copy.ActiveWeapon.Model.transform.position));
+        Assert.True(Play.Until(() => hand.ActiveWeapon.CanFire(), 1));
+        hand.FireActiveWeapon();
+        hand.ReleaseFireActiveWeapon();
+        int hits = WeaponArena.Count("PS_OnHit(Clone)");
+        Assert.Equal(1 + 8 + 1 + hits, arena.Deliver(hand, copy, 10 + hits));
+        Assert.InRange(health.HP, 100 - hits * (15 - 0.6f * 4.5f), 100 - hits * (15 - 0.6f * 5f));
+        Assert.InRange(hits, 1, 8);
 
         // AddWeapon appends a hidden weapon; DestroyController removes the controller on both peers and its models with it
         hand.AddWeapon("WEAP_GRENADE");
