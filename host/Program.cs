@@ -63,12 +63,13 @@ static class Program
             case "click": GUI.Click(arg); break;
             case "type":
                 string[] field = arg.Split(' ', 2);
-                GUI.Type(int.Parse(field[0]), field.Length > 1 ? field[1] : "");
+                if (!int.TryParse(field[0], out int index)) { Console.WriteLine("Unknown field: " + field[0]); break; }
+                GUI.Type(index, field.Length > 1 ? field[1] : "");
                 break;
             case "press":
                 foreach (string key in arg.Split('+'))
                 {
-                    var k = (KeyCode)Enum.Parse(typeof(KeyCode), key.Trim(), true);
+                    if (!Enum.TryParse(key.Trim(), true, out KeyCode k)) { Console.WriteLine("Unknown key: " + key); continue; }
                     Input.Press(k);
                     pressed.Add(k);
                 }
