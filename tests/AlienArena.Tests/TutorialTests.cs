@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
@@ -46,6 +47,24 @@ public class TutorialTests
         Assert.Equal(FreezeUntilGrab.FreezeState.Escaped, pod.State);
         Assert.Equal(new Vector3(0, 0, 2.3f), rig.Body.velocity);
         Assert.True(Play.Until(() => Subtitle() == "Press [1] or [4] to equip Grapple in your left or right hand"));
+    }
+
+    class HelperTutorial : BaseTutorial
+    {
+        public static int Ticks;
+        IEnumerator Tick() { for (;;) { Ticks++; yield return null; } }
+        protected override IEnumerator TutorialImplementation() { StartCoroutine(Tick()); yield return WaitFor(() => Ticks > 2); }
+    }
+
+    [Fact]
+    public void Tutorial_StopsTheCoroutinesItStartedWhenItCompletes()
+    {
+        using var rig = new PodRig();
+        TutorialSystem.RunTutorial<HelperTutorial>();
+        Assert.True(Play.Until(() => !TutorialSystem.IsTutorialRunning, 2));
+        int ticks = HelperTutorial.Ticks;
+        Play.Frames(3);
+        Assert.Equal(ticks, HelperTutorial.Ticks);
     }
 
     [Fact]

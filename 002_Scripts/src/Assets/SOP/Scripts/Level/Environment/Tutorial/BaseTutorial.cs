@@ -50,7 +50,9 @@ public class BaseTutorial
 
 	public Coroutine StartCoroutine(IEnumerator en)
 	{
-		return TutorialSystem.Instance.StartCoroutine(en);
+		Coroutine c = TutorialSystem.Instance.StartCoroutine(en);
+		activeCoroutines.Add(c);
+		return c;
 	}
 
 	protected void TutorialSay(string text)
