@@ -76,7 +76,10 @@ public class GameRules : SingletonBehaviour<GameRules>
         AIVR.transform.parent = head;
         AIVR.SetActive(false);
 
-        spawnpos -= head.position - player.position;
+        if (head && player)
+        {
+            spawnpos -= head.position - player.position;
+        }
 
         if (NetworkManager.Instance == null || wasNull)
         {

@@ -112,6 +112,17 @@ public class MatchTests : IDisposable
     }
 
     [Fact]
+    public void Arena_NoHeadsetFound_StillSpawnsAtTheHostSpawn()
+    {
+        GameRules rules = ArenaScene.Build();
+        UnityEngine.Object.FindObjectOfType<VRTK_SDKSetup>().actualHeadset = null;
+        bool spawned = false;
+        rules.OnLocalPlayerSpawned += () => spawned = true;
+        Assert.True(Play.Until(() => spawned, 3));
+        Assert.Equal(rules.HostSpawn.position, rules.LocalCharacterRenderer.transform.position);
+    }
+
+    [Fact]
     public void Match_AWinFadesToTheMainMenu_WherePodVictoryTextAndPostGameShowIt()
     {
         Play.Start();
