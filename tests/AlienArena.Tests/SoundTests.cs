@@ -50,5 +50,8 @@ public class SoundTests
         physics.Simulate = true;
         Assert.True(Play.Until(() => WeaponArena.Sounding("Shot01"), 1));
         Assert.Equal(0, ((ICollection)WeaponArena.Field(manager, "_queuedSounds")).Count);
+        // A sound given in the inspector goes there by its name
+        SoundManager.PlaySpatialSound(Vector3.zero, custom, null, group, networked: true);
+        Assert.True(arena.Crosses("__sndmgrPlaySound", 2));
     }
 }

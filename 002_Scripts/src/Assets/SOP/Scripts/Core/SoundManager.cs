@@ -139,6 +139,10 @@ public class SoundManager : MonoBehaviour
 				if(!soundDict.ContainsKey(sound.name))
 				{
 					soundDict.Add(sound.name, sound.clip);
+					if(sound.clip != null)
+					{
+						invSoundDict[sound.clip] = sound.name;
+					}
 				}
 			}
 		}
