@@ -173,6 +173,9 @@ public class NetworkJobTests : IDisposable
         GUI.Type(1, "0.25");
         Play.Frames(2);
         Assert.Equal(0.25f, Net.SimulatedLatency);
+        GUI.Type(2, "0.");
+        Play.Frames(2);
+        Assert.Contains("[TextField 2] 0.", GUI.Controls);
         Assert.True(Net.EnablePacketLossAndSimulatedLatency);
         GUI.Click("Force Reset");
         Assert.True(Play.Until(() => SceneManager.GetActiveScene().path == ReturnToMainMenuOnDisconnect.MainMenuScene && !NetworkController.Instance));
