@@ -382,6 +382,7 @@ public class DebugConnectToIP : SingletonBehaviour<DebugConnectToIP>
             NetworkController.Create();
         }
         NetworkManager.Instance.OnServerDiscovered += ServerDiscovered;
+        NetworkManager.Instance.OnLocalConnectionStatusChanged += LocalConnectionStatusChanged;
     }
 
     void OnDisable()
@@ -389,6 +390,15 @@ public class DebugConnectToIP : SingletonBehaviour<DebugConnectToIP>
         if (NetworkManager.Instance)
         {
             NetworkManager.Instance.OnServerDiscovered -= ServerDiscovered;
+            NetworkManager.Instance.OnLocalConnectionStatusChanged -= LocalConnectionStatusChanged;
+        }
+    }
+
+    void LocalConnectionStatusChanged(Lidgren.Network.NetConnectionStatus status)
+    {
+        if (status == Lidgren.Network.NetConnectionStatus.Disconnected)
+        {
+            connecting = false;
         }
     }
 

@@ -44,7 +44,7 @@ public class JoinServerMenuUI : BaseShitUI
                 if (Connecting > ConnectState.None)
                 {
                     ShitUI.Instance.ShowError("Failed to connect to server, refreshing server list...");
-                    ShitUI.Instance.PushMode(ShitUI.Instance.JoinServer);
+                    ShitUI.Instance.SetCurrentMode(ShitUI.Instance.JoinServer);
                 }
                 Connecting = ConnectState.None;
                 break;

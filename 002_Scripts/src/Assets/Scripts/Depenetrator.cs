@@ -24,6 +24,10 @@ public class Depenetrator : MonoBehaviour
         {
             PhysicsController.Instance.PrePhysicsTick -= PreTick;
         }
+        if (_HeadCollider)
+        {
+            Destroy(_HeadCollider);
+        }
     }
 
     private System.Collections.IEnumerator WaitForPhysicsControllerThenInitialize()

@@ -177,7 +177,7 @@ public class FreezeUntilGrab : MonoBehaviour
         // Check for desktop input
         if (ArenaInputKBM.IsKBM)
         {
-            if (Input.GetKeyDown(KeyCode.F) || Input.GetKeyDown(KeyCode.Space))
+            if (State == FreezeState.Frozen && (Input.GetKeyDown(KeyCode.F) || Input.GetKeyDown(KeyCode.Space)))
             {
                 AttemptRelease();
             }

@@ -55,7 +55,7 @@ public class PlantSpawner : SingletonBehaviour<PlantSpawner>
                     numPlants++;
                     miss = 0;
 
-                    int num = UnityEngine.Random.Range(MinSpawnPerRock, Mathf.Min(MaxSpawnPerRock + 1, objectsOnRock.Length));
+                    int num = UnityEngine.Random.Range(MinSpawnPerRock, Mathf.Min(MaxSpawnPerRock, objectsOnRock.Length) + 1);
 
                     HashSet<int> used_indices = new HashSet<int>();
 
