@@ -163,5 +163,19 @@ namespace AlienArena.Tests
 			var e = Assert.Throws<InvalidOperationException>(() => Serializer.NetworkSerializer.Deserialize(bytes));
 			Assert.Contains("Failed to load type", e.Message);
 		}
+
+		[Fact]
+		public void TypeOutsideTheGameOrLengthPastTheEndIsRefusedBeforeAllocating()
+		{
+			var ms = new MemoryStream(); var w = new BinaryWriter(ms);
+			w.Write((byte)1); w.Write(typeof(FileInfo).FullName); w.Write((byte)1); w.Write((byte)3); w.Write(0);
+			var e = Assert.Throws<InvalidOperationException>(() => Serializer.NetworkSerializer.Deserialize(ms.ToArray()));
+			Assert.Equal("Failed to load type System.IO.FileInfo", e.Message);
+			ms.SetLength(0);
+			w.Write((byte)1); w.Write(typeof(byte[]).FullName); w.Write((byte)1); w.Write((byte)3); w.Write(0); w.Write(10000000);
+			long before = GC.GetAllocatedBytesForCurrentThread();
+			Assert.Throws<EndOfStreamException>(() => Serializer.NetworkSerializer.Deserialize(ms.ToArray()));
+			Assert.True(GC.GetAllocatedBytesForCurrentThread() - before < 1000000);
+		}
 	}
 }

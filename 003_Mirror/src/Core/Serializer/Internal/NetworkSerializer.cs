@@ -130,16 +130,31 @@ namespace Serializer.NetworkSerializerInternal
                 }
             }
 
-            if (t == null)
+            if (t == null || !IsAllowedType(t))
                 throw new InvalidOperationException("Failed to load type " + asmName);
 
             TypeNames[asmName] = t;
             return t;
         }
 
+        // A stream may only name the types that this writer writes for the game: primitives, strings, Type values,
+        // the game's and the engine's types, and arrays and generic collections of these
+        private static bool IsAllowedType(Type t)
+        {
+            if (t.IsArray)
+                return IsAllowedType(t.GetElementType());
+            bool own = t.Assembly == typeof(NetworkSerializerInstance).Assembly || t.Assembly == typeof(Vector3).Assembly;
+            if (t.IsGenericType)
+                return (own || t.Assembly == typeof(object).Assembly) && Array.TrueForAll(t.GetGenericArguments(), IsAllowedType);
+            return own || t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t == typeof(IPEndPoint) || typeof(Type).IsAssignableFrom(t);
+        }
+
         private object ReadArray(Type type)
         {
             int length = Reader.ReadInt32();
+            // Each element takes at least its null byte
+            if (Reader.BaseStream.CanSeek && length > Reader.BaseStream.Length - Reader.BaseStream.Position)
+                throw new EndOfStreamException();
 
             var array = FastActivator.CreateArray(type, length);
             References[CurrentlyDeserializing] = array;
