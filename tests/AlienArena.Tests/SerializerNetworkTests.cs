@@ -177,5 +177,14 @@ namespace AlienArena.Tests
 			Assert.Throws<EndOfStreamException>(() => Serializer.NetworkSerializer.Deserialize(ms.ToArray()));
 			Assert.True(GC.GetAllocatedBytesForCurrentThread() - before < 1000000);
 		}
+
+		[Fact]
+		public void TypeValuesAndNullDictionaryValuesReadBack()
+		{
+			var map = new Dictionary<string, string> { { "a", null }, { "b", "x" } };
+			var back = (object[])Serializer.NetworkSerializer.Clone(new object[] { typeof(Vector3), typeof(Vector3), map });
+			Assert.Equal(new object[] { typeof(Vector3), typeof(Vector3) }, back[..2]);
+			Assert.Equal(map, back[2]);
+		}
 	}
 }

@@ -77,6 +77,8 @@ namespace Serializer.NetworkSerializerInternal
 
                 if (type.IsArray)
                     obj = ReadArray(type);
+                else if (typeof(Type).IsAssignableFrom(type))
+                    obj = References[referenceID] = ReadType();
                 else if (typeof(IList).IsAssignableFrom(type))
                     obj = ReadIList(type);
                 else if (typeof(IDictionary).IsAssignableFrom(type))
@@ -304,15 +306,16 @@ namespace Serializer.NetworkSerializerInternal
                 return;
             }
 
-            // Needed for arrays and list fields
-            Writer.Write(NonNullByte);
-
             if (obj is UnityEngine.Object)
             {
                 Debug.LogError("Unity objects are not supported for serialization across the network, tried to write " +
                                obj.GetType());
+                Writer.Write(NullByte);
                 return;
             }
+
+            // Needed for arrays and list fields
+            Writer.Write(NonNullByte);
 
             Type t = obj.GetType();
 
@@ -334,7 +337,7 @@ namespace Serializer.NetworkSerializerInternal
                 if (t.IsArray)
                     WriteArray(obj);
                 else if (typeof (Type).IsAssignableFrom(t))
-                    WriteType(t);
+                    WriteType((Type) obj);
                 else if (typeof(IList).IsAssignableFrom(t))
                     WriteIList(Writer, obj);
                 else if (typeof(IDictionary).IsAssignableFrom(t))
@@ -447,7 +450,7 @@ namespace Serializer.NetworkSerializerInternal
                 WriteObject(dictKey);
 
                 // Check if correct value type
-                if (dictVal.GetType() != valType)
+                if (dictVal != null && dictVal.GetType() != valType)
                 {
                     Writer.Write(IsNotCorrectType);
                     WriteType(dictVal.GetType());
@@ -455,7 +458,7 @@ namespace Serializer.NetworkSerializerInternal
                 else
                     Writer.Write(IsCorrectType);
 
-                // Write the val object (not nullable!)
+                // Write the val object (nullable)
                 WriteObject(dictVal);
             }
 
