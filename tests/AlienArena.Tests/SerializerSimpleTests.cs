@@ -104,6 +104,15 @@ namespace AlienArena.Tests
 			Assert.Same(back, back.Self);
 		}
 
+		public class Shapes { public SerializerNetworkTests.Base B; public object O; public int After; }
+
+		[Fact]
+		public void Version1WritesBaseAndObjectFieldsAsDeclaredSoLaterFieldsReadBack()
+		{
+			var back = Simple.Deserialize<Shapes>(Simple.Serialize(new Shapes { B = new SerializerNetworkTests.Derived { B1 = 3, D1 = "d" }, O = 42, After = 9 }, 1));
+			Assert.Equal((3, 9), (back.B.B1, back.After));
+		}
+
 		[Fact]
 		public void Version3ReadsFieldsByNameNotByOrder()
 		{

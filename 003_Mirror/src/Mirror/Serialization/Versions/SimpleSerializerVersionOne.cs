@@ -33,7 +33,8 @@ namespace Serialization.Versions
 			return IsReferenceType(obj.GetType());
 		}
 
-		private void WriteObject(BinaryWriter writer, object obj)
+		// Written as the reader reads it: by the declared type, as the format names no types
+		private void WriteObject(BinaryWriter writer, object obj, Type type = null)
 		{
 			if (obj == null)
 			{
@@ -42,16 +43,16 @@ namespace Serialization.Versions
 			}
 			writer.Write(NonNullByte);
 
-			Type objType = obj.GetType();
+			Type objType = type ?? obj.GetType();
 			if (IsReferenceType(objType))
 			{
 				if (objType.IsArray)
 				{
-					WriteArray(writer, obj);
+					WriteArray(writer, obj, objType);
 				}
 				else
 				{
-					WriteStruct(writer, obj);
+					WriteStruct(writer, obj, objType);
 				}
 			}
 			else
@@ -60,7 +61,7 @@ namespace Serialization.Versions
 			}
 		}
 
-		private void WriteArray(BinaryWriter writer, object obj)
+		private void WriteArray(BinaryWriter writer, object obj, Type type)
 		{
 			Array list = obj as Array;
 			int len = list.Length;
@@ -68,7 +69,7 @@ namespace Serialization.Versions
 
 			for (int i = 0; i < len; i++)
 			{
-				WriteObject(writer, list.GetValue(i));
+				WriteObject(writer, list.GetValue(i), type.GetElementType());
 			}
 		}
 
@@ -77,15 +78,15 @@ namespace Serialization.Versions
 			writer.Write(Convert.ToInt16(obj));
 		}
 
-		private void WriteStruct(BinaryWriter writer, object obj)
+		private void WriteStruct(BinaryWriter writer, object obj, Type type = null)
 		{
-			Type t = obj.GetType();
+			Type t = type ?? obj.GetType();
 			foreach (FieldInfo field in t.GetFields())
 			{
 				if (field.IsInitOnly || field.IsLiteral) //skip if readonly or const (also constants)
 					continue;
 
-				WriteObject(writer, field.GetValue(obj));
+				WriteObject(writer, field.GetValue(obj), field.FieldType);
 			}
 		}
 
