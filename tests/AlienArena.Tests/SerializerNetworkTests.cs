@@ -163,5 +163,28 @@ namespace AlienArena.Tests
 			var e = Assert.Throws<InvalidOperationException>(() => Serializer.NetworkSerializer.Deserialize(bytes));
 			Assert.Contains("Failed to load type", e.Message);
 		}
+
+		[Fact]
+		public void TypeOutsideTheGameOrLengthPastTheEndIsRefusedBeforeAllocating()
+		{
+			var ms = new MemoryStream(); var w = new BinaryWriter(ms);
+			w.Write((byte)1); w.Write(typeof(FileInfo).FullName); w.Write((byte)1); w.Write((byte)3); w.Write(0);
+			var e = Assert.Throws<InvalidOperationException>(() => Serializer.NetworkSerializer.Deserialize(ms.ToArray()));
+			Assert.Equal("Failed to load type System.IO.FileInfo", e.Message);
+			ms.SetLength(0);
+			w.Write((byte)1); w.Write(typeof(byte[]).FullName); w.Write((byte)1); w.Write((byte)3); w.Write(0); w.Write(10000000);
+			long before = GC.GetAllocatedBytesForCurrentThread();
+			Assert.Throws<EndOfStreamException>(() => Serializer.NetworkSerializer.Deserialize(ms.ToArray()));
+			Assert.True(GC.GetAllocatedBytesForCurrentThread() - before < 1000000);
+		}
+
+		[Fact]
+		public void TypeValuesAndNullDictionaryValuesReadBack()
+		{
+			var map = new Dictionary<string, string> { { "a", null }, { "b", "x" } };
+			var back = (object[])Serializer.NetworkSerializer.Clone(new object[] { typeof(Vector3), typeof(Vector3), map });
+			Assert.Equal(new object[] { typeof(Vector3), typeof(Vector3) }, back[..2]);
+			Assert.Equal(map, back[2]);
+		}
 	}
 }

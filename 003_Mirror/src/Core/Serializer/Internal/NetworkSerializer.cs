@@ -77,6 +77,8 @@ namespace Serializer.NetworkSerializerInternal
 
                 if (type.IsArray)
                     obj = ReadArray(type);
+                else if (typeof(Type).IsAssignableFrom(type))
+                    obj = References[referenceID] = ReadType();
                 else if (typeof(IList).IsAssignableFrom(type))
                     obj = ReadIList(type);
                 else if (typeof(IDictionary).IsAssignableFrom(type))
@@ -130,16 +132,31 @@ namespace Serializer.NetworkSerializerInternal
                 }
             }
 
-            if (t == null)
+            if (t == null || !IsAllowedType(t))
                 throw new InvalidOperationException("Failed to load type " + asmName);
 
             TypeNames[asmName] = t;
             return t;
         }
 
+        // A stream may only name the types that this writer writes for the game: primitives, strings, Type values,
+        // the game's and the engine's types, and arrays and generic collections of these
+        private static bool IsAllowedType(Type t)
+        {
+            if (t.IsArray)
+                return IsAllowedType(t.GetElementType());
+            bool own = t.Assembly == typeof(NetworkSerializerInstance).Assembly || t.Assembly == typeof(Vector3).Assembly;
+            if (t.IsGenericType)
+                return (own || t.Assembly == typeof(object).Assembly) && Array.TrueForAll(t.GetGenericArguments(), IsAllowedType);
+            return own || t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t == typeof(IPEndPoint) || typeof(Type).IsAssignableFrom(t);
+        }
+
         private object ReadArray(Type type)
         {
             int length = Reader.ReadInt32();
+            // Each element takes at least its null byte
+            if (Reader.BaseStream.CanSeek && length > Reader.BaseStream.Length - Reader.BaseStream.Position)
+                throw new EndOfStreamException();
 
             var array = FastActivator.CreateArray(type, length);
             References[CurrentlyDeserializing] = array;
@@ -289,15 +306,16 @@ namespace Serializer.NetworkSerializerInternal
                 return;
             }
 
-            // Needed for arrays and list fields
-            Writer.Write(NonNullByte);
-
             if (obj is UnityEngine.Object)
             {
                 Debug.LogError("Unity objects are not supported for serialization across the network, tried to write " +
                                obj.GetType());
+                Writer.Write(NullByte);
                 return;
             }
+
+            // Needed for arrays and list fields
+            Writer.Write(NonNullByte);
 
             Type t = obj.GetType();
 
@@ -319,7 +337,7 @@ namespace Serializer.NetworkSerializerInternal
                 if (t.IsArray)
                     WriteArray(obj);
                 else if (typeof (Type).IsAssignableFrom(t))
-                    WriteType(t);
+                    WriteType((Type) obj);
                 else if (typeof(IList).IsAssignableFrom(t))
                     WriteIList(Writer, obj);
                 else if (typeof(IDictionary).IsAssignableFrom(t))
@@ -432,7 +450,7 @@ namespace Serializer.NetworkSerializerInternal
                 WriteObject(dictKey);
 
                 // Check if correct value type
-                if (dictVal.GetType() != valType)
+                if (dictVal != null && dictVal.GetType() != valType)
                 {
                     Writer.Write(IsNotCorrectType);
                     WriteType(dictVal.GetType());
@@ -440,7 +458,7 @@ namespace Serializer.NetworkSerializerInternal
                 else
                     Writer.Write(IsCorrectType);
 
-                // Write the val object (not nullable!)
+                // Write the val object (nullable)
                 WriteObject(dictVal);
             }
 
