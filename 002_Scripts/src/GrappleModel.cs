@@ -119,7 +119,9 @@ public class GrappleModel : WeaponModel
 		Gooball.Renderer.enabled = false;
 		HandModel.SetActive(true);
 
-		_OriginalDistance = Gooball.Material.GetFloat("_Distance");
+		if(Gooball.Material.GetFloat("_Distance") != 108 / 1000000f) {
+			_OriginalDistance = Gooball.Material.GetFloat("_Distance");
+		}
 		_HandRenderer.sharedMaterial = Gooball.Renderer.sharedMaterial;
 		Gooball.Material.SetFloat("_Distance", 108 / 1000000f);
 		Gooball.MaxCurviness = 108;

@@ -49,6 +49,9 @@ public class WeaponGrappleTests
         Assert.True(Play.Until(() => WeaponArena.Sounding("GrappleAttach"), 1));
         Assert.True(tether.RenderGrapple.Value);
         WeaponArena.Near(new Vector3(-0.3f, 1.2f, 5), tether.Endpoint.Value);
+        // The hand has morphed back into the goo, at the goo's own distance (the quick miss above cut a morph short)
+        Assert.True(Play.Until(() => grapple.Model.Gooball.Renderer.enabled, 1));
+        Assert.Equal(0.03f, grapple.Model.Gooball.Material.GetFloat("_Distance"));
         Play.Frames(1);
         Assert.Equal("Untether", tips.texts[VRTK_ControllerTooltips.TooltipButtons.TriggerTooltip]);
         Assert.Equal("Retract/Extend", tips.texts[VRTK_ControllerTooltips.TooltipButtons.TouchpadTooltip]);
@@ -87,5 +90,12 @@ public class WeaponGrappleTests
         Assert.True(Play.Until(() => !tether.RenderGrapple.Value, 1));
         Assert.True(grapple.AllowWeaponSwitch());
         Assert.True(arena.Until(() => !copy.RenderGrapple.Value, 2));
+
+        // Given one point the tube shows nothing; given two again, a tube again
+        Mesh Tube() { return tether.Renderer.GetComponent<MeshFilter>().sharedMesh; }
+        tether.Renderer.SetPositions(new[] { Vector3.zero });
+        Assert.Equal(0, Tube().vertexCount);
+        tether.Renderer.SetPositions(new[] { Vector3.zero, Vector3.forward });
+        Assert.Equal(96, Tube().triangles.Length);
     }
 }

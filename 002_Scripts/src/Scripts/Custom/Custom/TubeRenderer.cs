@@ -117,6 +117,8 @@ public class TubeRenderer : MonoBehaviour
 		if (_Mesh == null || _Positions == null || _Positions.Length <= 1)
 		{
 			_Mesh = new Mesh();
+			_MeshFilter.mesh = _Mesh;
+			_Vertices = null;
 			return;
 		}
 
