@@ -67,6 +67,19 @@ public class WeaponThrowTests
     }
 
     [Fact]
+    public void AFireBegunWithTheShotgunAndReleasedAfterASwitchToTheThrowerThrowsNothing()
+    {
+        using var arena = new WeaponArena(left: "WEAP_GRENADE");
+        WeaponController hand = arena.Left;
+        WeaponArena.Arm(hand, 2);
+        hand.FireActiveWeapon();
+        hand.SelectedIndex = 1;
+        Assert.True(Play.Until(() => !hand.IsMorphing, 3));
+        hand.ReleaseFireActiveWeapon();
+        Assert.False(Object.FindObjectOfType<GravityGrenade>());
+    }
+
+    [Fact]
     public void GrenadeFromAClientIsSpawnedByTheServersCopyOfTheHand()
     {
         using var arena = new WeaponArena(wire: true, client: true, left: "WEAP_GRENADE");

@@ -163,7 +163,7 @@ namespace Weapons
                 {
                     grenadeObject = GameObject.Instantiate(Resources.Load<GameObject>(grenadePrefab), Model.Muzzle.transform.position, Quaternion.LookRotation(args.ShootDir));
                     
-                    var throwVelocity = ComputeThrowVelocity();
+                    var throwVelocity = ArenaInputKBM.IsKBM ? args.ShootDir * KBMForce + VRTK_BodyPhysics.bodyRigidbody.velocity : ComputeThrowVelocity();
 
                     grenadeObject.GetComponent<Rigidbody>().AddForce(throwVelocity, ForceMode.Impulse);
                 }
@@ -173,7 +173,8 @@ namespace Weapons
                 NextShootTime = Networking.NetworkTime.timeSinceLevelLoad + ShotDelay;
             }
 
-            _Primed = false;
+            if (_Primed)
+                _Primed = false;
         }
 
         // Color Stuff
