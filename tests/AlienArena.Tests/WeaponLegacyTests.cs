@@ -65,6 +65,33 @@ public class WeaponLegacyTests
         for (int i = 0; i < 9; i++) Engine.Frame(0.5f);
         Assert.False(grenade);
         Assert.Equal(new Vector3(-4, 0, 0), ball.GetComponent<Rigidbody>().velocity);
+
+        // Flying forward at 10 m/s, a shotgun shot kicks back 4 once
+        arena.Body.velocity = new Vector3(0, 0, 10);
+        Use(shotgun);
+        Assert.Equal(new Vector3(0, 0, 6), arena.Body.velocity);
+    }
+
+    [Fact]
+    public void OldMorpherGivesBackTheMeshsOwnMaterialAfterMorphsCutShortByDisablingOrAnotherMorph()
+    {
+        using var arena = new WeaponArena();
+        var go = new GameObject("Morphing");
+        go.SetActive(false);
+        go.AddComponent<ParticleSystem>();
+        go.AddComponent<MeshFilter>();
+        var morpher = go.AddComponent<Morpher_OLD>();
+        morpher.MeshRenderer = go.AddComponent<MeshRenderer>();
+        morpher.MorphMaterial = new Material(morpher.MeshRenderer.sharedMaterial);
+        Material own = morpher.MeshRenderer.material;
+        // Enabling morphs for 1 s
+        go.SetActive(true);
+        Play.Frames(3);
+        go.SetActive(false);
+        go.SetActive(true);
+        Play.Frames(3);
+        morpher.MorphToMesh(new Mesh(), 0.2f);
+        Assert.True(Play.Until(() => morpher.MeshRenderer.sharedMaterial == own, 1));
     }
 
     [Fact]

@@ -158,7 +158,7 @@ public class Shotgun : Weapon
 
             float range = 8f;
 
-            if (VRTK_BodyPhysics.bodyRigidbody)
+            if (i == 0 && VRTK_BodyPhysics.bodyRigidbody)
             {
                 Vector3 bodyVelocity = VRTK_BodyPhysics.bodyRigidbody.velocity;
 

@@ -16,6 +16,7 @@ public class Morpher_OLD : MonoBehaviour
 	private ParticleSystem.Particle[] _Particles;
 	
 	private bool _Morphing;
+	private Material _OriginalMaterial;
 	
 	private Coroutine _MorphRoutine;
 	
@@ -32,7 +33,10 @@ public class Morpher_OLD : MonoBehaviour
 	
 	IEnumerator Morph(Mesh mesh, float duration)
 	{
-		Material originalMat = MeshRenderer.material;
+		if (!_Morphing)
+		{
+			_OriginalMaterial = MeshRenderer.material;
+		}
 		MeshRenderer.material = MorphMaterial;
 
 		float halftime = duration / 2;
@@ -53,7 +57,7 @@ public class Morpher_OLD : MonoBehaviour
 
 		_Morphing = false;
 
-		MeshRenderer.material = originalMat;
+		MeshRenderer.material = _OriginalMaterial;
 
 	}
 
@@ -62,8 +66,10 @@ public class Morpher_OLD : MonoBehaviour
 		if (_Morphing)
 		{
 			int count = _System.GetParticles(_Particles);
+			System.Array.Clear(_ParticleSizes, 0, 8);
+			System.Array.Clear(_ParticleAlpha, 0, 8);
 		
-			for (int i = 0; i < 8; ++i)
+			for (int i = 0; i < 8 && i < count; ++i)
 			{
 				_ParticlePositions[i].x = _Particles[i].position.x;
 				_ParticlePositions[i].y = _Particles[i].position.y;
