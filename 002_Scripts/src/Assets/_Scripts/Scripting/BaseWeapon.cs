@@ -85,7 +85,7 @@ namespace Weapons
             if (Model)
             {
                 Model.SetVisible(true);
-                if (Controller.NetID.Owned)
+                if (IsLocalWeapon)
                 {
                     Model.Grab();
                 }
@@ -97,7 +97,7 @@ namespace Weapons
             if (Model)
             {
                 Model.SetVisible(false);
-                if (Controller.NetID.Owned)
+                if (IsLocalWeapon)
                 {
                     Model.Ungrab();
                 }
