@@ -98,6 +98,7 @@ public class WeaponSwitchController : MonoBehaviour
             }
             LeftWeaponText.text = "Left Hand";
             RightWeaponText.text = "Right Hand";
+            HideTime = Time.timeSinceLevelLoad + 1.5f;
         }
         if (Input.GetKey(KeyCode.Keypad1) || Input.GetKey(KeyCode.Keypad2) || Input.GetKey(KeyCode.Keypad3) ||
             Input.GetKey(KeyCode.Keypad4) || Input.GetKey(KeyCode.Keypad5) || Input.GetKey(KeyCode.Keypad6) ||

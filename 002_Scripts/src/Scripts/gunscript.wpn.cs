@@ -111,6 +111,7 @@ public class Weapon : MonoBehaviour
         {
             interactable.InteractableObjectUsed += InternalShootHandler;
             interactable.InteractableObjectGrabbed += InternalGrabHandler;
+            interactable.InteractableObjectUngrabbed += DroppedHandler;
             interactable.InteractableObjectSnappedToDropZone += DroppedHandler;
             interactable.InteractableObjectUnsnappedFromDropZone += InternalGrabHandler;
         }
@@ -123,6 +124,7 @@ public class Weapon : MonoBehaviour
         {
             interactable.InteractableObjectUsed -= InternalShootHandler;
             interactable.InteractableObjectGrabbed -= InternalGrabHandler;
+            interactable.InteractableObjectUngrabbed -= DroppedHandler;
             interactable.InteractableObjectSnappedToDropZone -= DroppedHandler;
             interactable.InteractableObjectUnsnappedFromDropZone -= InternalGrabHandler;
         }

@@ -92,6 +92,7 @@ public class Snitch : NetworkedComponent
         else if (!goingForward && dist < returnThreshold)
         {
             ReturnToHand();
+            return;
         }
 
         Vector3 bodyPositionChange = new Vector3(0,0,0);
@@ -127,6 +128,7 @@ public class Snitch : NetworkedComponent
                 var count = Physics.SphereCastNonAlloc(transform.position, mesh.bounds.extents.x * expandedCollisionVolume, move / moveMag, sphereCastHits, moveMag, ~ (int)layerIgnoreList);
                 if (count > 0)
                 {
+                    Array.Sort(sphereCastHits, 0, count, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
                     for (int i = 0; i < count; i++)
                     {
                         if (CollideCall(sphereCastHits[i], mesh, moveMag))

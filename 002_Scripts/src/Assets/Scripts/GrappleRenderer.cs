@@ -145,6 +145,7 @@ public class GrappleRenderer : NetworkedComponent
         else
         {
             // Host side rendering
+            _RenderEndpoint = Endpoint.Value;
             DeclipRenderer(LocalController.position, Endpoint.Value);
             AudioTrans.position = LocalController.position;
         }

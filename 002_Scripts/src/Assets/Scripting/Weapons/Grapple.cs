@@ -216,6 +216,7 @@ namespace Weapons
                     }
                     SoundManager.PlaySpatialSound(args.ShootPos, "Sounds/Weapons/Grapple/GrappleReturn", null, SoundManager.GetMixerGroup("Master/WeaponSounds"), 0.8f);
                     _Detaching = true;
+                    _LerpProgress = 0;
                 }
                 else
                 {
@@ -494,6 +495,7 @@ namespace Weapons
                     }
 
                     _Detaching = true;
+                    _LerpProgress = 0;
                 }
             }
         }

@@ -75,7 +75,7 @@ public class WeaponControllerInputVR : WeaponControllerInput
                 graphicalAngle += 180;
             }
         }
-        arrow.transform.localEulerAngles = new Vector3(arrow.transform.rotation.x, arrow.transform.rotation.y, graphicalAngle);
+        arrow.transform.localEulerAngles = new Vector3(arrow.transform.localEulerAngles.x, arrow.transform.localEulerAngles.y, graphicalAngle);
         return graphicalAngle;
     }
 

@@ -139,6 +139,11 @@ namespace Weapons
         {
             base.OnHolster(next);
 
+            if (activeDisable != null)
+            {
+                if (Controller) Controller.StopCoroutine(activeDisable);
+                activeDisable = null;
+            }
             if (_lineRenderer)
             {
                 Object.Destroy(_lineRenderer.gameObject);
