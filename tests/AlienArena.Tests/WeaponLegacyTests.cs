@@ -3,7 +3,7 @@ using UnityEngine;
 using VRTK;
 using Xunit;
 
-/// <summary>The first weapon set beside the current one (job 12): VRTK-used guns, the hook, the grenades; the avatar's hands on the current weapon's handle.</summary>
+/// <summary>The first weapon set beside the current one (job 12): VRTK-used guns, the hook, the grenades, the old morpher; the avatar's hands on the current weapon's handle.</summary>
 public class WeaponLegacyTests
 {
     // A legacy gun as its prefab held it: the weapon on a usable interactable (WeaponInteractor), aiming along +z
