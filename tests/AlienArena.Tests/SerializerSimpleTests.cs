@@ -111,5 +111,16 @@ namespace AlienArena.Tests
 			var back = (Cba)Simple.Deserialize(typeof(Cba), bytes);
 			Assert.Equal((1, "b", 3), (back.A, back.B, back.C));
 		}
+
+		[Theory]
+		[InlineData(2)]
+		[InlineData(3)]
+		[InlineData(4)]
+		public void ReferenceVersionsCreateNoTypeOutsideTheGameTheEngineAndTheReadType(int version)
+		{
+			var bytes = Simple.Serialize(new Rich { O = new FileInfo("plain.txt") }, version);
+			var e = Assert.Throws<InvalidOperationException>(() => Simple.Deserialize<Rich>(bytes));
+			Assert.Contains("System.IO.FileInfo", e.Message);
+		}
 	}
 }

@@ -40,6 +40,7 @@ namespace Serialization.Versions
 		private Dictionary<object, int> Pointers;
 		private int depth;
 		private int CurrentlyDeserializing;
+		private Assembly readAssembly;
 
 		#region Init
 		private void SetupDictionaries()
@@ -97,6 +98,7 @@ namespace Serialization.Versions
 			if (HasPrivateProperties) fieldFlags |= BindingFlags.NonPublic;
 			if (HasStaticProperties) fieldFlags |= BindingFlags.Static;
 
+			readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
 			BinaryReader read = new BinaryReader(str);
 			return ReadObject(read, t);
 		}
@@ -522,11 +524,28 @@ namespace Serialization.Versions
 				{
 					type = a.GetType(t);
 					if (type != null)
-						return type;
+						break;
 				}
 			}
-			if (type == null) throw new InvalidOperationException("Failed to load type " + t);
+			if (type == null || !IsAllowedType(type)) throw new InvalidOperationException("Failed to load type " + t);
 			return type;
+		}
+
+		// a stream may name only what the game, the engine or the read type's assembly define, plain values,
+		// arrays and generic collections of those, and Type (read back as a name, never created)
+		private bool IsAllowedType(Type type)
+		{
+			if (type.IsArray)
+				return IsAllowedType(type.GetElementType());
+			if (type.IsGenericType)
+			{
+				if (type.GetGenericArguments().Any(arg => !IsAllowedType(arg)))
+					return false;
+				if (type.Assembly == typeof(object).Assembly)
+					return true;
+			}
+			return type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type.IsEnum || typeof(Type).IsAssignableFrom(type) ||
+				type.Assembly == GetType().Assembly || type.Assembly == typeof(UnityEngine.Object).Assembly || type.Assembly == readAssembly;
 		}
 
 		private object ReadArray(BinaryReader reader, Type type)

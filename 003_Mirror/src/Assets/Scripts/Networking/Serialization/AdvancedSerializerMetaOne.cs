@@ -25,6 +25,7 @@ namespace Serialization.Versions
         private Dictionary<int, object> References;
         private Dictionary<object, int> Pointers;
         private int CurrentlyDeserializing;
+        private Assembly readAssembly;
 
         public AdvancedSerializerMetaOne()
         {
@@ -55,6 +56,7 @@ namespace Serialization.Versions
         {
             SetupDictionaries();
             this.flags = flags;
+            readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
             var reader = new BinaryReader(str);
             return ReadObject(reader, t);
         }
@@ -320,12 +322,30 @@ namespace Serialization.Versions
                 {
                     t = assem.GetType(typeString);
                     if (t != null)
-                        return t;
+                        break;
                 }
             }
-            if (t == null)
+            if (t == null || !IsAllowedType(t))
                 throw new InvalidOperationException("Failed to load type " + typeString);
             return t;
+        }
+
+        // a stream may name only what the game, the engine or the read type's assembly define, plain values,
+        // arrays and generic collections of those, and Type (read back as a name, never created)
+        private bool IsAllowedType(Type t)
+        {
+            if (t.IsArray)
+                return IsAllowedType(t.GetElementType());
+            if (t.IsGenericType)
+            {
+                foreach (var arg in t.GetGenericArguments())
+                    if (!IsAllowedType(arg))
+                        return false;
+                if (t.Assembly == typeof(object).Assembly)
+                    return true;
+            }
+            return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t.IsEnum || typeof(Type).IsAssignableFrom(t) ||
+                t.Assembly == GetType().Assembly || t.Assembly == typeof(UnityEngine.Object).Assembly || t.Assembly == readAssembly;
         }
 
         private object ReadArray(BinaryReader reader, Type type)

@@ -22,6 +22,7 @@ namespace Serialization.Versions
         private Dictionary<int, object> References;
         private Dictionary<object, int> Pointers;
         private int CurrentlyDeserializing;
+        private Assembly readAssembly;
 
         public AdvancedSerializerOne()
         {
@@ -52,6 +53,7 @@ namespace Serialization.Versions
         {
             SetupDictionaries();
             this.flags = flags;
+            readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
             var reader = new BinaryReader(str);
             return ReadObject(reader, t);
         }
@@ -294,12 +296,30 @@ namespace Serialization.Versions
                 {
                     t = assem.GetType(typeString);
                     if (t != null)
-                        return t;
+                        break;
                 }
             }
-            if (t == null)
+            if (t == null || !IsAllowedType(t))
                 throw new InvalidOperationException("Failed to load type " + typeString);
             return t;
+        }
+
+        // a stream may name only what the game, the engine or the read type's assembly define, plain values,
+        // and arrays and generic collections of those
+        private bool IsAllowedType(Type t)
+        {
+            if (t.IsArray)
+                return IsAllowedType(t.GetElementType());
+            if (t.IsGenericType)
+            {
+                foreach (var arg in t.GetGenericArguments())
+                    if (!IsAllowedType(arg))
+                        return false;
+                if (t.Assembly == typeof(object).Assembly)
+                    return true;
+            }
+            return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t.IsEnum || t.Assembly == GetType().Assembly ||
+                t.Assembly == typeof(UnityEngine.Object).Assembly || t.Assembly == readAssembly;
         }
 
         private object ReadArray(BinaryReader reader, Type type)
