@@ -122,5 +122,22 @@ namespace AlienArena.Tests
 			var e = Assert.Throws<InvalidOperationException>(() => Simple.Deserialize<Rich>(bytes));
 			Assert.Contains("System.IO.FileInfo", e.Message);
 		}
+
+		public class Same { public int Id; public string Name; public override bool Equals(object o) { return o is Same s && s.Id == Id; } public override int GetHashCode() { return Id; } }
+
+		[Theory]
+		[InlineData(2)]
+		[InlineData(3)]
+		[InlineData(4)]
+		public void ReferenceVersionsKeepNullElementsAndEqualButDistinctObjects(int version)
+		{
+			var rich = new Rich { L = new List<Poco> { null, MakePoco() }, O = new Dictionary<string, Poco> { { "none", null } } };
+			rich.OV = new List<Same> { new Same { Id = 1, Name = "a" }, new Same { Id = 1, Name = "b" } };
+			var back = Simple.Deserialize<Rich>(Simple.Serialize(rich, version));
+			Assert.Null(back.L[0]);
+			Assert.Equal("hello", back.L[1].S);
+			Assert.Null(Assert.IsType<Dictionary<string, Poco>>(back.O)["none"]);
+			Assert.Equal("b", Assert.IsType<List<Same>>(back.OV)[1].Name);
+		}
 	}
 }

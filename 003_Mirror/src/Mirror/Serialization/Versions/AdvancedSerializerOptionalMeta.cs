@@ -50,7 +50,7 @@ namespace Serialization.Versions
 			else
 				References.Clear();
 			if (Pointers == null)
-				Pointers = new Dictionary<object, int>();
+				Pointers = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
 			else
 				Pointers.Clear();
 		}
@@ -199,7 +199,7 @@ namespace Serialization.Versions
 			for (int i = 0; i < list.Count; i++)
 			{
 				listvalue = list[i];
-				if (listvalue.GetType() != inside)
+				if (listvalue != null && listvalue.GetType() != inside)
 				{
 					writer.Write(IsNotCorrectType);
 					WriteType(writer, listvalue.GetType());
@@ -243,7 +243,7 @@ namespace Serialization.Versions
 
 				WriteObject(writer, keyobj);
 
-				if (valueobj.GetType() != vType)
+				if (valueobj != null && valueobj.GetType() != vType)
 				{
 					writer.Write(IsNotCorrectType);
 					WriteType(writer, valueobj.GetType());

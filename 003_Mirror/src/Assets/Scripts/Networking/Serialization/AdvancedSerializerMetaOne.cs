@@ -39,7 +39,7 @@ namespace Serialization.Versions
             else
                 References.Clear();
             if (Pointers == null)
-                Pointers = new Dictionary<object, int>();
+                Pointers = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
             else
                 Pointers.Clear();
         }
@@ -144,7 +144,7 @@ namespace Serialization.Versions
             {
                 // different type, we should write the type.
                 var val = list[i];
-                if (val.GetType() != base_type)
+                if (val != null && val.GetType() != base_type)
                 {
                     writer.Write(IsNotCorrectType);
                     WriteType(writer, val.GetType());
@@ -182,7 +182,7 @@ namespace Serialization.Versions
 
                 WriteObject(writer, K);
 
-                if (V.GetType() != ValueType)
+                if (V != null && V.GetType() != ValueType)
                 {
                     writer.Write(IsNotCorrectType);
                     WriteType(writer, V.GetType());
