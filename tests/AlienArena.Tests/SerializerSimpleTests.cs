@@ -139,5 +139,24 @@ namespace AlienArena.Tests
 			Assert.Null(Assert.IsType<Dictionary<string, Poco>>(back.O)["none"]);
 			Assert.Equal("b", Assert.IsType<List<Same>>(back.OV)[1].Name);
 		}
+
+		[Flags] public enum Bits { Low = 1, High = 1 << 20 }
+		public enum Far : long { Min = short.MinValue, Away = 1L << 40 }
+		public class Odd { public Bits B; public Far F; public Far M; public object O; public Type T; public Type U; }
+
+		[Theory]
+		[InlineData(2, SerializerFeatures.UnityObjects)]
+		[InlineData(3, SerializerFeatures.UnityObjects)]
+		[InlineData(4, SerializerFeatures.UnityObjects)]
+		[InlineData(4, SerializerFeatures.MetaData)]
+		public void ReferenceVersionsKeepEnumsBeyondSixteenBitsAndTypeValues(int version, SerializerFeatures features)
+		{
+			var odd = new Odd { B = Bits.Low | Bits.High, F = Far.Away, M = Far.Min, O = Bits.High };
+			if (version > 2)
+				odd.T = odd.U = typeof(Poco); // v2 has no form for a Type value
+			var back = Simple.Deserialize<Odd>(Simple.Serialize(odd, version, features));
+			Assert.Equal((odd.B, odd.F, odd.M, odd.T, odd.U), (back.B, back.F, back.M, back.T, back.U));
+			Assert.Equal(Bits.High, back.O);
+		}
 	}
 }

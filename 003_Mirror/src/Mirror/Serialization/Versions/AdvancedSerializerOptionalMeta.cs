@@ -151,9 +151,9 @@ namespace Serialization.Versions
 				{
 					WriteDictionary(writer, obj);
 				}
-				else if (obj_type == typeof(Type))
+				else if (typeof(Type).IsAssignableFrom(obj_type))
 				{
-					WriteType(writer, obj_type);
+					WriteType(writer, (Type)obj);
 				}
 				else
 				{
@@ -260,7 +260,17 @@ namespace Serialization.Versions
 
 		private void WriteEnum(BinaryWriter writer, object obj)
 		{
-			writer.Write(Convert.ToInt16(obj));
+			// a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+			long value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+			if (value > short.MinValue && value <= short.MaxValue)
+			{
+				writer.Write((short)value);
+			}
+			else
+			{
+				writer.Write(short.MinValue);
+				writer.Write(value);
+			}
 		}
 
 		private void WriteStruct(BinaryWriter writer, object obj)
@@ -640,9 +650,9 @@ namespace Serialization.Versions
 				{
 					retobj = ReadDictionary(reader, type);
 				}
-				else if (type == typeof(Type))
+				else if (typeof(Type).IsAssignableFrom(type))
 				{
-					retobj = ReadType(reader);
+					retobj = References[Pointer] = ReadType(reader);
 				}
 				else
 				{
@@ -678,7 +688,8 @@ namespace Serialization.Versions
 
 		private object ReadEnum(BinaryReader read, Type type)
 		{
-			return Enum.ToObject(type, read.ReadInt16());
+			short value = read.ReadInt16();
+			return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
 		}
 		#endregion
 	}

@@ -103,8 +103,8 @@ namespace Serialization.Versions
                     WriteIList(writer, obj);
                 else if (typeof(IDictionary).IsAssignableFrom(type))
                     WriteDictionary(writer, obj);
-                else if (type == typeof(Type))
-                    WriteType(writer, type);
+                else if (typeof(Type).IsAssignableFrom(type))
+                    WriteType(writer, (Type)obj);
                 else
                     WriteStruct(writer, obj);
             }
@@ -196,7 +196,15 @@ namespace Serialization.Versions
 
         private void WriteEnum(BinaryWriter writer, object obj)
         {
-            writer.Write(Convert.ToInt16(obj));
+            // a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+            var value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+            if (value > short.MinValue && value <= short.MaxValue)
+                writer.Write((short)value);
+            else
+            {
+                writer.Write(short.MinValue);
+                writer.Write(value);
+            }
         }
 
         private void WriteStruct(BinaryWriter writer, object obj)
@@ -433,8 +441,8 @@ namespace Serialization.Versions
                         inst = ReadIList(reader, type);
                     else if (typeof(IDictionary).IsAssignableFrom(type))
                         inst = ReadDictionary(reader, type);
-                    else if (type == typeof(Type))
-                        inst = ReadType(reader);
+                    else if (typeof(Type).IsAssignableFrom(type))
+                        inst = References[index] = ReadType(reader);
                     else
                         inst = ReadStruct(reader, type);
                     return inst;
@@ -488,7 +496,8 @@ namespace Serialization.Versions
 
         private object ReadEnum(BinaryReader read, Type type)
         {
-            return Enum.ToObject(type, read.ReadInt16());
+            var value = read.ReadInt16();
+            return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
         }
     }
 }
