@@ -158,5 +158,18 @@ namespace AlienArena.Tests
 			Assert.Equal((odd.B, odd.F, odd.M, odd.T, odd.U), (back.B, back.F, back.M, back.T, back.U));
 			Assert.Equal(Bits.High, back.O);
 		}
+
+		public class Hidden { int h; public int H { get { return h; } set { h = value; } } }
+		public class Ac { public int A; public int C; }
+
+		[Fact]
+		public void Version3ReadsPrivateFieldsByTheFlagsAndSkipsFieldsTheTypeLacks()
+		{
+			var flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+			var bytes = Simple.Serialize(new Hidden { H = 9 }, 3, SerializerFeatures.UnityObjects, flags);
+			Assert.Equal(9, ((Hidden)Simple.Deserialize(typeof(Hidden), bytes, flags)).H);
+			var back = (Ac)Simple.Deserialize(typeof(Ac), Simple.Serialize(new Abc { A = 1, B = "b", C = 3 }, 3));
+			Assert.Equal((1, 3), (back.A, back.C));
+		}
 	}
 }

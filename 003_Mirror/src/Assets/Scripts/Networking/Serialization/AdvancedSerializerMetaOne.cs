@@ -288,17 +288,17 @@ namespace Serialization.Versions
             while (reader.ReadByte() == IsFieldByte)
             {
                 var fieldName = reader.ReadString();
-                var field = type.GetField(fieldName);
+                var field = type.GetField(fieldName, flags);
                 if (field == null)
                 {
                     // skip data in stream until we reach the SEPERATOR bytes
                     var old = reader.BaseStream.Position;
-                    var seperator = reader.ReadString();
+                    var seperator = ReadSeperator(reader);
                     while (seperator != FieldSeperator && old + 1 < reader.BaseStream.Length)
                     {
                         reader.BaseStream.Position = old + 1;
                         old = reader.BaseStream.Position;
-                        seperator = reader.ReadString();
+                        seperator = ReadSeperator(reader);
                     }
                 }
                 else
@@ -354,6 +354,14 @@ namespace Serialization.Versions
             }
             return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t.IsEnum || typeof(Type).IsAssignableFrom(t) ||
                 t.Assembly == GetType().Assembly || t.Assembly == typeof(UnityEngine.Object).Assembly || t.Assembly == readAssembly;
+        }
+
+        // the seperator as written: its byte length, then its bytes; read it only where that length stands,
+        // as a string read at any other offset takes a length from the data and can run past the end
+        private string ReadSeperator(BinaryReader reader)
+        {
+            var length = System.Text.Encoding.UTF8.GetByteCount(FieldSeperator);
+            return reader.ReadByte() == length ? System.Text.Encoding.UTF8.GetString(reader.ReadBytes(length)) : null;
         }
 
         private object ReadArray(BinaryReader reader, Type type)
