@@ -72,9 +72,10 @@ namespace Serialization.Versions
 			if (HasPrivateFields) fieldFlags |= BindingFlags.NonPublic;
 			if (HasStaticFields) fieldFlags |= BindingFlags.Static;
 
-			if (HasPublicProperties) fieldFlags |= BindingFlags.Public;
-			if (HasPrivateProperties) fieldFlags |= BindingFlags.NonPublic;
-			if (HasStaticProperties) fieldFlags |= BindingFlags.Static;
+			propertyFlags = BindingFlags.Instance;
+			if (HasPublicProperties) propertyFlags |= BindingFlags.Public;
+			if (HasPrivateProperties) propertyFlags |= BindingFlags.NonPublic;
+			if (HasStaticProperties) propertyFlags |= BindingFlags.Static;
 
 			WriteObject(new BinaryWriter(str), obj);
 		}
@@ -94,9 +95,10 @@ namespace Serialization.Versions
 			if (HasPrivateFields) fieldFlags |= BindingFlags.NonPublic;
 			if (HasStaticFields) fieldFlags |= BindingFlags.Static;
 
-			if (HasPublicProperties) fieldFlags |= BindingFlags.Public;
-			if (HasPrivateProperties) fieldFlags |= BindingFlags.NonPublic;
-			if (HasStaticProperties) fieldFlags |= BindingFlags.Static;
+			propertyFlags = BindingFlags.Instance;
+			if (HasPublicProperties) propertyFlags |= BindingFlags.Public;
+			if (HasPrivateProperties) propertyFlags |= BindingFlags.NonPublic;
+			if (HasStaticProperties) propertyFlags |= BindingFlags.Static;
 
 			readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
 			BinaryReader read = new BinaryReader(str);
