@@ -120,5 +120,65 @@ namespace AlienArena.Tests
 			var back = (Cba)Simple.Deserialize(typeof(Cba), bytes);
 			Assert.Equal((1, "b", 3), (back.A, back.B, back.C));
 		}
+
+		[Theory]
+		[InlineData(2)]
+		[InlineData(3)]
+		[InlineData(4)]
+		public void ReferenceVersionsCreateNoTypeOutsideTheGameTheEngineAndTheReadType(int version)
+		{
+			var bytes = Simple.Serialize(new Rich { O = new FileInfo("plain.txt") }, version);
+			var e = Assert.Throws<InvalidOperationException>(() => Simple.Deserialize<Rich>(bytes));
+			Assert.Contains("System.IO.FileInfo", e.Message);
+		}
+
+		public class Same { public int Id; public string Name; public override bool Equals(object o) { return o is Same s && s.Id == Id; } public override int GetHashCode() { return Id; } }
+
+		[Theory]
+		[InlineData(2)]
+		[InlineData(3)]
+		[InlineData(4)]
+		public void ReferenceVersionsKeepNullElementsAndEqualButDistinctObjects(int version)
+		{
+			var rich = new Rich { L = new List<Poco> { null, MakePoco() }, O = new Dictionary<string, Poco> { { "none", null } } };
+			rich.OV = new List<Same> { new Same { Id = 1, Name = "a" }, new Same { Id = 1, Name = "b" } };
+			var back = Simple.Deserialize<Rich>(Simple.Serialize(rich, version));
+			Assert.Null(back.L[0]);
+			Assert.Equal("hello", back.L[1].S);
+			Assert.Null(Assert.IsType<Dictionary<string, Poco>>(back.O)["none"]);
+			Assert.Equal("b", Assert.IsType<List<Same>>(back.OV)[1].Name);
+		}
+
+		[Flags] public enum Bits { Low = 1, High = 1 << 20 }
+		public enum Far : long { Min = short.MinValue, Away = 1L << 40 }
+		public class Odd { public Bits B; public Far F; public Far M; public object O; public Type T; public Type U; }
+
+		[Theory]
+		[InlineData(2, SerializerFeatures.UnityObjects)]
+		[InlineData(3, SerializerFeatures.UnityObjects)]
+		[InlineData(4, SerializerFeatures.UnityObjects)]
+		[InlineData(4, SerializerFeatures.MetaData)]
+		public void ReferenceVersionsKeepEnumsBeyondSixteenBitsAndTypeValues(int version, SerializerFeatures features)
+		{
+			var odd = new Odd { B = Bits.Low | Bits.High, F = Far.Away, M = Far.Min, O = Bits.High };
+			if (version > 2)
+				odd.T = odd.U = typeof(Poco); // v2 has no form for a Type value
+			var back = Simple.Deserialize<Odd>(Simple.Serialize(odd, version, features));
+			Assert.Equal((odd.B, odd.F, odd.M, odd.T, odd.U), (back.B, back.F, back.M, back.T, back.U));
+			Assert.Equal(Bits.High, back.O);
+		}
+
+		public class Hidden { int h; public int H { get { return h; } set { h = value; } } }
+		public class Ac { public int A; public int C; }
+
+		[Fact]
+		public void Version3ReadsPrivateFieldsByTheFlagsAndSkipsFieldsTheTypeLacks()
+		{
+			var flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+			var bytes = Simple.Serialize(new Hidden { H = 9 }, 3, SerializerFeatures.UnityObjects, flags);
+			Assert.Equal(9, ((Hidden)Simple.Deserialize(typeof(Hidden), bytes, flags)).H);
+			var back = (Ac)Simple.Deserialize(typeof(Ac), Simple.Serialize(new Abc { A = 1, B = "b", C = 3 }, 3));
+			Assert.Equal((1, 3), (back.A, back.C));
+		}
 	}
 }

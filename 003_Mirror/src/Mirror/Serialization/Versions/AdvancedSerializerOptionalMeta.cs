@@ -40,6 +40,7 @@ namespace Serialization.Versions
 		private Dictionary<object, int> Pointers;
 		private int depth;
 		private int CurrentlyDeserializing;
+		private Assembly readAssembly;
 
 		#region Init
 		private void SetupDictionaries()
@@ -49,7 +50,7 @@ namespace Serialization.Versions
 			else
 				References.Clear();
 			if (Pointers == null)
-				Pointers = new Dictionary<object, int>();
+				Pointers = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
 			else
 				Pointers.Clear();
 		}
@@ -71,9 +72,10 @@ namespace Serialization.Versions
 			if (HasPrivateFields) fieldFlags |= BindingFlags.NonPublic;
 			if (HasStaticFields) fieldFlags |= BindingFlags.Static;
 
-			if (HasPublicProperties) fieldFlags |= BindingFlags.Public;
-			if (HasPrivateProperties) fieldFlags |= BindingFlags.NonPublic;
-			if (HasStaticProperties) fieldFlags |= BindingFlags.Static;
+			propertyFlags = BindingFlags.Instance;
+			if (HasPublicProperties) propertyFlags |= BindingFlags.Public;
+			if (HasPrivateProperties) propertyFlags |= BindingFlags.NonPublic;
+			if (HasStaticProperties) propertyFlags |= BindingFlags.Static;
 
 			WriteObject(new BinaryWriter(str), obj);
 		}
@@ -93,10 +95,12 @@ namespace Serialization.Versions
 			if (HasPrivateFields) fieldFlags |= BindingFlags.NonPublic;
 			if (HasStaticFields) fieldFlags |= BindingFlags.Static;
 
-			if (HasPublicProperties) fieldFlags |= BindingFlags.Public;
-			if (HasPrivateProperties) fieldFlags |= BindingFlags.NonPublic;
-			if (HasStaticProperties) fieldFlags |= BindingFlags.Static;
+			propertyFlags = BindingFlags.Instance;
+			if (HasPublicProperties) propertyFlags |= BindingFlags.Public;
+			if (HasPrivateProperties) propertyFlags |= BindingFlags.NonPublic;
+			if (HasStaticProperties) propertyFlags |= BindingFlags.Static;
 
+			readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
 			BinaryReader read = new BinaryReader(str);
 			return ReadObject(read, t);
 		}
@@ -149,9 +153,9 @@ namespace Serialization.Versions
 				{
 					WriteDictionary(writer, obj);
 				}
-				else if (obj_type == typeof(Type))
+				else if (typeof(Type).IsAssignableFrom(obj_type))
 				{
-					WriteType(writer, obj_type);
+					WriteType(writer, (Type)obj);
 				}
 				else
 				{
@@ -197,7 +201,7 @@ namespace Serialization.Versions
 			for (int i = 0; i < list.Count; i++)
 			{
 				listvalue = list[i];
-				if (listvalue.GetType() != inside)
+				if (listvalue != null && listvalue.GetType() != inside)
 				{
 					writer.Write(IsNotCorrectType);
 					WriteType(writer, listvalue.GetType());
@@ -241,7 +245,7 @@ namespace Serialization.Versions
 
 				WriteObject(writer, keyobj);
 
-				if (valueobj.GetType() != vType)
+				if (valueobj != null && valueobj.GetType() != vType)
 				{
 					writer.Write(IsNotCorrectType);
 					WriteType(writer, valueobj.GetType());
@@ -258,7 +262,17 @@ namespace Serialization.Versions
 
 		private void WriteEnum(BinaryWriter writer, object obj)
 		{
-			writer.Write(Convert.ToInt16(obj));
+			// a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+			long value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+			if (value > short.MinValue && value <= short.MaxValue)
+			{
+				writer.Write((short)value);
+			}
+			else
+			{
+				writer.Write(short.MinValue);
+				writer.Write(value);
+			}
 		}
 
 		private void WriteStruct(BinaryWriter writer, object obj)
@@ -522,11 +536,28 @@ namespace Serialization.Versions
 				{
 					type = a.GetType(t);
 					if (type != null)
-						return type;
+						break;
 				}
 			}
-			if (type == null) throw new InvalidOperationException("Failed to load type " + t);
+			if (type == null || !IsAllowedType(type)) throw new InvalidOperationException("Failed to load type " + t);
 			return type;
+		}
+
+		// a stream may name only what the game, the engine or the read type's assembly define, plain values,
+		// arrays and generic collections of those, and Type (read back as a name, never created)
+		private bool IsAllowedType(Type type)
+		{
+			if (type.IsArray)
+				return IsAllowedType(type.GetElementType());
+			if (type.IsGenericType)
+			{
+				if (type.GetGenericArguments().Any(arg => !IsAllowedType(arg)))
+					return false;
+				if (type.Assembly == typeof(object).Assembly)
+					return true;
+			}
+			return type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type.IsEnum || typeof(Type).IsAssignableFrom(type) ||
+				type.Assembly == GetType().Assembly || type.Assembly == typeof(UnityEngine.Object).Assembly || type.Assembly == readAssembly;
 		}
 
 		private object ReadArray(BinaryReader reader, Type type)
@@ -621,9 +652,9 @@ namespace Serialization.Versions
 				{
 					retobj = ReadDictionary(reader, type);
 				}
-				else if (type == typeof(Type))
+				else if (typeof(Type).IsAssignableFrom(type))
 				{
-					retobj = ReadType(reader);
+					retobj = References[Pointer] = ReadType(reader);
 				}
 				else
 				{
@@ -659,7 +690,8 @@ namespace Serialization.Versions
 
 		private object ReadEnum(BinaryReader read, Type type)
 		{
-			return Enum.ToObject(type, read.ReadInt16());
+			short value = read.ReadInt16();
+			return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
 		}
 		#endregion
 	}

@@ -25,6 +25,7 @@ namespace Serialization.Versions
         private Dictionary<int, object> References;
         private Dictionary<object, int> Pointers;
         private int CurrentlyDeserializing;
+        private Assembly readAssembly;
 
         public AdvancedSerializerMetaOne()
         {
@@ -38,7 +39,7 @@ namespace Serialization.Versions
             else
                 References.Clear();
             if (Pointers == null)
-                Pointers = new Dictionary<object, int>();
+                Pointers = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
             else
                 Pointers.Clear();
         }
@@ -55,6 +56,7 @@ namespace Serialization.Versions
         {
             SetupDictionaries();
             this.flags = flags;
+            readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
             var reader = new BinaryReader(str);
             return ReadObject(reader, t);
         }
@@ -101,8 +103,8 @@ namespace Serialization.Versions
                     WriteIList(writer, obj);
                 else if (typeof(IDictionary).IsAssignableFrom(type))
                     WriteDictionary(writer, obj);
-                else if (type == typeof(Type))
-                    WriteType(writer, type);
+                else if (typeof(Type).IsAssignableFrom(type))
+                    WriteType(writer, (Type)obj);
                 else
                     WriteStruct(writer, obj);
             }
@@ -142,7 +144,7 @@ namespace Serialization.Versions
             {
                 // different type, we should write the type.
                 var val = list[i];
-                if (val.GetType() != base_type)
+                if (val != null && val.GetType() != base_type)
                 {
                     writer.Write(IsNotCorrectType);
                     WriteType(writer, val.GetType());
@@ -180,7 +182,7 @@ namespace Serialization.Versions
 
                 WriteObject(writer, K);
 
-                if (V.GetType() != ValueType)
+                if (V != null && V.GetType() != ValueType)
                 {
                     writer.Write(IsNotCorrectType);
                     WriteType(writer, V.GetType());
@@ -194,7 +196,15 @@ namespace Serialization.Versions
 
         private void WriteEnum(BinaryWriter writer, object obj)
         {
-            writer.Write(Convert.ToInt16(obj));
+            // a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+            var value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+            if (value > short.MinValue && value <= short.MaxValue)
+                writer.Write((short)value);
+            else
+            {
+                writer.Write(short.MinValue);
+                writer.Write(value);
+            }
         }
 
         private void WriteStruct(BinaryWriter writer, object obj)
@@ -278,17 +288,17 @@ namespace Serialization.Versions
             while (reader.ReadByte() == IsFieldByte)
             {
                 var fieldName = reader.ReadString();
-                var field = type.GetField(fieldName);
+                var field = type.GetField(fieldName, flags);
                 if (field == null)
                 {
                     // skip data in stream until we reach the SEPERATOR bytes
                     var old = reader.BaseStream.Position;
-                    var seperator = reader.ReadString();
+                    var seperator = ReadSeperator(reader);
                     while (seperator != FieldSeperator && old + 1 < reader.BaseStream.Length)
                     {
                         reader.BaseStream.Position = old + 1;
                         old = reader.BaseStream.Position;
-                        seperator = reader.ReadString();
+                        seperator = ReadSeperator(reader);
                     }
                 }
                 else
@@ -320,12 +330,38 @@ namespace Serialization.Versions
                 {
                     t = assem.GetType(typeString);
                     if (t != null)
-                        return t;
+                        break;
                 }
             }
-            if (t == null)
+            if (t == null || !IsAllowedType(t))
                 throw new InvalidOperationException("Failed to load type " + typeString);
             return t;
+        }
+
+        // a stream may name only what the game, the engine or the read type's assembly define, plain values,
+        // arrays and generic collections of those, and Type (read back as a name, never created)
+        private bool IsAllowedType(Type t)
+        {
+            if (t.IsArray)
+                return IsAllowedType(t.GetElementType());
+            if (t.IsGenericType)
+            {
+                foreach (var arg in t.GetGenericArguments())
+                    if (!IsAllowedType(arg))
+                        return false;
+                if (t.Assembly == typeof(object).Assembly)
+                    return true;
+            }
+            return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t.IsEnum || typeof(Type).IsAssignableFrom(t) ||
+                t.Assembly == GetType().Assembly || t.Assembly == typeof(UnityEngine.Object).Assembly || t.Assembly == readAssembly;
+        }
+
+        // the seperator as written: its byte length, then its bytes; read it only where that length stands,
+        // as a string read at any other offset takes a length from the data and can run past the end
+        private string ReadSeperator(BinaryReader reader)
+        {
+            var length = System.Text.Encoding.UTF8.GetByteCount(FieldSeperator);
+            return reader.ReadByte() == length ? System.Text.Encoding.UTF8.GetString(reader.ReadBytes(length)) : null;
         }
 
         private object ReadArray(BinaryReader reader, Type type)
@@ -413,8 +449,8 @@ namespace Serialization.Versions
                         inst = ReadIList(reader, type);
                     else if (typeof(IDictionary).IsAssignableFrom(type))
                         inst = ReadDictionary(reader, type);
-                    else if (type == typeof(Type))
-                        inst = ReadType(reader);
+                    else if (typeof(Type).IsAssignableFrom(type))
+                        inst = References[index] = ReadType(reader);
                     else
                         inst = ReadStruct(reader, type);
                     return inst;
@@ -468,7 +504,8 @@ namespace Serialization.Versions
 
         private object ReadEnum(BinaryReader read, Type type)
         {
-            return Enum.ToObject(type, read.ReadInt16());
+            var value = read.ReadInt16();
+            return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
         }
     }
 }

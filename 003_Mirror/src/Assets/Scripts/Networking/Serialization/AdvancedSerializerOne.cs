@@ -22,6 +22,7 @@ namespace Serialization.Versions
         private Dictionary<int, object> References;
         private Dictionary<object, int> Pointers;
         private int CurrentlyDeserializing;
+        private Assembly readAssembly;
 
         public AdvancedSerializerOne()
         {
@@ -35,7 +36,7 @@ namespace Serialization.Versions
             else
                 References.Clear();
             if (Pointers == null)
-                Pointers = new Dictionary<object, int>();
+                Pointers = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
             else
                 Pointers.Clear();
         }
@@ -52,6 +53,7 @@ namespace Serialization.Versions
         {
             SetupDictionaries();
             this.flags = flags;
+            readAssembly = t.Assembly == typeof(object).Assembly ? null : t.Assembly;
             var reader = new BinaryReader(str);
             return ReadObject(reader, t);
         }
@@ -137,7 +139,7 @@ namespace Serialization.Versions
             {
                 // different type, we should write the type.
                 var val = list[i];
-                if (val.GetType() != base_type)
+                if (val != null && val.GetType() != base_type)
                 {
                     writer.Write(IsNotCorrectType);
                     WriteType(writer, val.GetType());
@@ -175,7 +177,7 @@ namespace Serialization.Versions
 
                 WriteObject(writer, K);
 
-                if (V.GetType() != ValueType)
+                if (V != null && V.GetType() != ValueType)
                 {
                     writer.Write(IsNotCorrectType);
                     WriteType(writer, V.GetType());
@@ -189,7 +191,15 @@ namespace Serialization.Versions
 
         private void WriteEnum(BinaryWriter writer, object obj)
         {
-            writer.Write(Convert.ToInt16(obj));
+            // a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+            var value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+            if (value > short.MinValue && value <= short.MaxValue)
+                writer.Write((short)value);
+            else
+            {
+                writer.Write(short.MinValue);
+                writer.Write(value);
+            }
         }
 
         private void WriteStruct(BinaryWriter writer, object obj)
@@ -294,12 +304,30 @@ namespace Serialization.Versions
                 {
                     t = assem.GetType(typeString);
                     if (t != null)
-                        return t;
+                        break;
                 }
             }
-            if (t == null)
+            if (t == null || !IsAllowedType(t))
                 throw new InvalidOperationException("Failed to load type " + typeString);
             return t;
+        }
+
+        // a stream may name only what the game, the engine or the read type's assembly define, plain values,
+        // and arrays and generic collections of those
+        private bool IsAllowedType(Type t)
+        {
+            if (t.IsArray)
+                return IsAllowedType(t.GetElementType());
+            if (t.IsGenericType)
+            {
+                foreach (var arg in t.GetGenericArguments())
+                    if (!IsAllowedType(arg))
+                        return false;
+                if (t.Assembly == typeof(object).Assembly)
+                    return true;
+            }
+            return t.IsPrimitive || t == typeof(string) || t == typeof(decimal) || t.IsEnum || t.Assembly == GetType().Assembly ||
+                t.Assembly == typeof(UnityEngine.Object).Assembly || t.Assembly == readAssembly;
         }
 
         private object ReadArray(BinaryReader reader, Type type)
@@ -440,7 +468,8 @@ namespace Serialization.Versions
 
         private object ReadEnum(BinaryReader read, Type type)
         {
-            return Enum.ToObject(type, read.ReadInt16());
+            var value = read.ReadInt16();
+            return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
         }
     }
 }
