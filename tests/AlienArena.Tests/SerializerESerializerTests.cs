@@ -24,7 +24,10 @@ namespace AlienArena.Tests
 			public void Set(int h, string w, List<int> b) { hidden = h; word = w; bag = b; }
 			public (int, string, List<int>) Get() { return (hidden, word, bag); }
 		}
-		public class Statics { public static int I; public static string S; public static List<int> L; public int Inst; }
+		public class Statics { public static int I; public static string S; public static List<int> L; public int Inst; public static Secret Sec; }
+		public class Box<T> { public T Value; }
+		public class Marked { [SerializeField] internal int A; internal int B; }
+		public class NoDefault { public int X; public NoDefault(int x) { X = x; } }
 
 		static Node MakeGraph()
 		{
@@ -71,6 +74,28 @@ namespace AlienArena.Tests
 		}
 
 		[Fact]
+		public void ContainersHoldNullsClassesAndValuesAndRootsMayBeValues()
+		{
+			var ser = new ES();
+			var n = new Node { Id = 5 };
+			var o = (object[])ser.Clone(new object[] { n, null, 7, new Vector3(1, 2, 3), "s", new[] { n }, new string[] { null, "t" }, new List<Node> { null, n },
+				new Dictionary<string, Node> { { "a", null }, { "b", n } }, new Dictionary<string, object> { { "i", 8 } }, new Box<Node> { Value = n } });
+			Assert.Equal((5, null, 7, new Vector3(1, 2, 3), "s"), (((Node)o[0]).Id, o[1], (int)o[2], (Vector3)o[3], (string)o[4]));
+			Assert.Same(o[0], ((Node[])o[5])[0]);
+			Assert.Equal(new[] { null, "t" }, (string[])o[6]);
+			Assert.Equal(new[] { null, o[0] }, (List<Node>)o[7]);
+			Assert.Same(o[0], ((Dictionary<string, Node>)o[8])["b"]);
+			Assert.Equal(8, ((Dictionary<string, object>)o[9])["i"]);
+			Assert.Same(o[0], ((Box<Node>)o[10]).Value);
+			Assert.Equal("hi", ser.Clone("hi"));
+			Assert.Equal(3, ser.Clone(3));
+			Assert.Equal(4, (((int, Node))ser.Clone((1, new Node { Id = 4 }))).Item2.Id);
+			Assert.Equal(6, ((NoDefault)ser.Clone(new NoDefault(6))).X);
+			var m = (Marked)ser.Clone(new Marked { A = 1, B = 2 });
+			Assert.Equal((1, 0), (m.A, m.B));
+		}
+
+		[Fact]
 		public void DeserializeToObjectFillsTheGivenObject()
 		{
 			var ser = new ES();
@@ -109,12 +134,15 @@ namespace AlienArena.Tests
 		public void StaticSnapshotIsWrittenAndReadBack()
 		{
 			var ser = new ES();
-			Statics.I = 11; Statics.S = "static"; Statics.L = new List<int> { 1, 2 };
+			Statics.I = 11; Statics.S = "static"; Statics.L = new List<int> { 1, 2 }; Statics.Sec = new Secret();
+			Statics.Sec.Set(1, "w", new List<int> { 8 });
 			var data = ser.WriteStatic(typeof(Statics));
-			Statics.I = 0; Statics.S = null; Statics.L = null;
+			Statics.I = 0; Statics.S = null; Statics.L = null; Statics.Sec = null;
 			ser.ReadStatic(typeof(Statics), data);
 			Assert.Equal((11, "static"), (Statics.I, Statics.S));
 			Assert.Equal(new[] { 1, 2 }, Statics.L);
+			Assert.Equal(new[] { 8 }, Statics.Sec.Get().Item3);
+			Statics.Sec = null;
 
 			ser.IncludeStatic = true;
 			Statics.I = 12; Statics.S = "with instance"; Statics.L = new List<int> { 3 };

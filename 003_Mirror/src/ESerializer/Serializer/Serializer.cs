@@ -67,7 +67,8 @@ namespace ESerializer
 
 			// Write all values
 			Dictionary<object, Reference> written = new Dictionary<object, Reference>();
-			written.Add(obj, _refs[obj]);
+			if (IsReference(obj))
+				written.Add(obj, _refs[obj]);
 			foreach(var keyval in new Dictionary<object, Reference>(_refs))
 			{
 				object key = keyval.Key;
@@ -76,7 +77,7 @@ namespace ESerializer
 				else
 				{
 					WriteReferenceType(primaryStream, key);
-					written.Add(key, _refs[obj]);
+					written.Add(key, keyval.Value);
 				}
 			}
 			_refs.Clear();
@@ -214,7 +215,7 @@ namespace ESerializer
 				ReferencePass(null, type);
 				Dictionary<object, Reference> written = new Dictionary<object, Reference>();
 
-				foreach (var keyval in _refs)
+				foreach (var keyval in new Dictionary<object, Reference>(_refs))
 				{
 					object key = keyval.Key;
 					if (written.ContainsKey(key))
@@ -429,7 +430,7 @@ namespace ESerializer
 		{
 			foreach(var obj in col)
 			{
-				if(IsReference(obj))
+				if(obj != null && IsReference(obj))
 					ReferencePass(obj);
 			}
 		}
@@ -438,7 +439,7 @@ namespace ESerializer
 		{
 			foreach(var obj in arr)
 			{
-				if(IsReference(obj))
+				if(obj != null && IsReference(obj))
 					ReferencePass(obj);
 			}
 		}
@@ -494,7 +495,11 @@ namespace ESerializer
 			IDictionary dict = obj as IDictionary;
 			WriteType(writer, dict.GetType());
 			writer.Write(this.WriterGetReference(obj).index);
-			writer.Write(dict.Count);
+			int count = dict.Count;
+			foreach (object v in dict.Values)
+				if (v == null)
+					count--;
+			writer.Write(count);
 
 			if(dict.GetType().IsGenericType)
 			{
@@ -514,9 +519,9 @@ namespace ESerializer
 				if(val == null)
 					continue;
 
-				this.WriteObject(writer, key, false);
+				this.WriteObject(writer, key, IsReferenceType(dict.GetType().GetGenericArguments()[0]));
 				
-				this.WriteObject(writer, val, false);
+				this.WriteObject(writer, val, IsReferenceType(dict.GetType().GetGenericArguments()[1]));
 			}
 			// Write end of dictionary
 			writer.Write(SeperatorID);
@@ -536,7 +541,7 @@ namespace ESerializer
 					writer.Write(coll.Count);
 					foreach(var obj in coll)
 					{
-						if (IsReference(obj))
+						if (obj == null || IsReference(obj))
 							WriteReference(writer, obj);
 						else
 							WriteValueType(writer, obj);
@@ -566,10 +571,10 @@ namespace ESerializer
 			this.WriteType(writer, innerType);
 			foreach(var obj in array)
 			{
-				if (IsReferenceType(innerType))
+				if (obj == null || IsReference(obj))
 					WriteReference(writer, obj);
 				else
-					WriteValueType(writer, obj, false);
+					WriteValueType(writer, obj, !innerType.IsValueType);
 			}
 			writer.Write(SeperatorID);
 		}
@@ -597,7 +602,8 @@ namespace ESerializer
 				{
 					WriteCollection(writer, obj as ICollection);
 				}
-				return;
+				if (obj is IEnumerable)
+					return;
 			}
 			if(obj.GetType().IsSubclassOf(typeof(ICollection)))
 			{
@@ -634,13 +640,14 @@ namespace ESerializer
 				}
 				foreach(FieldInfo field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
 				{
-					if(privateSerialize == false)
+					bool fieldSerialize = privateSerialize;
+					if(fieldSerialize == false)
 					foreach(object attribu in field.GetCustomAttributes(false))
 					{
 						if (attribu.GetType() == typeof(SerializeField))
-							privateSerialize = true;
+							fieldSerialize = true;
 					}
-					if (privateSerialize == false)
+					if (fieldSerialize == false)
 						continue;
 
 					if(field.GetValue(obj) != null)
@@ -709,12 +716,10 @@ namespace ESerializer
 
 		void WriteReference(BinaryWriter write, object obj)
 		{
-			Reference reference = WriterGetReference(obj);
-			if (obj == null)
-				return;
+			Reference reference = WriterGetReference(obj, typeof(object));
 
 
-			if(reference.IsNew)
+			if(obj != null && reference.IsNew)
 			{
 				// New reference object
 				// We have to write the object
@@ -722,7 +727,7 @@ namespace ESerializer
 			}
 			else
 			{
-				// Referencing object
+				// Referencing object (null is written with index -1)
 				WriteType(write, reference.GetType());
 				write.Write(reference.index);
 				WriteType(write, reference.type);
@@ -822,7 +827,7 @@ namespace ESerializer
 					bool breakEarly = false;
 					foreach (ParameterInfo info in pars)
 					{
-						if (info.DefaultValue == null)
+						if (info.DefaultValue == null || !info.HasDefaultValue)
 						{
 							// Cannot use defaulted constructor
 							breakEarly = true;
@@ -968,7 +973,7 @@ namespace ESerializer
 
 			for (int i = 0; i < size; i++)
 			{
-				ary.SetValue(ReadObject(read, innerType), i);
+				ary.SetValue(ReadObject(read, innerType.IsValueType ? innerType : null), i);
 			}
 
 			byte check = read.ReadByte();
