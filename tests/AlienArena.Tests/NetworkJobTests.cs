@@ -148,6 +148,16 @@ public class NetworkJobTests : IDisposable
     }
 
     [Fact]
+    public void SyncVarOfAReferenceTypeMadeWithItsDefaultTakesAValue()
+    {
+        NetworkController.Create();
+        var test = Net.SpawnObject("Testing/SyncVarTest", Vector3.zero, Quaternion.identity).GetComponent<SyncVarTest>();
+        NetworkedComponent.SyncVar<string> note = test.CreateReliableSyncVar<string>();
+        note.Value = "noted";
+        Assert.Equal("noted", note.Value);
+    }
+
+    [Fact]
     public void DebugWindowButtonsDoWhatTheirCodeSays()
     {
         HostHere("Buttons");

@@ -61,7 +61,7 @@ namespace Networking
                     _Data[id] = new DataEntry() {Dirty = true, Data = data};
                     IsDirty = true;
                 }
-                else if(!_Data[id].Data.Equals(data))
+                else if(!Equals(_Data[id].Data, data))
                 {
                     DataEntry val = _Data[id];
                     val.Data = data;
@@ -437,7 +437,7 @@ namespace Networking
             {
                 if (typeof(T) == typeof(string))
                 {
-                    return base.ToString() + ": " + Value.ToString();
+                    return base.ToString() + ": " + Value;
                 }
 
                 return base.ToString();
@@ -445,7 +445,7 @@ namespace Networking
 
             public override bool Equals(object obj)
             {
-                return obj.GetType() == typeof(T) ? (Value.Equals(obj)) : base.Equals(obj);
+                return obj != null && obj.GetType() == typeof(T) ? Equals(Value, obj) : base.Equals(obj);
             }
 
             public override int GetHashCode()
