@@ -57,6 +57,16 @@ public class MasterServerTests : IDisposable
     }
 
     [Fact]
+    public void AsynchronousListWithTheMasterServerDownIsEmpty()
+    {
+        master.Dispose();
+        List<MasterServer.ActiveServerToSend> asynchronous = null;
+        MasterServer.GetServerListAsync(l => asynchronous = l);
+        Assert.True(Play.Until(() => asynchronous != null));
+        Assert.Empty(asynchronous);
+    }
+
+    [Fact]
     public void RemoteDiscoveryListsTheServerAndTheMasterIntroducesTheTwo()
     {
         HostHere("Remote Arena");

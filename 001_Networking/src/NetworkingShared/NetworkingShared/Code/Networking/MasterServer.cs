@@ -139,11 +139,13 @@ namespace Networking
 			{
 				if (Uri.TryCreate("http://" + WebHostname + ":" + WebPort, UriKind.Absolute, out Uri uri))
 				{
-					client.DownloadStringAsync(uri);
 					client.DownloadStringCompleted += (_, args) =>
 					{
-						callback(JsonConvert.DeserializeObject<List<ActiveServerToSend>>(args.Result));
+						if (args.Error != null)
+							Debug.LogError("Error when retrieving server list: " + args.Error.Message);
+						callback(args.Error != null ? new List<ActiveServerToSend>() : JsonConvert.DeserializeObject<List<ActiveServerToSend>>(args.Result));
 					};
+					client.DownloadStringAsync(uri);
 				}
 				else
 					Debug.LogError("GetServerListAsync Error: Provided invalid URI");
