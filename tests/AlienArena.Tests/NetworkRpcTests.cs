@@ -5,7 +5,7 @@ using Networking;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The RPC codec and the delayed object RPC, over a real connection to this process's server.</summary>
+/// <summary>The RPC codec, the delayed object RPC and what the other peer spawns, over a real connection to this process's server.</summary>
 public class NetworkRpcTests : IDisposable
 {
     public struct Payload { public int Count; public string Label; public List<string> Names; }
@@ -78,7 +78,8 @@ public class NetworkRpcTests : IDisposable
     public void ObjectRpcForAnObjectNotYetThereRunsWhenItArrives()
     {
         var log = new List<string>();
-        Action<string, LogType> logged = (text, type) => log.Add(text);
+        NetConnection sender = null;
+        Action<string, LogType> logged = (text, type) => { log.Add(text); if (text.EndsWith("late")) sender = RPCSystem.RpcSender; };
         Debug.LogWritten += logged;
         try
         {
@@ -89,6 +90,9 @@ public class NetworkRpcTests : IDisposable
             Type type = msg.ReadType();
             UnityEngine.Object.DestroyImmediate(go);
             RPCSystem.ExecuteObjectRPC(id, type, msg);
+            // Another RPC runs meanwhile; the delayed one still runs as its own sender's
+            NetworkManager.Instance.BroadcastStaticRPC("staticrpctest", "meanwhile", Vector3.zero);
+            RPCSystem.ExecuteStaticRPC(Receive(NetworkPacketType.StaticRPC));
             Play.Frames(2);
             Assert.DoesNotContain("Received RPC with data: late", log);
             GameObject arrived = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Testing/SyncVarTest"));
@@ -96,10 +100,42 @@ public class NetworkRpcTests : IDisposable
             arrivedId.ID = id;
             arrivedId.ClientInit();
             Assert.True(Play.Until(() => log.Contains("Received RPC with data: late")));
+            Assert.Same(msg.SenderConnection, sender);
         }
         finally
         {
             Debug.LogWritten -= logged;
         }
+    }
+
+    /// <summary>The other peer spawns a test object with this id (its Part's id + 1) at z 10, under parent if given.</summary>
+    void Spawn(int id, int? parent = null)
+    {
+        NetOutgoingMessage m = client.CreateMessage();
+        m.Write((byte)NetworkPacketType.SpawnObject);
+        m.WriteCurrentSceneIndex();
+        m.WriteCachedString("Testing/SyncVarTest");
+        m.Write(id);
+        m.Write(new Vector3(0, 0, 10));
+        m.Write(Quaternion.identity);
+        m.Write(Vector3.one);
+        m.Write(parent.HasValue);
+        if (parent.HasValue) m.Write(parent.Value);
+        m.Write((short)1);
+        m.Write("Part");
+        m.Write(id + 1);
+        client.SendMessage(m, NetDeliveryMethod.ReliableOrdered, 0);
+    }
+
+    [Fact]
+    public void SpawnUnderAParentNotYetThereWaitsForIt()
+    {
+        Spawn(9002, 9000);
+        Assert.True(Play.Until(() => UnityEngine.Object.FindObjectOfType<ClientDataHandler>().DelayedSpawnCommands.Count == 1));
+        var parent = new GameObject("Parent").AddComponent<NetworkId>();
+        parent.ID = 9000;
+        parent.ClientInit();
+        Assert.True(Play.Until(() => NetworkId.GetObjectByID(9002)));
+        Assert.Same(parent.transform, NetworkId.GetObjectByID(9002).transform.parent);
     }
 }

@@ -22,7 +22,13 @@ public class ClientDataHandler : MonoBehaviour {
         public Vector3 pos;
         public Quaternion rot;
         public Vector3 scl;
-        public Transform parent;
+        public NetIdType? parentId;
+        public Transform parent {
+            get {
+                var parentNetId = parentId.HasValue ? NetworkId.GetObjectByID(parentId.Value) : null;
+                return parentNetId ? parentNetId.transform : null;
+            }
+        }
         int numNetIds;
         public List<ChildSpawn> ChildSpawns;
         public SpawnCommand(NetworkManager.NetworkPacket packet) {
@@ -37,10 +43,10 @@ public class ClientDataHandler : MonoBehaviour {
             scl = mess.ReadVector3();
             ChildSpawns = new List<ChildSpawn>();
             if (mess.ReadBoolean()) {
-                parent = mess.ReadNetworkId().transform;
+                parentId = mess.ReadNetworkIdValue();
             }
             else {
-                parent = null;
+                parentId = null;
             }
             numNetIds = packet.Message.ReadInt16();
             Debug.Log("Reading " + numNetIds + "...");
@@ -57,6 +63,12 @@ public class ClientDataHandler : MonoBehaviour {
         public bool IsActiveScene {
             get {
                 return sceneID == SceneManager.GetActiveScene().buildIndex;
+            }
+        }
+
+        public bool ParentPresent {
+            get {
+                return !parentId.HasValue || parent;
             }
         }
 
@@ -108,7 +120,7 @@ public class ClientDataHandler : MonoBehaviour {
 
     private void SpawnObject(NetworkManager.NetworkPacket packet) {
         var command = new SpawnCommand(packet);
-        if (command.IsActiveScene && !command.IDUsed) {
+        if (command.IsActiveScene && command.ParentPresent && !command.IDUsed) {
             ProcessSpawnCommand(command);
         }
         else {
@@ -173,7 +185,7 @@ public class ClientDataHandler : MonoBehaviour {
         if (DelayedSpawnCommands.Count > 0) {
             for (int i = DelayedSpawnCommands.Count-1; i >=0; i--) {
                 SpawnCommand comm = DelayedSpawnCommands[i];
-                if (comm.IsActiveScene) {
+                if (comm.IsActiveScene && comm.ParentPresent) {
                     if (NetworkId.GetObjectByID(comm.id)) {
                         int tries;
                         comm.IDTries = (tries = comm.IDTries) + 1;

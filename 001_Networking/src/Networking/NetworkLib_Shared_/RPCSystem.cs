@@ -145,6 +145,7 @@ namespace Networking
             public object[] arguments;
             public ObjectRPCEntry entry;
             public float killTime;
+            public NetConnection sender;
         }
 
         private static List<DelayedObjectRPC> _delayedObjectRPCs = new List<DelayedObjectRPC>();
@@ -181,7 +182,8 @@ namespace Networking
                             arguments = parameters,
                             entry = entry,
                             type = type,
-                            killTime = Time.realtimeSinceStartup + 20
+                            killTime = Time.realtimeSinceStartup + 20,
+                            sender = msg.SenderConnection
                         });
                         return;
                     }
@@ -235,9 +237,11 @@ namespace Networking
                 if (component != null)
                 {
                     var obj = component.GetComponent(rpc.type);
+                    _delayedObjectRPCs.RemoveAt(i);
+                    RpcSender = rpc.sender;
                     if(obj != null)
                         rpc.entry.Method.Invoke(obj, rpc.arguments);
-                    _delayedObjectRPCs.RemoveAt(i);
+                    RpcSender = null;
                 }
                 else
                 {
