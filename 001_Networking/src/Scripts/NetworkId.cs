@@ -121,11 +121,11 @@ namespace Networking {
 
                 NetworkManager.Instance.Broadcast(mess, NetDeliveryMethod.ReliableOrdered);
                 NetworkManager.Instance.OnDestroySpawned(this);
+            }
 
-                if (RegisteredObjects.ContainsKey(ID)) {
-                    RegisteredObjects.Remove(ID);
-                    Debug.Log("Removing object of id " + ID);
-                }
+            if (RegisteredObjects.ContainsKey(ID)) {
+                RegisteredObjects.Remove(ID);
+                Debug.Log("Removing object of id " + ID);
             }
         }
         
