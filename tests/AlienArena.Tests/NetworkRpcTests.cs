@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Lidgren.Network;
 using Networking;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The RPC codec, the delayed object RPC and what the other peer spawns, over a real connection to this process's server.</summary>
+/// <summary>The RPC codec, the delayed object RPC and what the other peer spawns and moves, over a real connection to this process's server.</summary>
 public class NetworkRpcTests : IDisposable
 {
     public struct Payload { public int Count; public string Label; public List<string> Names; }
@@ -127,6 +128,28 @@ public class NetworkRpcTests : IDisposable
         client.SendMessage(m, NetDeliveryMethod.ReliableOrdered, 0);
     }
 
+    /// <summary>The other peer's packet of a tick of total transforms: these ids at z 10.5.</summary>
+    void Batch(int tick, int total, IEnumerable<int> ids)
+    {
+        NetOutgoingMessage m = client.CreateMessage();
+        m.Write((byte)NetworkPacketType.TransformBatch);
+        m.Write(0.02f);
+        m.Write(0.06f);
+        m.WriteCurrentSceneIndex();
+        m.Write(false);
+        m.Write(tick);
+        m.Write(total);
+        m.Write(ids.Count());
+        foreach (int id in ids)
+        {
+            m.Write(id);
+            m.Write((byte)3);
+            m.WriteCompressedVector(new Vector3(0, 0, 10.5f), -200, 200, 22);
+            m.WriteCompressedQuaternion(Quaternion.identity);
+        }
+        client.SendMessage(m, NetDeliveryMethod.ReliableOrdered, 0);
+    }
+
     [Fact]
     public void SpawnUnderAParentNotYetThereWaitsForIt()
     {
@@ -137,5 +160,32 @@ public class NetworkRpcTests : IDisposable
         parent.ClientInit();
         Assert.True(Play.Until(() => NetworkId.GetObjectByID(9002)));
         Assert.Same(parent.transform, NetworkId.GetObjectByID(9002).transform.parent);
+    }
+
+    [Fact]
+    public void SpawnedCopiesFollowFromWhereSpawnedAndATickIsAcknowledgedOnceAllItsPacketsArrive()
+    {
+        // The level starts; the other peer spawns 17 objects and sends their first tick with them in two packets (16 and 1), the
+        // second lost for a while: the tick is not acknowledged (its transforms are sent again) until it arrives
+        Networking._TimingInternal.NetworkTimeControllerComponent.SetupLocal(0);
+        int[] ids = Enumerable.Range(0, 17).Select(i => 9000 + 2 * i).ToArray();
+        float lowest = 10;
+        PhysicsController.Instance.OnPhysicsTick += () => lowest = ids.Select(id => NetworkId.GetObjectByID(id)).Where(c => c).Select(c => c.transform.position.z).Append(lowest).Min();
+        foreach (int id in ids) Spawn(id);
+        int tick = TransformSyncManager.Instance.CurrentTick;
+        Batch(tick, 17, ids.Take(16));
+        Play.Frames(10);
+        for (NetIncomingMessage m; (m = client.ReadMessage()) != null;)
+            Assert.False(m.MessageType == NetIncomingMessageType.Data && m.ReadByte() == (byte)NetworkPacketType.SnapshotAck);
+        Batch(tick, 17, ids.Skip(16));
+        Assert.Equal(tick, Receive(NetworkPacketType.SnapshotAck).ReadInt32());
+        // Next ticks: the copies go on from where they were spawned, none by the origin
+        Assert.True(Play.Until(() =>
+        {
+            Batch(TransformSyncManager.Instance.CurrentTick, 17, ids.Take(16));
+            Batch(TransformSyncManager.Instance.CurrentTick, 17, ids.Skip(16));
+            return ids.All(id => NetworkId.GetObjectByID(id).transform.position.z > 10.49f);
+        }));
+        Assert.InRange(lowest, 9.99f, 10);
     }
 }

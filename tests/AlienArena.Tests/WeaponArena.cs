@@ -253,7 +253,9 @@ sealed class WeaponArena : IDisposable
                     batch.Write(m.ReadSingle());
                     batch.Write(m.ReadByte());
                     batch.Write(m.ReadBoolean());
-                    batch.Write(m.ReadInt32());
+                    int tick = m.ReadInt32();
+                    batch.Write(tick);
+                    m.ReadInt32(); // the tick's transform count: the copies' batch below is the whole of its tick
                     var moved = new List<(int, byte, Vector3, Quaternion)>();
                     for (int i = m.ReadInt32(); i > 0; i--)
                     {
@@ -261,6 +263,7 @@ sealed class WeaponArena : IDisposable
                         var entry = (id, m.ReadByte(), m.ReadCompressedVector(-200, 200, 22), m.ReadCompressedQuaternion());
                         if (ids.TryGetValue(id, out entry.id)) moved.Add(entry);
                     }
+                    batch.Write(moved.Count);
                     batch.Write(moved.Count);
                     foreach (var (copyId, flags, position, rotation) in moved)
                     {
@@ -270,6 +273,11 @@ sealed class WeaponArena : IDisposable
                         batch.WriteCompressedQuaternion(rotation);
                     }
                     if (moved.Count > 0) (newest, sender) = (batch, m.SenderConnection);
+                    // and acknowledged, as the other peer's transform sync does
+                    NetOutgoingMessage ack = tap.CreateMessage();
+                    ack.Write((byte)NetworkPacketType.SnapshotAck);
+                    ack.Write(tick);
+                    tap.SendMessage(ack, m.SenderConnection, NetDeliveryMethod.ReliableSequenced, (int)NetChannel.Transform);
                     break;
                 case NetworkPacketType.NetworkedComponentState:
                     string state = m.ReadBoolean() ? "_reliableData" : "_unreliableData";

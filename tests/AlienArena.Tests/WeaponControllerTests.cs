@@ -91,4 +91,29 @@ public class WeaponControllerTests
         Assert.False(model);
         Assert.DoesNotContain(hand, WeaponController.LocalWeapons);
     }
+
+    [Fact]
+    public void TheCopyFollowsAnOwnerThatRestedAndLagCompensationPutsTheOwnerBack()
+    {
+        using var arena = new WeaponArena(wire: true);
+        foreach (var part in arena.Character.GetComponentsInChildren<NetworkedTransform>()) part.enabled = false;
+        var owner = WeaponArena.Networked<NetworkedTransform>("Glider", new Vector3(0, 0, 10));
+        var copy = WeaponArena.Networked<NetworkedTransform>("Glider", new Vector3(0, 0, 10), 9000);
+        arena.Mirror(owner, copy);
+        float furthest = 10;
+        bool back = false;
+        PhysicsController.Instance.OnPhysicsTick += () => { back |= copy.transform.position.z < furthest - 0.01f; furthest = Mathf.Max(furthest, copy.transform.position.z); };
+        // The only networked transform glides 3 m in 1 s, rests 3 s (sent again only once its acknowledged snapshot leaves the
+        // history), glides on 3 m: the copy follows it there, never stepping back
+        float start = PhysicsController.timeSinceLevelLoad;
+        float Glide(float t) { return 10 + 3 * Mathf.Clamp(t, 0, 1) + 3 * Mathf.Clamp(t - 4, 0, 1); }
+        arena.Until(() => { owner.transform.position = new Vector3(0, 0, Glide(PhysicsController.timeSinceLevelLoad - start)); return false; }, 5.2);
+        Assert.True(arena.Until(() => copy.transform.position.z > 15.99f, 2));
+        Assert.False(back);
+        // Lag compensation rolls the owner back to half way through its second glide; the reset puts it back
+        TransformSyncManager.Instance.LagCompensation(start + 4.5f);
+        Assert.InRange(owner.transform.position.z, 14.4f, 14.6f);
+        TransformSyncManager.Instance.ResetLagCompensation();
+        Assert.Equal(16, owner.transform.position.z);
+    }
 }

@@ -92,6 +92,7 @@ public class NetworkedTransform : NetworkedComponent {
         while (RollbackStack.Count > 0) {
             s = RollbackStack.Pop();
         }
+        ApplySnapshot(s);
     }
 
     private int TickToQueue(int tick) {
@@ -117,10 +118,11 @@ public class NetworkedTransform : NetworkedComponent {
         for (int i = _LastInsert+1; i < tick; i++) {
             int tempIdx = TickToQueue(i);
             var temp = _PositionBuffer[tempIdx];
-            if(temp.index > _LastInsert) {
+            if(temp.index > _LastInsert || !last.Valid) {
                 break;
             }
 
+            temp = last;
             temp.index = i;
             temp.referenceTick = _LastInsert;
             _PositionBuffer[tempIdx] = temp;
@@ -276,7 +278,7 @@ public class NetworkedTransform : NetworkedComponent {
             else {
                 firstTick = secondTick;
                 var timeTick = firstTick;//first valid tick found
-                if (timeTick < 0) {
+                if (timeTick < 0 || !GetSnapshot(timeTick).Valid) {
                     timeTick = TimeToTick(targetTime);
                 }
                 var nextTick = timeTick;
@@ -358,7 +360,7 @@ public class NetworkedTransform : NetworkedComponent {
 
         _lastReceivedTime = PhysicsController.Instance.SimTime - LerpRate;
         _lastReceived = TimeToTick(_lastReceivedTime);
-        _PositionBuffer[TickToQueue(_lastReceived)] = new Snapshot(trans.position, trans.rotation, trans.localScale, UseWorldSpace, 0);
+        _PositionBuffer[TickToQueue(_lastReceived)] = new Snapshot(trans.localPosition, trans.localRotation, trans.localScale, UseWorldSpace, _lastReceived);
     }
 
     protected override void OnEnable() {
