@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Lidgren.Network;
 using Networking;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The RPC codec and the delayed object RPC, over a real connection to this process's server.</summary>
+/// <summary>The RPC codec, the delayed object RPC and what the other peer spawns and moves, over a real connection to this process's server.</summary>
 public class NetworkRpcTests : IDisposable
 {
     public struct Payload { public int Count; public string Label; public List<string> Names; }
@@ -78,7 +79,8 @@ public class NetworkRpcTests : IDisposable
     public void ObjectRpcForAnObjectNotYetThereRunsWhenItArrives()
     {
         var log = new List<string>();
-        Action<string, LogType> logged = (text, type) => log.Add(text);
+        NetConnection sender = null;
+        Action<string, LogType> logged = (text, type) => { log.Add(text); if (text.EndsWith("late")) sender = RPCSystem.RpcSender; };
         Debug.LogWritten += logged;
         try
         {
@@ -89,6 +91,9 @@ public class NetworkRpcTests : IDisposable
             Type type = msg.ReadType();
             UnityEngine.Object.DestroyImmediate(go);
             RPCSystem.ExecuteObjectRPC(id, type, msg);
+            // Another RPC runs meanwhile; the delayed one still runs as its own sender's
+            NetworkManager.Instance.BroadcastStaticRPC("staticrpctest", "meanwhile", Vector3.zero);
+            RPCSystem.ExecuteStaticRPC(Receive(NetworkPacketType.StaticRPC));
             Play.Frames(2);
             Assert.DoesNotContain("Received RPC with data: late", log);
             GameObject arrived = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Testing/SyncVarTest"));
@@ -96,10 +101,91 @@ public class NetworkRpcTests : IDisposable
             arrivedId.ID = id;
             arrivedId.ClientInit();
             Assert.True(Play.Until(() => log.Contains("Received RPC with data: late")));
+            Assert.Same(msg.SenderConnection, sender);
         }
         finally
         {
             Debug.LogWritten -= logged;
         }
+    }
+
+    /// <summary>The other peer spawns a test object with this id (its Part's id + 1) at z 10, under parent if given.</summary>
+    void Spawn(int id, int? parent = null)
+    {
+        NetOutgoingMessage m = client.CreateMessage();
+        m.Write((byte)NetworkPacketType.SpawnObject);
+        m.WriteCurrentSceneIndex();
+        m.WriteCachedString("Testing/SyncVarTest");
+        m.Write(id);
+        m.Write(new Vector3(0, 0, 10));
+        m.Write(Quaternion.identity);
+        m.Write(Vector3.one);
+        m.Write(parent.HasValue);
+        if (parent.HasValue) m.Write(parent.Value);
+        m.Write((short)1);
+        m.Write("Part");
+        m.Write(id + 1);
+        client.SendMessage(m, NetDeliveryMethod.ReliableOrdered, 0);
+    }
+
+    /// <summary>The other peer's packet of a tick of total transforms: these ids at z 10.5.</summary>
+    void Batch(int tick, int total, IEnumerable<int> ids)
+    {
+        NetOutgoingMessage m = client.CreateMessage();
+        m.Write((byte)NetworkPacketType.TransformBatch);
+        m.Write(0.02f);
+        m.Write(0.06f);
+        m.WriteCurrentSceneIndex();
+        m.Write(false);
+        m.Write(tick);
+        m.Write(total);
+        m.Write(ids.Count());
+        foreach (int id in ids)
+        {
+            m.Write(id);
+            m.Write((byte)3);
+            m.WriteCompressedVector(new Vector3(0, 0, 10.5f), -200, 200, 22);
+            m.WriteCompressedQuaternion(Quaternion.identity);
+        }
+        client.SendMessage(m, NetDeliveryMethod.ReliableOrdered, 0);
+    }
+
+    [Fact]
+    public void SpawnUnderAParentNotYetThereWaitsForIt()
+    {
+        Spawn(9002, 9000);
+        Assert.True(Play.Until(() => UnityEngine.Object.FindObjectOfType<ClientDataHandler>().DelayedSpawnCommands.Count == 1));
+        var parent = new GameObject("Parent").AddComponent<NetworkId>();
+        parent.ID = 9000;
+        parent.ClientInit();
+        Assert.True(Play.Until(() => NetworkId.GetObjectByID(9002)));
+        Assert.Same(parent.transform, NetworkId.GetObjectByID(9002).transform.parent);
+    }
+
+    [Fact]
+    public void SpawnedCopiesFollowFromWhereSpawnedAndATickIsAcknowledgedOnceAllItsPacketsArrive()
+    {
+        // The level starts; the other peer spawns 17 objects and sends their first tick with them in two packets (16 and 1), the
+        // second lost for a while: the tick is not acknowledged (its transforms are sent again) until it arrives
+        Networking._TimingInternal.NetworkTimeControllerComponent.SetupLocal(0);
+        int[] ids = Enumerable.Range(0, 17).Select(i => 9000 + 2 * i).ToArray();
+        float lowest = 10;
+        PhysicsController.Instance.OnPhysicsTick += () => lowest = ids.Select(id => NetworkId.GetObjectByID(id)).Where(c => c).Select(c => c.transform.position.z).Append(lowest).Min();
+        foreach (int id in ids) Spawn(id);
+        int tick = TransformSyncManager.Instance.CurrentTick;
+        Batch(tick, 17, ids.Take(16));
+        Play.Frames(10);
+        for (NetIncomingMessage m; (m = client.ReadMessage()) != null;)
+            Assert.False(m.MessageType == NetIncomingMessageType.Data && m.ReadByte() == (byte)NetworkPacketType.SnapshotAck);
+        Batch(tick, 17, ids.Skip(16));
+        Assert.Equal(tick, Receive(NetworkPacketType.SnapshotAck).ReadInt32());
+        // Next ticks: the copies go on from where they were spawned, none by the origin
+        Assert.True(Play.Until(() =>
+        {
+            Batch(TransformSyncManager.Instance.CurrentTick, 17, ids.Take(16));
+            Batch(TransformSyncManager.Instance.CurrentTick, 17, ids.Skip(16));
+            return ids.All(id => NetworkId.GetObjectByID(id).transform.position.z > 10.49f);
+        }));
+        Assert.InRange(lowest, 9.99f, 10);
     }
 }
