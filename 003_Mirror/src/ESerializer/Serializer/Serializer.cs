@@ -750,7 +750,15 @@ namespace ESerializer
 
 		void WriteEnum(BinaryWriter writer, object obj)
 		{
-			writer.Write(Convert.ToInt16(obj));
+			// a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+			var value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+			if (value > short.MinValue && value <= short.MaxValue)
+				writer.Write((short)value);
+			else
+			{
+				writer.Write(short.MinValue);
+				writer.Write(value);
+			}
 		}
 
 		void WriteValueType(BinaryWriter writer, object obj, bool writeType = true)
@@ -1226,7 +1234,8 @@ namespace ESerializer
 
 		object ReadEnum(BinaryReader read, Type type)
 		{
-			return Enum.ToObject(type, read.ReadInt16());
+			var value = read.ReadInt16();
+			return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
 		}
 		#endregion
 	}

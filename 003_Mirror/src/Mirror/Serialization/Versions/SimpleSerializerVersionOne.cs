@@ -75,7 +75,15 @@ namespace Serialization.Versions
 
 		private void WriteEnum(BinaryWriter writer, object obj)
 		{
-			writer.Write(Convert.ToInt16(obj));
+			// a value beyond 16 bits (or short.MinValue itself) follows short.MinValue as 64 bits
+			var value = Enum.GetUnderlyingType(obj.GetType()) == typeof(ulong) ? unchecked((long)Convert.ToUInt64(obj)) : Convert.ToInt64(obj);
+			if (value > short.MinValue && value <= short.MaxValue)
+				writer.Write((short)value);
+			else
+			{
+				writer.Write(short.MinValue);
+				writer.Write(value);
+			}
 		}
 
 		private void WriteStruct(BinaryWriter writer, object obj, Type type = null)
@@ -199,7 +207,8 @@ namespace Serialization.Versions
 
 		private object ReadEnum(BinaryReader read, Type type)
 		{
-			return Enum.ToObject(type, read.ReadInt16());
+			var value = read.ReadInt16();
+			return value == short.MinValue ? Enum.ToObject(type, read.ReadInt64()) : Enum.ToObject(type, value);
 		}
 		#endregion
 	}
