@@ -1,5 +1,6 @@
 // Stand-in for Unity's particle module: a ParticleSystem holds its main settings (Unity's defaults: looping,
-// 5 s lifetime, 1000 particles at most) and the particles emitted or set on it; they do not move or age.
+// 5 s duration, no start delay, 5 s lifetime, 1000 particles at most) and the particles emitted or set on it;
+// they do not move or age.
 // MainModule, as in Unity, is a view that writes through to its system.
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,8 @@ namespace UnityEngine
             public bool loop { get { return system.loop; } set { system.loop = value; } }
             public int maxParticles { get { return system.maxParticles; } set { system.maxParticles = value; } }
             public MinMaxCurve startLifetime { get { return system.startLifetime; } set { system.startLifetime = value; } }
+            public float duration { get { return system.duration; } set { system.duration = value; } }
+            public MinMaxCurve startDelay { get { return system.startDelay; } set { system.startDelay = value; } }
         }
 
         public struct Particle
@@ -40,6 +43,8 @@ namespace UnityEngine
         bool loop = true;
         int maxParticles = 1000;
         MinMaxCurve startLifetime = 5f;
+        float duration = 5f;
+        MinMaxCurve startDelay = 0f;
         List<Particle> particles = new List<Particle>();
         [NonSerialized] bool emitting = true;
 

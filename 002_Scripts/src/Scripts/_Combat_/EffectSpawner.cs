@@ -131,7 +131,7 @@ public static class EffectSpawner
             switch (main.startLifetime.mode)
             {
                 case ParticleSystemCurveMode.Constant:
-                    totalTime = Mathf.Max(totalTime, main.startLifetime.constantMax);
+                    totalTime = Mathf.Max(totalTime, main.startDelay.constantMax + main.duration + main.startLifetime.constantMax);
                     found = true;
                     break;
 

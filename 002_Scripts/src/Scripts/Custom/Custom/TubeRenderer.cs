@@ -77,6 +77,11 @@ public class TubeRenderer : MonoBehaviour
 		_MeshRenderer.enabled = false;
 	}
 
+	private void OnDestroy()
+	{
+		DestroyImmediate(_Mesh);
+	}
+
 	private void OnValidate()
 	{
 		_Sides = Mathf.Max(3, _Sides);
@@ -116,6 +121,7 @@ public class TubeRenderer : MonoBehaviour
 	{
 		if (_Mesh == null || _Positions == null || _Positions.Length <= 1)
 		{
+			DestroyImmediate(_Mesh);
 			_Mesh = new Mesh();
 			_MeshFilter.mesh = _Mesh;
 			_Vertices = null;

@@ -12,6 +12,7 @@ using Weapons;
 
 public class WeaponController : NetworkedComponent
 {
+    VRTK_ControllerEvents _ControllerEvents;
     WeaponMorpher _Morpher;
     WeaponMorpher Morpher
     {
@@ -450,7 +451,7 @@ public class WeaponController : NetworkedComponent
                     loadout.Add("WEAP_GRAPPLE");
                     CreateWeaponsFromLoadout(loadout);
                 }
-                HandTransform.GetComponent<VRTK_ControllerEvents>().ControllerEnabled += OnControllerEnabled;
+                (_ControllerEvents = HandTransform.GetComponent<VRTK_ControllerEvents>()).ControllerEnabled += OnControllerEnabled;
                 StartCoroutine(WaitForControllerThenSelectWeapon(0));
             }
             LocalWeapons.Add(this);
@@ -477,5 +478,7 @@ public class WeaponController : NetworkedComponent
 
         if (LocalWeapons.Contains(this))
             LocalWeapons.Remove(this);
+        if (_ControllerEvents)
+            _ControllerEvents.ControllerEnabled -= OnControllerEnabled;
     }
 }
