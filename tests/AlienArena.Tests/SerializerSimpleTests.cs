@@ -8,7 +8,7 @@ using Simple = SimpleSerializer.Serializer;
 
 namespace AlienArena.Tests
 {
-	/// <summary>SimpleSerializer.Serializer (MiscSerializer.cs): the versioned serializer, header [version][features if v &gt; 3] then the body.</summary>
+	/// <summary>SimpleSerializer.Serializer (SimpleSerializer/Serializer.cs): the versioned serializer, header [version][features if v &gt; 3] then the body.</summary>
 	public class SerializerSimpleTests
 	{
 		public enum Color3 { Red, Green = 5 }
