@@ -208,9 +208,8 @@ public class Shotgun : Weapon
 
         if (hitInfo.rigidbody)
         {
-            NetworkId rid = hitInfo.rigidbody.GetComponent<NetworkId>();
-            var netId = rid;
-            if (rid
+            NetworkId netId = hitInfo.rigidbody.GetComponent<NetworkId>();
+            if (netId
                 && NetworkManager.Instance != null
                 && NetworkManager.Instance.Peer != null
 				&& !netId.Owned)
