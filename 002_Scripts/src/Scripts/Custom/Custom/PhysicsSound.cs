@@ -206,7 +206,7 @@ public class PhysicsSound : MonoBehaviour
 		{
 			float volumeFloat = 1f;
 			
-			AudioClip sound2;
+			AudioClip sound;
 			
 			float totalMass = 0f;
 			if (Rig)
@@ -223,11 +223,11 @@ public class PhysicsSound : MonoBehaviour
 			}
 			avgPos /= collision.contacts.Length;
 
-			if (sound2 = GetMaterialIntersectionSound(Material, otherSound.Material, totalMass, impulseForce.sqrMagnitude, ref volumeFloat))
+			if (sound = GetMaterialIntersectionSound(Material, otherSound.Material, totalMass, impulseForce.sqrMagnitude, ref volumeFloat))
 			{
-				if (sound2 && CanSoundPlay(sound2, otherSound.GetInstanceID()))
+				if (sound && CanSoundPlay(sound, otherSound.GetInstanceID()))
 				{
-					var source = SoundManager.PlaySpatialSound(avgPos, sound2, null, SoundManager.GetMixerGroup("Master/Physics/Rocks"),  0.95f, volumeFloat, UnityEngine.Random.Range(0.8f, 1.2f), true);
+					var source = SoundManager.PlaySpatialSound(avgPos, sound, null, SoundManager.GetMixerGroup("Master/Physics/Rocks"),  0.95f, volumeFloat, UnityEngine.Random.Range(0.8f, 1.2f), true);
 				}
 			}
 			
