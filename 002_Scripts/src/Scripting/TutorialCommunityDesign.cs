@@ -13,7 +13,7 @@ public class ChangePictures : MonoBehaviour
     public TextMeshProUGUI textBox;
     public List<string> textinBoxes;
     private int index;
-    private int index2;
+    private int textIndex;
     private float time;
     private float timeStep;
 
@@ -34,7 +34,7 @@ public class ChangePictures : MonoBehaviour
             time = Time.time;
 
             index++;
-            index2++;
+            textIndex++;
 
             //wrap around back to the first entry if the index would go out of bounds
             if (index == sprites.Count)
@@ -42,12 +42,12 @@ public class ChangePictures : MonoBehaviour
                 index = 0;
             }
 
-            if (index2 == textinBoxes.Count)
+            if (textIndex == textinBoxes.Count)
             {
-                index2 = 0;
+                textIndex = 0;
             }
             gameObject.GetComponent<Image>().sprite = sprites[index];
-            textBox.text = textinBoxes[index2];
+            textBox.text = textinBoxes[textIndex];
         }
     }
 }
