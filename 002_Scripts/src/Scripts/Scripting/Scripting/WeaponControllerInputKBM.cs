@@ -7,8 +7,8 @@ using VRTK;
 
 public class WeaponControllerInputKBM : WeaponControllerInput
 {
-    bool firing1 = false;
-    bool firing2 = false;
+    bool firingLeft = false;
+    bool firingRight = false;
     private GameObject thisPauseMenu;
 
     // Update is called once per frame
@@ -27,16 +27,16 @@ public class WeaponControllerInputKBM : WeaponControllerInput
                 {
                     return;
                 }
-                firing1 = true;
+                firingLeft = true;
                 Fire();
             }
             if (Input.GetMouseButtonUp(0))
             {
-                if (thisPauseMenu.activeSelf && !firing1)
+                if (thisPauseMenu.activeSelf && !firingLeft)
                 {
                     return;
                 }
-                firing1 = false;
+                firingLeft = false;
                 ReleaseFire();
             }
 
@@ -66,17 +66,17 @@ public class WeaponControllerInputKBM : WeaponControllerInput
                 {
                     return;
                 }
-                firing2 = true;
+                firingRight = true;
                 Fire();
             }
 
             if (Input.GetMouseButtonUp(1))
             {
-                if (thisPauseMenu.activeSelf && !firing2)
+                if (thisPauseMenu.activeSelf && !firingRight)
                 {
                     return;
                 }
-                firing2 = false;
+                firingRight = false;
                 ReleaseFire();
             }
 
