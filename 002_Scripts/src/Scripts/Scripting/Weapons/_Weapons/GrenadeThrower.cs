@@ -227,8 +227,8 @@ namespace Weapons
                 }
             }
 
-            var dotraceColor = Mathf.Clamp01((NextShootTime - NetworkTime.timeSinceLevelLoad) / ShotDelay);
-            _ModelRendererInstance.material.SetColor("_EmissionColor", Color.Lerp(_EmissionColor, Color.black, dotraceColor));
+            var cooldownFraction = Mathf.Clamp01((NextShootTime - NetworkTime.timeSinceLevelLoad) / ShotDelay);
+            _ModelRendererInstance.material.SetColor("_EmissionColor", Color.Lerp(_EmissionColor, Color.black, cooldownFraction));
         }
 
         public override void InitializeSyncVars()
