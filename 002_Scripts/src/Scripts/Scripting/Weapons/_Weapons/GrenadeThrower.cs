@@ -243,9 +243,9 @@ namespace Weapons
             public Vector3 velocity;
         }
         
-        public void CreateProjectile(object _a)
+        public void CreateProjectile(object eventArg)
         {
-            var args = (CreateProjectileArgs)_a;
+            var args = (CreateProjectileArgs)eventArg;
 
             if (NetworkManager.Instance != null)
             {

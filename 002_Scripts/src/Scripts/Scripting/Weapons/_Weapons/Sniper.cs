@@ -220,9 +220,9 @@ namespace Weapons
             }
         }
 
-        public void DrawLine(object _a)
+        public void DrawLine(object eventArg)
         {
-            DrawLineArgs args = (DrawLineArgs)_a;
+            DrawLineArgs args = (DrawLineArgs)eventArg;
             _lineRenderer.positionCount = 2;
             if (activeDisable != null)
             {
