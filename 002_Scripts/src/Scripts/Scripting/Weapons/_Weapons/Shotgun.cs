@@ -82,14 +82,14 @@ namespace Weapons
                         var other = hitInfo.transform.gameObject;
                         if ((health = other.GetComponent<Health>()) != null)
                         {
-                            float dmg = MaxDistance - hitInfo.distance * DamageFalloffPerUnitDistance;
+                            float dmg = Damage - hitInfo.distance * DamageFalloffPerUnitDistance;
 
-                            EffectSpawner.SpawnParticleNetworked("Effects/ParticleSystems/Collisions/PS_OnHit", hitInfo.point, hitInfo.normal, (dmg / MaxDistance) * Vector3.one);
+                            EffectSpawner.SpawnParticleNetworked("Effects/ParticleSystems/Collisions/PS_OnHit", hitInfo.point, hitInfo.normal, (dmg / Damage) * Vector3.one);
                             health.TakeDamage(Mathf.Max(0, dmg));
                         }
                         else if (hitInfo.rigidbody)
                         {
-                            hitInfo.rigidbody.NetworkedAddForceAtPosition(args.ShootDir * MaxDistance, hitInfo.point, ForceMode.Impulse);
+                            hitInfo.rigidbody.NetworkedAddForceAtPosition(args.ShootDir * ImpactForce, hitInfo.point, ForceMode.Impulse);
                         }
                         SoundManager.PlaySpatialSound(hitInfo.point, "Sounds/Impacts/Weapons/bullet_impact_01", null, SoundManager.GetMixerGroup("Master/WeaponSounds"), 0.8f, 0.125f, 1f, true);
                         drawArgs.Endpoint = hitInfo.point;
