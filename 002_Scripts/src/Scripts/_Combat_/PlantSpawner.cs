@@ -29,7 +29,7 @@ public class PlantSpawner : SingletonBehaviour<PlantSpawner>
     {
         int numPlants = 0;
 
-        float sper = Mathf.Min(MinSpawn, rocks.Count);
+        float minPlants = Mathf.Min(MinSpawn, rocks.Count);
 
         if (SpawnRate <= 0)
         {
@@ -102,7 +102,7 @@ public class PlantSpawner : SingletonBehaviour<PlantSpawner>
             }
             rocks.RemoveAll(x => usedRocks.Contains(x));
         }
-        while (numPlants < sper && (numPlants < MaxSpawn || MaxSpawn < 0));
+        while (numPlants < minPlants && (numPlants < MaxSpawn || MaxSpawn < 0));
     }
 
     /// <summary>
