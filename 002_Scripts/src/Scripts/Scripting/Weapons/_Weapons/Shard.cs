@@ -35,13 +35,13 @@ public class Shard : NetworkedComponent
     [StaticRPC(ShardDetonateSound)]
     static void shardDetonateSound(Vector3 pos)
     {
-        var obj = new GameObject("_shardDetonateSound");
-        obj.transform.position = pos;
+        var soundObject = new GameObject("_shardDetonateSound");
+        soundObject.transform.position = pos;
         // spawn particle system for shard explosion
         var effect = Instantiate(Resources.Load<GameObject>("Effects/ParticleSystems/Weapons/PS_SniperExplosion"));
-        effect.transform.position = obj.transform.position;
+        effect.transform.position = soundObject.transform.position;
         Destroy(effect, 3.0f);
-        Destroy(obj, 5.0f);
+        Destroy(soundObject, 5.0f);
     }
 
     private void Detonate()
