@@ -23,7 +23,6 @@ public class GrabKBM : MonoBehaviour
         
         if (Input.GetKeyDown(KeyCode.F))
         {
-            bool emptyHanded = _Grabber.emptyHanded;
             if (_Grabber.emptyHanded)
             {
                 _Grabber.AttemptGrab();
