@@ -226,13 +226,13 @@ public class TubeRenderer : MonoBehaviour
 		float angle = 0;
 		float angleStep = 2 * Mathf.PI / _Sides;
 		float scale = index / (_Positions.Length - 1f);
-		float t = _UseTwoRadii ? Mathf.Lerp(_RadiusOne, _RadiusTwo, scale) : _RadiusOne;
+		float radius = _UseTwoRadii ? Mathf.Lerp(_RadiusOne, _RadiusTwo, scale) : _RadiusOne;
 		for (int i = 0; i < _Sides; i++)
 		{
 			var x = Mathf.Cos(angle);
 			var y = Mathf.Sin(angle);
 
-			circle[i] = _Positions[index] + side * x * t + up * y * t;
+			circle[i] = _Positions[index] + side * x * radius + up * y * radius;
 			angle += angleStep;
 		}
 		return circle;
