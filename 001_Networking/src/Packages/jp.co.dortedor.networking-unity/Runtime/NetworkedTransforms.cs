@@ -267,9 +267,9 @@ public class NetworkedTransform : NetworkedComponent {
                 var b = secondTick;
                 var asnap = GetSnapshot(firstTick);
                 var bsnap = GetSnapshot(secondTick);
-                var atime = TickToTime(b);
-                var btime = TickToTime(a);
-                var tt = (targetTime - btime) / (atime - btime);
+                var btime = TickToTime(b);
+                var atime = TickToTime(a);
+                var tt = (targetTime - atime) / (btime - atime);
                 if (asnap.Valid && bsnap.Valid) {
                     var newsnap = Snapshot.Lerp(asnap, bsnap, tt);
                     ApplySnapshot(newsnap);
