@@ -141,16 +141,16 @@ public class ClientDataHandler : MonoBehaviour {
         }
     }
 
-    private void ChangeLevel(NetworkManager.NetworkPacket obj) {
+    private void ChangeLevel(NetworkManager.NetworkPacket packet) {
         Networking.NetworkManager.Instance.PhysicsInit = false;
-        var msg = obj.Message;
+        var msg = packet.Message;
         var sceneName = StringCompression.ReadCachedString(msg);
         var mode = (LoadSceneMode)msg.ReadByte();
         SceneManager.LoadScene(sceneName, mode);
     }
 
-    private void SyncTime(NetworkManager.NetworkPacket obj) {
-        var msg = obj.Message;
+    private void SyncTime(NetworkManager.NetworkPacket packet) {
+        var msg = packet.Message;
         var remoteTime = msg.ReadDouble();
         Networking._TimingInternal.NetworkTimeControllerComponent.SetupRemote(remoteTime, msg.SenderConnection);
         PhysicsController.Instance.SetTime(NetworkTime.timeSinceLevelLoad);
