@@ -187,9 +187,7 @@ public class ClientDataHandler : MonoBehaviour {
                 SpawnCommand comm = DelayedSpawnCommands[i];
                 if (comm.IsActiveScene && comm.ParentPresent) {
                     if (NetworkId.GetObjectByID(comm.id)) {
-                        int tries;
-                        comm.IDTries = (tries = comm.IDTries) + 1;
-                        if (tries < 120) {
+                        if (comm.IDTries++ < 120) {
                             DelayedSpawnCommands[i] = comm;
                             Debug.Log("Skipping " + comm.path + " because object already exists with ID " + comm.id);
                         }
@@ -203,9 +201,7 @@ public class ClientDataHandler : MonoBehaviour {
                         foreach (var v in comm.ChildSpawns) {
                             if (!childUsed && NetworkId.GetObjectByID(v.nestedid)) {
                                 childUsed = true;
-                                int tries;
-                                comm.IDTries = (tries = comm.IDTries) + 1;
-                                if (tries < 120) {
+                                if (comm.IDTries++ < 120) {
                                     DelayedSpawnCommands[i] = comm;
                                     Debug.Log("Skipping " + comm.path + " because child object already exists for " + v.path + " with ID " + v.nestedid);
                                 }
