@@ -18,7 +18,7 @@ public class NetworkController : MonoBehaviour
 
             if (Instance != null) return false;
 
-            GameObject obj = Instantiate(Resources.Load<GameObject>(NetworkControllerPrefab)) as GameObject;
+            GameObject obj = Instantiate(Resources.Load<GameObject>(NetworkControllerPrefab));
             DontDestroyOnLoad(obj);
 
             Instance = obj.GetComponent<NetworkController>();
