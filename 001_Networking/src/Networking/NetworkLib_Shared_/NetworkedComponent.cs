@@ -273,8 +273,7 @@ namespace Networking
             }
 
             var type = TypeSerializer.ReadType(msg);
-            var obj = component.GetComponent(type);
-            var netComp = obj as NetworkedComponent;
+            var netComp = component.GetComponent(type) as NetworkedComponent;
             if (netComp)
             {
                 if (isReliableData)
