@@ -23,7 +23,6 @@ public class SyncVarTest : NetworkedComponent {
         wndRect = GUILayout.Window(0, wndRect, (id) => {
             if (tempFloatString == null) {
                 tempFloatString = TestFloat.Value.ToString();
-                var xx = TestFloat.Value;
                 tempRealString = string.Empty;
             }
             var temp = tempFloatString;
