@@ -109,23 +109,23 @@ namespace Networking
                 }
             }
 
-            public void AddListener(int id, Action<object> list)
+            public void AddListener(int id, Action<object> listener)
             {
                 if (!ChangeListeners.ContainsKey(id))
                 {
                     ChangeListeners[id] = new List<Action<object>>();
                 }
-                ChangeListeners[id].Add(list);
+                ChangeListeners[id].Add(listener);
             }
 
-            public void RemoveListener(int id, Action<object> list)
+            public void RemoveListener(int id, Action<object> listener)
             {
                 if (!ChangeListeners.ContainsKey(id))
                     return;
                 
                 var act = ChangeListeners[id];
-                if(act.Contains(list))
-                    act.Remove(list);
+                if(act.Contains(listener))
+                    act.Remove(listener);
             }
 
             public void WriteMessage(NetOutgoingMessage msg)
