@@ -209,7 +209,6 @@ namespace Networking
 			{
 				case MasterServerPacketType.MasterServerIntroduction:
 					{
-						NetPeer self = NetworkManager.Instance.Peer;
 						var addr = msg.ReadIPEndPoint();
 						Debug.Log("Received master server intro for " + addr.ToString());
 						var packet = NetworkManager.Instance.Peer.CreateMessage();
