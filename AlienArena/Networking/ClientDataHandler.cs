@@ -141,16 +141,16 @@ public class ClientDataHandler : MonoBehaviour {
         }
     }
 
-    private void ChangeLevel(NetworkManager.NetworkPacket obj) {
+    private void ChangeLevel(NetworkManager.NetworkPacket packet) {
         Networking.NetworkManager.Instance.PhysicsInit = false;
-        var msg = obj.Message;
+        var msg = packet.Message;
         var sceneName = StringCompression.ReadCachedString(msg);
         var mode = (LoadSceneMode)msg.ReadByte();
         SceneManager.LoadScene(sceneName, mode);
     }
 
-    private void SyncTime(NetworkManager.NetworkPacket obj) {
-        var msg = obj.Message;
+    private void SyncTime(NetworkManager.NetworkPacket packet) {
+        var msg = packet.Message;
         var remoteTime = msg.ReadDouble();
         Networking._TimingInternal.NetworkTimeControllerComponent.SetupRemote(remoteTime, msg.SenderConnection);
         PhysicsController.Instance.SetTime(NetworkTime.timeSinceLevelLoad);
@@ -187,9 +187,7 @@ public class ClientDataHandler : MonoBehaviour {
                 SpawnCommand comm = DelayedSpawnCommands[i];
                 if (comm.IsActiveScene && comm.ParentPresent) {
                     if (NetworkId.GetObjectByID(comm.id)) {
-                        int tries;
-                        comm.IDTries = (tries = comm.IDTries) + 1;
-                        if (tries < 120) {
+                        if (comm.IDTries++ < 120) {
                             DelayedSpawnCommands[i] = comm;
                             Debug.Log("Skipping " + comm.path + " because object already exists with ID " + comm.id);
                         }
@@ -203,9 +201,7 @@ public class ClientDataHandler : MonoBehaviour {
                         foreach (var v in comm.ChildSpawns) {
                             if (!childUsed && NetworkId.GetObjectByID(v.nestedid)) {
                                 childUsed = true;
-                                int tries;
-                                comm.IDTries = (tries = comm.IDTries) + 1;
-                                if (tries < 120) {
+                                if (comm.IDTries++ < 120) {
                                     DelayedSpawnCommands[i] = comm;
                                     Debug.Log("Skipping " + comm.path + " because child object already exists for " + v.path + " with ID " + v.nestedid);
                                 }
