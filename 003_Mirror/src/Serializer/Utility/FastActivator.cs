@@ -59,9 +59,9 @@ public static class FastActivator
         
         if(!Cache.ContainsKey(t))
         {
-            var isParameterless = t.GetConstructor(Type.EmptyTypes) == null;
+            var lacksParameterlessConstructor = t.GetConstructor(Type.EmptyTypes) == null;
             
-            if(isParameterless)
+            if(lacksParameterlessConstructor)
                 return System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
             else
                 return Activator.CreateInstance(t);
@@ -94,9 +94,9 @@ public static class FastActivator
 
         if (!Cache.ContainsKey(type))
         {
-            var isParameterless = type.GetConstructor(Type.EmptyTypes) == null;
+            var lacksParameterlessConstructor = type.GetConstructor(Type.EmptyTypes) == null;
 
-            if (isParameterless)
+            if (lacksParameterlessConstructor)
                 return (T)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
             else
                 return Activator.CreateInstance<T>();
