@@ -16,23 +16,23 @@ namespace Lidgren.Network
 
         public static Type ReadType(this NetIncomingMessage msg)
         {
-            string asmName = msg.ReadString();
-            if (TypeNames.ContainsKey(asmName)) return TypeNames[asmName];
-            var t = Type.GetType(asmName);
+            string typeName = msg.ReadString();
+            if (TypeNames.ContainsKey(typeName)) return TypeNames[typeName];
+            var t = Type.GetType(typeName);
             if (t == null)
             {
                 foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    t = asm.GetType(asmName);
+                    t = asm.GetType(typeName);
                     if (t != null)
                         break;
                 }
             }
 
             if (t == null)
-                throw new InvalidOperationException("Failed to load type " + asmName);
+                throw new InvalidOperationException("Failed to load type " + typeName);
 
-            TypeNames[asmName] = t;
+            TypeNames[typeName] = t;
             return t;
         }
     }
