@@ -467,9 +467,9 @@ namespace Serialization.Versions
 					}
 
 					// read the next byte and compare it to IsCorrectType (0x04)
-					bool returnType = reader.ReadByte() == IsCorrectType;
+					bool correctType = reader.ReadByte() == IsCorrectType;
 					object readReturnable;
-					if(returnType) {
+					if(correctType) {
 						readReturnable = ReadObject(reader, field.FieldType);
 					} else {
 						readReturnable = ReadObject(reader, ReadType(reader));
@@ -496,9 +496,9 @@ namespace Serialization.Versions
 						continue;
 					}
 
-					bool returnType = reader.ReadByte() == IsCorrectType;
+					bool correctType = reader.ReadByte() == IsCorrectType;
 					object readReturnable;
-					if(returnType) {
+					if(correctType) {
 						readReturnable = ReadObject(reader, prop.PropertyType);
 					} else {
 						readReturnable = ReadObject(reader, ReadType(reader));
