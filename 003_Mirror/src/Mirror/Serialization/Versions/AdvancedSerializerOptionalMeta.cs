@@ -580,8 +580,7 @@ namespace Serialization.Versions
 		private object ReadIList(BinaryReader reader, Type type)
 		{
 			int len = reader.ReadInt32();
-			var retobj = FastActivator.CreateInstanceArgs(type, new object[0]);
-			IList returnable = retobj as IList;
+			IList returnable = FastActivator.CreateInstanceArgs(type, new object[0]) as IList;
 			References[CurrentlyDeserializing] = returnable;
 			Type insideType = type.GetGenericArguments()[0];
 
@@ -599,8 +598,7 @@ namespace Serialization.Versions
 
 		private object ReadDictionary(BinaryReader reader, Type type)
 		{
-			var rv = FastActivator.CreateInstance(type);
-			IDictionary returnable = rv as IDictionary;
+			IDictionary returnable = FastActivator.CreateInstance(type) as IDictionary;
 			References[CurrentlyDeserializing] = returnable;
 
 			Type kType = returnable.GetType().GetGenericArguments()[0];
