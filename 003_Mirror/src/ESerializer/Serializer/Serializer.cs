@@ -152,12 +152,12 @@ namespace ESerializer
 
 			// Read all objects
 			object root = null;
-			BinaryReader primaryStream = new BinaryReader((Stream)str);
+			BinaryReader primaryStream = new BinaryReader(str);
 			if (ReadType(primaryStream) != target.GetType())
 				throw new InvalidCastException("Target type must match type of serialization root");
 			str.Position = 0;
 			DeserializeUpdateReferenceInfo(0, target);
-			while(((Stream)str).Position < ((Stream)str).Length)
+			while(str.Position < str.Length)
 			{
 				object read = ReadObject(primaryStream);
 				if (root == null)
@@ -596,7 +596,7 @@ namespace ESerializer
 				Type generic = type.GetGenericTypeDefinition();
 				if(typeof(IDictionary).IsAssignableFrom(type))
 				{
-					WriteDictionary(writer, obj as IDictionary);
+					WriteDictionary(writer, obj);
 				}
 				else if(generic == typeof(List<>) || generic.IsSubclassOf(typeof(ICollection<>)))
 				{
