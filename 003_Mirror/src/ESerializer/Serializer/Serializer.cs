@@ -894,8 +894,7 @@ namespace ESerializer
 					return ReadArray(read, type);
 				else if (typeof(IDictionary).IsAssignableFrom(type))
 				{
-					var val = ReadDictionary(read, type);
-					return val;
+					return ReadDictionary(read, type);
 				}
 				else if (typeof(IList).IsAssignableFrom(type))
 				{
@@ -1161,11 +1160,9 @@ namespace ESerializer
 				if (t.IsArray)
 				{
 					int arraySize = read.ReadInt32();
-					var arr =GetOrCreateReference(t, ind,arraySize);
-					return arr;
+					return GetOrCreateReference(t, ind, arraySize);
 				}
-				var val = GetOrCreateReference(t, ind);
-				return val;
+				return GetOrCreateReference(t, ind);
 			}
 			return ReadObject(read, confRef);
 		}
