@@ -504,15 +504,15 @@ namespace ESerializer
 			if(dict.GetType().IsGenericType)
 			{
 				Type[] genericTypes = dict.GetType().GetGenericArguments();
-				foreach(Type goe in genericTypes)
+				foreach(Type genericType in genericTypes)
 				{
-					WriteType(writer, goe);
+					WriteType(writer, genericType);
 				}
 			}
-			foreach (var obje in dict)
+			foreach (var entry in dict)
 			{
-				object key = obje.GetType().GetProperty("Key").GetValue(obje, null);
-				object val = obje.GetType().GetProperty("Value").GetValue(obje,null);
+				object key = entry.GetType().GetProperty("Key").GetValue(entry, null);
+				object val = entry.GetType().GetProperty("Value").GetValue(entry,null);
 
 				
 				// ATTN: No support for null values in dictionaries!
