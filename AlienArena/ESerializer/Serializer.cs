@@ -152,12 +152,12 @@ namespace ESerializer
 
 			// Read all objects
 			object root = null;
-			BinaryReader primaryStream = new BinaryReader((Stream)str);
+			BinaryReader primaryStream = new BinaryReader(str);
 			if (ReadType(primaryStream) != target.GetType())
 				throw new InvalidCastException("Target type must match type of serialization root");
 			str.Position = 0;
 			DeserializeUpdateReferenceInfo(0, target);
-			while(((Stream)str).Position < ((Stream)str).Length)
+			while(str.Position < str.Length)
 			{
 				object read = ReadObject(primaryStream);
 				if (root == null)
@@ -504,15 +504,15 @@ namespace ESerializer
 			if(dict.GetType().IsGenericType)
 			{
 				Type[] genericTypes = dict.GetType().GetGenericArguments();
-				foreach(Type goe in genericTypes)
+				foreach(Type genericType in genericTypes)
 				{
-					WriteType(writer, goe);
+					WriteType(writer, genericType);
 				}
 			}
-			foreach (var obje in dict)
+			foreach (var entry in dict)
 			{
-				object key = obje.GetType().GetProperty("Key").GetValue(obje, null);
-				object val = obje.GetType().GetProperty("Value").GetValue(obje,null);
+				object key = entry.GetType().GetProperty("Key").GetValue(entry, null);
+				object val = entry.GetType().GetProperty("Value").GetValue(entry,null);
 
 				
 				// ATTN: No support for null values in dictionaries!
@@ -596,7 +596,7 @@ namespace ESerializer
 				Type generic = type.GetGenericTypeDefinition();
 				if(typeof(IDictionary).IsAssignableFrom(type))
 				{
-					WriteDictionary(writer, obj as IDictionary);
+					WriteDictionary(writer, obj);
 				}
 				else if(generic == typeof(List<>) || generic.IsSubclassOf(typeof(ICollection<>)))
 				{
@@ -894,8 +894,7 @@ namespace ESerializer
 					return ReadArray(read, type);
 				else if (typeof(IDictionary).IsAssignableFrom(type))
 				{
-					var val = ReadDictionary(read, type);
-					return val;
+					return ReadDictionary(read, type);
 				}
 				else if (typeof(IList).IsAssignableFrom(type))
 				{
@@ -1161,11 +1160,9 @@ namespace ESerializer
 				if (t.IsArray)
 				{
 					int arraySize = read.ReadInt32();
-					var arr =GetOrCreateReference(t, ind,arraySize);
-					return arr;
+					return GetOrCreateReference(t, ind, arraySize);
 				}
-				var val = GetOrCreateReference(t, ind);
-				return val;
+				return GetOrCreateReference(t, ind);
 			}
 			return ReadObject(read, confRef);
 		}

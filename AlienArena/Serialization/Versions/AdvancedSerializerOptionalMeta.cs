@@ -467,9 +467,9 @@ namespace Serialization.Versions
 					}
 
 					// read the next byte and compare it to IsCorrectType (0x04)
-					bool returnType = reader.ReadByte() == IsCorrectType;
+					bool correctType = reader.ReadByte() == IsCorrectType;
 					object readReturnable;
-					if(returnType) {
+					if(correctType) {
 						readReturnable = ReadObject(reader, field.FieldType);
 					} else {
 						readReturnable = ReadObject(reader, ReadType(reader));
@@ -496,9 +496,9 @@ namespace Serialization.Versions
 						continue;
 					}
 
-					bool returnType = reader.ReadByte() == IsCorrectType;
+					bool correctType = reader.ReadByte() == IsCorrectType;
 					object readReturnable;
-					if(returnType) {
+					if(correctType) {
 						readReturnable = ReadObject(reader, prop.PropertyType);
 					} else {
 						readReturnable = ReadObject(reader, ReadType(reader));
@@ -580,8 +580,7 @@ namespace Serialization.Versions
 		private object ReadIList(BinaryReader reader, Type type)
 		{
 			int len = reader.ReadInt32();
-			var retobj = FastActivator.CreateInstanceArgs(type, new object[0]);
-			IList returnable = retobj as IList;
+			IList returnable = FastActivator.CreateInstanceArgs(type, new object[0]) as IList;
 			References[CurrentlyDeserializing] = returnable;
 			Type insideType = type.GetGenericArguments()[0];
 
@@ -599,8 +598,7 @@ namespace Serialization.Versions
 
 		private object ReadDictionary(BinaryReader reader, Type type)
 		{
-			var rv = FastActivator.CreateInstance(type);
-			IDictionary returnable = rv as IDictionary;
+			IDictionary returnable = FastActivator.CreateInstance(type) as IDictionary;
 			References[CurrentlyDeserializing] = returnable;
 
 			Type kType = returnable.GetType().GetGenericArguments()[0];
