@@ -18,7 +18,7 @@ public class SoundManager : MonoBehaviour
 	{
 		get
 		{
-			if(!(bool)_gameplayMixer)
+			if(!_gameplayMixer)
 			{
 				_gameplayMixer = Resources.Load<AudioMixer>("Mixers/Gameplay");
 			}
@@ -80,11 +80,11 @@ public class SoundManager : MonoBehaviour
 	{
 		get
 		{
-			if (!(bool)_inst)
+			if (!_inst)
 			{
 				_inst = FindObjectOfType<SoundManager>();
 
-				if (!(bool)_inst)
+				if (!_inst)
 				{
 					GameObject go = new GameObject("(Singleton) SoundManager");
 					_inst = go.AddComponent<SoundManager>();
@@ -99,10 +99,10 @@ public class SoundManager : MonoBehaviour
 	{
 		get
 		{
-			if(!(bool)_source)
+			if(!_source)
 			{
 				_source = this.GetComponentNoAlloc<AudioSource>();
-				if(!(bool)_source)
+				if(!_source)
 				{
 					_source = gameObject.AddComponent<AudioSource>();
 				}
@@ -120,10 +120,9 @@ public class SoundManager : MonoBehaviour
 
 			Instance.soundDict[path] = clip;
 
-			AudioClip oclip = clip;
-			if(oclip != null)
+			if(clip != null)
 			{
-				Instance.invSoundDict[oclip] = path;
+				Instance.invSoundDict[clip] = path;
 			}
 		}
 
