@@ -3,7 +3,7 @@ using VRTK;
 
 public class SubtitleTextPlacement : MonoBehaviour
 {
-	Transform _temp, _trans;
+	Transform _tracker, _trans;
 	Transform oldParent;
 
 	public float Speed = 8f;
@@ -22,35 +22,34 @@ public class SubtitleTextPlacement : MonoBehaviour
 
 	void OnEnable()
 	{
-		if(!_temp)
+		if(!_tracker)
 		{
 			GameObject go = new GameObject("[SubtitleTextTracker] " + name);
-			_temp = go.transform;
+			_tracker = go.transform;
 			if(!oldParent)
 			{
 				oldParent = trans.parent;
 			}
-			_temp.parent = oldParent;
-			_temp.localPosition = trans.localPosition;
-			_temp.localRotation = trans.localRotation;
-			_temp.localScale = trans.localScale;
+			_tracker.parent = oldParent;
+			_tracker.localPosition = trans.localPosition;
+			_tracker.localRotation = trans.localRotation;
+			_tracker.localScale = trans.localScale;
 			trans.parent = null;
 		}
 	}
 
 	void OnDisable()
 	{
-		Destroy(_temp.gameObject);
+		Destroy(_tracker.gameObject);
 	}
 
 	void LateUpdate()
 	{
 		Transform trackingObject = VRTK_BodyPhysics.bodyRigidbody != null ? VRTK_BodyPhysics.bodyRigidbody.transform : VRTK_DeviceFinder.PlayAreaTransform();
 
-		Vector3 pos = _temp.position;
-		trans.position = pos;
+		trans.position = _tracker.position;
 
-		Vector3 pos2 = Vector3.ProjectOnPlane(trans.position - VRTK_DeviceFinder.HeadsetCamera().position, trackingObject.up);
-		trans.rotation = Quaternion.LookRotation(pos2, trackingObject.up);
+		Vector3 awayFromHead = Vector3.ProjectOnPlane(trans.position - VRTK_DeviceFinder.HeadsetCamera().position, trackingObject.up);
+		trans.rotation = Quaternion.LookRotation(awayFromHead, trackingObject.up);
 	}
 }
