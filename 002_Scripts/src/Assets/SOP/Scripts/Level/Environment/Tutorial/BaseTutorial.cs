@@ -74,13 +74,13 @@ public class BaseTutorial
 		get
 		{
 			int ret = 0;
-			GameObject obj = VRTK.VRTK_DeviceFinder.GetActualController(VRTK.VRTK_DeviceFinder.GetControllerLeftHand(false));
-			GameObject obj2 = VRTK.VRTK_DeviceFinder.GetActualController(VRTK.VRTK_DeviceFinder.GetControllerRightHand(false));
-			if(obj && obj.activeInHierarchy)
+			GameObject leftHand = VRTK.VRTK_DeviceFinder.GetActualController(VRTK.VRTK_DeviceFinder.GetControllerLeftHand(false));
+			GameObject rightHand = VRTK.VRTK_DeviceFinder.GetActualController(VRTK.VRTK_DeviceFinder.GetControllerRightHand(false));
+			if(leftHand && leftHand.activeInHierarchy)
 			{
 				ret++;
 			}
-			if(obj2 && obj2.activeInHierarchy)
+			if(rightHand && rightHand.activeInHierarchy)
 			{
 				ret++;
 			}
@@ -189,9 +189,9 @@ public class BaseTutorial
 			VRTK.VRTK_InteractGrab[] grabs = Object.FindObjectsOfType<VRTK.VRTK_InteractGrab>();
 			foreach(VRTK.VRTK_InteractGrab grab in grabs)
 			{
-				GameObject obj = grab.GetGrabbedObject();
-				if(!obj) { continue; }
-				if(obj.layer == LayerMask.NameToLayer("Asteroid"))
+				GameObject grabbed = grab.GetGrabbedObject();
+				if(!grabbed) { continue; }
+				if(grabbed.layer == LayerMask.NameToLayer("Asteroid"))
 				{
 					grabbedobjs++;
 				}
@@ -212,9 +212,9 @@ public class BaseTutorial
 			VRTK.VRTK_InteractGrab[] grabs = Object.FindObjectsOfType<VRTK.VRTK_InteractGrab>();
 			foreach(VRTK.VRTK_InteractGrab grab in grabs)
 			{
-				GameObject obj = grab.GetGrabbedObject();
-				if(!obj) { continue; }
-				if(obj.layer == LayerMask.NameToLayer("Asteroid"))
+				GameObject grabbed = grab.GetGrabbedObject();
+				if(!grabbed) { continue; }
+				if(grabbed.layer == LayerMask.NameToLayer("Asteroid"))
 				{
 					return true;
 				}
