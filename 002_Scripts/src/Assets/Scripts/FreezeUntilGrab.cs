@@ -102,14 +102,14 @@ public class FreezeUntilGrab : MonoBehaviour
         fwdVel *= EscapeVelocity;
 
         float dot = Vector3.Dot(VRTK_BodyPhysics.bodyRigidbody.velocity.normalized, fwdVel.normalized);
-        float sqrt = VRTK_BodyPhysics.bodyRigidbody.velocity.sqrMagnitude;
+        float sqrSpeed = VRTK_BodyPhysics.bodyRigidbody.velocity.sqrMagnitude;
 
         // Don't perform these checks when using mouse and keyboard.
         if (!ArenaInputKBM.IsKBM)
         {
             // If the dot product isn't high enough, or force isn't
             // high enough, reset the pod
-            if (dot < Mathf.Abs(DotProductThreshold) || sqrt < SuccessThreshold * SuccessThreshold)
+            if (dot < Mathf.Abs(DotProductThreshold) || sqrSpeed < SuccessThreshold * SuccessThreshold)
             {
                 // Reset state
                 VRTK_BodyPhysics.bodyRigidbody.constraints = ConstraintsBeforeGrab;
@@ -134,7 +134,7 @@ public class FreezeUntilGrab : MonoBehaviour
             }
         }
         // Also don't perform these checks when using mouse and keyboard.
-        if (ArenaInputKBM.IsKBM || sqrt < EscapeVelocity * EscapeVelocity)
+        if (ArenaInputKBM.IsKBM || sqrSpeed < EscapeVelocity * EscapeVelocity)
         {
             // Set velocity and finish naturally
             VRTK_BodyPhysics.bodyRigidbody.velocity = fwdVel;
