@@ -24,10 +24,10 @@ public class KBMDisableButton : MonoBehaviour
                 button.interactable = false;
                 if (ReplaceText)
                 {
-                    var but = GetComponentInChildren<TextMeshProUGUI>();
-                    if (but)
+                    var label = GetComponentInChildren<TextMeshProUGUI>();
+                    if (label)
                     {
-                        but.text = TextToUse;
+                        label.text = TextToUse;
                     }
                 }
             }
