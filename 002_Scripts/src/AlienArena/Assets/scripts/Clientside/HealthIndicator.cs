@@ -66,7 +66,7 @@ public class HealthIndicator : NetworkedComponent
     {
         if (_Renderers.Count > 0)
         {
-            float blood = .8f - (.8f * (_Health.HP / 100f));
+            float blood = .8f - (.8f * (_Health.HP / Health.MaxHP));
 
             for (int i = 0; i < _Renderers.Count; ++i)
             {
@@ -108,7 +108,7 @@ public class HealthIndicator : NetworkedComponent
         prof.vignette.enabled = true;
 
         VignetteModel.Settings sett = prof.vignette.settings;
-        sett.intensity = 2 - (2 * (_Health.HP/100f));
+        sett.intensity = 2 - (2 * (_Health.HP/Health.MaxHP));
         prof.vignette.settings = sett;
     }
 }
