@@ -65,7 +65,7 @@ public class GrappleRenderer : NetworkedComponent
         {
             if (!_audioSrc)
             {
-                int Temp = AudioTrans.GetChildCount(); // Setup the source
+                AudioTrans.GetChildCount(); // Setup the source
             }
             return _audioSrc;
         }
