@@ -217,14 +217,14 @@ public class Snitch : NetworkedComponent
 
     private void HandleParticleSystemCleanUp()
     {
-        var emitParametersPool = new GameObject("ps_snitch");
+        var particleParent = new GameObject("ps_snitch");
         var particleSystems = GetComponentsInChildren<ParticleSystem>();
         foreach(var system in particleSystems)
         {
             system.Stop(true, ParticleSystemStopBehavior.StopEmitting);
-            system.transform.SetParent(emitParametersPool.transform, true);
+            system.transform.SetParent(particleParent.transform, true);
         }
-        Destroy(emitParametersPool, 3.0f);
+        Destroy(particleParent, 3.0f);
     }
 
     protected override void OnEnable()
