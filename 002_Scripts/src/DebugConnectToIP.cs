@@ -243,7 +243,7 @@ public class DebugConnectToIP : SingletonBehaviour<DebugConnectToIP>
 
         //Determine if the entry is an IP with a port or just an IP.
         string ip;
-        int port = 32378;
+        int port = NetworkManager.DefaultPort;
         if (ConnectString.Contains(":"))
         {
             string[] split = ConnectString.Split(':');
@@ -279,7 +279,7 @@ public class DebugConnectToIP : SingletonBehaviour<DebugConnectToIP>
     public static void PressCreateServer()
     {
         NetworkManager.Instance.ServerName = ConnectString;
-        NetworkManager.Instance.StartServer(32378);
+        NetworkManager.Instance.StartServer(NetworkManager.DefaultPort);
     }
 
     void DrawConnect()
