@@ -43,7 +43,7 @@ public class LoadSceneTutorial : BaseTutorial
         else
         {
             yield return VR();
-            SceneManager.LoadScene(1);
+            SceneManager.LoadScene(SceneList.PodID);
         }
     }
 

@@ -124,7 +124,7 @@ public class MainGameTutorial : BaseTutorial
 
     public override bool ShouldStopOnLevelLoad(int level)
     {
-        return level != 2;
+        return level != SceneList.ArenaID;
     }
 
     private IEnumerator ControllerTutorial()
