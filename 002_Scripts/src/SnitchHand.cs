@@ -6,10 +6,9 @@ public class SnitchThrowerColorChanger : MonoBehaviour
 {
 	Color baseColor;
 
-	private IEnumerator ChargeSnitchRoutine(float d)
+	private IEnumerator ChargeSnitchRoutine(float duration)
 	{
 		float startTime = Time.time;
-		float duration = d;
 		float progress = 0.0f;
 
 		Renderer renderer = GetComponent<Renderer>();
@@ -21,10 +20,9 @@ public class SnitchThrowerColorChanger : MonoBehaviour
 		}
 	}
 
-	private IEnumerator UnchargeSnitchRoutine(float d)
+	private IEnumerator UnchargeSnitchRoutine(float duration)
 	{
 		float startTime = Time.time;
-		float duration = d;
 		float progress = 0.0f;
 
 		Renderer renderer = GetComponent<Renderer>();
