@@ -88,7 +88,7 @@ public class PodEditIPButton : MonoBehaviour {
         else {
             StringBuilder sb = new StringBuilder( 1024 );
             var overlay = SteamVR.instance.overlay;
-            uint len2 = overlay.GetKeyboardText(sb, 1024);
+            overlay.GetKeyboardText(sb, 1024);
             this.text = sb.ToString();
 
             DebugConnectToIP.ConnectString = text;
