@@ -34,8 +34,8 @@ public class RotateOnReady : SingletonBehaviour<RotateOnReady> {
         this.TargetRotation = this.NotReadyRotation;
     }
 
-    void LocalConnStatChanged(Lidgren.Network.NetConnectionStatus obj) {
-        if (obj == Lidgren.Network.NetConnectionStatus.Disconnected) {
+    void LocalConnStatChanged(Lidgren.Network.NetConnectionStatus status) {
+        if (status == Lidgren.Network.NetConnectionStatus.Disconnected) {
             this.Close();
         }
     }
