@@ -58,13 +58,13 @@ public class LoadoutWeaponSelect : MonoBehaviour
 
         for (int i = 0; i < WeaponRegistration.NumSelectableWeapons; ++i)
         {
-            var inter = WeaponRegistration.GetSelectableRegistration(i);
+            var registration = WeaponRegistration.GetSelectableRegistration(i);
 
-            GameObject obj = GameObject.Instantiate(Prefab, root);
-            LoadoutWeaponButton tr = obj.GetComponent<LoadoutWeaponButton>();
-            tr.SetData(inter);
+            GameObject buttonObject = GameObject.Instantiate(Prefab, root);
+            LoadoutWeaponButton button = buttonObject.GetComponent<LoadoutWeaponButton>();
+            button.SetData(registration);
 
-            buttons.Add(tr);
+            buttons.Add(button);
         }
     }
 }
