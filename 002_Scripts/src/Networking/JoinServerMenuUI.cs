@@ -136,13 +136,13 @@ public class JoinServerMenuUI : BaseShitUI
         {
             foreach (var server in list)
             {
-                GameObject obj = GameObject.Instantiate(BaseServerUI, ServerListRoot);
-                ServerButtons.Add(obj);
+                GameObject serverButton = GameObject.Instantiate(BaseServerUI, ServerListRoot);
+                ServerButtons.Add(serverButton);
 
-                var li = obj.GetComponentNoAlloc<ServerListItem>();
+                var item = serverButton.GetComponentNoAlloc<ServerListItem>();
 
-                li.Data = server;
-                li.OnConnectPressed += OnMasterServerConnectPressed;
+                item.Data = server;
+                item.OnConnectPressed += OnMasterServerConnectPressed;
             }
 
             if (LoadingUI)
