@@ -46,7 +46,6 @@ public class SnitchThrowerColorChanger : MonoBehaviour
 
 	private void Start()
 	{
-		Renderer r = GetComponent<Renderer>();
-		baseColor = r.material.GetColor("_EmissionColor");
+		baseColor = GetComponent<Renderer>().material.GetColor("_EmissionColor");
 	}
 }
